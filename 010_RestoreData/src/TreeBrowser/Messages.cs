@@ -1,0 +1,48 @@
+using RestoreData.TreeBrowser;
+using System;
+
+namespace RestoreData.TreeBrowser
+{
+    /// <summary>API for colleages to interface with the Mediator</summary>
+    public interface IColleague
+    {
+        Mediator Mediator
+        {
+            get;
+        }
+
+        /// <summary>Notifiy Colleages of state changes </summary>
+        void MessageNotification(String message, Object args);
+
+        /// <summary>Get the path if the disconnect option is chosen</summary>
+        string GetDisconnectedPath();
+
+        void SetTargetDriveItem(String target);
+
+        void SetTargetTreePath(String target, Int32 tabCount);
+    }
+
+    /// <summary>Class to manage message string definitions</summary>
+    public static class Messages
+    {
+        /// <summary>
+        /// Message names for colleague notifications. Each value must stay distinct, because two
+        /// constants sharing a string would look the same to any receiver that compares names.
+        /// </summary>
+        public const string ZoomLevelSelectedChanged = "zoomChanged";
+        public const string DirectorySelectedChanged = "directoryChanged";
+        public const string TargetSelectedChanged = "targetChanged";
+        public const string FileItemChecked = "fileItemChecked";
+        public const string FolderUnchecked = "folderUnchecked";
+        public const string FolderChecked = "folderChecked";
+        public const string ExternalDeviceConnected = "externalDeviceConnected";
+        public const string SelectTargetDevice = "selectTargetDevice";
+        public const string GetSourceItems = "getSourceItems";
+        public const string GetDisconnectPath = "getDisconnectPath";
+        public const string CreateTargetRootFolder = "createTargetRootFolder";
+        public const string GetTargetItems = "getTargetItems";
+        public const string SetSourceItem = "setSourceItem";
+        public const string SetTargetDriveItem = "setTargetDriveItem";
+        public const string SetTargetPath = "setTargetPath";
+    }
+}
