@@ -5,9 +5,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using PipeServer;
+using static BackupUtilities.PipeServer;
 using BackupUtilities;
-using Alphaleonis.Win32.Vss;
 using Alphaleonis.Win32.Filesystem;
 using Microsoft.Win32.SafeHandles;
 using System.IO;
@@ -20,6 +19,7 @@ using Path = Alphaleonis.Win32.Filesystem.Path;
 using FileInfo = Alphaleonis.Win32.Filesystem.FileInfo;
 using DirectoryInfo = Alphaleonis.Win32.Filesystem.DirectoryInfo;
 using FileAttributes = System.IO.FileAttributes;
+using ShadowDriveGuids = BackupEngine.BackupObject.ShadowDriveGuids;
 
 namespace CloudBackupEngine
 {
@@ -99,16 +99,6 @@ namespace CloudBackupEngine
             public uint fileErrors;
             public ulong byteTotal;
             public ulong byteErrors;
-        }
-        /// <summary>
-        /// One entry per shadowed drive, stored under its drive letter in the table passed to
-        /// BackupSqlList.
-        /// </summary>
-        public class ShadowDriveGuids
-        {
-            public char OrigDrive;
-            public string shadowPath;
-            public Guid shadowGuid;
         }
         public int BackupSqlList(SqlItemQueue.SqlDatabaseType sqlPath, Guid jobGuid, Hashtable shadowPathHash, ref List<BackupItemTotals> backupItemTotals)
         {
@@ -357,7 +347,7 @@ namespace CloudBackupEngine
 
                     // UploadPathToCloud replaces mSqlCloudDrive and appends its database path to
                     // mDbPathList, so both differ after this call.
-                    UploadPathToCloud(msg.Path, "TEMP NAME !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!", Guid.Empty, 0);
+                    UploadPathToCloud(msg.Path, mDbPathList[msg.ItemNum], msg.SetGuid, msg.ItemNum);
                     // Size records mBytesBackedUp, a total kept by CopyCallback for the whole
                     // instance.
                     msg.Size = mBytesBackedUp;
@@ -397,6 +387,10 @@ namespace CloudBackupEngine
                     else
                     {
                         cloudId = bbo.UploadLargeFile(backupName, msg.Size);
+                    }
+                    if (cloudId == string.Empty)
+                    {
+                        hResult = 1920;
                     }
                     msg.BackupDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString();
 
@@ -645,6 +639,7 @@ namespace CloudBackupEngine
                     // The size joins the two 32-bit halves: FileSizeHigh 1 and FileSizeLow 16 give
                     // 4,294,967,312 bytes.
                     fileSize = ((ulong)FileInfo.FileSizeHigh << 32) + (ulong)FileInfo.FileSizeLow;
+                    srcHandle.Close();
                 }
                 catch (Exception ex)
                 {
@@ -707,7 +702,7 @@ namespace CloudBackupEngine
                 }
                 else
                 {
-                    hResult = 1920; // bbo.uploadFile failed because of an open file handle in bbo
+                    hResult = 1920; // bbo.uploadFile failed
                 }
             }
             catch (Exception ex)
@@ -774,7 +769,9 @@ namespace CloudBackupEngine
                     mSqlCloudDrive.AccessDatabase(item, SqlItemQueue.DatabaseAccessType.SetSourceItems);
                     mFolderCount++;
                     // duplicate directory tree
-                    UploadFolderToCloud(folder.FullName, folderId, jobGuid, jobItem);
+                    hResult = UploadFolderToCloud(folder.FullName, folderId, jobGuid, jobItem);
+                    if (hResult == Globals.ERROR_CANCELLED || hResult == Globals.ERROR_DISK_FULL)
+                        return hResult;
                 }
             }
             catch (Exception ex)
@@ -1140,7 +1137,7 @@ namespace CloudBackupEngine
                 if (File.Exists(filename))
                 {
                     XDocument doc = XDocument.Load(filename);
-                    doc.Element("cloudfiles").Descendants().Where(p => p.Attribute("id").Value == cloudid).FirstOrDefault().Remove();
+                    doc.Element("cloudfiles").Descendants().Where(p => p.Attribute("id").Value == cloudid).FirstOrDefault()?.Remove();
                     doc.Save(filename);
                 }
             }
