@@ -169,9 +169,9 @@ namespace APIAccess
                     installed = InstallStatus.Installed;
                     break;
                 case "processing":
-                case "pending_payment":
-                case "on_hold":
-                case "draft":
+                case "pending":
+                case "on-hold":
+                case "checkout-draft":
                 case "failed":
                 case "cancelled":
                 case "refunded":
@@ -390,7 +390,7 @@ namespace APIAccess
                         var existingActivation = new ActivationRecord();
 
                         // Update if existing
-                        var sqlQuery = $"SELECT hardware_keys, reinstall_count, install_count, install_max, install_date " +
+                        var sqlQuery = $"SELECT hardware_keys, reinstall_count, install_count, install_max, install_date, order_id " +
                                        $"from {table} WHERE license_key=@key";
                         using (var command = new SqlCommand(sqlQuery, connection))
                         {
@@ -405,8 +405,7 @@ namespace APIAccess
                                     existingActivation.install_count = reader.GetInt32(2);
                                     existingActivation.install_max = reader.GetInt32(3);
                                     existingActivation.install_date = reader.GetDateTime(4);
-                                    // Shouldn't be here! Just in case
-                                    existingActivation.order_id = reader.GetInt32(3);
+                                    existingActivation.order_id = reader.GetInt32(5);
                                     if (existingActivation.hardware_keys.Contains(hardwareKey))
                                     {
                                         hardwareKeyExists = true;
@@ -542,7 +541,7 @@ namespace APIAccess
                                 mActivateLog.LogText("CreateHardwareLicense: Reinstall count : " + newActivation.reinstall_count);
                                 mActivateLog.LogText("CreateHardwareLicense: License count   : " + newActivation.install_count);
                                 mActivateLog.LogText("CreateHardwareLicense: License max     : " + newActivation.install_max);
-                                mActivateLog.LogText("CreateHardwareLicense: License max     : " + newActivation.install_date?.ToString("yyyy-MM-dd"));
+                                mActivateLog.LogText("CreateHardwareLicense: Install date    : " + newActivation.install_date?.ToString("yyyy-MM-dd"));
                                 mActivateLog.LogText("CreateHardwareLicense: Order id        : " + newActivation.order_id);
                             }
                         }
