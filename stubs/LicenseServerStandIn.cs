@@ -3,7 +3,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 
 namespace Stubs
 {
@@ -23,23 +22,21 @@ namespace Stubs
             Url = "http://127.0.0.1:" + port + "/";
             mListener.Prefixes.Add(Url);
             mListener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            mListener.BeginGetContext(Refuse, null);
         }
 
-        private void Serve()
+        private void Refuse(IAsyncResult result)
         {
-            while (mListener.IsListening)
+            try
             {
-                try
-                {
-                    HttpListenerContext context = mListener.GetContext();
-                    context.Response.StatusCode = 401;
-                    context.Response.Close();
-                }
-                catch (Exception)
-                {
-                    // Listener stopped
-                }
+                HttpListenerContext context = mListener.EndGetContext(result);
+                mListener.BeginGetContext(Refuse, null);
+                context.Response.StatusCode = 401;
+                context.Response.Close();
+            }
+            catch (Exception)
+            {
+                // Listener stopped
             }
         }
 
