@@ -13,7 +13,7 @@ namespace BackupUtilities
     {
         public static int mMajorVersion;
         public static int mMinorVersion;
-        public static int mBuildNumber;
+        private static int mBuildNumber;
         // Product type of GetProductInfo (PRODUCT_*)
         public static uint mEdition;
 

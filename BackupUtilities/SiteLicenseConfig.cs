@@ -18,8 +18,6 @@ namespace BackupUtilities
             get { return mInstance.Value; }
         }
 
-        // The licensee the licence file names
-        public string Licensee { get; private set; }
         public bool IsLicensedToZentevik { get; private set; }
         // Folder where the recovery keys of encrypted backup drives are kept (encrypted)
         public string EncryptionKeyPath { get; private set; }
@@ -27,8 +25,8 @@ namespace BackupUtilities
         private SiteLicenseConfig()
         {
             string path = Path.Combine(Logging.GetAppPath(), mSiteLicenseName);
-            Licensee = BackupConfig.Instance.ReadConfigSetting(path, "Licensee") ?? string.Empty;
-            IsLicensedToZentevik = Licensee.Equals("Zentevik", StringComparison.OrdinalIgnoreCase);
+            string licensee = BackupConfig.Instance.ReadConfigSetting(path, "Licensee") ?? string.Empty;
+            IsLicensedToZentevik = licensee.Equals("Zentevik", StringComparison.OrdinalIgnoreCase);
             EncryptionKeyPath = BackupConfig.Instance.ReadConfigSetting(path, "EncryptionKeyPath") ?? string.Empty;
         }
     }
