@@ -166,6 +166,27 @@ namespace SqlItemQueue
                 reader.IsDBNull(7) ? null : reader.GetString(7), (ulong)reader.GetInt64(8), new Guid(reader.GetString(1)), reader.GetInt32(2), reader.GetInt32(9) != 0, reader.GetInt32(10));
         }
 
+        // Counts the job's file rows, folder rows and file bytes
+        internal void GetQueuedTotals(Guid jobGuid, ref uint files, ref uint folders, ref ulong bytes)
+        {
+            try
+            {
+                using (SqliteConnection db = OpenDatabase())
+                using (SqliteDataReader reader = SQLiteDatabase.Command(db, "SELECT COALESCE(SUM(Dir & 1 = 0), 0), COALESCE(SUM(Dir & 1), 0), COALESCE(SUM(CASE WHEN Dir & 1 = 0 THEN Size ELSE 0 END), 0) " +
+                    "FROM Files WHERE SetGuid = @p0", jobGuid.ToString()).ExecuteReader())
+                {
+                    reader.Read();
+                    files = (uint)reader.GetInt64(0);
+                    folders = (uint)reader.GetInt64(1);
+                    bytes = (ulong)reader.GetInt64(2);
+                }
+            }
+            catch (Exception ex)
+            {
+                mLog.LogError("GetQueuedTotals: Exception error=" + ex.Message);
+            }
+        }
+
         /// <summary>
         /// Looks up the files of a folder before it is backed up: 0 when the folder can be listed,
         /// else the Win32 error (an unavailable drive gives ERROR_PATH_NOT_FOUND).
