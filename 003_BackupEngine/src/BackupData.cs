@@ -115,7 +115,7 @@ namespace BackupEngine
         //-------------------------------------------------------------------------------------------
         // Backup a file without buffering queue. Set useWin8CreateFile to not buffer if file opened
         // is on a network share and Win 8 or greater OS.
-        public unsafe int BackupFileNoQueue(string sourceFile, string destFile, ref ulong fileSize, bool useWin8CreateFile)
+        public unsafe int BackupFileNoQueue(string sourceFile, string destFile, ref ulong fileSize, bool useWin8CreateFile = false)
         {
             // Copies one file straight from source to destination on the calling thread. Returns 0
             // or a Win32 error code and sets fileSize from the source. A repeated hard link sets
@@ -438,7 +438,7 @@ namespace BackupEngine
         // Enqueue a file to be read asynchronously for backup use, to optimize backup performance.
         // Consumer is QueueObject.PartitionThread.
         // BackupQueueFile is called later to actually back up the file.
-        public unsafe int BackupFile(string sourceFile, string destFile, ref ulong fileSize, bool useWin8CreateFile)
+        public unsafe int BackupFile(string sourceFile, string destFile, ref ulong fileSize, bool useWin8CreateFile = false)
         {
             SafeFileHandle hSrc = null;
             NativeMethods.BY_HANDLE_FILE_INFORMATION fileinfo = new NativeMethods.BY_HANDLE_FILE_INFORMATION();

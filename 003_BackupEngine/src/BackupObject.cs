@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 using BackupUtilities;
 using BackupUtilities.Shared;
 using SqlItemQueue;
-using static BackupEngine.NativeMethods;
+using static BackupUtilities.NativeMethods;
 using static BackupUtilities.BackupConfig;
 using static BackupUtilities.Shared.GetSpecialFolderPath;
 
