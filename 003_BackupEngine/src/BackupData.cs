@@ -244,12 +244,8 @@ namespace BackupEngine
                         {
                             fileSize = 0;
                             NativeMethods.HardLinkInfo linkInfo = (NativeMethods.HardLinkInfo)mHardLinkHash[fileId];
-                            // The existing copy is found by keeping the stored source path and
-                            // swapping in the destination's drive letter: destFile "E:\b\y.txt"
-                            // and stored "C:\a\x.txt" give "E:\a\x.txt". The first link must
-                            // therefore already have been written at the same path on the
-                            // destination drive.
-                            string fileName = destFile[0].ToString() + linkInfo.fileName.Substring(1);
+                            // The stored name is the destination the first link was copied to.
+                            string fileName = linkInfo.fileName;
                             if (NativeMethods.CreateHardLink(destFile, fileName, IntPtr.Zero))
                             {
                                 // The decrement is kept in the table only if HardLinkInfo is a
@@ -278,7 +274,7 @@ namespace BackupEngine
                             // For a file with 3 links the count starts at 2, and the entry is
                             // removed after the second later link is recreated.
                             linkInfo.linkCount = fileinfo.NumberOfLinks - 1;
-                            linkInfo.fileName = sourceFile;
+                            linkInfo.fileName = destFile;
                             mHardLinkHash.Add(fileId, linkInfo);
                         }
                     }
@@ -520,7 +516,7 @@ namespace BackupEngine
                         NativeMethods.HardLinkInfo linkInfo = new NativeMethods.HardLinkInfo();
                         linkInfo.fileId = fileId;
                         linkInfo.linkCount = fileinfo.NumberOfLinks - 1;
-                        linkInfo.fileName = sourceFile;
+                        linkInfo.fileName = destFile;
                         // The first link is copied as normal pieces and is recorded here at
                         // enqueue time, so the writer finds the entry when a later LinkFile item
                         // arrives.
@@ -690,7 +686,7 @@ namespace BackupEngine
                         NativeMethods.BackupRead(hSrc, null, 0, ref bytesRead, true, longFileName, ref ctx);
 
                         // Adjust for hitting piece meta or small file meta adjustment
-                        if (cumulativeBytesRead > fileSize && (cumulativeBytesRead - fileSize) <= BackupObject.Instance.mBytesBackedUp)
+                        if (pieceType != FilePieceType.SmallFile && cumulativeBytesRead > fileSize && (cumulativeBytesRead - fileSize) <= BackupObject.Instance.mBytesBackedUp)
                         {
                             // Bytes read beyond the file size are headers, not file data, so they
                             // are taken back out of the running total. The guard keeps the
@@ -807,7 +803,7 @@ namespace BackupEngine
                             return ret;
                         }
                         NativeMethods.HardLinkInfo linkInfo = (NativeMethods.HardLinkInfo)mHardLinkHash[fileId];
-                        string fileName = file.FullDstName[0].ToString() + linkInfo.fileName.Substring(1);
+                        string fileName = linkInfo.fileName;
                         if (NativeMethods.CreateHardLink(file.FullDstName, fileName, IntPtr.Zero))
                         {
                             linkInfo.linkCount--;
@@ -1092,11 +1088,7 @@ namespace BackupEngine
                                         overwrite = reparseData.ReparseTag == IO_REPARSE_TAG_CLOUD_6;
 
                                         // Backup target
-                                        string fileName = dest[0].ToString() + source.Substring(1);
-                                        // The file target swaps only the drive letter:
-                                        // "C:\x\f.txt" with dest "E:\" gives "E:\x\f.txt". It
-                                        // matches dest + source.Substring(3) used below only when
-                                        // dest is a bare drive root like "E:\".
+                                        string fileName = dest + source.Substring(3);
                                         BackupObject.Instance.CreateMissingFolders(source, fileName);
 
                                         if (overwrite)
@@ -1160,10 +1152,9 @@ namespace BackupEngine
                                 // as its length must match.
                                 if (NativeMethods.GetFinalPathNameByHandle(handle, targetSource, 500, 0) > 0)
                                 {
-                                    // The link is created at the source path with its drive letter
-                                    // replaced by the destination's, and points at the resolved
-                                    // final path of the source.
-                                    source = dest[0].ToString() + source.Remove(0, 1);
+                                    // The link is created at the source path under the destination
+                                    // folder, and points at the resolved final path of the source.
+                                    source = dest + source.Remove(0, 3);
                                     // Only attempt to create file or directory
                                     try
                                     {

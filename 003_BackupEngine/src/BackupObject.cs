@@ -186,8 +186,8 @@ namespace BackupEngine
             int result = Constants.ERROR_SUCCESS;
             // Example: sourcePath "C:\Data\a.txt", pathOffset 3 and destFolder "E:\Bk\" give
             // "E:\Bk\Data\a.txt". With a shadow prefix, pathOffset is the prefix length and the
-            // same relative part is left. destFolder must end with a separator.
-            string destPath = destFolder + sourcePath.Remove(0, pathOffset);
+            // same relative part is left. A separator is added to destFolder when it has none.
+            string destPath = destFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + sourcePath.Remove(0, pathOffset);
 
             // With the read queue disabled in the configuration, every copy takes the direct route
             // whatever the caller asked.
@@ -396,6 +396,7 @@ namespace BackupEngine
                     ItemData item = BackupConfig.Instance[jobGuid].ItemArray[i];
 
                     // reset item error counters           
+                    mFolderTotal = 0;
                     mListFilesBackedUp = 0;
                     mListBytesBackedUp = 0;
                     mListFileErrors = 0;
@@ -1171,14 +1172,12 @@ namespace BackupEngine
                         if (mUseShadowCopy == false)
                         {
                             msg.Result = result;
-                            msg.Size = fileSize;
                             SQLiteFiles db = new SQLiteFiles(SqlDatabaseType.CollectedErrors, mLog);
                             db.AccessDatabase(msg, DatabaseAccessType.Error);
                         }
                         else
                         {
                             msg.Result = result;
-                            msg.Size = fileSize;
                             SQLiteFiles db = new SQLiteFiles(SqlDatabaseType.CollectedErrorsShadow, mLog);
                             db.AccessDatabase(msg, DatabaseAccessType.Error);
 
