@@ -1,13 +1,11 @@
 using System;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Threading;
 
 namespace BackupUtilities
 {
     /// <summary>
-    /// Holds a machine wide named mutex while it lives, so programs don't read and write a shared
-    /// file at the same time: using (new SingleGlobalInstance("BackupJobs", 3000)) { ... }
+    /// A lock across the suite's programs on one name (a global named mutex), held until Dispose.
+    /// When the wait times out the work goes on without the lock, and that is logged.
     /// </summary>
     public class SingleGlobalInstance : IDisposable
     {
@@ -19,27 +17,16 @@ namespace BackupUtilities
             mMutex = new Mutex(false, "Global\\" + name);
             try
             {
-                // Every user may take the lock: the service and the windows run as different users.
-                var security = new MutexSecurity();
-                security.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow));
-                mMutex.SetAccessControl(security);
-            }
-            catch (Exception)
-            {
-                // Access control is a Windows facility; without it the lock still works.
-            }
-            try
-            {
                 mHasHandle = mMutex.WaitOne(timeOut < 0 ? Timeout.Infinite : timeOut, false);
-                if (!mHasHandle)
-                {
-                    throw new TimeoutException("Timeout waiting for exclusive access on " + name);
-                }
             }
             catch (AbandonedMutexException)
             {
-                // The last holder ended without releasing it: the lock is ours now.
+                // The last holder ended without releasing it; the lock is ours now
                 mHasHandle = true;
+            }
+            if (!mHasHandle)
+            {
+                new Logging(Logging.LogFile.Server).LogError("SingleGlobalInstance: Timeout waiting for " + name);
             }
         }
 

@@ -29,29 +29,13 @@ namespace SqlItemQueue
             mLog = log;
         }
 
+        private const string CreateSql = "CREATE TABLE IF NOT EXISTS CloudDrive (Id TEXT NOT NULL, ParentId TEXT NOT NULL, FileName TEXT NOT NULL, Type INTEGER NOT NULL, " +
+            "Attributes INTEGER, FileSize INTEGER, CreationTime INTEGER, LastWriteTime INTEGER, LastAccessTime INTEGER, Permissions TEXT); " +
+            "CREATE INDEX IF NOT EXISTS CloudDriveParent ON CloudDrive (ParentId, Type)";
+
         private SqliteConnection OpenDatabase()
         {
-            SqliteConnection connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = mDatabasePath }.ToString());
-            connection.Open();
-            using (SqliteCommand command = connection.CreateCommand())
-            {
-                command.CommandText = "CREATE TABLE IF NOT EXISTS CloudDrive (Id TEXT NOT NULL, ParentId TEXT NOT NULL, FileName TEXT NOT NULL, Type INTEGER NOT NULL, " +
-                    "Attributes INTEGER, FileSize INTEGER, CreationTime INTEGER, LastWriteTime INTEGER, LastAccessTime INTEGER, Permissions TEXT); " +
-                    "CREATE INDEX IF NOT EXISTS CloudDriveParent ON CloudDrive (ParentId, Type)";
-                command.ExecuteNonQuery();
-            }
-            return connection;
-        }
-
-        private SqliteCommand CreateCommand(SqliteConnection connection, string sql, params object[] values)
-        {
-            SqliteCommand command = connection.CreateCommand();
-            command.CommandText = sql;
-            for (int i = 0; i < values.Length; i++)
-            {
-                command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-            }
-            return command;
+            return SQLiteDatabase.Open(mDatabasePath, CreateSql);
         }
 
         private static SQLiteCloudDriveItem ReadItem(SqliteDataReader reader)
@@ -72,7 +56,7 @@ namespace SqlItemQueue
                     switch (accessType)
                     {
                         case DatabaseAccessType.SetSourceItems:
-                            using (SqliteCommand command = CreateCommand(connection, "INSERT INTO CloudDrive (" + mColumns + ") VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
+                            using (SqliteCommand command = SQLiteDatabase.Command(connection, "INSERT INTO CloudDrive (" + mColumns + ") VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
                                 item.Id, item.ParentId, item.FileName, (int)item.Type, (long)item.Attributes, (long)item.FileSize,
                                 (long)item.CreationTime, (long)item.LastWriteTime, (long)item.LastAccessTime, item.Permissions))
                             {
@@ -115,7 +99,7 @@ namespace SqlItemQueue
 
         private string FindFolderId(SqliteConnection connection, string dir, string root, string rootId)
         {
-            using (SqliteCommand command = CreateCommand(connection, "SELECT Id FROM CloudDrive WHERE ParentId = @p0 AND FileName = @p1 AND Type = @p2 ORDER BY rowid DESC LIMIT 1",
+            using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT Id FROM CloudDrive WHERE ParentId = @p0 AND FileName = @p1 AND Type = @p2 ORDER BY rowid DESC LIMIT 1",
                 rootId, dir, (int)SQLiteFiles.SourceTypes.Directory))
             {
                 object id = command.ExecuteScalar();
@@ -149,7 +133,7 @@ namespace SqlItemQueue
                 using (SqliteConnection connection = OpenDatabase())
                 {
                     string parentId = null;
-                    using (SqliteCommand command = CreateCommand(connection, "SELECT ParentId, FileName FROM CloudDrive WHERE Id = @p0 AND Type = @p1", id, (int)type))
+                    using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT ParentId, FileName FROM CloudDrive WHERE Id = @p0 AND Type = @p1", id, (int)type))
                     using (SqliteDataReader reader = command.ExecuteReader())
                     {
                         if (reader.Read())
@@ -161,7 +145,7 @@ namespace SqlItemQueue
                     // Walks up the folders to the top folder, whose name is its full path.
                     while (parentId != null)
                     {
-                        using (SqliteCommand command = CreateCommand(connection, "SELECT ParentId, FileName FROM CloudDrive WHERE Id = @p0 AND Type = @p1", parentId, (int)SQLiteFiles.SourceTypes.Directory))
+                        using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT ParentId, FileName FROM CloudDrive WHERE Id = @p0 AND Type = @p1", parentId, (int)SQLiteFiles.SourceTypes.Directory))
                         using (SqliteDataReader reader = command.ExecuteReader())
                         {
                             parentId = null;
@@ -196,7 +180,7 @@ namespace SqlItemQueue
                     sql += " ORDER BY FileName COLLATE NOCASE";
                 }
                 using (SqliteConnection connection = OpenDatabase())
-                using (SqliteCommand command = CreateCommand(connection, sql, id, (int)type))
+                using (SqliteCommand command = SQLiteDatabase.Command(connection, sql, id, (int)type))
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
                     while (reader.Read())
@@ -225,7 +209,7 @@ namespace SqlItemQueue
             try
             {
                 using (SqliteConnection connection = OpenDatabase())
-                using (SqliteCommand command = CreateCommand(connection, "SELECT Attributes FROM CloudDrive WHERE Id = @p0 AND Type = @p1", id, (int)type))
+                using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT Attributes FROM CloudDrive WHERE Id = @p0 AND Type = @p1", id, (int)type))
                 {
                     object value = command.ExecuteScalar();
                     if (value != null && value != DBNull.Value)
@@ -248,7 +232,7 @@ namespace SqlItemQueue
             try
             {
                 using (SqliteConnection connection = OpenDatabase())
-                using (SqliteCommand command = CreateCommand(connection, "SELECT COUNT(*), COALESCE(SUM(FileSize), 0) FROM CloudDrive WHERE ParentId = @p0 AND Type = @p1", id, (int)type))
+                using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT COUNT(*), COALESCE(SUM(FileSize), 0) FROM CloudDrive WHERE ParentId = @p0 AND Type = @p1", id, (int)type))
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
                     if (reader.Read())
@@ -269,7 +253,7 @@ namespace SqlItemQueue
             try
             {
                 using (SqliteConnection connection = OpenDatabase())
-                using (SqliteCommand command = CreateCommand(connection, "SELECT FileSize FROM CloudDrive WHERE Id = @p0", id))
+                using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT FileSize FROM CloudDrive WHERE Id = @p0", id))
                 {
                     object value = command.ExecuteScalar();
                     return (value == null || value == DBNull.Value) ? 0 : (ulong)(long)value;

@@ -3,12 +3,12 @@ namespace SqlItemQueue
     public partial class SQLiteFiles
     {
         /// <summary>
-        /// Bits of SQLiteFileItem.Dir, as the cloud backup names them.
+        /// Bits of SQLiteFileItem.Dir (DirectoryAttributes), as the cloud backup names them.
         /// </summary>
         public enum DirValues : byte
         {
-            IsDirectory = 1,
-            FullScan = 2
+            IsDirectory = (byte)DirectoryAttributes.Directory,
+            FullScan = (byte)DirectoryAttributes.FileSpecification
         }
 
         /// <summary>
