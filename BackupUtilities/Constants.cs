@@ -1,10 +1,7 @@
 namespace BackupUtilities
 {
-    // Win32 result codes of the backup engine
-    public static class Constants
+    // Win32 result codes of the backup engine: the same codes as Globals, under the name 003 uses
+    public class Constants : Globals
     {
-        public const int ERROR_SUCCESS = 0;
-        public const int ERROR_ACCESS_DENIED = 5;
-        public const int ERROR_CANCELLED = 1223;
     }
 }

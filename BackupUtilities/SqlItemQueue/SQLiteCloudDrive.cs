@@ -174,11 +174,7 @@ namespace SqlItemQueue
             count = 0;
             try
             {
-                string sql = "SELECT " + mColumns + " FROM CloudDrive WHERE ParentId = @p0 AND Type = @p1";
-                if (order != DatabaseQueryOrder.Normal)
-                {
-                    sql += " ORDER BY FileName COLLATE NOCASE";
-                }
+                string sql = "SELECT " + mColumns + " FROM CloudDrive WHERE ParentId = @p0 AND Type = @p1 ORDER BY FileName" + (order == DatabaseQueryOrder.ByNameAsc ? " COLLATE NOCASE" : string.Empty);
                 using (SqliteConnection connection = OpenDatabase())
                 using (SqliteCommand command = SQLiteDatabase.Command(connection, sql, id, (int)type))
                 using (SqliteDataReader reader = command.ExecuteReader())
