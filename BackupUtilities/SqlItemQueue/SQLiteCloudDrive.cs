@@ -20,6 +20,9 @@ namespace SqlItemQueue
         public CloudDriveItemCallback mCallback;
 
         private const string mColumns = "Id, ParentId, FileName, Type, Attributes, FileSize, CreationTime, LastWriteTime, LastAccessTime, Permissions";
+        private const string CreateSql = "CREATE TABLE IF NOT EXISTS CloudDrive (Id TEXT NOT NULL, ParentId TEXT NOT NULL, FileName TEXT NOT NULL, Type INTEGER NOT NULL, " +
+            "Attributes INTEGER, FileSize INTEGER, CreationTime INTEGER, LastWriteTime INTEGER, LastAccessTime INTEGER, Permissions TEXT); " +
+            "CREATE INDEX IF NOT EXISTS CloudDriveParent ON CloudDrive (ParentId, Type)";
         private readonly string mDatabasePath;
         private readonly Logging mLog;
 
@@ -28,10 +31,6 @@ namespace SqlItemQueue
             mDatabasePath = databasePath;
             mLog = log;
         }
-
-        private const string CreateSql = "CREATE TABLE IF NOT EXISTS CloudDrive (Id TEXT NOT NULL, ParentId TEXT NOT NULL, FileName TEXT NOT NULL, Type INTEGER NOT NULL, " +
-            "Attributes INTEGER, FileSize INTEGER, CreationTime INTEGER, LastWriteTime INTEGER, LastAccessTime INTEGER, Permissions TEXT); " +
-            "CREATE INDEX IF NOT EXISTS CloudDriveParent ON CloudDrive (ParentId, Type)";
 
         private SqliteConnection OpenDatabase()
         {

@@ -8,8 +8,6 @@ using Xunit;
 
 namespace Tests.CloudBackupEngine
 {
-    // Restores run one at a time through the shared RestoreObject and restore job file.
-    [Collection("RestoreJob")]
     public class RestoreObjectTests : IDisposable
     {
         [DllImport("libc")]
