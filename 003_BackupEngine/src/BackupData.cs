@@ -165,10 +165,10 @@ namespace BackupEngine
                 {
                     hSrc.Close();
 
-                    EncryptedRAW encryptedRaw = new EncryptedRAW();
+                    RestoreEncryptedRAW encryptedRaw = new RestoreEncryptedRAW();
                     // Progress subscribers attached at this moment are passed on to the raw EFS
                     // copy, so encrypted bytes count toward progress.
-                    encryptedRaw.ProgressRoutine += new EncryptedRAW.ProgressRoutineDelegate(ProgressRoutine);
+                    encryptedRaw.ProgressRoutine += new RestoreEncryptedRAW.ProgressRoutineDelegate(ProgressRoutine);
                     FileStream temp = null;
                     try
                     {
@@ -729,8 +729,8 @@ namespace BackupEngine
             int ret = 0;
             if ((file.FileAttributes & FileAttributes.Encrypted) == FileAttributes.Encrypted)
             {
-                EncryptedRAW encryptedRaw = new EncryptedRAW();
-                encryptedRaw.ProgressRoutine += new EncryptedRAW.ProgressRoutineDelegate(ProgressRoutine);
+                RestoreEncryptedRAW encryptedRaw = new RestoreEncryptedRAW();
+                encryptedRaw.ProgressRoutine += new RestoreEncryptedRAW.ProgressRoutineDelegate(ProgressRoutine);
                 FileStream temp = null;
                 try
                 {

@@ -1137,7 +1137,7 @@ namespace CloudBackupEngine
                 if (File.Exists(filename))
                 {
                     XDocument doc = XDocument.Load(filename);
-                    doc.Element("cloudfiles").Descendants().Where(p => p.Attribute("id").Value == cloudid).FirstOrDefault()?.Remove();
+                    doc.Element("cloudfiles").Descendants().Where(p => p.Attribute("id").Value == cloudid).FirstOrDefault().Remove();
                     doc.Save(filename);
                 }
             }

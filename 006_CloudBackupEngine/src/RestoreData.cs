@@ -48,7 +48,7 @@ namespace BackupUtilities.SQLLite
                     hSrc.Close();
                     // The raw encrypted stream is exported to destFile + ".tmp" and imported into destFile.
                     RestoreEncryptedRAW encryptedRaw = new RestoreEncryptedRAW();
-                    encryptedRaw.ProgressRoutine += (name, total, transferred) => ProgressRoutine?.Invoke(name, total, transferred);
+                    encryptedRaw.ProgressRoutine += (name, transferred) => ProgressRoutine?.Invoke(name, 0, transferred);
                     using (FileStream temp = new FileStream(destFile + ".tmp", FileMode.Create))
                     {
                         if (!encryptedRaw.BackupEFS(sourceFile, temp, ref fileSize))

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.IO;
 
 
-namespace CloudBackupEngine
+namespace BackupUtilities
 {
     public class RestoreEncryptedRAW
     {
@@ -37,8 +37,9 @@ namespace CloudBackupEngine
         public static extern void CloseEncryptedFileRaw(IntPtr pvContext);
 
 
-        public delegate void ProgressRoutineDelegate(string fileName, ulong totalFileSize, ulong totalBytesTransferred);
+        public delegate void ProgressRoutineDelegate(string fileName, ulong totalBytesTransferred);
         public event ProgressRoutineDelegate ProgressRoutine;
+        private static Logging mLog = new Logging(Logging.LogFile.Backup);
 
         private Stream stream;
         ulong mBytesWritten;
@@ -57,7 +58,7 @@ namespace CloudBackupEngine
             // Flag 0 opens the file for export (reading).
             if (OpenEncryptedFileRaw(source, 0, out handle) != 0)
             {
-                CloudBackupObject.mLog.LogError("BackupEFS: OpenEncryptedFileRaw -> GetLastWin32Error=" +
+                mLog.LogError("BackupEFS: OpenEncryptedFileRaw -> GetLastWin32Error=" +
                     Marshal.GetLastWin32Error() + " file=" + source);
                 return false;
             }
@@ -138,9 +139,8 @@ namespace CloudBackupEngine
             ulLength = RetVal;
             mBytesWritten += (uint)RetVal;
 
-            // Reports the size of this chunk only, not a running total, and passes 0 as the total
-            // size.
-            ProgressRoutine?.Invoke(mSource, 0, (ulong)ulLength);
+            // Reports the size of this chunk only, not a running total.
+            ProgressRoutine?.Invoke(mSource, (ulong)ulLength);
 
             return ERROR_SUCCESS;
         }
