@@ -177,7 +177,7 @@ namespace BackupUtilities
             }
         }
 
-        public class JobData
+        public partial class JobData
         {
             public Guid setGuid;
             public string JobName;
@@ -186,7 +186,7 @@ namespace BackupUtilities
             public string targetSigniture;
             public string vhdSigniture;
             public BackupSchedule Schedule = new BackupSchedule();
-            public int numItems;
+            public uint numItems;
             public ItemData[] ItemArray = new ItemData[0];
             public JobExclusions Exclusions = new JobExclusions();
             // The jobs file holds no switch for this, so a system backup copies its desktop links
@@ -242,6 +242,7 @@ namespace BackupUtilities
                                 data.Schedule.type = (JobScheduleType)Convert.ToUInt32(job["schedule"]["type"].InnerText, 16);
                                 data.Schedule.fullBackupMask = Convert.ToUInt64(job["schedule"]["fullbackupmask"].InnerText, 16);
                                 data.Schedule.triggerCount = Convert.ToInt32(job["schedule"]["triggercount"].InnerText, 10);
+                                ReadScheduleTriggers(job["schedule"], data.Schedule);
 
                                 List<ItemData> items = new List<ItemData>();
                                 foreach (XmlNode item in job.SelectNodes("item"))
@@ -256,7 +257,7 @@ namespace BackupUtilities
                                     });
                                 }
                                 data.ItemArray = items.ToArray();
-                                data.numItems = data.ItemArray.Length;
+                                data.numItems = (uint)data.ItemArray.Length;
 
                                 if (job["dataexclusions"] != null)
                                 {

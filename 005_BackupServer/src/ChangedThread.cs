@@ -9,6 +9,7 @@ using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
 using BackupEngine;
 using SqlItemQueue;
+using static BackupServer.BackupServer;
 
 namespace BackupServer
 {

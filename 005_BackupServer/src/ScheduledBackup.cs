@@ -11,7 +11,7 @@ using System.ServiceProcess;
 
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
-using PipeServer;
+using static BackupUtilities.PipeServer;
 using Microsoft.Win32;
 using BackupEngine;
 using SqlItemQueue;

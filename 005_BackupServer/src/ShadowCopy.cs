@@ -2,7 +2,7 @@ namespace BackupServer
 {
     using System.Collections;
 
-    using BackupEngine.BackupObject;
+    using static BackupEngine.BackupObject;
 
     using BackupUtilities;
     using BackupUtilities.Shared;

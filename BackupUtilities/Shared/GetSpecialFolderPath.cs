@@ -7,7 +7,7 @@ namespace BackupUtilities.Shared
     /// <summary>
     /// Paths of the Windows and user shell folders, without a trailing separator.
     /// </summary>
-    public static class GetSpecialFolderPath
+    public static partial class GetSpecialFolderPath
     {
         public static string GetWindowsFolder()
         {

@@ -1,0 +1,316 @@
+using System;
+using System.Collections;
+using System.Xml;
+
+namespace BackupUtilities
+{
+    /// <summary>
+    /// The edition, device, BitLocker and boot settings the server reads and writes, and the
+    /// job questions it asks of the jobs file.
+    /// </summary>
+    public partial class BackupConfig
+    {
+        public enum JobScheduleDayOfWeek
+        {
+            Sunday = 1,
+            Sun = Sunday,
+            Monday = 2,
+            Mon = Monday,
+            Tuesday = 3,
+            Tue = Tuesday,
+            Wednesday = 4,
+            Wed = Wednesday,
+            Thursday = 5,
+            Thu = Thursday,
+            Friday = 6,
+            Fri = Friday,
+            Saturday = 7,
+            Sat = Saturday
+        }
+
+        public enum BitLockerStatus
+        {
+            NotAvailable = -1,
+            NotFound = 0,
+            Available,
+            Enabled,
+            ENABLED = Enabled,
+            Locked,
+            LOCKED = Locked,
+            VolumeLocked = Locked,
+            Unlocked,
+            NotEncrypted,
+            EncryptedLocked,
+            EncryptedUnlocked,
+            EncryptedEncryptedNumeric,
+            EncryptedReboot
+        }
+
+        /// <summary>
+        /// The element of a weekday in a job's schedule ("sunday" ... "saturday").
+        /// </summary>
+        public static string GetDayOfWeek(JobScheduleDayOfWeek day)
+        {
+            return ((DayOfWeek)((int)day - 1)).ToString().ToLower();
+        }
+
+        /// <summary>
+        /// Fills the triggers of a schedule element: "daily", the weekdays and "day1".."day31",
+        /// each "HH:MM", stored as hour &lt;&lt; 8 | minute in slot 0, 1-7 and n + 7.
+        /// </summary>
+        public static void ReadScheduleTriggers(XmlNode schedule, BackupSchedule bs)
+        {
+            for (int slot = 0; slot < bs.triggers.Length; slot++)
+            {
+                string name = slot == 0 ? "daily" : slot <= 7 ? GetDayOfWeek((JobScheduleDayOfWeek)slot) : "day" + (slot - 7);
+                if (schedule[name] != null)
+                {
+                    string time = schedule[name].InnerText;
+                    bs.triggers[slot] = (Convert.ToInt32(time.Substring(0, 2)) << 8) + Convert.ToInt32(time.Substring(3, 2));
+                }
+            }
+        }
+
+        // Editions and modes of this installation
+        public bool ConfigCloningSoftware { get { return GetBool("CloningSoftware"); } set { SetBool("CloningSoftware", value); } }
+        public bool ConfigFlashInstallerSoftware { get { return GetBool("FlashInstallerSoftware"); } set { SetBool("FlashInstallerSoftware", value); } }
+        public bool ConfigSecureBootSoftware { get { return GetBool("SecureBootSoftware"); } set { SetBool("SecureBootSoftware", value); } }
+        public bool ConfigProfessionalSoftware { get { return GetBool("ProfessionalSoftware"); } set { SetBool("ProfessionalSoftware", value); } }   // shared: also needed by 001
+        public bool ConfigTransferPreactivated { get { return GetBool("TransferPreactivated"); } set { SetBool("TransferPreactivated", value); } }   // shared: also needed by 012
+        public bool ConfigWinPE { get { return GetBool("WinPE"); } set { SetBool("WinPE", value); } }   // shared: also needed by 015, 012
+
+        // Server options
+        public bool ConfigMappedDriveAccess { get { return GetBool("MappedDriveAccess"); } set { SetBool("MappedDriveAccess", value); } }
+        public bool ConfigVhdAccess { get { return GetBool("VhdAccess"); } set { SetBool("VhdAccess", value); } }
+        public bool ConfigUsbBoot { get { return GetBool("UsbBoot"); } set { SetBool("UsbBoot", value); } }
+        public bool ConfigVerbosity { get { return GetBool("Verbosity"); } set { SetBool("Verbosity", value); } }   // shared: also needed by 012
+        public bool ConfigLargeFileInc { get { return GetBool("LargeFileInc"); } set { SetBool("LargeFileInc", value); } }   // shared: also needed by 011
+        public uint ConfigSettings { get { return GetUInt("Settings"); } set { SetUInt("Settings", value); } }
+        public ulong ConfigRealtimeMaxFileSize { get { return GetUInt("RealtimeMaxFileSizeMB", 1024) * 1024UL * 1024UL; } }
+        public ulong ConfigRealtimeMinVolSize { get { return GetUInt("RealtimeMinVolSizeMB", 0) * 1024UL * 1024UL; } }
+
+        // BitLocker state of the backup device, as the encryption engine last found it
+        public BitLockerStatus ConfigBitLockerStatus { get { return (BitLockerStatus)(int)GetUInt("BitLockerStatus"); } set { SetUInt("BitLockerStatus", (uint)(int)value); } }
+        public bool BitLockerEnabled { get { return GetBool("BitLockerEnabled"); } set { SetBool("BitLockerEnabled", value); } }   // shared: also needed by 015
+        public bool BitLockerLocked { get { return GetBool("BitLockerLocked"); } set { SetBool("BitLockerLocked", value); } }   // shared: also needed by 015
+        public bool BitLockerSupported { get { return GetBool("BitLockerSupported"); } set { SetBool("BitLockerSupported", value); } }   // shared: also needed by 015
+        public bool BitLockerNotSupported { get { return GetBool("BitLockerNotSupported"); } set { SetBool("BitLockerNotSupported", value); } }   // shared: also needed by 015
+        public bool BitLockerTpmSupport { get { return GetBool("BitLockerTpmSupport"); } set { SetBool("BitLockerTpmSupport", value); } }   // shared: also needed by 015
+        public bool BitLockerLockOnCompletion { get { return GetBool("BitLockerLockOnCompletion"); } set { SetBool("BitLockerLockOnCompletion", value); } }
+
+        // Installation and boot state
+        public bool IsActivationCodeEntered { get { return GetBool("ActivationCodeEntered"); } set { SetBool("ActivationCodeEntered", value); } }   // shared: also needed by 012
+        public bool IsInstallationJustStarted { get { return !IsActivationCodeEntered; } }
+        public bool IsBackupDriveBooted { get { return GetBool("BackupDriveBooted"); } set { SetBool("BackupDriveBooted", value); } }
+        public bool IsBackupJobCreated { get { return GetBool("BackupJobCreated"); } set { SetBool("BackupJobCreated", value); } }
+        public bool IsInitialBackupCompleted { get { return GetBool("InitialBackupCompleted"); } set { SetBool("InitialBackupCompleted", value); } }
+        public string SecureInternalLetters { get { return GetSetting("SecureInternalLetters"); } set { SetSetting("SecureInternalLetters", value); } }
+        public string StartupBootMenuItemId { get { return GetSetting("StartupBootMenuItemId"); } set { SetSetting("StartupBootMenuItemId", value); } }
+        public string StartupBootMenuDevice { get { return GetSetting("StartupBootMenuDevice"); } set { SetSetting("StartupBootMenuDevice", value); } }
+
+        // The system job and the VHD system job of the jobs read last
+        public Guid mSysJobGuid { get { return FindJob(job => job.Schedule.IsSystemBackup && !job.Schedule.IsVhdSystemBackup); } }
+        public Guid mSysVhdJobGuid { get { return FindJob(job => job.Schedule.IsVhdSystemBackup); } }
+
+        private Guid FindJob(Predicate<JobData> match)
+        {
+            JobData found = mBackupJobs.Find(match);
+            return found == null ? Guid.Empty : found.setGuid;
+        }
+
+        public int NumberJobs
+        {
+            get { return mBackupJobs.Count; }
+        }
+
+        public bool JobExists(Guid jobGuid)
+        {
+            return this[jobGuid] != null;
+        }
+
+        /// <summary>
+        /// Gives a job the new signature of its target (after a repartition) in the jobs file.
+        /// </summary>
+        public void UpdateBackupJobSignature(Guid jobGuid, string signature)
+        {
+            EditJobs(jobs =>
+            {
+                foreach (XmlNode job in jobs.DocumentElement.SelectNodes("job"))
+                {
+                    if (new Guid(job["id"].InnerText) == jobGuid)
+                    {
+                        job["targetsignature"].InnerText = signature;
+                    }
+                }
+            });
+            ReadBackupJobs(false);
+        }
+
+        /// <summary>
+        /// Booted from the backup drive, the drives carry each other's letters: the job items
+        /// are given back the letters of the original drive (backup letter n becomes source letter n).
+        /// </summary>
+        public void ResetOriginalDrive(bool reset, char windowsDrive, string sourceLetters, string backupLetters)
+        {
+            if (!reset || string.IsNullOrEmpty(sourceLetters) || string.IsNullOrEmpty(backupLetters))
+            {
+                return;
+            }
+            EditJobs(jobs =>
+            {
+                foreach (XmlNode source in jobs.DocumentElement.SelectNodes("job/item/source"))
+                {
+                    int index = source.InnerText.Length > 1 && source.InnerText[1] == ':' ? backupLetters.IndexOf(char.ToUpper(source.InnerText[0])) : -1;
+                    if (index != -1 && index < sourceLetters.Length && char.ToUpper(source.InnerText[0]) != char.ToUpper(windowsDrive))
+                    {
+                        source.InnerText = sourceLetters[index] + source.InnerText.Substring(1);
+                    }
+                }
+            });
+            ReadBackupJobs(false);
+        }
+
+        /// <summary>
+        /// Adds the system's own files, which no backup copies, to the exclusions of every job:
+        /// the paging, swap and hibernation files and the volume's system folders on each source
+        /// drive, and the Windows temp folder. dirOnly adds the folders only.
+        /// </summary>
+        public void CreateExclusionList(bool dirOnly)
+        {
+            string windowsTemp = Environment.GetEnvironmentVariable("windir") + @"\TEMP";
+            foreach (JobData job in mBackupJobs)
+            {
+                foreach (ItemData item in job.ItemArray)
+                {
+                    if (item.mSourcePath == null || item.mSourcePath.Length < 3 || item.mSourcePath[1] != ':')
+                    {
+                        continue;
+                    }
+                    string root = item.mSourcePath.Substring(0, 3);
+                    job.Exclusions.AddExclusion(root + @"SYSTEM VOLUME INFORMATION\");
+                    job.Exclusions.AddExclusion(root + @"$RECYCLE.BIN\");
+                    if (!dirOnly)
+                    {
+                        job.Exclusions.AddExclusion(root + "PAGEFILE.SYS");
+                        job.Exclusions.AddExclusion(root + "SWAPFILE.SYS");
+                        job.Exclusions.AddExclusion(root + "HIBERFIL.SYS");
+                    }
+                }
+                job.Exclusions.AddExclusion(windowsTemp);
+            }
+        }
+
+        /// <summary>
+        /// What only the server asks of a job: its VHD host, the scanner's own exclusions, the
+        /// shadow copy flag of the run, and the jobs file updates after a run.
+        /// </summary>
+        public partial class JobData
+        {
+            private JobExclusions mScanExclusions;
+
+            public bool isShadowCopyNeeded { get; set; }
+
+            // The scanner counts with its own copy, so its lookups don't move the engine's mJes
+            public JobExclusions ScanExclusions
+            {
+                get
+                {
+                    if (mScanExclusions == null)
+                    {
+                        mScanExclusions = new JobExclusions { mExclusionsHash = (Hashtable)Exclusions.mExclusionsHash.Clone() };
+                    }
+                    return mScanExclusions;
+                }
+            }
+
+            /// <summary>
+            /// The signature of the device holding the job's VHD (the VHD list entry of its target).
+            /// </summary>
+            public string VhdHost
+            {
+                get
+                {
+                    foreach (VhdList.Vhd vhd in new VhdList(string.Empty, false, null).EnumerateVhds())
+                    {
+                        if (!string.IsNullOrEmpty(vhd.vhdSignature) && targetSigniture.StartsWith(vhd.vhdSignature) && vhd.vhdPath.Length > 1)
+                        {
+                            return new DeviceList(false, null).BackupDeviceFromDriveLetter(vhd.vhdPath[0])?.deviceSignature ?? string.Empty;
+                        }
+                    }
+                    return string.Empty;
+                }
+            }
+
+            public void SetLastBackupDate()
+            {
+                EditJob(job =>
+                {
+                    job["lastbackup"].InnerText = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
+                    job["initialbackup"].InnerText = "1";
+                });
+            }
+
+            /// <summary>
+            /// Points the job's items at a new version folder, "yyMMdd-HHmm" and its kind:
+            /// "@~%" realtime (0), "@~&amp;" incremental (1), "@~#" full (2).
+            /// </summary>
+            public void UpdateVersionTargetFolder(int target)
+            {
+                string version = DateTime.Now.ToString("yyMMdd-HHmm") + (target == 0 ? "@~%" : target == 2 ? "@~#" : "@~&");
+                EditJob(job =>
+                {
+                    foreach (XmlNode destin in job.SelectNodes("item/destin"))
+                    {
+                        string path = destin.InnerText.TrimEnd('\\');
+                        string last = path.Substring(path.LastIndexOf('\\') + 1);
+                        if (last.Length >= 13 && last[6] == '-' && last.Contains("@~"))
+                        {
+                            path = path.Substring(0, path.LastIndexOf('\\'));
+                        }
+                        destin.InnerText = path + "\\" + version;
+                    }
+                });
+            }
+
+            /// <summary>
+            /// Deletes the job's earlier version folders and their versions database.
+            /// </summary>
+            public void PurgePreviousJobVersions()
+            {
+                foreach (string path in new SqlItemQueue.SQLiteFileVersions(((ShortGuid)setGuid).ToString(), false, new Logging(Logging.LogFile.Server)).GetVersionFolders())
+                {
+                    if (System.IO.Directory.Exists(path))
+                    {
+                        System.IO.Directory.Delete(path, true);
+                    }
+                }
+                System.IO.File.Delete(Logging.GetVersionsDatabasePath(((ShortGuid)setGuid).ToString()));
+            }
+
+            private void EditJob(Action<XmlNode> edit)
+            {
+                Instance.EditJobs(jobs =>
+                {
+                    foreach (XmlNode job in jobs.DocumentElement.SelectNodes("job"))
+                    {
+                        if (new Guid(job["id"].InnerText) == setGuid)
+                        {
+                            edit(job);
+                        }
+                    }
+                });
+            }
+        }
+
+        private void EditJobs(Action<XmlDocument> edit)
+        {
+            using (new SingleGlobalInstance("BackupJobs", 3000))
+            {
+                XmlDocument jobs = new XmlDocument();
+                jobs.Load(Logging.GetBackupJobsPath());
+                edit(jobs);
+                jobs.Save(Logging.GetBackupJobsPath());
+            }
+        }
+    }
+}
