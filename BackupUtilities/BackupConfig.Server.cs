@@ -77,7 +77,6 @@ namespace BackupUtilities
         public bool ConfigSecureBootSoftware { get { return GetBool("SecureBootSoftware"); } set { SetBool("SecureBootSoftware", value); } }
         public bool ConfigProfessionalSoftware { get { return GetBool("ProfessionalSoftware"); } set { SetBool("ProfessionalSoftware", value); } }   // shared: also needed by 001
         public bool ConfigTransferPreactivated { get { return GetBool("TransferPreactivated"); } set { SetBool("TransferPreactivated", value); } }   // shared: also needed by 012
-        public bool ConfigWinPE { get { return GetBool("WinPE"); } set { SetBool("WinPE", value); } }   // shared: also needed by 015, 012
 
         // Server options
         public bool ConfigMappedDriveAccess { get { return GetBool("MappedDriveAccess"); } set { SetBool("MappedDriveAccess", value); } }
@@ -91,11 +90,6 @@ namespace BackupUtilities
 
         // BitLocker state of the backup device, as the encryption engine last found it
         public BitLockerStatus ConfigBitLockerStatus { get { return (BitLockerStatus)(int)GetUInt("BitLockerStatus"); } set { SetUInt("BitLockerStatus", (uint)(int)value); } }
-        public bool BitLockerEnabled { get { return GetBool("BitLockerEnabled"); } set { SetBool("BitLockerEnabled", value); } }   // shared: also needed by 015
-        public bool BitLockerLocked { get { return GetBool("BitLockerLocked"); } set { SetBool("BitLockerLocked", value); } }   // shared: also needed by 015
-        public bool BitLockerSupported { get { return GetBool("BitLockerSupported"); } set { SetBool("BitLockerSupported", value); } }   // shared: also needed by 015
-        public bool BitLockerNotSupported { get { return GetBool("BitLockerNotSupported"); } set { SetBool("BitLockerNotSupported", value); } }   // shared: also needed by 015
-        public bool BitLockerTpmSupport { get { return GetBool("BitLockerTpmSupport"); } set { SetBool("BitLockerTpmSupport", value); } }   // shared: also needed by 015
         public bool BitLockerLockOnCompletion { get { return GetBool("BitLockerLockOnCompletion"); } set { SetBool("BitLockerLockOnCompletion", value); } }
 
         // Installation and boot state
