@@ -1181,6 +1181,7 @@ namespace BackupServer
                                 menuParamsMessage.message = "-1";
                                 mServicePipe.SendMessage(menuParamsMessage);
                                 mServerLog.LogText(@"SendMessage=TargetStatusDone");
+                                StartDeviceWatcher();
                                 return;
                             }
                         }
@@ -1195,6 +1196,7 @@ namespace BackupServer
                     catch (Exception comException)
                     {
                         mServerLog.LogError(@"MessageReceived: TargetStatus -> Exception error=" + comException.Message);
+                        StartDeviceWatcher();
                         return;
                     }
 
@@ -2486,12 +2488,12 @@ namespace BackupServer
                 mServerLog.LogText("InstallRemovableMediaDriver: INSTALL_DEVICE_DRIVER completed");
 
                 string messageToSend = string.Empty;
-                if (status.ToInt32() == 638)
+                if (status.ToInt64() == 638)
                 {
                     messageToSend = @"/REBOOT";
                     mServerLog.LogText("InstallRemovableMediaDriver: INSTALL_DEVICE_DRIVER reboot required");
                 }
-                else if (status.ToInt64() == 0xE0000205)
+                else if ((uint)status.ToInt64() == 0xE0000205)
                 {
                     mServerLog.LogError("InstallRemovableMediaDriver: INSTALL_DEVICE_DRIVER returned ERROR_INVALID_DEVINST_NAME");
                     // The delimiter should be the 3rd '#' so we can back up to the 2nd
@@ -2871,7 +2873,8 @@ namespace BackupServer
         {
             try
             {
-                if (new APIAccess.CheckSubscription().IsValidSubscription("") == APIAccess.InstallStatus.Deactivated)
+                APIAccess.InstallStatus status = new APIAccess.CheckSubscription().IsValidSubscription("");
+                if (status == APIAccess.InstallStatus.Deactivated)
                 {
                     if (!SoftwareTrial.IsTrialExpired)
                     {
@@ -2879,7 +2882,7 @@ namespace BackupServer
                     }
                     Process.GetCurrentProcess().Kill();
                 }
-                else
+                else if (status == APIAccess.InstallStatus.Installed || status == APIAccess.InstallStatus.Reinstall)
                 {
                     if (SoftwareTrial.IsTrialExpired)
                     {

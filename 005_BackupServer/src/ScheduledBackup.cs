@@ -341,6 +341,7 @@ namespace BackupServer
                 mBackupLog.LogText("LaunchScheduledBackup: USB Boot setting=" + mBackupConfig.ConfigUsbBoot.ToString());
 
                 UInt32 delFilesWithErrorsCount = 0;
+                uint folderTotal = 0;
 
                 UInt32 shaFilesWithErrorsCount = 0;
                 UInt64 shaBytesWithErrors = 0;
@@ -368,7 +369,7 @@ namespace BackupServer
                     backupStatus = mBackupEngine.BackupFolderFullScan(jobGuid,
                                                                 ref filesWithErrors,
                                                                 ref bytesWithErrors,
-                                                                ref delFilesWithErrorsCount);
+                                                                ref folderTotal);
                     mBackupLog.LogText("LaunchScheduledBackup -> BackupFolderFullScan completed");
                 }
                 else
@@ -389,8 +390,8 @@ namespace BackupServer
                     backupStatus = mBackupEngine.BackupSqlList(SqlDatabaseType.BackupList, jobGuid, true,
                                                                 ref filesWithErrors,
                                                                 ref bytesWithErrors,
+                                                                ref folderTotal,
                                                                 ref delFilesWithErrorsCount,
-                                                                ref exisFiles,
                                                                 ref exisBytes);
                     mBackupLog.LogText("LaunchScheduledBackup -> BackupSqlList completed");    
                 }

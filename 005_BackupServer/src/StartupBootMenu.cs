@@ -99,7 +99,7 @@ namespace BackupServer
         public virtual bool GetStartMenu()
         {
             // check the OS... win xp or win anything else in the future
-            return ( new StartupBootMenuWin8(mMenuName).GetStartMenu());
+            return ( new StartupBootMenuWinXP(mMenuName).GetStartMenu());
         }
         // see if we already have a boot menu item
         public virtual bool GetStartMenu(ref bool legacyBootMenu)

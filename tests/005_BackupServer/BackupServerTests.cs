@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using BackupUtilities;
+using Xunit;
+
+namespace Tests.BackupServerTests
+{
+    public class BackupServerTests
+    {
+        // A copy of the programs in a fresh folder with the state 012's trial path leaves: the
+        // activation step passed (its setting) and the trial record, dated today, in the (Mono)
+        // registry of the user the server runs as.
+        static string LicenceStepHome(ulong trialDays)
+        {
+            string home = Path.Combine(Path.GetTempPath(), "srv" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, "app"));
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                if (file.EndsWith(".dll") || file.EndsWith(".exe") || file.EndsWith(".config"))
+                {
+                    File.Copy(file, Path.Combine(home, "app", Path.GetFileName(file)));
+                }
+            }
+            File.WriteAllText(Path.Combine(home, "app", Logging.mSoftwareSettingsName), "<Settings><ActivationCodeEntered>1</ActivationCodeEntered></Settings>");
+            DateTime today = DateTime.Now;
+            ulong code = (ulong)(today.Year - 2020) + ((ulong)today.Month << 4) + ((ulong)today.Day << 8);
+            code = (code << 13) + code + (trialDays << 26);
+            string key = Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/internet settings");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"Privacy\" type=\"qword\">" + code + "</value></values>");
+            return home;
+        }
+
+        static Process StartServer(string home)
+        {
+            var info = new ProcessStartInfo("mono", "BackupServer.exe") { WorkingDirectory = Path.Combine(home, "app"), UseShellExecute = false };
+            info.EnvironmentVariables["HOME"] = home;
+            return Process.Start(info);
+        }
+
+        static PipeServer.MessageStruct ToMessage(byte[] bytes)
+        {
+            IntPtr ptr = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, ptr, bytes.Length);
+            var message = (PipeServer.MessageStruct)Marshal.PtrToStructure(ptr, typeof(PipeServer.MessageStruct));
+            Marshal.FreeHGlobal(ptr);
+            return message;
+        }
+
+        [Fact]
+        public void MessageStructSurvivesMarshallingWithItsFlagFirst()
+        {
+            byte[] bytes = PipeServer.ToBytes(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.TargetStatus, message = "/L 0 /D 0x1234" });
+            Assert.Equal((byte)PipeServer.MessageFlag.SetDiskOffline, bytes[0]);
+            Assert.Equal("/L 0 /D 0x1234", ToMessage(bytes).message);
+        }
+
+        [Fact]
+        public void ServerAnswersPipeMessagesAndStopsOnStopAllServices()
+        {
+            Process server = StartServer(LicenceStepHome(30));
+            var client = new PipeClient(PipeAccess.Service, Logging.LogFile.Options);
+            var replies = new System.Collections.Concurrent.BlockingCollection<PipeServer.MessageStruct>();
+            client.MessageFromServer += bytes => replies.Add(ToMessage(bytes));
+            for (int tries = 0; tries < 40 && !client.Connected; tries++)
+            {
+                Thread.Sleep(500);
+                client.Connect();
+            }
+            Assert.NotEqual(0, client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.ToggleLogging, message = "1" }));
+            PipeServer.MessageStruct reply;
+            Assert.True(replies.TryTake(out reply, 10000));
+            Assert.Equal(PipeServer.MessageFlag.ToggleLoggingDone, reply.id);
+            Assert.Equal("1", reply.message);
+
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PauseBackup, message = "" });
+            Assert.True(replies.TryTake(out reply, 10000));
+            Assert.Equal(PipeServer.MessageFlag.BackupPaused1, reply.id);
+
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopAllServices, message = "" });
+            Assert.True(server.WaitForExit(20000));
+            Assert.Equal(1, server.ExitCode);
+        }
+
+        [Fact]
+        public void ExpiredTrialStopsTheServer()
+        {
+            Process server = StartServer(LicenceStepHome(0));
+            Assert.True(server.WaitForExit(40000));
+            Assert.Equal(1, server.ExitCode);
+        }
+
+        [Fact]
+        public void JobsFileGivesTriggersLettersAndSystemExclusions()
+        {
+            const string sig = "12345678-aaaa-bbbb-cccc-1234567890ab";
+            File.WriteAllText(Logging.GetDeviceListPath(), "<devicelist><devicecount>1</devicecount><device><deviceid>\\\\.\\PHYSICALDRIVE1</deviceid><alternateid></alternateid><signature>" + sig +
+                "</signature><model>Disk</model><driveletters>E</driveletters><capacity>0</capacity><bytespersector>200</bytespersector><schedulestring></schedulestring><type>0</type><connected>1</connected>" +
+                "<disabledevice>0</disabledevice><source>0</source><backup>1</backup><vhdhostcap>0</vhdhostcap></device></devicelist>");
+            Guid job = Guid.NewGuid();
+            File.WriteAllText(Logging.GetBackupJobsPath(), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>0</initialbackup><lastbackup> </lastbackup>" +
+                "<sourcesignature>0</sourcesignature><targetsignature>" + sig + "-0</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000001</type>" +
+                "<fullbackupmask>0x0</fullbackupmask><triggercount>2</triggercount><daily>14:30</daily><day31>01:05</day31></schedule>" +
+                "<item><source>C:\\Docs\\</source><destin>" + sig + "-0\\Backups</destin></item></job></backupjobs>");
+            BackupConfig config = BackupConfig.Instance;
+            config.ReadBackupJobs(false);
+            new DeviceList(false, null).ConvertBackupJobItemsFromStringsToLetters();
+            config.CreateExclusionList(false);
+
+            Assert.Equal((14 << 8) + 30, config[job].Schedule.triggers[0]);
+            Assert.Equal((1 << 8) + 5, config[job].Schedule.triggers[38]);
+            Assert.Equal("E:\\Backups", config[job].ItemArray[0].mDestPath);
+            Assert.True(config[job].Exclusions.LookupExclusion("PAGEFILE.SYS", "C:\\PAGEFILE.SYS", false, true));
+            Assert.False(config[job].Exclusions.LookupExclusion("a.txt", "C:\\Docs\\a.txt", true, true));
+        }
+    }
+}
