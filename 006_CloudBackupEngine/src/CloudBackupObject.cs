@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using static BackupUtilities.PipeServer;
 using BackupUtilities;
+using Alphaleonis.Win32.Vss;
 using Alphaleonis.Win32.Filesystem;
 using Microsoft.Win32.SafeHandles;
 using System.IO;
