@@ -10,14 +10,14 @@ namespace BackupUtilities
     {
         private static Logging mLog = new Logging(Logging.LogFile.Backup);
 
-        // "files folders bytes", as the data scanner reports its totals
+        // "/T files folders bytes": the launcher drops the three-character command before the totals
         public string GetIncrementalBackupTotals(Guid jobGuid)
         {
             uint files = 0;
             uint folders = 0;
             ulong bytes = 0;
             new SQLiteFiles(SqlDatabaseType.BackupQueues, mLog).GetQueuedTotals(jobGuid, ref files, ref folders, ref bytes);
-            return files.ToString() + " " + folders.ToString() + " " + bytes.ToString();
+            return "/T " + files.ToString() + " " + folders.ToString() + " " + bytes.ToString();
         }
     }
 }

@@ -1090,8 +1090,9 @@ namespace BackupEngine
                     // size taken from FileInfo.
                     if ((File.GetAttributes(path) & System.IO.FileAttributes.ReparsePoint) == System.IO.FileAttributes.ReparsePoint)
                     {
-                        // transmit backup file symbolic link & file
-                        result = BackupData.Inst.BackupSymbolicLink(path, mDestPath, false, mLog);
+                        // transmit backup file symbolic link & file; the link is placed by its
+                        // live path ("C:\..."), as the shadow path has no drive root to strip
+                        result = BackupData.Inst.BackupSymbolicLink((mUseShadowCopy && msg.Path.IndexOf("?") == -1) ? msg.Path : path, mDestPath, false, mLog);
 
                         if (result == Constants.ERROR_SUCCESS)
                         {

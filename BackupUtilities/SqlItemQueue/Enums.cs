@@ -17,7 +17,9 @@ namespace SqlItemQueue
         Schedule = BackupQueues,
         BackupList = BackupQueues,
         History = 0x2,
+        // Files the copy could not read: the shadow copy pass takes them again (the snapshot list)
         CollectedErrors = 0x4,
+        Snapshot = CollectedErrors,
         CollectedErrorsShadow = 0x8,
         CollectedWatcher = 0x10,
         BackupReports = 0x20,
@@ -31,7 +33,6 @@ namespace SqlItemQueue
         BackupHLink = 0x800,
         RealtimeHLink = 0x1000,
         RealtimeQueue = 0x2000,
-        Snapshot = 0x4000,
         CloudBackup = 0x8000,
         All = 0xFFFF
     }

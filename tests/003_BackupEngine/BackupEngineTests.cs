@@ -56,6 +56,17 @@ namespace Tests.BackupEngine
         }
 
         [Fact]
+        public void CopyFailuresAreTheShadowCopyErrorList()
+        {
+            // A file the copy could not read is recorded as BackupObject does; the server's shadow pass reads it
+            Guid job = Guid.NewGuid();
+            Assert.False(new global::BackupServer.ShadowCopy(job).IsShadowCopyNeeded());
+            new SQLiteFiles(SqlDatabaseType.CollectedErrors, mLog).AccessDatabase(Row(job, @"C:\D\locked.db", 0, 5), DatabaseAccessType.Error, false);
+
+            Assert.True(new global::BackupServer.ShadowCopy(job).IsShadowCopyNeeded());
+        }
+
+        [Fact]
         public void FileVersionsAreRecordedAndListed()
         {
             SQLiteFileVersions versions = new SQLiteFileVersions(((ShortGuid)Guid.NewGuid()).ToString(), false, mLog);
@@ -77,7 +88,7 @@ namespace Tests.BackupEngine
             queue.AccessDatabase(Row(job, @"C:\Q\b", 0, 23), DatabaseAccessType.DB_ACCESS);
             queue.AccessDatabase(Row(job, @"C:\Q\sub", (int)DirectoryAttributes.Directory, 0), DatabaseAccessType.DB_ACCESS);
 
-            Assert.Equal("2 1 123", BackupObject.Instance.QueryIncrementalBackupTotals(job));
+            Assert.Equal("/T 2 1 123", BackupObject.Instance.QueryIncrementalBackupTotals(job));
         }
 
         [Fact]
