@@ -396,7 +396,8 @@ namespace BackupEngine
                     ItemData item = BackupConfig.Instance[jobGuid].ItemArray[i];
 
                     // reset item error counters           
-                    mFolderTotal = 0;
+                    // mFolderTotal runs on for the whole job: the item's folders are its gain
+                    uint itemFolderStart = mFolderTotal;
                     mListFilesBackedUp = 0;
                     mListBytesBackedUp = 0;
                     mListFileErrors = 0;
@@ -522,7 +523,7 @@ namespace BackupEngine
                     // last item to be processed by the user interface
                     fileTotal += mListFilesBackedUp;
                     byteTotal += mListBytesBackedUp;
-                    folderTotal += mFolderTotal;
+                    folderTotal += mFolderTotal - itemFolderStart;
                     fileErrors += mListFileErrors;
                     byteErrors += mListByteErrors;
 
