@@ -290,6 +290,10 @@ namespace BackupUtilities
                 }
             }
             mBackupJobs = jobs;
+            if (mSystemExclusionsDirOnly != null)
+            {
+                CreateExclusionList(mSystemExclusionsDirOnly.Value);
+            }
         }
 
         // Read queue of the backup engine: buffer size in MB, buffers in the queue, on or off

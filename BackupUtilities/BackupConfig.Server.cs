@@ -164,6 +164,9 @@ namespace BackupUtilities
             ReadBackupJobs(false);
         }
 
+        // Set by CreateExclusionList: every later read of the jobs file adds the system exclusions again
+        private bool? mSystemExclusionsDirOnly;
+
         /// <summary>
         /// Adds the system's own files, which no backup copies, to the exclusions of every job:
         /// the paging, swap and hibernation files and the volume's system folders on each source
@@ -171,6 +174,7 @@ namespace BackupUtilities
         /// </summary>
         public void CreateExclusionList(bool dirOnly)
         {
+            mSystemExclusionsDirOnly = dirOnly;
             string windowsTemp = Environment.GetEnvironmentVariable("windir") + @"\TEMP";
             foreach (JobData job in mBackupJobs)
             {

@@ -64,7 +64,7 @@ namespace BackupServer
         public static StartWatcherDelegate mStartWatcherCallback = null;
         public static StopWatcherDelegate mStopWatcherCallback = null;
         public Hashtable mWatcherJobHash;
-        public static BackupUtilities.Logging mServerLog;
+        public static BackupUtilities.Logging mServerLog = new Logging(Logging.LogFile.Server);
 
         public static string microsoftsql = "Microsoft SQL Server";
         public static string mssql = "MSSQL";
@@ -2081,7 +2081,7 @@ namespace BackupServer
             if (mServicePipe.SendMessage(ms) != 0)
             {
                 mServerLog.LogText(@"PartitionDeviceMsgCallback: SendMessage=" + ms.id.ToString());
-                if (!mProgressLock.WaitOne())
+                if (!mProgressLock.WaitOne(40000))
                 {
                     mServerLog.LogText(@"PartitionDeviceMsgCallback: mProgressLock timeout -> SendMessage=" + ms.id.ToString());
                 }

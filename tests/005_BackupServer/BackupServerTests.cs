@@ -107,8 +107,10 @@ namespace Tests.BackupServerTests
                 "<item><source>C:\\Docs\\</source><destin>" + sig + "-0\\Backups</destin></item></job></backupjobs>");
             BackupConfig config = BackupConfig.Instance;
             config.ReadBackupJobs(false);
-            new DeviceList(false, null).ConvertBackupJobItemsFromStringsToLetters();
             config.CreateExclusionList(false);
+            // the handlers re-read the jobs file; the system exclusions must stay
+            config.ReadBackupJobs(false);
+            new DeviceList(false, null).ConvertBackupJobItemsFromStringsToLetters();
 
             Assert.Equal((14 << 8) + 30, config[job].Schedule.triggers[0]);
             Assert.Equal((1 << 8) + 5, config[job].Schedule.triggers[38]);
