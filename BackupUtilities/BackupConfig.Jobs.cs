@@ -48,10 +48,8 @@ namespace BackupUtilities
         /// </summary>
         public class BackupSchedule
         {
-            public string name = string.Empty;
             public JobScheduleType type;
             public ulong fullBackupMask;
-            public int triggerCount;
             public int[] triggers = new int[39];
 
             public bool IsDataBackup { get { return (type & JobScheduleType.DATA) == JobScheduleType.DATA; } }
@@ -238,10 +236,8 @@ namespace BackupUtilities
                                 data.sourceSigniture = job["sourcesignature"].InnerText;
                                 data.targetSigniture = job["targetsignature"].InnerText;
                                 data.vhdSigniture = job["vhdsignature"].InnerText;
-                                data.Schedule.name = job["schedule"]["name"].InnerText;
                                 data.Schedule.type = (JobScheduleType)Convert.ToUInt32(job["schedule"]["type"].InnerText, 16);
                                 data.Schedule.fullBackupMask = Convert.ToUInt64(job["schedule"]["fullbackupmask"].InnerText, 16);
-                                data.Schedule.triggerCount = Convert.ToInt32(job["schedule"]["triggercount"].InnerText, 10);
                                 ReadScheduleTriggers(job["schedule"], data.Schedule);
 
                                 List<ItemData> items = new List<ItemData>();

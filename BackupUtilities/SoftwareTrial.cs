@@ -15,17 +15,9 @@ namespace BackupUtilities
         const string mTrialKey = "HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings";
         const string mTrialValue = "Privacy";
         const long mNoRecord = -1;
-        const long mBootedFlag = 0x80000000;
-        const long mLimitedFlag = 0x100000000;
         const long mCancelledFlag = 0x200000000;
 
         private static long mTrialCode = AccessTrialCode;
-
-        public static long TrialCode
-        {
-            get { return mTrialCode; }
-            set { mTrialCode = value; }
-        }
 
         /// <summary>
         /// Re-reads the stored trial record.
@@ -49,21 +41,6 @@ namespace BackupUtilities
         public static bool IsTrial
         {
             get { return mTrialCode > 0; }
-        }
-
-        public static bool HasBackupBootedDuringTrial
-        {
-            get { return IsTrial && (mTrialCode & mBootedFlag) != 0; }
-        }
-
-        public static bool IsLimitedTrial
-        {
-            get { return IsTrial && (mTrialCode & mLimitedFlag) != 0; }
-        }
-
-        public static bool IsSubscriptionCancelled
-        {
-            get { return IsTrial && (mTrialCode & mCancelledFlag) != 0; }
         }
 
         public static ulong TrialDays

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using BackupUtilities;
+using BackupEngine;
 using CloudBackupEngine;
 using Microsoft.Win32.SafeHandles;
 using File = Alphaleonis.Win32.Filesystem.File;
@@ -32,8 +33,8 @@ namespace BackupUtilities.SQLLite
             NativeMethods.BY_HANDLE_FILE_INFORMATION fileinfo = new NativeMethods.BY_HANDLE_FILE_INFORMATION();
             try
             {
-                hSrc = OpenFile(sourceFile, NativeMethods.FileAccessAPI.GENERIC_READ | NativeMethods.FileAccessAPI.ACCESS_SYSTEM_SECURITY, FileShare.ReadWrite,
-                    FileMode.Open, NativeMethods.FileFlags.FILE_FLAG_BACKUP_SEMANTICS | NativeMethods.FileFlags.FILE_FLAG_SEQUENTIAL_SCAN, useWin8CreateFile);
+                hSrc = BackupData.Inst.OpenFile(sourceFile, NativeMethods.FileAccessAPI.GENERIC_READ | NativeMethods.FileAccessAPI.ACCESS_SYSTEM_SECURITY, FileShare.ReadWrite,
+                    IntPtr.Zero, FileMode.Open, NativeMethods.FileFlags.FILE_FLAG_BACKUP_SEMANTICS | NativeMethods.FileFlags.FILE_FLAG_SEQUENTIAL_SCAN, useWin8CreateFile);
                 if (hSrc.IsInvalid)
                 {
                     retVal = Marshal.GetLastWin32Error();
@@ -68,7 +69,7 @@ namespace BackupUtilities.SQLLite
                     return retVal;
                 }
 
-                hDst = OpenFile(destFile, NativeMethods.FileAccessAPI.GENERIC_ALL, FileShare.None, FileMode.Create, NativeMethods.FileFlags.FILE_FLAG_BACKUP_SEMANTICS
+                hDst = BackupData.Inst.OpenFile(destFile, NativeMethods.FileAccessAPI.GENERIC_ALL, FileShare.None, IntPtr.Zero, FileMode.Create, NativeMethods.FileFlags.FILE_FLAG_BACKUP_SEMANTICS
                     | NativeMethods.FileFlags.FILE_FLAG_SEQUENTIAL_SCAN | NativeMethods.FileFlags.SECURITY_CONTEXT_TRACKING | NativeMethods.FileFlags.SECURITY_EFFECTIVE_ONLY, useWin8CreateFile);
                 if (hDst.IsInvalid)
                 {
@@ -157,24 +158,6 @@ namespace BackupUtilities.SQLLite
                 Thread.Sleep(2000);
             }
             return 0;
-        }
-
-        //-------------------------------------------------------------------------------------------
-        // Open or create a file -- retry with the long path prefix on failure
-        private static unsafe SafeFileHandle OpenFile(string fileName, NativeMethods.FileAccessAPI desiredAccess, FileShare shareMode, FileMode createDisp, NativeMethods.FileFlags flags, bool useWin8CreateFile)
-        {
-            SafeFileHandle hFile;
-            NativeMethods.CREATEFILE2_EXTENDED_PARAMETERS param = new NativeMethods.CREATEFILE2_EXTENDED_PARAMETERS();
-            param.nSize = sizeof(NativeMethods.CREATEFILE2_EXTENDED_PARAMETERS);
-            param.nFileFlags = (int)flags;
-            int tryCount = 2;
-            do
-            {
-                hFile = useWin8CreateFile ? NativeMethods.CreateFile2(fileName, desiredAccess, shareMode, createDisp, ref param)
-                    : NativeMethods.CreateFile(fileName, desiredAccess, shareMode, IntPtr.Zero, createDisp, flags, IntPtr.Zero);
-                fileName = @"\\?\" + fileName;
-            } while (hFile.IsInvalid && --tryCount != 0);
-            return hFile;
         }
     }
 }
