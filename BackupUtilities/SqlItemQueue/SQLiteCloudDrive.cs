@@ -199,6 +199,50 @@ namespace SqlItemQueue
             return hResult;
         }
 
+        public void GetFolderAttributes(string id, ushort type, ref uint attributes)
+        {
+            try
+            {
+                using (SqliteConnection connection = OpenDatabase())
+                using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT Attributes FROM CloudDrive WHERE Id = @p0 AND Type = @p1", id, (int)type))
+                {
+                    object value = command.ExecuteScalar();
+                    if (value != null && value != DBNull.Value)
+                    {
+                        attributes = (uint)(long)value;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                mLog.LogError("SQLiteCloudDrive.GetFolderAttributes: Exception error=" + ex.Message + " id=" + id);
+            }
+        }
+
+        /// <summary>
+        /// Number and total size of the children of folder id of the given kind.
+        /// </summary>
+        public void GetFileSizeTotalForFolder(string id, ushort type, ref ulong files, ref ulong bytes)
+        {
+            try
+            {
+                using (SqliteConnection connection = OpenDatabase())
+                using (SqliteCommand command = SQLiteDatabase.Command(connection, "SELECT COUNT(*), COALESCE(SUM(FileSize), 0) FROM CloudDrive WHERE ParentId = @p0 AND Type = @p1", id, (int)type))
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    if (reader.Read())
+                    {
+                        files = (ulong)reader.GetInt64(0);
+                        bytes = (ulong)reader.GetInt64(1);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                mLog.LogError("SQLiteCloudDrive.GetFileSizeTotalForFolder: Exception error=" + ex.Message + " id=" + id);
+            }
+        }
+
         public ulong GetSqlCloudFileSize(string id)
         {
             try

@@ -51,6 +51,14 @@ namespace Tests.BackupServerTests
         }
 
         [Fact]
+        public void MessageStructSurvivesMarshallingWithItsFlagFirst()
+        {
+            byte[] bytes = PipeServer.ToBytes(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.TargetStatus, message = "/L 0 /D 0x1234" });
+            Assert.Equal((byte)PipeServer.MessageFlag.SetDiskOffline, bytes[0]);
+            Assert.Equal("/L 0 /D 0x1234", ToMessage(bytes).message);
+        }
+
+        [Fact]
         public void ServerAnswersPipeMessagesAndStopsOnStopAllServices()
         {
             Process server = StartServer(LicenceStepHome(30));

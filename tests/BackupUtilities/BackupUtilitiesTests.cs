@@ -1,11 +1,33 @@
 using System;
+using System.IO;
 using BackupUtilities;
+using Shared;
 using Xunit;
 
 namespace Tests.BackupUtilitiesTests
 {
     public class BackupUtilitiesTests
     {
+        [Fact]
+        public void LoggingWritesAndPurgesItsLog()
+        {
+            var log = new Logging(Logging.LogFile.Uninstaller);
+            log.LogError("purge test line");
+            string path = Logging.GetLogPath(Logging.LogFile.Uninstaller);
+            Assert.Contains("ERROR: purge test line", File.ReadAllText(path));
+            log.PurgeLogs(false);
+            Assert.False(File.Exists(path));
+        }
+
+        [Fact]
+        public void BackupConfigKeepsAValueInTheSettingsFile()
+        {
+            string key = Guid.NewGuid().ToString();
+            BackupConfig.Instance.LicenseKey = key;
+            Assert.Equal(key, BackupConfig.Instance.ReadConfigSetting(Logging.GetSoftwareSettingsPath(), "LicenseKey"));
+            Assert.Equal(key, BackupConfig.Instance.LicenseKey);
+        }
+
         [Fact]
         public void AesThenHmacRoundTripsAndRefusesTamperedOrWrongPassword()
         {
@@ -15,6 +37,13 @@ namespace Tests.BackupUtilitiesTests
             byte[] bytes = Convert.FromBase64String(cipher);
             bytes[bytes.Length / 2] ^= 1;
             Assert.Null(AESThenHMAC.SimpleDecryptWithPassword(Convert.ToBase64String(bytes), "Sample Vendor Ltd"));
+        }
+
+        [Fact]
+        public void SkinSettingsComeFromAppImages()
+        {
+            SkinSettingsAccess.ReadSettings();
+            Assert.Equal("#FF2B5797", SkinSettingsAccess.resourceMap["ColorPrimary1"]);
         }
     }
 }
