@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 
 namespace BackupOptions
 {
@@ -35,6 +36,13 @@ namespace BackupOptions
             btnNo.Visibility = yesNo ? Visibility.Visible : Visibility.Hidden;
             tbHeader.Text = header;
             tbMessage.Text = caption;
+        }
+
+        /// <summary>
+        /// Header and message with a single OK button.
+        /// </summary>
+        public PopupDialog(string header, string caption) : this(header, caption, false)
+        {
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using System.Windows;
 using System.Timers;
 using System.Text;
+using BackupUtilities;
 
 /// <summary>
 /// Closes system popups by window title on a shared 1-second timer. All state is static, so only
