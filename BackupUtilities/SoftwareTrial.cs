@@ -10,7 +10,7 @@ namespace BackupUtilities
     /// booted and bit 32 for a limited trial. No record means no trial was started; 0 means
     /// the trial was removed by an activation.
     /// </summary>
-    public static class SoftwareTrial
+    public static partial class SoftwareTrial
     {
         const string mTrialKey = "HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings";
         const string mTrialValue = "Privacy";
