@@ -14,7 +14,7 @@ namespace BackupUtilities
     /// reads the disks from Windows (WMI) and keeps the user's choices (source, backup target,
     /// protection, auto launch, driver, stored password) of the devices already listed.
     /// </summary>
-    public class DeviceList
+    public partial class DeviceList
     {
         public const uint UsbDevice = 0x01;
         public const uint VhdDevice = 0x10;
@@ -36,6 +36,7 @@ namespace BackupUtilities
             [MarshalAs(UnmanagedType.U1)] public bool IsDeviceConnected;
             [MarshalAs(UnmanagedType.U1)] public bool isSource;
             [MarshalAs(UnmanagedType.U1)] public bool isBackup;
+            [MarshalAs(UnmanagedType.U1)] public bool IsDriverInstalled;
 
             public bool IsUsbDevice { get { return (deviceType & UsbDevice) != 0; } }
             public bool IsVhdDevice { get { return (deviceType & VhdDevice) != 0; } }
@@ -191,6 +192,7 @@ namespace BackupUtilities
                 device.disableDevice = known.disableDevice;
                 device.bitlockerString = known.bitlockerString;
                 device.vhdHostCapacity = known.vhdHostCapacity;
+                device.IsDriverInstalled = known.IsDriverInstalled;
                 mDevices[mDevices.IndexOf(known)] = device;
             }
             foreach (BackupDevice device in mDevices)
@@ -237,6 +239,7 @@ namespace BackupUtilities
                         disableDevice = node["disabledevice"].InnerText == "1" ? 1u : 0u,
                         isSource = node["source"].InnerText == "1",
                         isBackup = node["backup"].InnerText == "1",
+                        IsDriverInstalled = node["driverinstall"].InnerText == "1",
                         vhdHostCapacity = Convert.ToUInt64(node["vhdhostcap"].InnerText, 16)
                     };
                     Add(device);
@@ -289,7 +292,7 @@ namespace BackupUtilities
                     { "capacitystr", device.capacity.ToFileSize() }, { "bytespersector", device.bytesPerSector.ToString("X") }, { "schedulestring", device.bitlockerString },
                     { "writecache", "0" }, { "usedspace", "0" }, { "interface", device.IsUsbDevice ? "USB" : "ATA" }, { "type", device.deviceType.ToString("X") },
                     { "connected", device.IsDeviceConnected ? "1" : "0" }, { "disabledevice", device.disableDevice.ToString() }, { "autolaunch", "0" },
-                    { "driverinstall", "0" }, { "source", device.isSource ? "1" : "0" }, { "backup", device.isBackup ? "1" : "0" }, { "vhdhostcap", device.vhdHostCapacity.ToString("X") }
+                    { "driverinstall", device.IsDriverInstalled ? "1" : "0" }, { "source", device.isSource ? "1" : "0" }, { "backup", device.isBackup ? "1" : "0" }, { "vhdhostcap", device.vhdHostCapacity.ToString("X") }
                 };
                 for (int i = 0; i < values.GetLength(0); i++)
                 {

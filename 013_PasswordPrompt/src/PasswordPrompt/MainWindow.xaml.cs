@@ -1,4 +1,4 @@
-using Helper;
+using BackupUtilities;
 using Shared;
 using System;
 using System.ComponentModel;
