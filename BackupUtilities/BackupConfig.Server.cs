@@ -38,9 +38,9 @@ namespace BackupUtilities
             Locked,
             LOCKED = Locked,
             VolumeLocked = Locked,
+            EncryptedLocked = Locked,   // what GetDeviceStatus answers for a locked drive; its readers test Locked/LOCKED
             Unlocked,
             NotEncrypted,
-            EncryptedLocked,
             EncryptedUnlocked,
             EncryptedEncryptedNumeric,
             EncryptedReboot

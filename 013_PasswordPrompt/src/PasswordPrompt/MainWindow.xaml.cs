@@ -514,10 +514,10 @@ namespace PasswordPrompt
 
                         if (status == 1)
                         {
-                            mBackupConfig.BitLockerLocked = false;
+                            mBackupConfig.BitLockerLocked = locking;
 
                             tbStatus.Foreground = new SolidColorBrush(Colors.Black);
-                            tbStatus.Text = PasswordPrompt.Resources.PasswordPromptStrings.BitLockerStatusUnlocked;
+                            tbStatus.Text = locking ? PasswordPrompt.Resources.PasswordPromptStrings.BitLockerStatusLocked : PasswordPrompt.Resources.PasswordPromptStrings.BitLockerStatusUnlocked;
                             btnContinue.IsEnabled = true;
                             btnUnlock.IsEnabled = false;
                             pbPassword.IsEnabled = false;
