@@ -49,6 +49,11 @@ namespace BackupOptions
             {
                 Environment.Exit(1);
             }
+            // The panel is built once; a later open only shows it again.
+            if (mOptionsPipe != null)
+            {
+                return;
+            }
             mOptionsPipe = new PipeClient(PipeAccess.Service, Logging.LogFile.Options);
             
             InitializeComponent();
@@ -85,6 +90,11 @@ namespace BackupOptions
             tsDetailedLogs.Checked += new RoutedEventHandler(chkTurnDetailsOn);
             tsDetailedLogs.Unchecked += new RoutedEventHandler(chkTurnDetailsOff);
             tsAutorun.IsChecked = mBackupConfig.ConfigAutorun;
+            tsAutorun.Checked += new RoutedEventHandler(chkAutorunOn);
+            tsAutorun.Unchecked += new RoutedEventHandler(chkAutorunOff);
+            tsLargeFile.IsChecked = mBackupConfig.ConfigLargeFileInc;
+            tsLargeFile.Checked += new RoutedEventHandler(toggleLargeFiles);
+            tsLargeFile.Unchecked += new RoutedEventHandler(toggleLargeFiles);
 
             // Sums the sizes of every log file that exists. Missing files add nothing, so logs of
             // 1,024 and 2,048 bytes show a total of 3,072 bytes before formatting.
@@ -164,6 +174,7 @@ namespace BackupOptions
             // tsReadQueue reacts to Click, not Checked, so this assignment does not fire
             // tsReadQueue_Click.
             tsReadQueue.IsChecked = mBackupConfig.ConfigBackupReadQueueEnabled;
+            comboQueueSize.IsEnabled = comboBufferSize.IsEnabled = mBackupConfig.ConfigBackupReadQueueEnabled;
         }
         #region Comboboxes
         private void comboBufferSize_SelectionChanged(object sender, RoutedEventArgs e)
@@ -277,7 +288,7 @@ namespace BackupOptions
                 {
                     xmlReg = new XmlDocument();
                     xmlReg.Load(Logging.GetSoftwareSettingsPath());
-                    xmlReg.DocumentElement["autorun"].InnerText = enable ? "1" : "0";
+                    (xmlReg.DocumentElement["autorun"] ?? xmlReg.DocumentElement.AppendChild(xmlReg.CreateElement("autorun"))).InnerText = enable ? "1" : "0";
                     PipeServer.MessageStruct msg = new PipeServer.MessageStruct();
                     msg.id = PipeServer.MessageFlag.ToggleAutorun;
                     msg.message = "/" + enable.ToString();
