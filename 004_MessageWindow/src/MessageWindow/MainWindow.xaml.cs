@@ -14,6 +14,7 @@ using System.Diagnostics;
 using System.Threading;
 using BackupUtilities;
 using Shared;
+using BackupOptions;
 
 namespace MessageWindow
 {
@@ -555,15 +556,14 @@ namespace MessageWindow
 
         /// <summary>
         /// Also called from Click_Back with null arguments, so it must use only the list's
-        /// selection. Here the name must equal "windows defender" exactly; the selection handler
-        /// instead tests the lowercased name for containment.
+        /// selection. Like the selection handler, it tests the lowercased name for containment.
         /// </summary>
         protected void HandleDoubleClick(object sender, MouseButtonEventArgs e)
         {
             try
             {
                 AntivirusCheck.AntivirusEntry ave = (AntivirusCheck.AntivirusEntry)(lvAntivirus.SelectedItem);
-                if (ave.Name != "windows defender") 
+                if (!ave.Name.ToLower().Contains(AntivirusCheck.DEFENDER)) 
                 {
                     System.Diagnostics.Process.Start(ave.Link);
                 }
