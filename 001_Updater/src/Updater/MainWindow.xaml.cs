@@ -221,8 +221,8 @@ namespace Updater
                         date = root["date"].InnerXml.ToString();
                     }
                 }
-                int newVersion = Convert.ToInt32(version.Replace(".", ""));
-                int currentVersion = Convert.ToInt32(mCurrentVersion.Replace(".", ""));
+                Version newVersion = new Version(version);
+                Version currentVersion = new Version(mCurrentVersion);
                 mLog.LogText("ReadUpdateXml: Current version = " + currentVersion.ToString());
                 mLog.LogText("ReadUpdateXml: New version     = " + newVersion.ToString());
                 bool updateNeeded = newVersion > currentVersion;
