@@ -239,7 +239,7 @@ namespace BackupUtilities
                         disableDevice = node["disabledevice"].InnerText == "1" ? 1u : 0u,
                         isSource = node["source"].InnerText == "1",
                         isBackup = node["backup"].InnerText == "1",
-                        IsDriverInstalled = node["driverinstall"].InnerText == "1",
+                        IsDriverInstalled = node["driverinstall"]?.InnerText == "1",
                         vhdHostCapacity = Convert.ToUInt64(node["vhdhostcap"].InnerText, 16)
                     };
                     Add(device);

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using BackupUtilities;
+using Tests.PasswordPromptTests;
+using Xunit;
+
+namespace Tests.BackupOptionsTests
+{
+    [Collection("BackupServer")]
+    public class BackupOptionsPipeTests
+    {
+        [Fact]
+        public void ServerSetsAutorunPoliciesAndAnswersTheDriverRollback()
+        {
+            string home = BackupServerTests.BackupServerTests.LicenceStepHome(30);
+            Process server = BackupServerTests.BackupServerTests.StartServer(home);
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = PasswordPromptPipeTests.Connect(replies);
+            try
+            {
+                // run on connect off: the server turns AutoPlay off in the (Mono) registry of its user
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.ToggleAutorun, message = "/False" });
+                string policies = Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/policies/explorer/values.xml");
+                for (int tries = 0; tries < 20 && !(File.Exists(policies) && File.ReadAllText(policies).Contains("NoDriveTypeAutorun")); tries++)
+                {
+                    Thread.Sleep(500);
+                }
+                Assert.Matches("name=\"NoDriveTypeAutorun\"\\s+type=\"int\">12<", File.ReadAllText(policies));
+
+                // the uninstall button's request is answered with the reply 011 waits for
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.RollbackDriver, message = "USBSTOR#Disk&Ven_X#0001#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}" });
+                PipeServer.MessageStruct reply;
+                Assert.True(replies.TryTake(out reply, 10000));
+                Assert.Equal(PipeServer.MessageFlag.RollbackDriverDone, reply.id);
+            }
+            finally
+            {
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopAllServices, message = "" });
+                server.WaitForExit(20000);
+            }
+        }
+    }
+}
