@@ -23,6 +23,8 @@ namespace BackupUtilities
         {
             mPipeName = PipeServer.GetPipeName(access);
             mLog = new Logging(logFile);
+            // Callers test Connected at once (013, 011, 009); Connect retries.
+            Connect();
         }
 
         public bool Connected { get; set; }
