@@ -22,7 +22,8 @@ namespace BackupUtilities
         // Time the last boot from the backup drive took, "m-s"
         public string ConfigStartupBootTime { get { return GetSetting("StartupBootTime"); } set { SetSetting("StartupBootTime", value); } }
 
-        public bool ShowBootingFromBackupDriveMsg { get { return GetBool("ShowBootingFromBackupDriveMsg"); } set { SetBool("ShowBootingFromBackupDriveMsg", value); } }
+        // The notice after a boot from the backup drive shows until the user turns it off
+        public bool ShowBootingFromBackupDriveMsg { get { return GetSetting("ShowBootingFromBackupDriveMsg", "1") == "1"; } set { SetBool("ShowBootingFromBackupDriveMsg", value); } }
 
         // Secure boot edition: the internal drive whose access is switched, and the VPN offer
         public string SecureInternalId { get { return GetSetting("SecureInternalId"); } set { SetSetting("SecureInternalId", value); } }

@@ -26,13 +26,13 @@ namespace BackupUtilities
         public static string GetBackupRegistryLogPath() { return Path.Combine(GetLogFolder(), "BackupRegistry.log"); }
 
         /// <summary>
-        /// The publisher's folder under the common application data, where the updater downloads
-        /// the update list, release notes and installer.
+        /// The publisher's folder in the user's local application data, where the updater
+        /// downloads the update list, release notes and installer.
         /// </summary>
         public static string GetPublisherPath()
         {
             AssemblyCompanyAttribute company = (AssemblyCompanyAttribute)Attribute.GetCustomAttribute(typeof(Logging).Assembly, typeof(AssemblyCompanyAttribute));
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), company.Company);
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), company.Company);
             Directory.CreateDirectory(path);
             return path;
         }
