@@ -44,3 +44,23 @@ namespace Tests.BackupOptionsTests
         }
     }
 }
+
+namespace Tests.BackupOptionsTests
+{
+    // The device list file is shared with the server tests
+    [Collection("BackupServer")]
+    public class DeviceListDriverTests
+    {
+        [Fact]
+        public void DriverFlagOfTheFlashBootDeviceSurvivesARebuildOfTheList()
+        {
+            File.WriteAllText(Logging.GetDeviceListPath(), "<devicelist><devicecount>1</devicecount><device><deviceid>USBSTOR#Disk&amp;Ven_X#0001#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}</deviceid>" +
+                "<alternateid></alternateid><signature>0x0000CAFE</signature><model>Flash</model><driveletters>F</driveletters><capacity>0</capacity><bytespersector>200</bytespersector>" +
+                "<schedulestring></schedulestring><type>1</type><connected>1</connected><disabledevice>0</disabledevice><driverinstall>1</driverinstall><source>0</source><backup>0</backup><vhdhostcap>0</vhdhostcap></device></devicelist>");
+            // rebuilding lists the disks again (none here) and rewrites the file
+            DeviceList devices = new DeviceList(true, new Logging(Logging.LogFile.Options));
+            Assert.True(devices.HasDriverInstalled);
+            Assert.Equal("USBSTOR#Disk&Ven_X#0001#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}", devices.GetDeviceListDevices().Find(device => device.IsDriverInstalled).accessString);
+        }
+    }
+}
