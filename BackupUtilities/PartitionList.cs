@@ -11,7 +11,7 @@ namespace BackupUtilities
     /// "partition" element per partition with its number, letter and maintenance flag.
     /// Changes to the disk go through diskpart.
     /// </summary>
-    public class PartitionList
+    public partial class PartitionList
     {
         private class Partition
         {
@@ -22,10 +22,12 @@ namespace BackupUtilities
 
         private readonly List<Partition> mPartitions = new List<Partition>();
         private readonly Logging mLog;
+        private readonly string mSignature;
 
         public PartitionList(string signature, Logging log)
         {
             mLog = log ?? new Logging(Logging.LogFile.Server);
+            mSignature = signature;
             try
             {
                 XmlDocument doc = new XmlDocument();
