@@ -443,11 +443,12 @@ namespace BackupUtilities
             ServiceIsReady,
             VersionMismatch,
             RestoreInProgress,
-            BackupInProgress,
-            BackupInProgressResponse,
             BackupInProgressResponseRansomwareActivity,
             BackupInProgressResponseAgedHandle,
-            NetDriveMissing
+            NetDriveMissing,
+            // 009 BackupMonitor: a backup has started (the service's ShowBackupProgress) and has ended (BackupComplete)
+            BackupInProgress = ShowBackupProgress,
+            BackupInProgressResponse = BackupComplete
         }
     }
 }

@@ -6,13 +6,19 @@ namespace Hardcodet.Wpf.TaskbarNotification
     /// Stand-in for Hardcodet's TaskbarIcon (Hardcodet.Wpf.TaskbarNotification, not served): H.NotifyIcon's
     /// TaskbarIcon, which has the same tray events, TrayToolTip and IconSource, plus the names the monitor
     /// uses that differ there. Like Hardcodet's, the icon is created when the object is made, also when it
-    /// lives in a resource dictionary.
+    /// lives in a resource dictionary, and a shell that refuses it leaves IsTaskbarIconCreated false.
     /// </summary>
     public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
     {
         public TaskbarIcon()
         {
-            ForceCreate(false);
+            try
+            {
+                ForceCreate(false);
+            }
+            catch (System.Exception)
+            {
+            }
         }
 
         /// <summary>

@@ -93,9 +93,9 @@ namespace BackupMonitor
                 if (_BackupStatus == value)
                     return;
 
-                // Only values below BackupDriveBooted and the three drive/update states are
+                // Only values up to BackupDriveBooted and the three drive/update states are
                 // stored, and other values are ignored. PropertyChanged is still raised for them.
-                if (value < BackupStatus.BackupDriveBooted || value == BackupStatus.DriveRemoved || value == BackupStatus.DriveNotFound || value == BackupStatus.UpdateRequested)
+                if (value <= BackupStatus.BackupDriveBooted || value == BackupStatus.DriveRemoved || value == BackupStatus.DriveNotFound || value == BackupStatus.UpdateRequested)
                     _BackupStatus = value;
 
                 OnPropertyChanged(nameof(BackupStatus));
@@ -317,7 +317,6 @@ namespace BackupMonitor
                                                                          UseShellExecute = false,
                                                                          RedirectStandardOutput = true
                                                                      });
-                                            proc.Start();
                                             // find keeps only lines containing "Boot Time". Each
                                             // matching line overwrites ConfigStartupBootTime, so
                                             // the last one wins.
@@ -984,7 +983,7 @@ namespace BackupMonitor
                             }
                         }
                     }
-                    else if (message[0] == (byte)'a')
+                    else if (message[0] == (byte)PipeServer.MessageFlag.CommandBackupTargetDone)
                     {
                         (Application.Current.MainWindow as MainWindow).stackRansomware.IsEnabled = true;
                     }

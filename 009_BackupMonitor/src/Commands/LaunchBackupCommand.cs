@@ -12,10 +12,8 @@ namespace Commands
         {
             // Get target selected
             Guid targetGuid = (Guid)parameter;
-            // parameter must be a boxed Guid. It is looked up before the empty test, so
-            // BackupConfig must give an entry with a Schedule for every Guid passed, including
-            // Guid.Empty.
-            Boolean isVhd = BackupConfig.Instance[targetGuid].Schedule.IsVhdSystemBackup;
+            // parameter must be a boxed Guid. Guid.Empty names no job, so it is not looked up.
+            Boolean isVhd = targetGuid != Guid.Empty && BackupConfig.Instance[targetGuid].Schedule.IsVhdSystemBackup;
 
             // Run configuration/backup utility
             if (targetGuid == Guid.Empty || isVhd == true)

@@ -60,7 +60,6 @@ namespace Commands
                 // Set multi-threaded timer for corruption scan status - 10 seconds
                 mStatusTimer = new System.Timers.Timer(10000);
                 mStatusTimer.Elapsed += CheckScannerStatus;
-                mStatusTimer.Elapsed += CheckScannerStatus;
                 mStatusTimer.Enabled = true;
 
                 return;

@@ -56,9 +56,8 @@ namespace Commands
 
                 // Schedule SafeMode change and message producer
                 PipeServer.MessageStruct msg = new PipeServer.MessageStruct();
-                // Sent with the VIRUS_SCAN id; the argument string built below carries the
-                // safe-mode choice.
-                msg.id = PipeServer.MessageFlag.VIRUS_SCAN;
+                // The argument string built below carries the safe-mode choice.
+                msg.id = PipeServer.MessageFlag.ToggleSafeMode;
 
                 // Example: Windows boot menu with safe mode off gives "/W /R /Y /MENU <product>
                 // /TARGET <sig>"; /N replaces /Y when safe mode is already set, and /W is left out
