@@ -14,13 +14,13 @@ namespace BackupUtilities
     /// reads the disks from Windows (WMI) and keeps the user's choices (source, backup target,
     /// protection, auto launch, driver, stored password) of the devices already listed.
     /// </summary>
-    public class DeviceList
+    public partial class DeviceList
     {
         public const uint UsbDevice = 0x01;
         public const uint VhdDevice = 0x10;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public class BackupDevice
+        public partial class BackupDevice
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string accessString = string.Empty;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string alternateString = string.Empty;
@@ -138,6 +138,8 @@ namespace BackupUtilities
                     device.bytesPerSector = Convert.ToUInt32(disk["BytesPerSector"] ?? 512U);
                     device.deviceType = Convert.ToString(disk["InterfaceType"]) == "USB" ? UsbDevice : 0;
                     device.deviceType |= Convert.ToString(disk["Model"]).IndexOf("Virtual", StringComparison.OrdinalIgnoreCase) != -1 ? VhdDevice : 0;
+                    device.deviceType |= Convert.ToString(disk["MediaType"]).StartsWith("Removable") ? RemovableDevice : 0;
+                    device.deviceType |= device.alternateString.StartsWith("SD\\") ? SdDevice : 0;
                     device.deviceSignature = "0x" + Convert.ToUInt32(disk["Signature"] ?? 0U).ToString("X8");
                     device.IsDeviceConnected = true;
                     foreach (ManagementObject partition in disk.GetRelated("Win32_DiskPartition"))

@@ -12,7 +12,7 @@ namespace Shared
     /// (part 002). ReadSettings loads them; the resource class there is internal, so they are
     /// read by name through a ResourceManager.
     /// </summary>
-    public static class SkinSettingsAccess
+    public static partial class SkinSettingsAccess
     {
         // The product name every assembly carries (AssemblyProduct); the same as StringAppName.
         public const string ProductSoftware = "Backup Suite";

@@ -349,6 +349,7 @@ namespace ScheduleLauncher
                 //
                 // Take down intro page, bring up backup window
                 //
+                Visibility = Visibility.Collapsed;
                 // Is it a data or system backup?
                 if( BackupConfig.Instance[mJobGuid].Schedule.IsDataBackup )
                     {

@@ -68,6 +68,7 @@ using ScheduleLauncher.Resources;
                if ( fileCount == 0 )
                {
                   this.DataContext = 1;
+                  radioFullData.IsChecked = true;
                   radioFullSys_Click( null, null );
                   mAppLog.LogError( "LaunchSystemBackup: incremental backup totals=0" );
                }

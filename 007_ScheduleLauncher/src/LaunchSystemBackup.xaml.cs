@@ -59,7 +59,7 @@ namespace ScheduleLauncher
                 if (backups.mBackupDevice != null)
                 {
                     lblOnConnectModel.Text = backups.mBackupDevice.deviceModel;
-                    lblOnConnectCapacity.Text = backups.mBackupDevice.capacity;
+                    lblOnConnectCapacity.Text = backups.mBackupDevice.capacity.ToFileSize();
                     lblOnConnectLetters.Text = backups.mBackupDevice.driveLetters;
                 }
 
@@ -71,7 +71,7 @@ namespace ScheduleLauncher
                 DataContext = FullSystemOnly ? 0 : 2;
                 if (FullSystemOnly)
                 {
-                    radioFullSys_Click(null, null);
+                    controlFullSys_Click(null, null);
                     mMainWin.Show();
                 }
                 else
@@ -144,7 +144,7 @@ namespace ScheduleLauncher
                                 // With nothing changed there is nothing to back up incrementally,
                                 // so the incremental panel is collapsed.
                                 DataContext = 1;
-                                radioFullSys_Click(null, null);
+                                controlFullSys_Click(null, null);
 
                                 mAppLog.LogError($"GetIncrementalSystemTotals: incremental backup totals=0");
                                 Application.Current.MainWindow.MaxHeight = MainHeightInc;
