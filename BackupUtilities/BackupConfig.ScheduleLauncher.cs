@@ -16,16 +16,10 @@ namespace BackupUtilities
     }
 
     /// <summary>
-    /// The BitLocker settings the launcher (007) reads, and the decoding of its exit code.
+    /// The BitLocker setting the launcher (007) reads, and the decoding of its exit code.
     /// </summary>
     public partial class BackupConfig
     {
-        public bool BitLockerAutoUnlock
-        {
-            get { return GetBool("BitLockerAutoUnlock"); }
-            set { SetBool("BitLockerAutoUnlock", value); }
-        }
-
         // The BitLocker password is kept for scheduled backups (in the device list)
         public bool IsBitLockerOnSchedule
         {

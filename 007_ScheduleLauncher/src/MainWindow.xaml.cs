@@ -29,6 +29,7 @@ namespace ScheduleLauncher
 
         public MainWindow()
         {
+            SkinSettingsAccess.ReadSettings();
             InitializeComponent();
             tbProduct.Text = SkinSettingsAccess.ProductName;
             Title = SkinSettingsAccess.ProductName;
