@@ -581,7 +581,7 @@ namespace LicenseAgreement
                 // Get application folder path
                 string entryAssemblyFolder = Assembly.GetEntryAssembly().Location;
                 entryAssemblyFolder = Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(entryAssemblyFolder) + "\\";
-                if (Environment.Is64BitOperatingSystem && !entryAssemblyFolder.Contains("\\x64\\") && entryAssemblyFolder.IndexOf("x64") == -1)
+                if (Environment.Is64BitOperatingSystem && !entryAssemblyFolder.Contains("\\x64\\") && entryAssemblyFolder.IndexOf("x64") == -1 && System.IO.Directory.Exists(entryAssemblyFolder + "x64"))
                     entryAssemblyFolder += "x64\\";
                 mSetupLog.LogText("EulaNextInternal: Application folder=" + entryAssemblyFolder);
 
@@ -880,7 +880,7 @@ namespace LicenseAgreement
         public static string GetDevListPath()
         {
             string deviceListPath = ".\\" + Logging.mDeviceListName;
-            if (Environment.Is64BitOperatingSystem)
+            if (Environment.Is64BitOperatingSystem && System.IO.Directory.Exists(".\\x64"))
                 deviceListPath = ".\\x64\\" + Logging.mDeviceListName;
             return deviceListPath;
         }
