@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.BackupServerTests
 {
-    public class BackupServerTests
+    public partial class BackupServerTests
     {
         // A copy of the programs in a fresh folder with the state 012's trial path leaves: the
         // activation step passed (its setting) and the trial record, dated today, in the (Mono)
