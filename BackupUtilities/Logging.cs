@@ -45,7 +45,24 @@ namespace BackupUtilities
         private static readonly object mWriteLock = new object();
         private readonly LogFile mLogFile;
 
-        public static bool IsDetailedLogging { get; set; }
+        private static bool? mDetailedLogging;
+
+        /// <summary>
+        /// Detailed logging; starts as the stored verbosity setting (the licence agreement's logo
+        /// and the options' toggle set it).
+        /// </summary>
+        public static bool IsDetailedLogging
+        {
+            get
+            {
+                if (mDetailedLogging == null)
+                {
+                    mDetailedLogging = BackupConfig.Instance.ConfigVerbosity;
+                }
+                return mDetailedLogging.Value;
+            }
+            set { mDetailedLogging = value; }
+        }
         public static bool IsDetailedLoggingLevel2 { get; set; }
 
         public static bool IsDebuggingActive
