@@ -79,6 +79,8 @@ namespace ScheduleLauncher
                 }
                 else if (jobGuid != Guid.Empty)
                 {
+                    // ConnectDevice and the pages look the job up in the settings
+                    BackupConfig.Instance.ReadBackupJobs(false);
                     mConnectDevice = new ConnectDevice(jobGuid, false, mLog);
                     Grid.SetRow(mConnectDevice, 1);
                     MainGrid.Children.Add(mConnectDevice);
