@@ -10,7 +10,7 @@ namespace Tests.BackupServerTests
 {
     // One server at a time: every server opens the same service pipe.
     [Collection("BackupServer")]
-    public class BackupServerTests
+    public partial class BackupServerTests
     {
         // A copy of the programs in a fresh folder with the state 012's trial path leaves: the
         // activation step passed (its setting) and the trial record, dated today, in the (Mono)
