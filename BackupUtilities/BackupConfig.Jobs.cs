@@ -301,8 +301,8 @@ namespace BackupUtilities
 
         public int ConfigBackupReadQueueLimit
         {
-            get { return (int)GetUInt("BackupReadQueueLimit", 8); }
-            set { SetUInt("BackupReadQueueLimit", (uint)value); }
+            get { return (int)GetUInt("backupqueuelimit", 8); }
+            set { SetUInt("backupqueuelimit", (uint)value); }
         }
 
         public bool ConfigBackupReadQueueEnabled

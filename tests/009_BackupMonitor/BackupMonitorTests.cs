@@ -103,6 +103,16 @@ namespace Tests.BackupMonitorTests
         }
 
         [Fact]
+        public void UpgradeFindsAQueueLimitOfZeroUnderTheNameTheMonitorReads()
+        {
+            BackupConfig.Instance.ConfigBackupReadQueueLimit = 0;
+            // the monitor's /UPGRADE test
+            Assert.Equal("0", BackupConfig.Instance.ReadConfigSetting(Logging.GetSoftwareSettingsPath(), "backupqueuelimit"));
+            BackupConfig.Instance.ConfigBackupReadQueueLimit = 5;
+            Assert.Equal(5, BackupConfig.Instance.ConfigBackupReadQueueLimit);
+        }
+
+        [Fact]
         public void TooltipDaysCountFromTheLastBackupDateAndAreUnknownAfterAnUpgrade()
         {
             BackupConfig.Instance.LastBackupDate = DateTime.Now.AddDays(-5).ToString();
