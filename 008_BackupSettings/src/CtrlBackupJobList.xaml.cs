@@ -12,7 +12,7 @@ using BackupSettings.Dialogs;
 using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupUtilities;
-using PipeServer;
+using static BackupUtilities.PipeServer;
 using Shared;
 using System.Runtime.CompilerServices;
 

@@ -15,14 +15,7 @@ using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupSettings.Shared;
 using BackupUtilities;
-using BackupUtilities.Compression;
 using BackupUtilities.Shared;
-using BackupUtilities.Shared.DeviceUtilities;
-using BackupUtilities.Shared.DiskPartUtilities;
-using BackupUtilities.Shared.OEMBackupMbr;
-using BackupUtilities.Shared.Pbr.NTFS;
-using BackupUtilities.Shared.PtPartEntry;
-using BackupUtilities.Shared.UEFIOEMBackupGPT;
 using File = Alphaleonis.Win32.Filesystem.File;
 
 namespace BackupSettings

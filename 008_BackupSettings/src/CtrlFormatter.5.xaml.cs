@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml;
-using BackupSettings.Classes;
 using BackupSettings.Model;
 using BackupUtilities;
 using Shared;

@@ -1,12 +1,9 @@
 using Alphaleonis.Win32.Filesystem;
-using BackupSettings.AppCode;
-using BackupSettings.Constants;
 using BackupSettings.Dialogs;
 using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupSettings.Shared;
 using BackupUtilities;
-using HotPanels;
 using Microsoft.Win32;
 using Shared;
 using System;

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PipeServer;
+using static BackupUtilities.PipeServer;
 using BackupSettings.Dialogs;
 using BackupSettings.TreeBrowser.Controllers;
 using BackupUtilities;

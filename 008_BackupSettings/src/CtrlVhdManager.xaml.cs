@@ -20,7 +20,7 @@ using BackupSettings.DataAccess;
 using BackupSettings.Model;
 using BackupSettings.Dialogs;
 using BackupSettings.Shared;
-using PipeServerCS4 = PipeServer;
+using PipeServerCS4 = BackupUtilities.PipeServer;
 
 namespace BackupSettings
 {

@@ -5,9 +5,7 @@ using System.Windows.Media;
 using BackupUtilities;
 using Alphaleonis.Win32.Filesystem;
 using BackupSettings.Resources;
-using Interop.UI.Helpers;
 using Shared;
-using Interop_BackupUtilities;
 
 namespace BackupSettings.Dialogs
 {

@@ -3,16 +3,12 @@ using System.Windows;
 using Alphaleonis.Win32.Network;
 using System.Windows.Controls;
 using System.ComponentModel;
-using Interop_BackupUtilities;
-using Backup.Shared;
 using BackupSettings.Shared;
 using BackupSettings.Controls;
 using BackupSettings.TreeBrowser;
 using BackupSettings.TreeBrowser.Controllers;
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
-using Gat.Controls;
-using Interop.UI.Helpers;
 using BackupSettings.Resources;
 using Shared;
 

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using BackupUtilities;
 using Alphaleonis.Win32.Filesystem;
 using BackupSettings.Controls;
-using Interop_BackupUtilities;
 
 namespace BackupSettings.Dialogs
 {

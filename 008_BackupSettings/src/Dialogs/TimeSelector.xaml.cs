@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using Backup.Shared;
 using BackupSettings.Resources;
-using Interop_BackupUtilities;
-using Interop.UI.Helpers;
 
 namespace BackupSettings.Dialogs
 {   

@@ -14,6 +14,14 @@ namespace BackupSettings.TreeBrowser
         {
         }
 
+        /// <summary>
+        /// Table index of a browser that is the only one open (the folder list dialog).
+        /// </summary>
+        public enum Instance
+        {
+            DIRECTORY_BROWSER = 0
+        }
+
         public static List<MultiDictionary<string, IColleague>> mMasterList = new List<MultiDictionary<string,IColleague>>();
         public static MultiDictionary<string, IColleague> mCurrentList = null;
         public static int mCurrentMediator = -1;
@@ -55,6 +63,11 @@ namespace BackupSettings.TreeBrowser
             {
                 mCurrentList.AddValue(msg, colleague);
             }
+        }
+
+        public void Register(IColleague colleague, params string[] messages)
+        {
+            Register(colleague, (IEnumerable<string>)messages);
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using Alphaleonis.Win32.Filesystem;
 using BackupSettings.TreeBrowser.Controllers;
-using BackupSettings.TreeBrowser.Model;
 using System.Linq.Expressions;
 
 namespace BackupSettings.TreeBrowser.Commands

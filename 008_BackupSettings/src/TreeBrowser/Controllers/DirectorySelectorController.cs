@@ -9,16 +9,16 @@ using System.IO;
 using System.Threading;
 using System.Windows.Controls;
 using BackupUtilities;
-using BackupSettings.TreeBrowser.Model;
 using BackupSettings.TreeBrowser;
 using System.Drawing;
-using Recycle_Bin;
 using System.Windows.Input;
 using BackupSettings.Dialogs;
 using BackupSettings.Shared;
 using System.Collections;
 using BackupSettings.Resources;
 using System.Windows.Media.Effects;
+
+using RestoreData.TreeBrowser.Controllers;
 
 namespace BackupSettings.TreeBrowser.Controllers
 {

@@ -1,11 +1,11 @@
 using Alphaleonis.Win32.Filesystem;
 using BackupSettings.Shared;
-using BackupSettings.ThreadWorkers;
 using BackupSettings.TreeBrowser.Commands;
-using BackupSettings.TreeBrowser.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+
+using RestoreData.TreeBrowser.Controllers;
 
 namespace BackupSettings.TreeBrowser.Controllers
 {

@@ -23,6 +23,8 @@ using System.Windows.Controls;
 
 using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
 
+using RestoreData.TreeBrowser.Controllers;
+
 namespace BackupSettings.TreeBrowser.Controllers
 {
     /// <summary>

@@ -1,5 +1,7 @@
 using System.ComponentModel;
+using System.Collections.Generic;
 using BackupUtilities;
+using BackupSettings.TreeBrowser;
 using System.Windows;
 using Microsoft.Win32;
 
@@ -36,6 +38,18 @@ namespace RestoreData.TreeBrowser.Controllers
         public virtual void SetTargetDriveItem(string target)
         {
 
+        }
+        public virtual List<string> GetSourceTreeItems()
+        {
+            return null;
+        }
+        public virtual void SetSourceTreeItems(List<string> items)
+        {
+
+        }
+        public virtual string GetTargetTreePath()
+        {
+            return null;
         }
         public BaseController()
         {
