@@ -1,0 +1,316 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using BackupUtilities;
+using BackupSettings.DataAccess;
+using BackupSettings.Model;
+using BackupSettings.Resources;
+using BackupSettings.TreeBrowser;
+using BackupSettings.TreeBrowser.Controllers;
+
+namespace BackupSettings.Dialogs
+{
+    /// <summary>
+    /// The add/edit window of a data backup job. Each tab is one target of the job and holds the
+    /// tree browser: the source folders, the files of the selected folder, the target list and
+    /// the target's folders, talking to each other through the tab's Mediator table. OK (Result 1)
+    /// or Back Up Now (Result 2) writes the job and leaves it in MainWindow.mJobs.mCurrentJob.
+    /// </summary>
+    public partial class BackupJobBrowser : Window
+    {
+        /// <summary>
+        /// One tab of the browser and its controllers.
+        /// </summary>
+        public class JobTab : INotifyPropertyChanged
+        {
+            public DirectorySelectorController Source;
+            public FileSelectorController Files;
+            public TargetSelectorController Targets;
+            public TargetRootController TargetTree;
+            public TabItem Tab;
+
+            private bool mIsTabSelected;
+            public bool IsTabSelected
+            {
+                get { return mIsTabSelected; }
+                set
+                {
+                    mIsTabSelected = value;
+                    if (Tab != null)
+                        Tab.IsSelected = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsTabSelected"));
+                }
+            }
+
+            public event PropertyChangedEventHandler PropertyChanged;
+        }
+
+        public static BackupJobBrowser mInst = null;
+        public static bool mReset = false;
+        public static bool mIsEdit = false;
+        public static bool IsSourceItemsChecked = false;
+        public static bool IsTargetRemovable = false;
+
+        /// <summary>0 = cancelled, 1 = saved, 2 = saved and back up now.</summary>
+        public int Result = 0;
+
+        public List<JobTab> JobTabs = new List<JobTab>();
+
+        private BackupJobs mJob = null;
+
+        /// <summary>
+        /// One shared browser. It is rebuilt on the next access after mReset is set to true, for
+        /// the job in MainWindow.mJobs.mCurrentJob when mIsEdit is set, else for a new job.
+        /// </summary>
+        public static BackupJobBrowser Inst
+        {
+            get
+            {
+                if (mInst == null || mReset)
+                {
+                    mReset = false;
+                    if (mInst != null)
+                    {
+                        mInst.Close();
+                    }
+                    mInst = new BackupJobBrowser();
+                }
+                return mInst;
+            }
+        }
+
+        public BackupJobBrowser()
+        {
+            InitializeComponent();
+            Title = global::Shared.SkinSettingsAccess.ProductName + " - " + AppStrings.App_BackupJob;
+            try
+            {
+                Owner = Application.Current.MainWindow;
+            }
+            catch (Exception) { }
+            if (MainWindow.mBackupConfig.ConfigCloningSoftware && global::Shared.SkinSettingsAccess.IsPelbedorUi)
+            {
+                btnOK.Style = FindResource("PELBEDORButtonStyle") as Style;
+                btnBackup.Style = FindResource("PELBEDORButtonStyle") as Style;
+            }
+            Closed += BackupJobBrowser_Closed;
+
+            Result = 0;
+            IsSourceItemsChecked = false;
+            IsTargetRemovable = false;
+
+            // Every tab gets a fresh Mediator table, starting from the first.
+            Mediator.Clean();
+            DirectorySelectorController.mPublicJobBrowser = true;
+
+            mJob = mIsEdit ? MainWindow.mJobs.mCurrentJob : null;
+            if (mJob != null)
+            {
+                tbxJobName.Text = mJob.JobName;
+                tsSchedule.IsChecked = mJob.IsScheduledBackup;
+                foreach (string target in mJob.mUniqueTargets)
+                {
+                    AddTab(target);
+                }
+            }
+            if (JobTabs.Count == 0)
+            {
+                tbxJobName.Text = mJob != null ? mJob.JobName : AppStrings.App_BackupJob + " " + (MainWindow.mJobs.mVisibleJobCount + 1).ToString();
+                AddTab(AppStrings.App_Backup);
+            }
+
+            btnOK.DataContext = IsSourceItemsChecked;
+            btnBackup.DataContext = IsSourceItemsChecked;
+
+            if (mJob != null && mJob.mUniqueTargets.Count > 0)
+            {
+                // Checks the job's sources and selects its targets in each tab.
+                new Mediator().PopulateBackupJobItems(mJob);
+                IsSourceItemsChecked = mJob.JobItems != null && mJob.JobItems.Count > 0;
+                btnOK.DataContext = IsSourceItemsChecked;
+                btnBackup.DataContext = IsSourceItemsChecked;
+            }
+            else
+            {
+                // A new job starts on the first target.
+                Mediator.SetCurrentInstance(0);
+                JobTabs[0].Targets.MessageNotification("selectTargetDevice", 0);
+            }
+            JobTabs[0].IsTabSelected = true;
+        }
+
+        /// <summary>
+        /// Builds one tab: the controllers register with the Mediator table that the source
+        /// controller adds, so the source controller is made first.
+        /// </summary>
+        private void AddTab(string header)
+        {
+            JobTab jobTab = new JobTab();
+            jobTab.Source = new DirectorySelectorController();
+            jobTab.Files = new FileSelectorController();
+            jobTab.Targets = new TargetSelectorController();
+            jobTab.TargetTree = new TargetRootController();
+
+            // Source folder tree
+            TreeView sourceTree = new TreeView { ItemTemplate = FindResource("SourceItemTemplate") as DataTemplate };
+            sourceTree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.Source });
+            sourceTree.SelectedItemChanged += (s, e) => jobTab.Source.ItemSelected(s, e);
+            sourceTree.AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(jobTab.Source.ItemExpanded));
+
+            // Files of the selected folder
+            ListView fileList = new ListView { ItemTemplate = FindResource("FileItemTemplate") as DataTemplate };
+            fileList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.Files });
+
+            // Targets; the list is rebuilt by the controller when a device comes or goes.
+            ListBox targetList = new ListBox { ItemTemplate = FindResource("TargetTemplate") as DataTemplate, ItemsSource = jobTab.Targets.mBackupTargets };
+            jobTab.Targets.DeviceConnectedRoutine += () => targetList.ItemsSource = jobTab.Targets.mBackupTargets;
+
+            // Folders of the selected target
+            TreeView targetTree = new TreeView { ItemTemplate = FindResource("TargetItemTemplate") as DataTemplate };
+            targetTree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.TargetTree });
+            targetTree.SelectedItemChanged += (s, e) => jobTab.TargetTree.CurrentItem = e.NewValue as DirectoryDisplayItem;
+            Button newFolder = new Button { Content = "New Folder", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0), Padding = new Thickness(8, 2, 8, 2),
+                Command = FindResource("TargetRootAddFolderCommand") as System.Windows.Input.ICommand, CommandParameter = jobTab.TargetTree };
+            TextBlock targetPath = new TextBlock { Margin = new Thickness(0, 5, 0, 0) };
+            targetPath.SetBinding(TextBlock.TextProperty, new Binding("TargetPath") { Source = jobTab.TargetTree });
+
+            Grid grid = new Grid { Margin = new Thickness(5) };
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition());
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+
+            AddToGrid(grid, new TextBlock { Text = AppStrings.ItemBrowser_NodeSource, FontWeight = FontWeights.Bold }, 0, 0);
+            AddToGrid(grid, sourceTree, 1, 0);
+            AddToGrid(grid, fileList, 1, 1);
+            AddToGrid(grid, new TextBlock { Text = AppStrings.App_Transfer, FontWeight = FontWeights.Bold }, 0, 2);
+            DockPanel targets = new DockPanel();
+            DockPanel.SetDock(targetList, Dock.Top);
+            targetList.MaxHeight = 150;
+            targets.Children.Add(targetList);
+            targets.Children.Add(targetTree);
+            AddToGrid(grid, targets, 1, 2);
+            StackPanel targetButtons = new StackPanel();
+            targetButtons.Children.Add(targetPath);
+            targetButtons.Children.Add(newFolder);
+            AddToGrid(grid, targetButtons, 2, 2);
+
+            jobTab.Tab = new TabItem { Header = header, Content = grid };
+            tcBackupItems.Items.Add(jobTab.Tab);
+            JobTabs.Add(jobTab);
+        }
+
+        private static void AddToGrid(Grid grid, UIElement element, int row, int column)
+        {
+            Grid.SetRow(element, row);
+            Grid.SetColumn(element, column);
+            grid.Children.Add(element);
+        }
+
+        /// <summary>
+        /// A device came or went: every tab refreshes its drive and target lists.
+        /// </summary>
+        public void BrowserUpdateDriveList()
+        {
+            for (int i = 0; i < Mediator.mMasterList.Count; i++)
+            {
+                if (!Mediator.mMasterList[i].ContainsKey("externalDeviceConnected"))
+                    continue;
+                Mediator.SetCurrentInstance(i);
+                foreach (IColleague colleague in Mediator.mMasterList[i]["externalDeviceConnected"].ToArray())
+                {
+                    colleague.MessageNotification("externalDeviceConnected", null);
+                }
+            }
+            Mediator.SetCurrentInstance(Math.Max(0, tcBackupItems.SelectedIndex));
+        }
+
+        /// <summary>
+        /// Writes the job from the tabs: a new job is appended to the list and becomes the
+        /// current job; an edited one is rewritten in place.
+        /// </summary>
+        private bool SaveJob()
+        {
+            try
+            {
+                if (mJob == null)
+                {
+                    BackupJobs job = new BackupJobs();
+                    job.JobId = Guid.NewGuid();
+                    job.JobItems = new List<BackupJobItem>();
+                    job.Schedule = new BackupSchedule();
+                    job.Schedule.name = global::Shared.SkinSettingsAccess.ProductName + " - " + AppStrings.App_BackupJob + " {" + job.JobId.ToString() + "}";
+                    job.Schedule.triggers = new int[39];
+                    job.Schedule.type |= BackupConfig.JobScheduleType.DATA;
+                    job.BackupCreationStatus = -1;
+                    job.JobName = tbxJobName.Text.Trim();
+                    new Mediator().RetrieveBackupItems(job);
+                    if (job.JobItems.Count == 0)
+                        return false;
+
+                    job.AppendNewJob(finalize: false, netjob: job.JobItems[0].TargetPath.StartsWith(@"\\"));
+
+                    // The reload brings the new job in as the current job.
+                    MainWindow.mJobs.mCurrentJobGuid = job.JobId;
+                    MainWindow.mJobs.LoadBackupJobs();
+                    if (MainWindow.mJobs.mCurrentJob == null || MainWindow.mJobs.mCurrentJob.JobId != job.JobId)
+                        MainWindow.mJobs.mCurrentJob = job;
+                    MainWindow.mJobs.mCurrentJob.JobItems = job.JobItems;
+                    MainWindow.mJobs.mCurrentJob.JobName = job.JobName;
+                }
+                else
+                {
+                    new Mediator().RetrieveBackupItems(mJob);
+                    if (mJob.JobItems.Count == 0)
+                        return false;
+                    if (tbxJobName.Text.Trim() != string.Empty)
+                        mJob.JobName = tbxJobName.Text.Trim();
+                    MainWindow.mJobs.mCurrentJob = mJob;
+                }
+                MainWindow.mJobs.mCurrentJob.FlushJobChanges();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MainWindow.mAppLog.LogError("BackupJobBrowser: SaveJob error=" + ex.Message);
+                return false;
+            }
+        }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            if (SaveJob())
+            {
+                Result = 1;
+                DialogResult = true;
+            }
+        }
+
+        private void btnBackup_Click(object sender, RoutedEventArgs e)
+        {
+            if (SaveJob())
+            {
+                Result = 2;
+                DialogResult = true;
+            }
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            Result = 0;
+            DialogResult = false;
+        }
+
+        private void BackupJobBrowser_Closed(object sender, EventArgs e)
+        {
+            // mInst stays: the callers read Result after the window has closed.
+            DirectorySelectorController.mPublicJobBrowser = false;
+        }
+    }
+}
