@@ -14,6 +14,8 @@ namespace BackupSettings
 				new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
 			base.OnStartup(e);
 
+			// The window reads every flag from the static argument state, so it is parsed first.
+			MainWindow.LoadAppArguments();
 			string argument = e.Args.Length == 0 ? null : e.Args[0];
 			MainWindow window = new MainWindow(argument);
 			window.Show();

@@ -6,7 +6,6 @@ using System.Windows.Threading;
 
 using Shared;
 
-using PipeServer;
 using BackupSettings.DataAccess;
 using BackupSettings.Resources;
 using BackupSettings.Model;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Alphaleonis.Win32.Filesystem;
 using BackupSettings.Dialogs;
-using BackupSettings.Editor.ViewModels;
 using BackupUtilities;
 using Shared;
 using System.Windows.Input;

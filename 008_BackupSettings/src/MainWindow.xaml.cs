@@ -72,8 +72,6 @@ namespace BackupSettings
 
         #region Format
 
-        public enum UiType { Next, Back, GridHelp, GridDevCap, Help, MainCaption, SmallCaption, Header, HeaderDark, TrnMain, TrnFlyover }
-
         /// <summary>
         /// Only Next and Back are changed here; every other UiType leaves the text untouched. The
         /// ref parameter means callers must pass a variable, not a property or expression.

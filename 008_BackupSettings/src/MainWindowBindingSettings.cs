@@ -4,6 +4,7 @@ using System.Windows.Data;
 using System.Globalization;
 using System.ComponentModel;
 using BackupSettings.Properties;
+using BackupUtilities;
 
 namespace BackupSettings
 {

@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Backup;
+using BackupUtilities;
 using BackupSettings.Dialogs;
 using BackupSettings.DataAccess;
 using BackupSettings.Resources;

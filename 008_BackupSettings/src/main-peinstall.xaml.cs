@@ -14,7 +14,6 @@ using BackupSettings.Shared;
 using Microsoft.Win32;
 using BackupSettings.Resources;
 using Point = System.Windows.Point;
-using MessageBox = BackupSettings.Windows.MessageBox;
 
 namespace BackupSettings
 {
