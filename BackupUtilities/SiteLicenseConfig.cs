@@ -8,7 +8,7 @@ namespace BackupUtilities
     /// the programs (same format as the settings file: one element per option). Without the
     /// file no site licence is in force and every option keeps its default.
     /// </summary>
-    public class SiteLicenseConfig
+    public partial class SiteLicenseConfig
     {
         private static readonly Lazy<SiteLicenseConfig> mInstance = new Lazy<SiteLicenseConfig>(() => new SiteLicenseConfig());
         public static string mSiteLicenseName = "SiteLicense.xml";

@@ -11,7 +11,7 @@ namespace BackupUtilities
     /// the VHDs the backups made, with their capacity and attach state. Reading it refreshes
     /// each state from the file (missing, in use = attached, else detached) and saves changes.
     /// </summary>
-    public class VhdList
+    public partial class VhdList
     {
         public class Vhd
         {

@@ -1,3 +1,5 @@
+using BackupUtilities;
+
 namespace BackupSettings
 {
     /// <summary>

@@ -47,27 +47,27 @@ namespace BackupSettings
                     // IsDefaultPartitionsChanged is polled on a thread-pool thread, first after 5
                     // seconds and then every 2 seconds. The timer outlives this call because
                     // mDefaultConfigTimer holds it.
-                    this.mDefaultConfigTimer = new System.Threading.Timer(new CheckConfigChangeThread().IsDefaultPartitionsChanged, null, 5000, 2000);
-                    if (!this.mMainWin.mDevice.IsVhdDevice)
+                    mDefaultConfigTimer = new System.Threading.Timer(new CheckConfigChangeThread().IsDefaultPartitionsChanged, null, 5000, 2000);
+                    if (!mMainWin.mDevice.IsVhdDevice)
                     {
-                    	int selectedIndex = this.mMainWin.mBootTargetPage.listView1.SelectedIndex;
+                    	int selectedIndex = mMainWin.mBootTargetPage.listView1.SelectedIndex;
                         // Clearing DataContext before binding the reloaded list resets the
                         // selection. The index is captured first and put back afterwards, except
                         // during a restore or when nothing was selected.
-                        this.mMainWin.mBootTargetPage.listView1.DataContext = null;
-                        this.mMainWin.devices._devices = this.mMainWin.devices.LoadDevices(this.mMainWin.mBootTargetPage.mIsFlashDriveList, false, false);
+                        mMainWin.mBootTargetPage.listView1.DataContext = null;
+                        mMainWin.devices._devices = mMainWin.devices.LoadDevices(mMainWin.mBootTargetPage.mIsFlashDriveList, false, false);
                         // mDevice is swapped for the freshly loaded target, so the signature used
                         // below is the current one.
-                        this.mMainWin.mDevice = this.mMainWin.devices.mTargetDevicePtr;
-                        this.mMainWin.mBootTargetPage.listView1.DataContext = this.mMainWin.devices._devices;
+                        mMainWin.mDevice = mMainWin.devices.mTargetDevicePtr;
+                        mMainWin.mBootTargetPage.listView1.DataContext = mMainWin.devices._devices;
                     	if (!MainWindow.ArgsIsRestoreProcess && selectedIndex != -1) {
-                    		this.mMainWin.mBootTargetPage.listView1.SelectedIndex = selectedIndex;
+                    		mMainWin.mBootTargetPage.listView1.SelectedIndex = selectedIndex;
                     	}
                     }
                     // A null result means no layout exists for this signature. In that case both
                     // the working and the original layout are loaded under the fixed "0x00000000"
                     // signature.
-                    this.mTargetPartitions = this.LoadPartitions(this.mMainWin.mDevice.DeviceSignature);
+                    this.mTargetPartitions = this.LoadPartitions(mMainWin.mDevice.DeviceSignature);
                     bool flag = this.mTargetPartitions == null;
                     if (flag)
                     {
@@ -76,7 +76,7 @@ namespace BackupSettings
                     }
                     else
                     {
-                        this.mTargetPartitionsOrig = this.LoadPartitions(this.mMainWin.mDevice.DeviceSignature);
+                        this.mTargetPartitionsOrig = this.LoadPartitions(mMainWin.mDevice.DeviceSignature);
                     }
                     bool flag2 = this.mTargetPartitions == null;
                     if (flag2)
@@ -98,9 +98,9 @@ namespace BackupSettings
                     // Each partition keeps mMinimumGridSize pixels as a reserve, and only the rest
                     // is shared in proportion to size. Example: 800 total, 5 partitions and a
                     // minimum of 20 leaves 700.
-                    this.mTotalDiskPixelSize = this.mTotalGridSize - this.mPartCount * this.mMinimumGridSize; 
+                    this.mTotalDiskPixelSize = mTotalGridSize - this.mPartCount * this.mMinimumGridSize; 
                     // GPT mode is taken from the source device, not the target.
-                    this.mIsGpt = this.mMainWin.devices.mSourceDevicePtr.IsGptDevice;
+                    this.mIsGpt = mMainWin.devices.mSourceDevicePtr.IsGptDevice;
                 }
                 catch (Exception ex)
                 {
@@ -112,7 +112,7 @@ namespace BackupSettings
             this.lblTab5Calculating.Visibility = Visibility.Hidden;
             MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Entry -> Partition Count=" + this.mPartCount.ToString());
             num = 0;
-            num3 = this.mTotalGridSize;
+            num3 = mTotalGridSize;
             ulong num4 = 0UL;
             ulong num5 = 0UL;
             this.pb1.Visibility = Visibility.Hidden;
@@ -184,7 +184,7 @@ namespace BackupSettings
             this.mColumnLookup[13] = 0;
             this.mColumnLookup[14] = 0;
             this.mColumnLookup[15] = 0;
-            this.mColumnLookup[(int)this.mMaxPartitions] = 0;
+            this.mColumnLookup[(int)mMaxPartitions] = 0;
             this.mFormatLookup[0] = "";
             this.mFormatLookup[1] = "";
             this.mFormatLookup[2] = "";
@@ -201,7 +201,7 @@ namespace BackupSettings
             this.mFormatLookup[13] = "";
             this.mFormatLookup[14] = "";
             this.mFormatLookup[15] = "";
-            this.mFormatLookup[(int)this.mMaxPartitions] = "";
+            this.mFormatLookup[(int)mMaxPartitions] = "";
             this.mTextBlockLookup[0] = this.tbCap1;
             this.mTextBlockLookup[1] = this.tbCap2;
             this.mTextBlockLookup[2] = this.tbCap3;
@@ -218,27 +218,27 @@ namespace BackupSettings
             this.mTextBlockLookup[13] = this.tbCap14;
             this.mTextBlockLookup[14] = this.tbCap15;
             this.mTextBlockLookup[15] = this.tbCap16;
-            this.mTextBlockLookup[(int)this.mMaxPartitions] = this.tbCap17;
+            this.mTextBlockLookup[(int)mMaxPartitions] = this.tbCap17;
             // Column 0 of mMinPartSizeLookup holds a partition's minimum size, and column 1 its
             // free space plus excluded data. Column 0 starts at mMinimumVolumeSize for every slot.
-            this.mMinPartSizeLookup[0, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[1, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[2, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[3, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[4, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[5, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[6, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[7, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[8, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[9, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[10, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[11, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[12, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[13, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[14, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[15, 0] = this.mMinimumVolumeSize;
-            this.mMinPartSizeLookup[(int)this.mMaxPartitions, 0] = this.mMinimumVolumeSize;
-            num3 = this.mTotalGridSize;
+            mMinPartSizeLookup[0, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[1, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[2, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[3, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[4, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[5, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[6, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[7, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[8, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[9, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[10, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[11, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[12, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[13, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[14, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[15, 0] = this.mMinimumVolumeSize;
+            mMinPartSizeLookup[(int)mMaxPartitions, 0] = this.mMinimumVolumeSize;
+            num3 = mTotalGridSize;
             // This sums the capacity of partitions too small to earn a column pixel. It is rebuilt
             // on every call and subtracted from device capacity when widths are turned back into
             // lengths.
@@ -254,14 +254,14 @@ namespace BackupSettings
                     // minus one. The count check stops extra target partitions from indexing past
                     // the source list. driveInfo stays null when there is no drive letter, and it
                     // is read again only under the same test.
-                    bool flag4 = (int)devicePartitions.PartitionNumber <= this.mSourcePartitions.Count && this.mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter != string.Empty;
+                    bool flag4 = (int)devicePartitions.PartitionNumber <= mSourcePartitions.Count && mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter != string.Empty;
                     if (flag4)
                     {
-                        empty = this.mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter.ToUpper() + ":\\";
+                        empty = mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter.ToUpper() + ":\\";
                         driveInfo = new DriveInfo(empty);
                         // Excluded data only shrinks the size when the target was found too small;
                         // otherwise num6 stays 0.
-                        bool flag5 = (int)devicePartitions.PartitionNumber <= this.mSourcePartitions.Count && this.mIsTargetDevTooSmall && ScanningForDataExclusion.Inst.mFolderBuckets.Contains(empty);
+                        bool flag5 = (int)devicePartitions.PartitionNumber <= mSourcePartitions.Count && this.mIsTargetDevTooSmall && ScanningForDataExclusion.Inst.mFolderBuckets.Contains(empty);
                         if (flag5)
                         {
                             this.mUserChangesMade = true;
@@ -273,21 +273,21 @@ namespace BackupSettings
                             if (flag6)
                             {
                                 num6 += (ulong)(ScanningForDataExclusion.Inst.mFolderBuckets[ ScanningForDataExclusion.Inst.LIBRARY_ICON + "\\" ] as ScanningForDataExclusion.DictFolderBucket).SizeSelected;
-                                bool flag7 = this.mMainWin.mReduceTransferPage.chkRemoveTemp != null;
+                                bool flag7 = mMainWin.mReduceTransferPage.chkRemoveTemp != null;
                                 if (flag7)
                                 {
                                     // An unset IsChecked counts as unchecked, and a null checkbox
                                     // is skipped.
-                                    bool valueOrDefault = this.mMainWin.mReduceTransferPage.chkRemoveTemp.IsChecked.GetValueOrDefault();
+                                    bool valueOrDefault = mMainWin.mReduceTransferPage.chkRemoveTemp.IsChecked.GetValueOrDefault();
                                     if (valueOrDefault)
                                     {
                                         num6 += ScanningForDataExclusion.Inst.mTempFolderTotal;
                                     }
                                 }
-                                bool flag8 = this.mMainWin.mReduceTransferPage.chkEmptyRecycleBin != null;
+                                bool flag8 = mMainWin.mReduceTransferPage.chkEmptyRecycleBin != null;
                                 if (flag8)
                                 {
-                                    bool valueOrDefault2 = this.mMainWin.mReduceTransferPage.chkEmptyRecycleBin.IsChecked.GetValueOrDefault();
+                                    bool valueOrDefault2 = mMainWin.mReduceTransferPage.chkEmptyRecycleBin.IsChecked.GetValueOrDefault();
                                     if (valueOrDefault2)
                                     {
                                         num6 += ScanningForDataExclusion.Inst.mRecycleBinTotal;
@@ -471,20 +471,20 @@ namespace BackupSettings
                 ulong num10 = 0UL;
                 try
                 {
-                    if ((int)devicePartitions.PartitionNumber <= this.mSourcePartitions.Count)
+                    if ((int)devicePartitions.PartitionNumber <= mSourcePartitions.Count)
                     {
-                        if (this.mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter != string.Empty)
+                        if (mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter != string.Empty)
                         {
-                            this.mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] = num7;
+                            mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] = num7;
                             // When the drive is not ready, its free space is taken as 2000.
-                            this.mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 1] = (driveInfo.IsReady ? ((ulong)driveInfo.TotalFreeSpace) : (ulong)2000L) + num6;
+                            mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 1] = (driveInfo.IsReady ? ((ulong)driveInfo.TotalFreeSpace) : (ulong)2000L) + num6;
                             // The byte minimum is divided by 512 with integer division, putting it
                             // in the same units as PartitionLength. It is then scaled like the
                             // column width and gets the reserved minimum added. Example:
                             // 51,200,000,000 bytes is 100,000,000 sectors. With 500,000,000
                             // sectors, 700 pixels and a minimum of 20, that is 160 pixels.
-                            num9 = Convert.ToUInt64(Convert.ToDouble(this.mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] / 512UL) / Convert.ToDouble(this.mDeviceCapacity) * Convert.ToDouble(this.mTotalDiskPixelSize) + (double)this.mMinimumGridSize);
-                            num10 = this.mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0];
+                            num9 = Convert.ToUInt64(Convert.ToDouble(mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] / 512UL) / Convert.ToDouble(this.mDeviceCapacity) * Convert.ToDouble(this.mTotalDiskPixelSize) + (double)this.mMinimumGridSize);
+                            num10 = mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0];
                             // The minimum width is capped at one pixel more than the column width.
                             bool flag18 = num9 > num5;
                             if (flag18)
@@ -497,10 +497,10 @@ namespace BackupSettings
                             // Without a drive letter, the minimum stays at mMinimumVolumeSize
                             // unless the source partition is smaller. The source length is in
                             // sectors, so it is multiplied by 512 for this byte comparison.
-                            bool flag19 = this.mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].PartitionLength * 512UL < this.mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0];
+                            bool flag19 = mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].PartitionLength * 512UL < mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0];
                             if (flag19)
                             {
-                                this.mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] = this.mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].PartitionLength * 512UL;
+                                mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] = mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].PartitionLength * 512UL;
                             }
                         }
                     }
@@ -581,7 +581,7 @@ namespace BackupSettings
                         double num13;
                         if (minWidth != 0.0)
                         {
-                            double num12 = (double)this.mTotalGridSize;
+                            double num12 = (double)mTotalGridSize;
                             num13 = (double)this.mPartCount * (double)this.mMinimumGridSize;
                             double num14 = num12 - num13;
                             // Pixels above the reserved minimum, as a share of all shareable
@@ -594,7 +594,7 @@ namespace BackupSettings
                         {
                             // A column filling exactly all shareable pixels is given the whole
                             // device capacity.
-                            bool flag24 = num5 == this.mTotalGridSize - this.mPartCount * this.mMinimumGridSize;
+                            bool flag24 = num5 == mTotalGridSize - this.mPartCount * this.mMinimumGridSize;
                             if (flag24)
                             {
                                 num11 = this.mDeviceCapacity;
@@ -602,7 +602,7 @@ namespace BackupSettings
                             else
                             {
                                 double num12 = (double)num5;
-                                num13 = (double)this.mTotalGridSize - (double)this.mPartCount * (double)this.mMinimumGridSize;
+                                num13 = (double)mTotalGridSize - (double)this.mPartCount * (double)this.mMinimumGridSize;
                                 double num14 = num12 / num13;
                                 num11 = (ulong)(num14 * (double)(this.mDeviceCapacity - this.mMinimumPartitionCapacity));
                             }
@@ -617,7 +617,7 @@ namespace BackupSettings
                         // This is the same equality as the full-width test above, so a column
                         // spanning every shareable pixel keeps its loaded length. A zero result
                         // also leaves the length untouched.
-                        bool flag26 = num11 != 0UL && this.mTotalGridSize - num5 != this.mPartCount * this.mMinimumGridSize;
+                        bool flag26 = num11 != 0UL && mTotalGridSize - num5 != this.mPartCount * this.mMinimumGridSize;
                         if (flag26)
                         {
                             devicePartitions.PartitionLength = num11;
@@ -949,13 +949,13 @@ namespace BackupSettings
                 // The capacity and pixel budgets are captured only on a fresh load. Status 1 and 2
                 // keep the values from that load.
                 this.mAvailDisplayCapacity = this.mDeviceCapacity - this.mMinimumPartitionCapacity;
-                this.mAvailDisplayPixels = this.mTotalGridSize - this.mPartCount * this.mMinimumGridSize;
+                this.mAvailDisplayPixels = mTotalGridSize - this.mPartCount * this.mMinimumGridSize;
             }
             this.lblTab5Calculating.Visibility = Visibility.Hidden;
             this.stackDefaultParts.Visibility = Visibility.Visible;
             // This is set after any redraw that reaches this point, including ones where later
             // sections only logged exceptions.
-            this.mIsSourceDiskReady = true;
+            mIsSourceDiskReady = true;
         }
     }
 }

@@ -51,8 +51,8 @@ namespace BackupSettings
         /// choice is fixed when the page is constructed.
         /// </summary>
         private readonly ulong mMinimumVolumeSize = mBackupConfig.ConfigHddCapacities
-            ? 100000000 // 100 MB in bytes
-            : 104857600; // 100 MiB in bytes
+            ? 100000000UL // 100 MB in bytes
+            : 104857600UL; // 100 MiB in bytes
 
         private ulong mMinimumPartitionCapacity;
         public bool mIsDefaultConfigChanged;

@@ -111,7 +111,7 @@ namespace BackupSettings.DataAccess
             {
                 try
                 {
-                    VhdList vhdList = new VhdList("",MainWindow.mAppLog, true);
+                    VhdList vhdList = new VhdList("", true, MainWindow.mAppLog);
                     if (vhdList != null && vhdList.mVhdList != null)
                     {
                         // Takes the boot VHD name from index 1 up to 5 characters before its last

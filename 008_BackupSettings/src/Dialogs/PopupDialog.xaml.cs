@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using BackupUtilities;
+using BackupSettings.Resources;
 using Shared;
 
 namespace BackupSettings.Dialogs

@@ -339,7 +339,7 @@ namespace BackupSettings.Shared
                         {
                             if (VhdRepository.Instance._vhds != null)
                             {
-                                foreach (var vhd in VhdRepository.Instance.GetVhdBackups())
+                                foreach (Model.Vhds vhd in VhdRepository.Instance.GetVhdBackups())
                                 {
                                     if (vhd.VhdPath[0] == pl.driveLetter)
                                     {
@@ -493,7 +493,7 @@ namespace BackupSettings.Shared
                             {
                                 if (VhdRepository.Instance._vhds != null)
                                 {
-                                    foreach (var vhd in VhdRepository.Instance.GetVhdBackups())
+                                    foreach (Model.Vhds vhd in VhdRepository.Instance.GetVhdBackups())
                                     {
                                         if (vhd.IsVhdAvailable && vhd.VhdPath[0] == c)
                                         {

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using BackupUtilities;
 
 using static BackupSettings.Shared.ScanningForDataExclusion;
 
