@@ -90,7 +90,7 @@ namespace BackupSettings
                         sbOffset.ToString("X16"),
                         tmpHiddenBlocks.ToString("X16"), (volumeSize).ToString("X16"),
                         tmpPartType.ToString("X2"),
-                        tmpPrimaryPartition.ToString(), tmpActivePartition.ToString(), tmpMaintenance.ToString(), tmpStaticSize.ToString(),
+                        (tmpPrimaryPartition ? "1" : "0"), (tmpActivePartition ? "1" : "0"), (tmpMaintenance ? "1" : "0"), (tmpStaticSize ? "1" : "0"),
                         volumeLabel, tmpGptName, tmpGptAttrib.ToString("x16"), tmpGptId, tmpGptType );
                 mTargetPartitions.Add(newPart);
                 // mPartCount counts real volumes only, not the free-space entry added below.

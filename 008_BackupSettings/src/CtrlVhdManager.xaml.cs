@@ -338,7 +338,7 @@ namespace BackupSettings
 							tbxVhdPath.Text = GetVhdName(DeviceRepository.mDriveLetterLookup[MainWindow.mJobs.mCurrentJob.VhdVolume] + ":" + path + MainWindow.mJobs.mCurrentJob.VhdPath);
 							DriveInfo di = new DriveInfo(tbxVhdPath.Text.Substring(0, 3));
 							// 2 GiB (2147483648 bytes) of free space is held back.
-							mDeviceCapacity = (ulong)((long)di.AvailableFreeSpace - 2147483648);   // subtract 2GB
+							mDeviceCapacity = (ulong)Math.Max(0L, (long)di.AvailableFreeSpace - 2147483648);   // subtract 2GB
 							mMainWin.btnNext.IsEnabled = true;
 						}
 					}
@@ -535,8 +535,8 @@ namespace BackupSettings
 
 				var hostDevice = mMainWin.devices.mDeviceSigLookup[MainWindow.mJobs.mCurrentJob.VhdSignature.Remove(MainWindow.mJobs.mCurrentJob.VhdSignature.LastIndexOf('-'))];
 
-				mMainWin.mDevice.DeviceModel = (hostDevice == null ? null : hostDevice.DeviceId);
-				mMainWin.mDevice.DeviceId = (hostDevice == null ? null : hostDevice.DeviceModel);
+				mMainWin.mDevice.DeviceModel = (hostDevice == null ? null : hostDevice.DeviceModel);
+				mMainWin.mDevice.DeviceId = (hostDevice == null ? null : hostDevice.DeviceId);
 				mMainWin.mDevice.DeviceLetters = (hostDevice == null ? null : hostDevice.DeviceLetters);
 				mMainWin.mDevice.HostInterface = (hostDevice == null ? null : hostDevice.DeviceInterface);
 
@@ -656,9 +656,9 @@ namespace BackupSettings
 			{
 				tbGB.IsEnabled = false;
 				tbSize.IsReadOnly = true;
-				if (mSourceDataTotalInGb > mDeviceCapacity)
+				if (mSourceDataTotalInGb > mDeviceCapacity / (1024 * 1024 * 1024))
 				{
-					tbSize.Text = mDeviceCapacity.ToString();
+					tbSize.Text = (mDeviceCapacity / (1024 * 1024 * 1024)).ToString();
 				}
 				else
 				{
@@ -821,13 +821,13 @@ namespace BackupSettings
 
 				if (bvm.DisplayFolder.Substring(0, 2) == @"\\")
 				{
-					tbSize.Text = mSourceDataTotal.ToString();
+					tbSize.Text = mSourceDataTotalInGb.ToString();
 				}
 				else
 				{
 					DriveInfo di = new DriveInfo(bvm.DisplayFolder.Substring(0, 3));
 					// 3 GiB (3221225472 bytes) of the host's free space is held back.
-					mDeviceCapacity = (ulong)((long)di.AvailableFreeSpace - 3221225472);  // subtract 3G
+					mDeviceCapacity = (ulong)Math.Max(0L, (long)di.AvailableFreeSpace - 3221225472);  // subtract 3G
 
 					// When purging old VHDs or installing, their space counts as available.
 					if (MainWindow.mJobs.mCurrentJob.IsPurgeVhds || MainWindow.ArgsIsInstallation)

@@ -166,15 +166,15 @@ namespace BackupSettings.DataAccess
                                 // Indicate which Job is the system job so we can control its creation
                                 if (item.IsVhdSystemBackup)
                                 {
-                                    // This is the job's position in the file. It differs from its
-                                    // index in mJobs once an earlier job has been skipped.
-                                    mSystemVhdJobIndex = (int)i;
+                                    // The job's index in mJobs, where it is added below (not its
+                                    // position in the file, which differs once a job is skipped).
+                                    mSystemVhdJobIndex = mJobs.Count;
                                     if (item.IsInitialBackupComplete)
                                         mIsSystemVhdJobCreated = true;
                                 }
                                 else if (item.IsSystemBackup)
                                 {
-                                    mSystemJobIndex = (int)i;
+                                    mSystemJobIndex = mJobs.Count;
                                     if (item.IsInitialBackupComplete)
                                         mIsSystemJobCreated = true;
                                 }

@@ -57,6 +57,11 @@ namespace BackupSettings.DataAccess
         /// <summary>
         /// Initializes a new instance of the BackupSettings.DataAccess.DeviceRepository.cs class.
         /// </summary>
+        /// <summary>
+        /// The repository made last (null before the first one is made).
+        /// </summary>
+        public static DeviceRepository Instance { get; private set; }
+
         public DeviceRepository(Logging log)
         {
             mAppLog = log;
@@ -72,6 +77,7 @@ namespace BackupSettings.DataAccess
             // readable either way.
             if (mSourceDevicePtr == null)
                 mSourceNotFound = true;
+            Instance = this;
         }
         public bool ContainsDevice(Devices device)
         {
@@ -436,7 +442,7 @@ namespace BackupSettings.DataAccess
                             }
                         }
                         // Change 0x blah:\ to "x:\" and test disconnect/protect?
-                        else if (pJob.mUniqueTargets[pass].Substring(0, 2) != "0x" || pJob.mUniqueTargets[pass].Substring(0, 4) != @"\\?\" )
+                        else if (pJob.mUniqueTargets[pass].Substring(0, 2) == "0x" || pJob.mUniqueTargets[pass].Substring(0, 4) == @"\\?\" )
                         {
                             // 0xXXXXXXXXTTT\drive\path or \\?\Volume{S-X-X-X}\drive\path 
                             int nPos = 12;
@@ -514,7 +520,7 @@ namespace BackupSettings.DataAccess
                             {
                                 // Preserve dirve letter for items w/ no path
                                 if (pItem.TargetPath.IndexOf("\\") == -1)
-                                    pItem.TargetPath = DeviceRepository.mDriveLetterLookup[pItem.TargetPath] + @":\";
+                                    pItem.TargetPath = DeviceRepository.mDriveLetterLookup[key] + @":\";
                                 else
                                 {
                                     // The removed part stops before the '\', so "key\dir" becomes
@@ -552,7 +558,7 @@ namespace BackupSettings.DataAccess
                             if (DeviceRepository.mDriveLetterLookup.ContainsKey(key) && DeviceRepository.mDriveLetterLookup[key] != ' ')
                             {
                                 if (pItem.TargetPath.IndexOf("\\") == -1)
-                                    pItem.TargetPath = DeviceRepository.mDriveLetterLookup[pItem.TargetPath] + @":\";
+                                    pItem.TargetPath = DeviceRepository.mDriveLetterLookup[key] + @":\";
                                 else
                                 {
                                     // Remove(0, nPos) keeps the separator, so the colon is added
@@ -659,7 +665,7 @@ namespace BackupSettings.DataAccess
         /// An empty signature leaves that flag alone; otherwise exactly the matching device gets
         /// "1" and all others "0". A null bool leaves autolaunch or driverinstall unchanged.
         /// </summary>
-        public void FlushSelectionDevice(string srcSignature, string trgSignature, bool? trgAutoLaunch, bool? trgDriverInstalled)
+        public void FlushSelectionDevice(string srcSignature, string trgSignature = "", bool? trgAutoLaunch = null, bool? trgDriverInstalled = null)
         {
             XmlDocument xmlSettings = new XmlDocument();
             xmlSettings.Load(Logging.GetDeviceListPath());

@@ -102,6 +102,8 @@ namespace BackupSettings.DataAccess
             using (var mutex = new SingleGlobalInstance("VhdDeviceList", 3000))
             {
                 _vhds = new ObservableCollectionEx<Vhds>();
+                // Reset Vhd capacity once: every list file loaded adds its VHDs
+                AllVhdCapacity = 0;
 
                 // This flag represents when to display prompt to remount a VHD
                 MainWindowBindingSettings.Instance.NoVhdsPresent = true;
@@ -137,9 +139,6 @@ namespace BackupSettings.DataAccess
             {
                 return false;
             }
-
-            // Reset Vhd capacity
-            AllVhdCapacity = 0;
 
             using (XmlReader reader = new XmlTextReader(path))
             {

@@ -142,7 +142,7 @@ namespace BackupSettings.Dialogs
         /// <summary>
         /// The result is in sectors. At slider 0 it is the minimum converted to sectors. Otherwise
         /// it is the slider percentage of the partition, so 50 on 2,097,152 sectors gives
-        /// 1,048,576.
+        /// 1,048,576, but never less than the minimum the label shows.
         /// </summary>
         public UInt64 GetVolumeSize()
         {
@@ -151,7 +151,7 @@ namespace BackupSettings.Dialogs
                 return mMinSize / 512;
             }
 
-            return (UInt64)((this.slider.Value/100) * mPartitionSize);
+            return Math.Max((UInt64)((this.slider.Value/100) * mPartitionSize), mMinSize / 512);
         }
 
         public String GetVolumeLabel()

@@ -61,7 +61,7 @@ namespace BackupSettings.Model
             // DeviceType is a plain cast, so bits the enum does not name are kept.
             Devices retDeviceData = new Devices { DeviceId = devId, AlternateId = altId, DeviceSignature = devSig, DeviceModel = BackupUtil.CleanupDeviceString ( ref devModel ),
                 DeviceLetters = devLetters, DeviceCapacity = Convert.ToUInt64 ( devCapacity, 16 ), DeviceCapacityStr = devCapacityStr, DeviceBytesPerSector = Convert.ToUInt32 ( devBytesPerSector, 16 ),
-                ScheduleString = ScheduleString, WriteCache = Convert.ToUInt32 ( devBytesPerSector, 16 ), DeviceUsedSpace = Convert.ToUInt64 ( devUsedSpace, 16 ),
+                ScheduleString = ScheduleString, WriteCache = Convert.ToUInt32 ( WriteCache, 16 ), DeviceUsedSpace = Convert.ToUInt64 ( devUsedSpace, 16 ),
                 DeviceInterface = devInterface, DeviceType = ( DeviceInterfaces ) Convert.ToUInt32 ( devType, 16 ), ConnectionStatus = Convert.ToUInt32 ( devConnected, 16 ),
             };
 

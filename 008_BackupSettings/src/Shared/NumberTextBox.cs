@@ -61,7 +61,7 @@ namespace BackupSettings.Shared
                     e.Effects = DragDropEffects.None;
                 }
 
-                base.OnDragEnter(e);
+                base.OnDragOver(e);
             }
 
             #endregion Protected Methods
