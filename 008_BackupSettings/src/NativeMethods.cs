@@ -92,6 +92,13 @@ namespace BackupSettings
 		[DllImport("mpr.dll", CharSet = CharSet.Unicode)]
 		public static extern int WNetGetConnection(string localName, StringBuilder remoteName, ref int length);
 
+		public const uint SHERB_NOCONFIRMATION = 0x00000001;
+		public const uint SHERB_NOPROGRESSUI = 0x00000002;
+		public const uint SHERB_NOSOUND = 0x00000004;
+
+		[DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+		public static extern int SHEmptyRecycleBin(IntPtr hwnd, string pszRootPath, uint dwFlags);
+
 		[DllImport("shell32.dll", CharSet = CharSet.Unicode, EntryPoint = "SHQueryRecycleBinW")]
 		private static extern int SHQueryRecycleBin32(string pszRootPath, ref SHQUERYRBINFO32 pSHQueryRBInfo);
 
