@@ -1,12 +1,9 @@
 using Alphaleonis.Win32.Filesystem;
-using BackupSettings.AppCode;
-using BackupSettings.Constants;
 using BackupSettings.Dialogs;
 using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupSettings.Shared;
 using BackupUtilities;
-using HotPanels;
 using Microsoft.Win32;
 using Shared;
 using System;
@@ -54,8 +51,8 @@ namespace BackupSettings
         /// choice is fixed when the page is constructed.
         /// </summary>
         private readonly ulong mMinimumVolumeSize = mBackupConfig.ConfigHddCapacities
-            ? 100000000 // 100 MB in bytes
-            : 104857600; // 100 MiB in bytes
+            ? 100000000UL // 100 MB in bytes
+            : 104857600UL; // 100 MiB in bytes
 
         private ulong mMinimumPartitionCapacity;
         public bool mIsDefaultConfigChanged;
