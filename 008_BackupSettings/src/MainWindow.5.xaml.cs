@@ -142,12 +142,6 @@ namespace BackupSettings
                 mBackupConfig.OriginalBootSignature = String.Empty;
 			}
 
-			if (ArgsIsCreateFlashDriveNow)
-			{
-			    btnTabItem1Usb_Click(null, null);
-			    mAppLog.LogText(@"MainWindow: User chose to access WinPE.");
-			}
-			
 		    InitializeComponent();
 
 		    // CloningSoftware GUI Logic
@@ -318,6 +312,14 @@ namespace BackupSettings
 		    mBootTargetPage = new CtrlBootTarget();
             Grid.SetRow(mBootTargetPage, 1);
             Tab3Grid.Children.Add(mBootTargetPage);
+
+			// The WinPE flash drive click shows pages and the boot target list, so it runs once
+			// both exist.
+			if (ArgsIsCreateFlashDriveNow)
+			{
+			    btnTabItem1Usb_Click(null, null);
+			    mAppLog.LogText(@"MainWindow: User chose to access WinPE.");
+			}
 		    // The do-while always scans at least once. It rescans every 250 ms, up to 24 passes
 		    // (about 6 seconds), until a source disk is found. Under WinPE the condition fails
 		    // after the first pass.
@@ -819,8 +821,22 @@ namespace BackupSettings
             }
         }
 
-        public void ChangePELBEDORTabConfiguration(int low, int high, bool noArrow)
+        /// <summary>
+        /// The step tabs along the title bar of the AOS skin: the step at EndTabIndex becomes the
+        /// current one, the steps from ActiveTabIndex up to it are shown as passed, and with
+        /// noArrow the last step shows no arrow after it.
+        /// </summary>
+        public void ChangeAOSTabConfiguration(int ActiveTabIndex, int EndTabIndex, bool noArrow)
         {
+            stackAosTabs.Visibility = SkinSettingsAccess.IsAosUi ? Visibility.Visible : Visibility.Collapsed;
+            for (int i = 0; i < stackAosTabs.Children.Count; i++)
+            {
+                TextBlock tab = stackAosTabs.Children[i] as TextBlock;
+                tab.Text = (i + 1).ToString() + ((noArrow && i == EndTabIndex) || i == stackAosTabs.Children.Count - 1 ? string.Empty : " >");
+                tab.FontWeight = i == EndTabIndex ? FontWeights.Bold : FontWeights.Normal;
+                tab.Background = i == EndTabIndex ? SystemColors.HighlightBrush : Brushes.Transparent;
+                tab.Foreground = i == EndTabIndex ? SystemColors.HighlightTextBrush : (i >= Math.Min(ActiveTabIndex, EndTabIndex) && i < EndTabIndex ? SystemColors.ControlTextBrush : SystemColors.GrayTextBrush);
+            }
         }
     }
 }
