@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Xml;
+using BackupUtilities;
+using Xunit;
+
+namespace Tests.BackupServerTests
+{
+    // The setup wizard's (008) pipe jobs against the real service; in the service tests' class, so
+    // no two services hold the service pipe at once.
+    public partial class BackupServerTests
+    {
+        static PipeClient ConnectSettings(BlockingCollection<PipeServer.MessageStruct> replies)
+        {
+            var client = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupSettings);
+            client.MessageFromServer += bytes => replies.Add(ToMessage(bytes));
+            for (int tries = 0; tries < 40 && !client.Connected; tries++)
+            {
+                Thread.Sleep(500);
+                client.Connect();
+            }
+            return client;
+        }
+
+        static PipeServer.MessageStruct SettingsReply(BlockingCollection<PipeServer.MessageStruct> replies, PipeServer.MessageFlag id)
+        {
+            PipeServer.MessageStruct reply;
+            while (replies.TryTake(out reply, 30000))
+            {
+                if (reply.id == id)
+                {
+                    return reply;
+                }
+            }
+            throw new TimeoutException("no " + id);
+        }
+
+        // The next test's client must not reach a service that is still stopping
+        static void StopSettingsServer(PipeClient client, Process server)
+        {
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopAllServices, message = "" });
+            if (!server.WaitForExit(20000))
+            {
+                server.Kill();
+                server.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void JobSavedThenRemovedIsHandledInOrderUpToTheScheduleRemoval()
+        {
+            string home = LicenceStepHome(30);
+            Guid job = Guid.NewGuid();
+            File.WriteAllText(Path.Combine(home, "app", "BackupJobs.xml"), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>0</initialbackup>" +
+                "<lastbackup> </lastbackup><itemcount>1</itemcount><sysexcludecount>0</sysexcludecount><dataexcludecount>0</dataexcludecount><sourcesignature>0</sourcesignature>" +
+                "<targetsignature>0x12345678</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000002</type><fullbackupmask>0</fullbackupmask>" +
+                "<triggercount>0</triggercount></schedule><item><source>C:\\Docs\\</source><destin>E:\\Backups</destin></item></job></backupjobs>");
+            Process server = StartServer(home);
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = ConnectSettings(replies);
+
+            // BackupJobs.ServerUpdateJob after the job browser saved the job
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.UpdateBackupJobsFromExtList, message = "/GUID " + job + " /READJOBLISTONLY" });
+            // CtrlBackupJobList.btnRemove_Click: the versions, then the schedule; BackupJobRepository.RemoveUnusedJobs: the purge
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PurgeDataBackupFolders, message = "/GUID " + job });
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.FM9_DeleteBackupJob, message = "/PURGE /GUID " + job });
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.CreateSchedule, message = "/GUID " + job + " /R" });
+
+            Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.CreateSchedule1).message);
+            StopSettingsServer(client, server);
+        }
+
+        [Fact]
+        public void VhdManagerGetsTheSourceSizesDoneAndTheVhdStatus()
+        {
+            Process server = StartServer(LicenceStepHome(30));
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = ConnectSettings(replies);
+
+            // CtrlVhdManager's constructor; MainWindow.MessageReceived goes on to InitializeVhdPage
+            // on DefaultPartitionsDone, and reloads the device list only on "/NEWSIG"
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.GetExcludeSize, message = "/SRC" });
+            Assert.DoesNotContain("/NEWSIG", SettingsReply(replies, PipeServer.MessageFlag.DefaultPartitionsDone).message);
+
+            // InitializeVhdPage on a protected host; the answer refreshes the VHD list
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopVolumeMonitoring, message = "/GUID " + Guid.NewGuid() + " /UNLOCK" });
+            Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.UpdateVHDStatus).message);
+
+            StopSettingsServer(client, server);
+        }
+    }
+}
+
+namespace Tests.BackupSettingsTests
+{
+    public class BackupSettingsTests
+    {
+        // DeviceRepository leaves cloud targets alone and rewrites the others to drive letters
+        [Theory]
+        [InlineData(@"E:\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"0x1234ABCD000\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"12345678-aaaa-bbbb-cccc-1234567890ab-0\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"\\?\Volume{12345678-aaaa-bbbb-cccc-1234567890ab}\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"\\nas\share\Backups", BackupUtil.TargetPathType.NETWORK)]
+        [InlineData(@"D:\Images\system.ISO", BackupUtil.TargetPathType.ISO)]
+        [InlineData("CloudProvider", BackupUtil.TargetPathType.CLOUD)]
+        public void TargetTypeKeepsDeviceKeysLocal(string target, BackupUtil.TargetPathType type)
+        {
+            Assert.Equal(type, BackupUtil.BackupTargetType(target));
+        }
+
+        // ScanningForDataExclusion sizes the patterns and excludes each pattern's parent folder
+        [Fact]
+        public void TempExclusionPatternsEndInTheirFolders()
+        {
+            var patterns = BackupUtil.GetExclusionList(false);
+            var folders = BackupUtil.GetExclusionList(true);
+            Assert.NotEmpty(patterns);
+            Assert.Equal(folders.Count, patterns.Count);
+            for (int i = 0; i < patterns.Count; i++)
+            {
+                Assert.EndsWith(@"\*", patterns[i]);
+                Assert.Equal(folders[i], patterns[i].Substring(0, patterns[i].LastIndexOf("\\")));
+            }
+        }
+
+        // ExtensionViewModel reads each category by child position up to its count, so a count
+        // larger than the entries throws when the real-time list opens
+        [Fact]
+        public void ShippedExtensionListCountsMatchTheirEntries()
+        {
+            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "008_BackupSettings", "src")))
+            {
+                dir = dir.Parent;
+            }
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(dir.FullName, "008_BackupSettings", "src", "CdpExtensionList.xml"));
+            string[] categories = { "pictures", "docs", "music", "video", "other" };
+            string[] counts = { "piccount", "doccount", "muscount", "vidcount", "newcount" };
+            for (int i = 0; i < categories.Length; i++)
+            {
+                XmlNode category = doc.DocumentElement[categories[i]];
+                Assert.Equal(Convert.ToInt32(doc.DocumentElement[counts[i]].InnerText), category.SelectNodes("ext").Count);
+                foreach (XmlNode ext in category.ChildNodes)
+                {
+                    Assert.NotNull(ext["name"]);
+                    Assert.NotNull(ext["desc"]);
+                    Assert.NotNull(ext["sel"]);
+                }
+            }
+        }
+    }
+}
