@@ -112,6 +112,7 @@ namespace BackupSettings.Dialogs
             {
                 tbxJobName.Text = mJob.JobName;
                 tsSchedule.IsChecked = mJob.IsScheduledBackup;
+                tsRealtime.IsChecked = mJob.IsRealTimeBackup;
                 foreach (string target in mJob.mUniqueTargets)
                 {
                     AddTab(target);
@@ -122,6 +123,10 @@ namespace BackupSettings.Dialogs
                 tbxJobName.Text = mJob != null ? mJob.JobName : AppStrings.App_BackupJob + " " + (MainWindow.mJobs.mVisibleJobCount + 1).ToString();
                 AddTab(AppStrings.App_Backup);
             }
+
+            // Real-time backup watches the file types of the extension list: turning it on lets the
+            // user pick them.
+            tsRealtime.Checked += (s, e) => new RealtimeExtensionList { Owner = this }.PromptUserForExtensions();
 
             btnOK.DataContext = IsSourceItemsChecked;
             btnBackup.DataContext = IsSourceItemsChecked;
@@ -250,6 +255,7 @@ namespace BackupSettings.Dialogs
                     job.Schedule.type |= BackupConfig.JobScheduleType.DATA;
                     job.BackupCreationStatus = -1;
                     job.JobName = tbxJobName.Text.Trim();
+                    job.IsRealTimeBackup = tsRealtime.IsChecked == true;
                     new Mediator().RetrieveBackupItems(job);
                     if (job.JobItems.Count == 0)
                         return false;
@@ -271,6 +277,7 @@ namespace BackupSettings.Dialogs
                         return false;
                     if (tbxJobName.Text.Trim() != string.Empty)
                         mJob.JobName = tbxJobName.Text.Trim();
+                    mJob.IsRealTimeBackup = tsRealtime.IsChecked == true;
                     MainWindow.mJobs.mCurrentJob = mJob;
                 }
                 MainWindow.mJobs.mCurrentJob.FlushJobChanges();
