@@ -73,10 +73,6 @@ namespace BackupSettings.Dialogs
                 if (mInst == null || mReset)
                 {
                     mReset = false;
-                    if (mInst != null)
-                    {
-                        mInst.Close();
-                    }
                     mInst = new BackupJobBrowser();
                 }
                 return mInst;
@@ -85,6 +81,8 @@ namespace BackupSettings.Dialogs
 
         public BackupJobBrowser()
         {
+            // The controllers' handlers reach the browser through Inst while it is being built.
+            mInst = this;
             InitializeComponent();
             Title = global::Shared.SkinSettingsAccess.ProductName + " - " + AppStrings.App_BackupJob;
             try
@@ -171,7 +169,8 @@ namespace BackupSettings.Dialogs
             fileList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.Files });
 
             // Targets; the list is rebuilt by the controller when a device comes or goes.
-            ListBox targetList = new ListBox { ItemTemplate = FindResource("TargetTemplate") as DataTemplate, ItemsSource = jobTab.Targets.mBackupTargets };
+            ListBox targetList = new ListBox { ItemTemplate = FindResource("TargetTemplate") as DataTemplate, ItemContainerStyle = FindResource("TargetItemStyle") as Style,
+                ItemsSource = jobTab.Targets.mBackupTargets };
             jobTab.Targets.DeviceConnectedRoutine += () => targetList.ItemsSource = jobTab.Targets.mBackupTargets;
 
             // Folders of the selected target
