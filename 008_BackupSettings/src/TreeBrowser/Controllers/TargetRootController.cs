@@ -70,8 +70,9 @@ namespace BackupSettings.TreeBrowser.Controllers
         /// </summary>
         private void LoadRoot(string rootDir)
         {
-            DirectoryDisplayItem root = new DirectoryDisplayItem(true) { Name = rootDir, Path = rootDir.TrimEnd('\\') };
-            IList<DirectoryInfo> dirs = FileSystemDataService.GetChildDirectories(root.Path + "\\");
+            // The root keeps its separator ("E:\"), so a job item's target always holds one.
+            DirectoryDisplayItem root = new DirectoryDisplayItem(true) { Name = rootDir, Path = rootDir };
+            IList<DirectoryInfo> dirs = FileSystemDataService.GetChildDirectories(rootDir);
             if (dirs != null)
             {
                 foreach (DirectoryInfo di in dirs)
@@ -95,9 +96,9 @@ namespace BackupSettings.TreeBrowser.Controllers
             try
             {
                 string name = "New Folder";
-                string path = ddi.Path + "\\" + name;
+                string path = Path.Combine(ddi.Path, name);
                 for (int i = 2; Directory.Exists(path); i++)
-                    path = ddi.Path + "\\" + name + " (" + i.ToString() + ")";
+                    path = Path.Combine(ddi.Path, name + " (" + i.ToString() + ")");
                 Directory.CreateDirectory(path);
                 DirectoryDisplayItem child = new DirectoryDisplayItem(false) { Name = Path.GetFileName(path), Path = path, mParent = ddi };
                 ddi.ChildItems.Add(child);
