@@ -15,7 +15,7 @@ namespace BackupSettings
 			base.OnStartup(e);
 
 			// The window reads every flag from the static argument state, so it is parsed first.
-			MainWindow.LoadAppArguments();
+			BackupSettings.MainWindow.LoadAppArguments();
 			string argument = e.Args.Length == 0 ? null : e.Args[0];
 			MainWindow window = new MainWindow(argument);
 			window.Show();

@@ -15,7 +15,7 @@ using BackupSettings.Resources;
 using BackupUtilities;
 using FolderBrowser;
 using Microsoft.Win32;
-using static Shared.SkinSettingsAccess;
+using static global::Shared.SkinSettingsAccess;
 
 namespace BackupSettings
 {
@@ -202,8 +202,8 @@ namespace BackupSettings
             this.DataContext = this;
             EncryptionCaption.DataContext = mFlashingTextBinding;
 
-            IsAosUi = Shared.SkinSettingsAccess.IsAosUi;
-            tbPasswordMatch.Foreground = new SolidColorBrush(Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.DarkOrange);
+            IsAosUi = global::Shared.SkinSettingsAccess.IsAosUi;
+            tbPasswordMatch.Foreground = new SolidColorBrush(global::Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.DarkOrange);
 
             DeviceList deviceList = new DeviceList(false, true, MainWindow.mAppLog);
             if (CtrlBackupJobList.mEdit)
@@ -929,27 +929,27 @@ namespace BackupSettings
                     break;
                 case 1:
                     PasswordStrength = AppStrings.Encrypt_PasswordStrengthWeak;
-                    PasswordStrengthColor = new SolidColorBrush(Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Red);
+                    PasswordStrengthColor = new SolidColorBrush(global::Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Red);
                     break;
                 case 2:
                     PasswordStrength = AppStrings.Encrypt_PasswordStrengthFair;
-                    PasswordStrengthColor = new SolidColorBrush(Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.DarkOrange);
+                    PasswordStrengthColor = new SolidColorBrush(global::Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.DarkOrange);
                     break;
                 case 3:
                     PasswordStrength = AppStrings.Encrypt_PasswordStrengthGood;
-                    PasswordStrengthColor = new SolidColorBrush(Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Green);
+                    PasswordStrengthColor = new SolidColorBrush(global::Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Green);
                     break;
                 case 4:
                     PasswordStrength = AppStrings.Encrypt_PasswordStrengthVeryGood;
-                    PasswordStrengthColor = new SolidColorBrush(Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Blue);
+                    PasswordStrengthColor = new SolidColorBrush(global::Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Blue);
                     break;
                 case 5:
                     PasswordStrength = AppStrings.Encrypt_PasswordStrengthGreat;
-                    PasswordStrengthColor = new SolidColorBrush(Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Blue);
+                    PasswordStrengthColor = new SolidColorBrush(global::Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Blue);
                     break;
                 case 6:
                     PasswordStrength = AppStrings.Encrypt_PasswordStrengthExcellent;
-                    PasswordStrengthColor = new SolidColorBrush(Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Blue);
+                    PasswordStrengthColor = new SolidColorBrush(global::Shared.SkinSettingsAccess.IsAosUi ? Colors.Black : Colors.Blue);
                     break;
             }
         }

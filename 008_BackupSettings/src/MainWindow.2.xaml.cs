@@ -619,10 +619,10 @@ namespace BackupSettings
                                 var size = BackupSettings.Shared.ScanningForDataExclusion.Inst.mTargetCapacity
                                     - (BackupSettings.Shared.ScanningForDataExclusion.Inst.mSelectedTotal
                                        - BackupSettings.Shared.ScanningForDataExclusion.Inst.mExclusionTotal);
-                                instruct += BackupUtilities.ExtensionMethods.ToFileSize(size, 0u);
+                                instruct += BackupUtilities.ExtensionMethods.ToFileSize(size, 0);
                                 // 14UL * 1024 * 1024 * 1024 is 15,032,385,536 bytes, so with the
                                 // 56 GB example the message reads "56 GB + 14GB overhead = 70 GB".
-                                instruct += " + 14GB overhead = " + BackupUtilities.ExtensionMethods.ToFileSize(size + 14UL * 1024 * 1024 * 1024, 0u);
+                                instruct += " + 14GB overhead = " + BackupUtilities.ExtensionMethods.ToFileSize(size + 14UL * 1024 * 1024 * 1024, 0);
                                 instruct += "\r\nTarget Size:\t";
                                 instruct += mDevice.DeviceCapacityStr;
                                 instruct += "\r\n\r\nPlease connect a drive with more capacity.";

@@ -10,6 +10,7 @@ using BackupSettings.DataAccess;
 using BackupSettings.Resources;
 using BackupSettings.Model;
 using BackupUtilities;
+using static BackupUtilities.PipeServer;
 
 using System.Windows.Input;
 using System.Windows.Media;

@@ -31,8 +31,8 @@ namespace BackupSettings
             InstallCaption.Margin = new Thickness(0.0d, 18.0d, 0.0d, 0.0d);
             InstallCaption.HorizontalAlignment = HorizontalAlignment.Center;
             InstallCaption.DataContext = mFlashingTextBinding;
-            mFlashingTextBinding.FlashingText = $"{global::Shared.SkinSettingsAccess.ProductName} にようこそ";
-            tbDescription.Text = $"{global::Shared.SkinSettingsAccess.ProductName} はUSBメモリから {global::Shared.SkinSettingsAccess.ProductAppName} を実行できるように起動用USBメモリを作成します。\r\n\r\n作成後PCを再起動すると、USBメモリから起動することができるようになります。\r\n\r\n常駐プログラムによる影響なく、ハードディスクのデータ転送を行えます。";
+            mFlashingTextBinding.FlashingText = $"{(global::Shared.SkinSettingsAccess.ProductName)} にようこそ";
+            tbDescription.Text = $"{(global::Shared.SkinSettingsAccess.ProductName)} はUSBメモリから {(global::Shared.SkinSettingsAccess.ProductAppName)} を実行できるように起動用USBメモリを作成します。\r\n\r\n作成後PCを再起動すると、USBメモリから起動することができるようになります。\r\n\r\n常駐プログラムによる影響なく、ハードディスクのデータ転送を行えます。";
             // The constructor shows the flash-drive help. Going back switches it to the
             // introduction help.
             MainWindow.GetHelpMessage(MainWindow.HelpStatePages.FlashDrivePage);
