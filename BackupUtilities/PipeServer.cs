@@ -439,7 +439,6 @@ namespace BackupUtilities
             DeviceChange,
             TASKPROGRESS_CLOUD,
             restorerunning,
-            BackupRestoreReadyToStart,
             ServiceIsReady,
             VersionMismatch,
             RestoreInProgress,
@@ -448,7 +447,9 @@ namespace BackupUtilities
             NetDriveMissing,
             // 009 BackupMonitor: a backup has started (the service's ShowBackupProgress) and has ended (BackupComplete)
             BackupInProgress = ShowBackupProgress,
-            BackupInProgressResponse = BackupComplete
+            BackupInProgressResponse = BackupComplete,
+            // 008 BackupSettings: the backup the wizard launched has started (the service's ShowBackupProgress), so it may be paused
+            BackupRestoreReadyToStart = ShowBackupProgress
         }
     }
 }

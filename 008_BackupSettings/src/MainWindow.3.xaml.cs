@@ -24,8 +24,6 @@ namespace BackupSettings
                     this.Tab5Grid.Children.Add(mFormatterPage);
                     mAppLog.LogText("DisplayFormatterPage: mFormatterPage initialized");
                 }
-                mFormatterPage.imgTab5TrgImage.DataContext = mDevice;
-
                 // With no current job, the target comes from the list selection. With a job, an
                 // existing mDevice is kept and looked up by signature only when null.
                 if(mJobs.mCurrentJobGuid == Guid.Empty)
@@ -37,6 +35,7 @@ namespace BackupSettings
                     mDevice = devices.mDeviceSigLookup[mJobs.mCurrentJob.TargetSignature];
                     devices.FlushSelectionDevice(mJobs.mCurrentJob.SourceSignature, mJobs.mCurrentJob.TargetSignature);
                 }
+                mFormatterPage.imgTab5TrgImage.DataContext = mDevice;
 
                 // 0 means not the last page. 2 marks the last page.
                 MainWindowBindingSettings.Instance.IsDoneButton = 0; // Not last page yet
@@ -208,7 +207,7 @@ namespace BackupSettings
 							&& mJobs.mCurrentJob.IsVhdSystemBackup == false
 							&& mSysDataBackupPage != null && mSysDataBackupPage.toggleCreateDataDrive.IsChecked == true)
 						{
-							pipeRequest.message += "/EXTRA";
+							pipeRequest.message += " /EXTRA";
 						}
 						mServicePipe.SendMessage(pipeRequest);
 						mAppLog.LogText("DisplayFormatterPage: SendMessage=DefaultPartitions");

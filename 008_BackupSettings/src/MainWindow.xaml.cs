@@ -575,7 +575,7 @@ namespace BackupSettings
 
                 btnNext.Visibility = Visibility.Visible;
                 btnBack.Visibility = Visibility.Visible;
-                GetHelpMessage(HelpStatePages.EncryptionPage);
+                GetHelpMessage(HelpStatePages.FlashDrivePage);
                 TabPeInstall.IsSelected = true;
 
                 if (mPeInstallPage == null)

@@ -312,7 +312,7 @@ namespace BackupSettings
 				}
 				else if (message[0] == (byte)PipeServer.MessageFlag.LockVolumeDone)
 				{
-					mAppLog.LogText("MessageReceived=EncryptUnlockVolumesDone");
+					mAppLog.LogText("MessageReceived=EncryptLockVolumesDone");
 					PipeServer.MessageStruct ms = GetServerMessage(message);
 					// Only the first character is parsed, so status is 0 to 9. A non-digit throws
 					// FormatException, which the outer catch logs.

@@ -497,15 +497,6 @@ namespace BackupSettings
             // "Full-Data" and any other job shows "Full-System".
             backupType = MainWindow.mJobs.mCurrentJob.IsDataBackup ? "Full-Data" : "Full-System";
             var schedule = MainWindow.mJobs.mCurrentJob.Schedule;
-            if (enabled)
-            {
-                // triggerCount moves by one on every callback, whichever cell raised it.
-                schedule.triggerCount++;
-            }
-            else
-            {
-                schedule.triggerCount--;
-            }
 
             switch (controlName)
             {
@@ -866,6 +857,10 @@ namespace BackupSettings
                     this.mWeeklyMap[index] = 1;
                 }
             }
+
+            // The count follows the slots that hold a time, so a callback that repeats a cell's
+            // state does not move it.
+            schedule.triggerCount = Array.FindAll(schedule.triggers, trigger => trigger != 0).Length;
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace BackupSettings
 
         public static readonly DependencyProperty IsTrialSoftwareProperty = DependencyProperty.Register(
                                      name: "IsTrialSoftware",
-                                   propertyType: typeof(bool), ownerType: typeof(BackupJobBrowser),
+                                   propertyType: typeof(bool), ownerType: typeof(CtrlLaunchOptions),
                                    typeMetadata: new PropertyMetadata(false));
 
         public bool IsTrialSoftware
@@ -75,7 +75,7 @@ namespace BackupSettings
 
         public static readonly DependencyProperty IsVhdBackupProperty = DependencyProperty.Register(
                                      name: "IsVhdBackup",
-                                   propertyType: typeof(bool), ownerType: typeof(BackupJobBrowser),
+                                   propertyType: typeof(bool), ownerType: typeof(CtrlLaunchOptions),
                                    typeMetadata: new PropertyMetadata(false));
 
         public bool IsVhdBackup
@@ -86,7 +86,7 @@ namespace BackupSettings
 
         public static readonly DependencyProperty DoesOsAllowBootingVhdsProperty = DependencyProperty.Register(
                              name: "DoesOsAllowBootingVhds",
-                           propertyType: typeof(bool), ownerType: typeof(BackupJobBrowser),
+                           propertyType: typeof(bool), ownerType: typeof(CtrlLaunchOptions),
                            typeMetadata: new PropertyMetadata(false));
 
         public bool DoesOsAllowBootingVhds
