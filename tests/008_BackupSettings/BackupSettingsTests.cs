@@ -61,16 +61,21 @@ namespace Tests.BackupServerTests
             Process server = StartServer(home);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
             PipeClient client = ConnectSettings(replies);
+            try
+            {
+                // BackupJobs.ServerUpdateJob after the job browser saved the job
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.UpdateBackupJobsFromExtList, message = "/GUID " + job + " /READJOBLISTONLY" });
+                // CtrlBackupJobList.btnRemove_Click: the versions, then the schedule; BackupJobRepository.RemoveUnusedJobs: the purge
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PurgeDataBackupFolders, message = "/GUID " + job });
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.FM9_DeleteBackupJob, message = "/PURGE /GUID " + job });
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.CreateSchedule, message = "/GUID " + job + " /R" });
 
-            // BackupJobs.ServerUpdateJob after the job browser saved the job
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.UpdateBackupJobsFromExtList, message = "/GUID " + job + " /READJOBLISTONLY" });
-            // CtrlBackupJobList.btnRemove_Click: the versions, then the schedule; BackupJobRepository.RemoveUnusedJobs: the purge
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PurgeDataBackupFolders, message = "/GUID " + job });
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.FM9_DeleteBackupJob, message = "/PURGE /GUID " + job });
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.CreateSchedule, message = "/GUID " + job + " /R" });
-
-            Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.CreateSchedule1).message);
-            StopSettingsServer(client, server);
+                Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.CreateSchedule1).message);
+            }
+            finally
+            {
+                StopSettingsServer(client, server);
+            }
         }
 
         [Fact]
@@ -79,17 +84,21 @@ namespace Tests.BackupServerTests
             Process server = StartServer(LicenceStepHome(30));
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
             PipeClient client = ConnectSettings(replies);
+            try
+            {
+                // CtrlVhdManager's constructor; MainWindow.MessageReceived goes on to InitializeVhdPage
+                // on DefaultPartitionsDone, and reloads the device list only on "/NEWSIG"
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.GetExcludeSize, message = "/SRC" });
+                Assert.DoesNotContain("/NEWSIG", SettingsReply(replies, PipeServer.MessageFlag.DefaultPartitionsDone).message);
 
-            // CtrlVhdManager's constructor; MainWindow.MessageReceived goes on to InitializeVhdPage
-            // on DefaultPartitionsDone, and reloads the device list only on "/NEWSIG"
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.GetExcludeSize, message = "/SRC" });
-            Assert.DoesNotContain("/NEWSIG", SettingsReply(replies, PipeServer.MessageFlag.DefaultPartitionsDone).message);
-
-            // InitializeVhdPage on a protected host; the answer refreshes the VHD list
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopVolumeMonitoring, message = "/GUID " + Guid.NewGuid() + " /UNLOCK" });
-            Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.UpdateVHDStatus).message);
-
-            StopSettingsServer(client, server);
+                // InitializeVhdPage on a protected host; the answer refreshes the VHD list
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopVolumeMonitoring, message = "/GUID " + Guid.NewGuid() + " /UNLOCK" });
+                Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.UpdateVHDStatus).message);
+            }
+            finally
+            {
+                StopSettingsServer(client, server);
+            }
         }
     }
 }
