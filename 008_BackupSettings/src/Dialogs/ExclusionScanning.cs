@@ -4,12 +4,15 @@ using System.Windows.Controls;
 using BackupUtilities;
 using BackupSettings.Resources;
 using BackupSettings.Shared;
+using BackupSettings.TreeBrowser;
+using BackupSettings.TreeBrowser.Controllers;
 
 namespace BackupSettings.Dialogs
 {
     /// <summary>
     /// Shown when the source data does not fit the target. It has the source scanned (once), then,
-    /// when prompting, tells how much must be left out and asks to go on (true) or go back (false).
+    /// when prompting, tells how much must be left out, lets the user choose the folders to leave
+    /// out, and asks to go on (true) or go back (false).
     /// Without prompting it closes with true once the scan is done.
     /// </summary>
     public class ExclusionScanning : Window
@@ -31,10 +34,13 @@ namespace BackupSettings.Dialogs
             mMessage = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 450, Margin = new Thickness(0, 0, 0, 15) };
             mContinue = new Button { Content = AppStrings.Button_OK, MinWidth = 75, IsDefault = true };
             Button cancel = new Button { Content = "Cancel", MinWidth = 75, Margin = new Thickness(5, 0, 0, 0), IsCancel = true };
+            Button folders = new Button { Content = "Choose Folders...", MinWidth = 75, Margin = new Thickness(0, 0, 5, 0) };
             mContinue.Click += (s, e) => DialogResult = true;
             cancel.Click += (s, e) => DialogResult = false;
+            folders.Click += (s, e) => ChooseFolders();
 
             StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(folders);
             buttons.Children.Add(mContinue);
             buttons.Children.Add(cancel);
             StackPanel panel = new StackPanel { Margin = new Thickness(15) };
@@ -55,6 +61,25 @@ namespace BackupSettings.Dialogs
                 "Source data: " + scan.mSourceDataTotal.ToFileSize() + Environment.NewLine +
                 "Target capacity: " + scan.mTargetCapacity.ToFileSize() + Environment.NewLine +
                 "Data to leave out: " + scan.mExclusionTotal.ToFileSize();
+        }
+
+        /// <summary>
+        /// The folder tree of the source drives (FolderList): the folders checked there are left
+        /// out. Its tree is the only Mediator table while it is open, and it is kept for the next
+        /// opening; the job browser's tab mode is restored after it.
+        /// </summary>
+        private void ChooseFolders()
+        {
+            bool isTabs = DirectorySelectorController.mIsTabs;
+            Mediator.Clean();
+            DirectorySelectorController.mIsTabs = false;
+            DirectorySelectorController.mFullTree = true;
+            DirectorySelectorController.mPublicJobBrowser = false;
+            FolderList.mReset = true;
+            FolderList.Inst.Owner = this;
+            FolderList.Inst.ShowDialog();
+            DirectorySelectorController.mIsTabs = isTabs;
+            ConfigureScreen();
         }
 
         private void ExclusionScanning_Loaded(object sender, RoutedEventArgs e)

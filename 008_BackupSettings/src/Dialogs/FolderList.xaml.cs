@@ -103,6 +103,17 @@ namespace BackupSettings.Dialogs
             FolderPath = pathName + "\\";
         }
 
+        // The tree's selection and expansion go to its controller
+        private void tvFolders_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            (FindResource("Folders") as DirectorySelectorController).ItemSelected(sender, e);
+        }
+
+        private void tvFolders_Expanded(object sender, RoutedEventArgs e)
+        {
+            (FindResource("Folders") as DirectorySelectorController).ItemExpanded(sender, e);
+        }
+
         private void Window_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
