@@ -124,7 +124,17 @@ namespace BackupSettings.Dialogs
 
             // Real-time backup watches the file types of the extension list: turning it on lets the
             // user pick them.
-            tsRealtime.Checked += (s, e) => new RealtimeExtensionList { Owner = this }.PromptUserForExtensions();
+            tsRealtime.Checked += (s, e) =>
+            {
+                try
+                {
+                    new RealtimeExtensionList { Owner = this }.PromptUserForExtensions();
+                }
+                catch (Exception ex)
+                {
+                    MainWindow.mAppLog.LogError("BackupJobBrowser: Extension list error=" + ex.Message);
+                }
+            };
 
             btnOK.DataContext = IsSourceItemsChecked;
             btnBackup.DataContext = IsSourceItemsChecked;
