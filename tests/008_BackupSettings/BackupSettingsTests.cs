@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using BackupUtilities;
+using Xunit;
+
+namespace Tests.BackupServerTests
+{
+    // The setup wizard's (008) pipe jobs against the real service; in the service tests' class, so
+    // no two services hold the service pipe at once.
+    public partial class BackupServerTests
+    {
+        // A data job of one folder in the server's folder, as the job list (BackupJobs.xml) holds it
+        static Guid WriteDataJob(string home)
+        {
+            string app = Path.Combine(home, "app");
+            const string sig = "12345678-aaaa-bbbb-cccc-1234567890ab";
+            Directory.CreateDirectory(Path.Combine(home, "Docs"));
+            File.WriteAllText(Path.Combine(home, "Docs", "a.txt"), "data");
+            File.WriteAllText(Path.Combine(app, Logging.mDeviceListName), "<devicelist><devicecount>1</devicecount><device><deviceid>\\\\.\\PHYSICALDRIVE1</deviceid><alternateid></alternateid><signature>" + sig +
+                "</signature><model>Disk</model><driveletters>E</driveletters><capacity>0</capacity><bytespersector>200</bytespersector><schedulestring></schedulestring><type>0</type><connected>1</connected>" +
+                "<disabledevice>0</disabledevice><source>0</source><backup>1</backup><vhdhostcap>0</vhdhostcap></device></devicelist>");
+            Guid job = Guid.NewGuid();
+            File.WriteAllText(Path.Combine(app, "BackupJobs.xml"), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>0</initialbackup><lastbackup> </lastbackup>" +
+                "<sourcesignature>0</sourcesignature><targetsignature>" + sig + "-0</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000001</type>" +
+                "<fullbackupmask>0x0</fullbackupmask><triggercount>1</triggercount><daily>14:30</daily></schedule>" +
+                "<item><source>" + Path.Combine(home, "Docs") + "/</source><destin>" + sig + "-0\\Backups</destin></item></job></backupjobs>");
+            return job;
+        }
+
+        [Fact]
+        public void LaunchBackupOfAJobIsShownStartedAndEndsWithTheResultsTheWizardParses()
+        {
+            string home = LicenceStepHome(30);
+            Guid job = WriteDataJob(home);
+            Process server = StartServer(home);
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = ConnectMonitor(replies);
+            // the service opens its pipe before it subscribes its handler
+            Thread.Sleep(3000);
+
+            // what LaunchIncrementalBackup sends for a job whose first backup is still to run
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.INCREMENTAL_BACK_UP, message = "/GUID " + job + " /FULL" });
+
+            // the in-progress page enables Pause on this notice
+            Assert.Contains(job.ToString(), Reply(replies, PipeServer.MessageFlag.BackupRestoreReadyToStart).message);
+            // DisplayBackupResultsPage: "files@folders@bytes@elapsed@MB per minute@status"
+            string[] results = Reply(replies, PipeServer.MessageFlag.BackupComplete).message.Split('@');
+            Assert.Equal(6, results.Length);
+            Convert.ToInt32(results[5]);
+            Stop(client, server);
+        }
+
+        [Fact]
+        public void RemovingTheScheduleOfAJobIsAnswered()
+        {
+            string home = LicenceStepHome(30);
+            Guid job = WriteDataJob(home);
+            Process server = StartServer(home);
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = ConnectMonitor(replies);
+            Thread.Sleep(3000);
+
+            // what the launch options send when the schedule is switched off
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.MsgRemoveJobSchedule, message = "/GUID " + job + " /R" });
+            Assert.False(string.IsNullOrEmpty(Reply(replies, PipeServer.MessageFlag.CreateSchedule1).message));
+            Stop(client, server);
+        }
+    }
+}
+
+namespace Tests.BackupSettingsTests
+{
+    public class BackupSettingsTests
+    {
+        [Fact]
+        public void TheFirstBootDiskIsKeptAndAStartFromAnotherDiskIsABackupDriveBoot()
+        {
+            BackupConfig config = BackupConfig.Instance;
+            config.OriginalBootSignature = string.Empty;
+
+            config.CheckBootDriveStatus("0x11111111");
+            Assert.Equal("0x11111111", config.OriginalBootSignature);
+            Assert.False(config.IsBackupDriveBooted);
+
+            config.CheckBootDriveStatus("0x22222222");
+            Assert.True(config.IsBackupDriveBooted);
+            Assert.Equal("0x11111111", config.OriginalBootSignature);
+
+            config.CheckBootDriveStatus("0x11111111");
+            Assert.False(config.IsBackupDriveBooted);
+        }
+    }
+}
