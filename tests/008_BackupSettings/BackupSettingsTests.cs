@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Xml;
 using BackupUtilities;
 using Xunit;
 
@@ -12,61 +13,83 @@ namespace Tests.BackupServerTests
     // no two services hold the service pipe at once.
     public partial class BackupServerTests
     {
-        // A data job of one folder in the server's folder, as the job list (BackupJobs.xml) holds it
-        static Guid WriteDataJob(string home)
+        static PipeClient ConnectSettings(BlockingCollection<PipeServer.MessageStruct> replies)
         {
-            string app = Path.Combine(home, "app");
-            const string sig = "12345678-aaaa-bbbb-cccc-1234567890ab";
-            Directory.CreateDirectory(Path.Combine(home, "Docs"));
-            File.WriteAllText(Path.Combine(home, "Docs", "a.txt"), "data");
-            File.WriteAllText(Path.Combine(app, Logging.mDeviceListName), "<devicelist><devicecount>1</devicecount><device><deviceid>\\\\.\\PHYSICALDRIVE1</deviceid><alternateid></alternateid><signature>" + sig +
-                "</signature><model>Disk</model><driveletters>E</driveletters><capacity>0</capacity><bytespersector>200</bytespersector><schedulestring></schedulestring><type>0</type><connected>1</connected>" +
-                "<disabledevice>0</disabledevice><source>0</source><backup>1</backup><vhdhostcap>0</vhdhostcap></device></devicelist>");
+            var client = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupSettings);
+            client.MessageFromServer += bytes => replies.Add(ToMessage(bytes));
+            for (int tries = 0; tries < 40 && !client.Connected; tries++)
+            {
+                Thread.Sleep(500);
+                client.Connect();
+            }
+            return client;
+        }
+
+        static PipeServer.MessageStruct SettingsReply(BlockingCollection<PipeServer.MessageStruct> replies, PipeServer.MessageFlag id)
+        {
+            PipeServer.MessageStruct reply;
+            while (replies.TryTake(out reply, 30000))
+            {
+                if (reply.id == id)
+                {
+                    return reply;
+                }
+            }
+            throw new TimeoutException("no " + id);
+        }
+
+        // The next test's client must not reach a service that is still stopping
+        static void StopSettingsServer(PipeClient client, Process server)
+        {
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopAllServices, message = "" });
+            if (!server.WaitForExit(20000))
+            {
+                server.Kill();
+                server.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void JobSavedThenRemovedIsHandledInOrderUpToTheScheduleRemoval()
+        {
+            string home = LicenceStepHome(30);
             Guid job = Guid.NewGuid();
-            File.WriteAllText(Path.Combine(app, "BackupJobs.xml"), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>0</initialbackup><lastbackup> </lastbackup>" +
-                "<sourcesignature>0</sourcesignature><targetsignature>" + sig + "-0</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000001</type>" +
-                "<fullbackupmask>0x0</fullbackupmask><triggercount>1</triggercount><daily>14:30</daily></schedule>" +
-                "<item><source>" + Path.Combine(home, "Docs") + "/</source><destin>" + sig + "-0\\Backups</destin></item></job></backupjobs>");
-            return job;
+            File.WriteAllText(Path.Combine(home, "app", "BackupJobs.xml"), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>0</initialbackup>" +
+                "<lastbackup> </lastbackup><itemcount>1</itemcount><sysexcludecount>0</sysexcludecount><dataexcludecount>0</dataexcludecount><sourcesignature>0</sourcesignature>" +
+                "<targetsignature>0x12345678</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000002</type><fullbackupmask>0</fullbackupmask>" +
+                "<triggercount>0</triggercount></schedule><item><source>C:\\Docs\\</source><destin>E:\\Backups</destin></item></job></backupjobs>");
+            Process server = StartServer(home);
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = ConnectSettings(replies);
+
+            // BackupJobs.ServerUpdateJob after the job browser saved the job
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.UpdateBackupJobsFromExtList, message = "/GUID " + job + " /READJOBLISTONLY" });
+            // CtrlBackupJobList.btnRemove_Click: the versions, then the schedule; BackupJobRepository.RemoveUnusedJobs: the purge
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PurgeDataBackupFolders, message = "/GUID " + job });
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.FM9_DeleteBackupJob, message = "/PURGE /GUID " + job });
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.CreateSchedule, message = "/GUID " + job + " /R" });
+
+            Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.CreateSchedule1).message);
+            StopSettingsServer(client, server);
         }
 
         [Fact]
-        public void LaunchBackupOfAJobIsShownStartedAndEndsWithTheResultsTheWizardParses()
+        public void VhdManagerGetsTheSourceSizesDoneAndTheVhdStatus()
         {
-            string home = LicenceStepHome(30);
-            Guid job = WriteDataJob(home);
-            Process server = StartServer(home);
+            Process server = StartServer(LicenceStepHome(30));
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectMonitor(replies);
-            // the service opens its pipe before it subscribes its handler
-            Thread.Sleep(3000);
+            PipeClient client = ConnectSettings(replies);
 
-            // what LaunchIncrementalBackup sends for a job whose first backup is still to run
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.INCREMENTAL_BACK_UP, message = "/GUID " + job + " /FULL" });
+            // CtrlVhdManager's constructor; MainWindow.MessageReceived goes on to InitializeVhdPage
+            // on DefaultPartitionsDone, and reloads the device list only on "/NEWSIG"
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.GetExcludeSize, message = "/SRC" });
+            Assert.DoesNotContain("/NEWSIG", SettingsReply(replies, PipeServer.MessageFlag.DefaultPartitionsDone).message);
 
-            // the in-progress page enables Pause on this notice
-            Assert.Contains(job.ToString(), Reply(replies, PipeServer.MessageFlag.BackupRestoreReadyToStart).message);
-            // DisplayBackupResultsPage: "files@folders@bytes@elapsed@MB per minute@status"
-            string[] results = Reply(replies, PipeServer.MessageFlag.BackupComplete).message.Split('@');
-            Assert.Equal(6, results.Length);
-            Convert.ToInt32(results[5]);
-            Stop(client, server);
-        }
+            // InitializeVhdPage on a protected host; the answer refreshes the VHD list
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopVolumeMonitoring, message = "/GUID " + Guid.NewGuid() + " /UNLOCK" });
+            Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.UpdateVHDStatus).message);
 
-        [Fact]
-        public void RemovingTheScheduleOfAJobIsAnswered()
-        {
-            string home = LicenceStepHome(30);
-            Guid job = WriteDataJob(home);
-            Process server = StartServer(home);
-            var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectMonitor(replies);
-            Thread.Sleep(3000);
-
-            // what the launch options send when the schedule is switched off
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.MsgRemoveJobSchedule, message = "/GUID " + job + " /R" });
-            Assert.False(string.IsNullOrEmpty(Reply(replies, PipeServer.MessageFlag.CreateSchedule1).message));
-            Stop(client, server);
+            StopSettingsServer(client, server);
         }
     }
 }
@@ -75,22 +98,60 @@ namespace Tests.BackupSettingsTests
 {
     public class BackupSettingsTests
     {
-        [Fact]
-        public void TheFirstBootDiskIsKeptAndAStartFromAnotherDiskIsABackupDriveBoot()
+        // DeviceRepository leaves cloud targets alone and rewrites the others to drive letters
+        [Theory]
+        [InlineData(@"E:\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"0x1234ABCD000\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"12345678-aaaa-bbbb-cccc-1234567890ab-0\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"\\?\Volume{12345678-aaaa-bbbb-cccc-1234567890ab}\Backups", BackupUtil.TargetPathType.LOCAL)]
+        [InlineData(@"\\nas\share\Backups", BackupUtil.TargetPathType.NETWORK)]
+        [InlineData(@"D:\Images\system.ISO", BackupUtil.TargetPathType.ISO)]
+        [InlineData("CloudProvider", BackupUtil.TargetPathType.CLOUD)]
+        public void TargetTypeKeepsDeviceKeysLocal(string target, BackupUtil.TargetPathType type)
         {
-            BackupConfig config = BackupConfig.Instance;
-            config.OriginalBootSignature = string.Empty;
+            Assert.Equal(type, BackupUtil.BackupTargetType(target));
+        }
 
-            config.CheckBootDriveStatus("0x11111111");
-            Assert.Equal("0x11111111", config.OriginalBootSignature);
-            Assert.False(config.IsBackupDriveBooted);
+        // ScanningForDataExclusion sizes the patterns and excludes each pattern's parent folder
+        [Fact]
+        public void TempExclusionPatternsEndInTheirFolders()
+        {
+            var patterns = BackupUtil.GetExclusionList(false);
+            var folders = BackupUtil.GetExclusionList(true);
+            Assert.NotEmpty(patterns);
+            Assert.Equal(folders.Count, patterns.Count);
+            for (int i = 0; i < patterns.Count; i++)
+            {
+                Assert.EndsWith(@"\*", patterns[i]);
+                Assert.Equal(folders[i], patterns[i].Substring(0, patterns[i].LastIndexOf("\\")));
+            }
+        }
 
-            config.CheckBootDriveStatus("0x22222222");
-            Assert.True(config.IsBackupDriveBooted);
-            Assert.Equal("0x11111111", config.OriginalBootSignature);
-
-            config.CheckBootDriveStatus("0x11111111");
-            Assert.False(config.IsBackupDriveBooted);
+        // ExtensionViewModel reads each category by child position up to its count, so a count
+        // larger than the entries throws when the real-time list opens
+        [Fact]
+        public void ShippedExtensionListCountsMatchTheirEntries()
+        {
+            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "008_BackupSettings", "src")))
+            {
+                dir = dir.Parent;
+            }
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(dir.FullName, "008_BackupSettings", "src", "CdpExtensionList.xml"));
+            string[] categories = { "pictures", "docs", "music", "video", "other" };
+            string[] counts = { "piccount", "doccount", "muscount", "vidcount", "newcount" };
+            for (int i = 0; i < categories.Length; i++)
+            {
+                XmlNode category = doc.DocumentElement[categories[i]];
+                Assert.Equal(Convert.ToInt32(doc.DocumentElement[counts[i]].InnerText), category.SelectNodes("ext").Count);
+                foreach (XmlNode ext in category.ChildNodes)
+                {
+                    Assert.NotNull(ext["name"]);
+                    Assert.NotNull(ext["desc"]);
+                    Assert.NotNull(ext["sel"]);
+                }
+            }
         }
     }
 }

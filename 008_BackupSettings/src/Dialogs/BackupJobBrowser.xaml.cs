@@ -73,10 +73,6 @@ namespace BackupSettings.Dialogs
                 if (mInst == null || mReset)
                 {
                     mReset = false;
-                    if (mInst != null)
-                    {
-                        mInst.Close();
-                    }
                     mInst = new BackupJobBrowser();
                 }
                 return mInst;
@@ -85,6 +81,8 @@ namespace BackupSettings.Dialogs
 
         public BackupJobBrowser()
         {
+            // The controllers' handlers reach the browser through Inst while it is being built.
+            mInst = this;
             InitializeComponent();
             Title = global::Shared.SkinSettingsAccess.ProductName + " - " + AppStrings.App_BackupJob;
             try
@@ -112,6 +110,7 @@ namespace BackupSettings.Dialogs
             {
                 tbxJobName.Text = mJob.JobName;
                 tsSchedule.IsChecked = mJob.IsScheduledBackup;
+                tsRealtime.IsChecked = mJob.IsRealTimeBackup;
                 foreach (string target in mJob.mUniqueTargets)
                 {
                     AddTab(target);
@@ -122,6 +121,10 @@ namespace BackupSettings.Dialogs
                 tbxJobName.Text = mJob != null ? mJob.JobName : AppStrings.App_BackupJob + " " + (MainWindow.mJobs.mVisibleJobCount + 1).ToString();
                 AddTab(AppStrings.App_Backup);
             }
+
+            // Real-time backup watches the file types of the extension list: turning it on lets the
+            // user pick them.
+            tsRealtime.Checked += (s, e) => new RealtimeExtensionList { Owner = this }.PromptUserForExtensions();
 
             btnOK.DataContext = IsSourceItemsChecked;
             btnBackup.DataContext = IsSourceItemsChecked;
@@ -166,7 +169,8 @@ namespace BackupSettings.Dialogs
             fileList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.Files });
 
             // Targets; the list is rebuilt by the controller when a device comes or goes.
-            ListBox targetList = new ListBox { ItemTemplate = FindResource("TargetTemplate") as DataTemplate, ItemsSource = jobTab.Targets.mBackupTargets };
+            ListBox targetList = new ListBox { ItemTemplate = FindResource("TargetTemplate") as DataTemplate, ItemContainerStyle = FindResource("TargetItemStyle") as Style,
+                ItemsSource = jobTab.Targets.mBackupTargets };
             jobTab.Targets.DeviceConnectedRoutine += () => targetList.ItemsSource = jobTab.Targets.mBackupTargets;
 
             // Folders of the selected target
@@ -250,6 +254,7 @@ namespace BackupSettings.Dialogs
                     job.Schedule.type |= BackupConfig.JobScheduleType.DATA;
                     job.BackupCreationStatus = -1;
                     job.JobName = tbxJobName.Text.Trim();
+                    job.IsRealTimeBackup = tsRealtime.IsChecked == true;
                     new Mediator().RetrieveBackupItems(job);
                     if (job.JobItems.Count == 0)
                         return false;
@@ -271,6 +276,7 @@ namespace BackupSettings.Dialogs
                         return false;
                     if (tbxJobName.Text.Trim() != string.Empty)
                         mJob.JobName = tbxJobName.Text.Trim();
+                    mJob.IsRealTimeBackup = tsRealtime.IsChecked == true;
                     MainWindow.mJobs.mCurrentJob = mJob;
                 }
                 MainWindow.mJobs.mCurrentJob.FlushJobChanges();
