@@ -197,6 +197,9 @@ namespace BackupSettings
             InitializeComponent();
 
             IsTrialSoftware = SoftwareTrial.IsLimitedTrial && !SiteLicenseConfig.Instance.SiteLicenseEnabled;
+            // The limited trial offers no BitLocker; activation (MainWindow.btnActivate_Click)
+            // enables the toggle again.
+            toggleBitLocker.IsEnabled = !IsTrialSoftware;
 
             tbTrialOptions.DataContext = this;
             this.DataContext = this;
