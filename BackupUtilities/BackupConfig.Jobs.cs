@@ -286,9 +286,13 @@ namespace BackupUtilities
                 }
             }
             mBackupJobs = jobs;
-            if (mSystemExclusionsDirOnly != null)
+            if (File.Exists(Logging.GetSmallDriveExclusionsPath()))
             {
-                CreateExclusionList(mSystemExclusionsDirOnly.Value);
+                AddSystemExclusions(false);
+            }
+            else if (mSystemExclusionsDirOnly != null)
+            {
+                AddSystemExclusions(mSystemExclusionsDirOnly.Value);
             }
         }
 

@@ -175,6 +175,25 @@ namespace BackupUtilities
         public void CreateExclusionList(bool dirOnly)
         {
             mSystemExclusionsDirOnly = dirOnly;
+            AddSystemExclusions(dirOnly);
+
+            // The wizard's choice (008) to leave the system's files out as well is kept in the
+            // small-drive exclusions file, which every later read of the jobs honours.
+            if (!dirOnly)
+            {
+                try
+                {
+                    System.IO.File.WriteAllText(Logging.GetSmallDriveExclusionsPath(), "<exclusions><dironly>0</dironly></exclusions>");
+                }
+                catch (Exception ex)
+                {
+                    new Logging(Logging.LogFile.Server).LogError("CreateExclusionList: Exclusions file exception error=" + ex.Message);
+                }
+            }
+        }
+
+        private void AddSystemExclusions(bool dirOnly)
+        {
             string windowsTemp = Environment.GetEnvironmentVariable("windir") + @"\TEMP";
             foreach (JobData job in mBackupJobs)
             {
