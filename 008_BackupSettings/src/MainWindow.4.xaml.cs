@@ -6,11 +6,11 @@ using System.Windows.Threading;
 
 using Shared;
 
-using PipeServer;
 using BackupSettings.DataAccess;
 using BackupSettings.Resources;
 using BackupSettings.Model;
 using BackupUtilities;
+using static BackupUtilities.PipeServer;
 
 using System.Windows.Input;
 using System.Windows.Media;

@@ -3,16 +3,12 @@ using System.Windows;
 using Alphaleonis.Win32.Network;
 using System.Windows.Controls;
 using System.ComponentModel;
-using Interop_BackupUtilities;
-using Backup.Shared;
 using BackupSettings.Shared;
 using BackupSettings.Controls;
 using BackupSettings.TreeBrowser;
 using BackupSettings.TreeBrowser.Controllers;
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
-using Gat.Controls;
-using Interop.UI.Helpers;
 using BackupSettings.Resources;
 using Shared;
 
@@ -105,6 +101,17 @@ namespace BackupSettings.Dialogs
             }
 
             FolderPath = pathName + "\\";
+        }
+
+        // The tree's selection and expansion go to its controller
+        private void tvFolders_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            (FindResource("Folders") as DirectorySelectorController).ItemSelected(sender, e);
+        }
+
+        private void tvFolders_Expanded(object sender, RoutedEventArgs e)
+        {
+            (FindResource("Folders") as DirectorySelectorController).ItemExpanded(sender, e);
         }
 
         private void Window_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
