@@ -328,6 +328,17 @@ namespace RestoreData.TreeBrowser.Views
         {
             BringTreeNodeIntoView();
         }
+
+        /// <summary>
+        /// A folder check box click: "folderChecked" when now checked, otherwise "folderUnchecked".
+        /// </summary>
+        private void FolderCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            DirectoryDisplayItem item = ((FrameworkElement)sender).DataContext as DirectoryDisplayItem;
+            if (item == null)
+                return;
+            Mediator.NotifyColleagues(item.IsChecked == true ? "folderChecked" : "folderUnchecked", item);
+        }
         public void FocusDirectoryTree(bool parent)
         {
             FolderTree.Focus();

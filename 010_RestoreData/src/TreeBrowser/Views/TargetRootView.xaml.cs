@@ -66,6 +66,15 @@ namespace RestoreData.TreeBrowser.Views
         }
 
         /// <summary>
+        /// "Create Folder" opens the name box for the node selected in the destination tree.
+        /// </summary>
+        private void menuCreateFolder_Click(object sender, RoutedEventArgs e)
+        {
+            if (Controller.CurrentItem != null)
+                Controller.mCreateFolderCallback?.Invoke(Controller.CurrentItem);
+        }
+
+        /// <summary>
         /// Selects the item under the pointer before the context menu opens, so the menu acts on
         /// that node. A click on empty space finds no TreeViewItem and leaves the selection
         /// unchanged.
