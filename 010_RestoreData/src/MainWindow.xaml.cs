@@ -7,7 +7,7 @@ using System.Windows.Threading;
 
 using BackupUtilities;
 using RestoreData.DataAccess;
-using RestoreData.TreeBrowser;
+using BackupSettings.TreeBrowser;
 using RestoreData.TreeBrowser.Controllers;
 using RestoreData.TreeBrowser.Views;
 

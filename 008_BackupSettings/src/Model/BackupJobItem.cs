@@ -3,7 +3,7 @@ namespace BackupSettings.Model
     /// <summary>
     /// Data object to store individual gui Backup Item Job to be processed.
     /// </summary>
-    public class BackupJobItem
+    public partial class BackupJobItem
     {
         #region Public methods
 

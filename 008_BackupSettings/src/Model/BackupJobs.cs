@@ -24,7 +24,7 @@ namespace BackupSettings.Model
    /// Model of one backup job. Every write reloads the whole XML list under the "BackupJobs" global
    /// instance, finds the job element whose id matches JobId, edits it and saves the whole file.
    /// </summary>
-   public class BackupJobs : INotifyPropertyChanged
+   public partial class BackupJobs : INotifyPropertyChanged
    {
       private static Logging              mAppLog;
       public  List<BackupJobItem>         JobItems;

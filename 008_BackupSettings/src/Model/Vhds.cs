@@ -12,7 +12,7 @@ using BackupUtilities;
 
 
 namespace BackupSettings.Model {
-	public class Vhds : IDataErrorInfo, INotifyPropertyChanged {
+	public partial class Vhds : IDataErrorInfo, INotifyPropertyChanged {
 		public static Vhds CreateNewVhd() {
 			return new Vhds();
 		}

@@ -1,6 +1,7 @@
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
 using RestoreData.Model;
+using BackupSettings.Model;
 using System;
 using System.Collections;
 using System.Collections.Generic;

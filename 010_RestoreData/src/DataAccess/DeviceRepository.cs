@@ -15,6 +15,7 @@ using BackupUtilities;
 using BackupUtilities.Shared;
 
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.Resources;
 
 using Shared;

@@ -1,7 +1,8 @@
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
 using RestoreData.Model;
-using RestoreData.Shared;
+using BackupSettings.Model;
+using BackupSettings.Shared;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -596,7 +596,7 @@ namespace  RestoreData.Model
         {
             if (IsStringMissing(DeviceId))
             {
-                return RestoreData.Properties.Strings.Device_Error_MissingDeviceID;
+                return BackupSettings.Properties.Strings.Device_Error_MissingDeviceID;
             }
 
             return null;
@@ -605,7 +605,7 @@ namespace  RestoreData.Model
         {
             if (IsStringMissing(DeviceInterface))
             {
-                return RestoreData.Properties.Strings.Device_Error_MissingDeviceInterface;
+                return BackupSettings.Properties.Strings.Device_Error_MissingDeviceInterface;
             }
 
             return null;

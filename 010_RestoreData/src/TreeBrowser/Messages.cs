@@ -3,25 +3,6 @@ using System;
 
 namespace RestoreData.TreeBrowser
 {
-    /// <summary>API for colleages to interface with the Mediator</summary>
-    public interface IColleague
-    {
-        Mediator Mediator
-        {
-            get;
-        }
-
-        /// <summary>Notifiy Colleages of state changes </summary>
-        void MessageNotification(String message, Object args);
-
-        /// <summary>Get the path if the disconnect option is chosen</summary>
-        string GetDisconnectedPath();
-
-        void SetTargetDriveItem(String target);
-
-        void SetTargetTreePath(String target, Int32 tabCount);
-    }
-
     /// <summary>Class to manage message string definitions</summary>
     public static class Messages
     {

@@ -13,10 +13,12 @@ using Alphaleonis.Win32.Filesystem;
 
 using BackupUtilities;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.TreeBrowser;
 using RestoreData.TreeBrowser.Model;
 using RestoreData.TreeBrowser.Views;
 using RestoreData.DataAccess;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Controllers
 {
@@ -214,7 +216,7 @@ namespace RestoreData.TreeBrowser.Controllers
                             // if VHD is already mounted, show mounted drives
                             if (vhd.IsVhdAttached)
                             {
-                                List<char> driveLetters = vhd.GetVhdDriveLetters();
+                                var driveLetters = vhd.GetVhdDriveLetters();
 
                                 foreach (char driveLetter in driveLetters)
                                 {
@@ -474,7 +476,7 @@ namespace RestoreData.TreeBrowser.Controllers
                     DispatcherPriority.Send,
                         new ThreadStart(() =>
                         {
-                            TreeBrowser.Mediator.NotifyColleagues("directoryChanged", mTreeViewItem);
+                            Mediator.NotifyColleagues("directoryChanged", mTreeViewItem);
                         }));
 
             }

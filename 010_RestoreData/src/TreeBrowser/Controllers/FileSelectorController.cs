@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using RestoreData.TreeBrowser.Model;
 using BackupUtilities.Shared;
 using RestoreData.TreeBrowser.Views;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Controllers
 {
@@ -58,6 +59,9 @@ namespace RestoreData.TreeBrowser.Controllers
                                   DirectorySelectorController.mSelectedTreeItem.Path + "\\" + ((FileDisplayItem)((ListView)sender).SelectedItem).Name);
                             if (DirectorySelectorController.mCurrentControl != null)
                             {
+                                // The dock holds one panel, as in SetStatusWindow.
+                                if (MainWindow.Instance.gridControlDock.Children.Count > 0)
+                                    MainWindow.Instance.gridControlDock.Children.RemoveAt(0);
                                 MainWindow.Instance.gridControlDock.Children.Add(DirectorySelectorController.mCurrentControl);
                                 // A double click (ClickCount 2) also opens the file after showing
                                 // its details.

@@ -16,6 +16,7 @@ using BackupUtilities.Shared;
 using RestoreData.NetworkEnumerator;
 using System.Text;
 using RestoreData.Resources;
+using BackupSettings.TreeBrowser;
 
 
 namespace RestoreData.TreeBrowser.Controllers
@@ -339,7 +340,7 @@ namespace RestoreData.TreeBrowser.Controllers
                     if (_IgnoreSelections) return;
                     Mouse.OverrideCursor = Cursors.Wait;
 
-                    var name= args as RestoreData.Model.BackupTargets;
+                    var name= args as BackupSettings.Model.BackupTargets;
                     // No rebuild happens when a tree already exists and the current node's name
                     // equals the new root directory.
                     if (DataSource != null && mCurrentItem != null && name.RootDir == mCurrentItem.Name)  return;

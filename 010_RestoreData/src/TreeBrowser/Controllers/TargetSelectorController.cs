@@ -6,9 +6,11 @@ using System.Windows.Controls;
 
 using BackupUtilities;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.Resources;
 
 using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Controllers
 {

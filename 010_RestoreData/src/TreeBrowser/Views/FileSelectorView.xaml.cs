@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 using RestoreData.TreeBrowser.Controllers;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Views
 {

@@ -2,6 +2,7 @@ using System;
 using RestoreData.DataAccess;
 using RestoreData.Dialogs;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.Resources;
 using RestoreData.TreeBrowser.Controllers;
 using System.Linq;
@@ -14,6 +15,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.ServiceProcess;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Views
 {

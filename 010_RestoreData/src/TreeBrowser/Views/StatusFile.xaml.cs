@@ -21,6 +21,7 @@ using System.Windows.Input;
 using BackupUtilities.Shared;
 using RestoreData.TreeBrowser.Converters;
 using RestoreData.Model;
+using BackupSettings.Model;
 using System.Windows.Media;
 
 namespace RestoreData.TreeBrowser.Views

@@ -13,10 +13,11 @@ using System.Windows.Media.Imaging;
 
 using BackupUtilities;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.TreeBrowser.Controllers;
 using RestoreData.TreeBrowser.Model;
 using SqlItemQueue;
-using PipeServer;
+using static BackupUtilities.PipeServer;
 
 #endregion
 

@@ -1,6 +1,7 @@
 using BackupUtilities;
 using RestoreData.DataAccess;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.Resources;
 using System;
 using System.Windows;
@@ -8,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Views
 {

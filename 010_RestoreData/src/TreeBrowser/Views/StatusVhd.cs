@@ -1,3 +1,4 @@
+using BackupSettings.TreeBrowser;
 namespace RestoreData.TreeBrowser.Views
 {
     using System;
@@ -17,6 +18,7 @@ namespace RestoreData.TreeBrowser.Views
     using System.Runtime.InteropServices;
     using System.Reflection;
     using RestoreData.Model;
+    using BackupSettings.Model;
     using BackupUtilities;
     using RestoreData.TreeBrowser.Controllers;
 
@@ -25,7 +27,7 @@ namespace RestoreData.TreeBrowser.Views
     /// </summary>
     public partial class StatusVhd : UserControl
     {
-        private RestoreData.Model.Vhds mVhd;
+        private BackupSettings.Model.Vhds mVhd;
         private DispatcherTimer mStatusTimer;
         private bool mCreateMenu = true;
 

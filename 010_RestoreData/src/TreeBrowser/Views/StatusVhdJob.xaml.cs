@@ -12,8 +12,9 @@ using Shared;
 using RestoreData.DataAccess;
 using RestoreData.Dialogs;
 using RestoreData.TreeBrowser.Controllers;
-using RestoreData.Controllers;
 using RestoreData.Model;
+using BackupSettings.Model;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Views
 {

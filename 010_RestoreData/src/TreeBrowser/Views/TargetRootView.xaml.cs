@@ -8,6 +8,7 @@ using System.Windows.Media;
 using RestoreData.TreeBrowser.Controllers;
 using RestoreData.DataAccess;
 using System.Collections.Generic;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Views
 {
