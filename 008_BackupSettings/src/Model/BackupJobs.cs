@@ -2,8 +2,14 @@
 
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
+#if RESTOREDATA
+using RestoreData;
+using RestoreData.DataAccess;
+using RestoreData.Resources;
+#else
 using BackupSettings.DataAccess;
 using BackupSettings.Resources;
+#endif
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -61,7 +67,11 @@ namespace BackupSettings.Model
       public BackupJobs()
       {
          // mAppLog is static, so every construction replaces it with the main window's log.
+#if RESTOREDATA
+         mAppLog                 = MainWindow.Instance.mAppLog;
+#else
          mAppLog                 = MainWindow.mAppLog;
+#endif
          // The field already holds -1, so this setter does nothing and IsInitialBackupComplete
          // stays false.
          BackupCreationStatus    = -1;
@@ -126,9 +136,9 @@ namespace BackupSettings.Model
                      xmlJobNodes["targetsignature"].InnerText != "0x87654321")
                   {
                      // The target key is the upper-cased drive letter. An unknown letter stores 0.
-                     if (JobItems.Count > 0 && BackupSettings.DataAccess.DeviceRepository.mPartitionLookup.ContainsKey(Char.ToUpper(JobItems[0].TargetPath[0])))
+                     if (JobItems.Count > 0 && DeviceRepository.mPartitionLookup.ContainsKey(Char.ToUpper(JobItems[0].TargetPath[0])))
                      {
-                        var signature = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])];
+                        var signature = DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])];
                         // Remove drops the last two characters of the lookup value, so a
                         // 12-character value is stored as its first 10.
                         xmlJobNodes["targetsignature"].InnerText = signature.Remove(signature.Length - 2, 2);
@@ -140,9 +150,9 @@ namespace BackupSettings.Model
 
                // The key is the first character of the source path as given. An unknown key stores
                // 0.
-               if (JobItems.Count > 0 && BackupSettings.DataAccess.DeviceRepository.mPartitionLookup.ContainsKey(JobItems[0].SourcePath[0]))
+               if (JobItems.Count > 0 && DeviceRepository.mPartitionLookup.ContainsKey(JobItems[0].SourcePath[0]))
                {
-                  var signature = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[JobItems[0].SourcePath[0]];
+                  var signature = DeviceRepository.mPartitionLookup[JobItems[0].SourcePath[0]];
                   xmlJobNodes["sourcesignature"].InnerText = signature.Remove(signature.Length - 2, 2);
                }
                else
@@ -202,7 +212,7 @@ namespace BackupSettings.Model
                         if (jobItem.TargetPath == AppStrings.ItemBrowser_NodeNetwork)
                            destin.InnerText = destinQueue.Dequeue();
                         else if (jobItem.TargetPath[0] != '\\') // Not shared folder (\\Server\share)
-                           destin.InnerText = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(jobItem.TargetPath[0])] + jobItem.TargetPath.Remove(0, 2);
+                           destin.InnerText = DeviceRepository.mPartitionLookup[Char.ToUpper(jobItem.TargetPath[0])] + jobItem.TargetPath.Remove(0, 2);
                         else
                            destin.InnerText = jobItem.TargetPath;
                      }
@@ -365,15 +375,15 @@ namespace BackupSettings.Model
                jobNode.AppendChild(dataCount);
 
                var sourceSig           = xmlDocument.CreateElement("sourcesignature");
-               if (JobItems.Count > 0 && BackupSettings.DataAccess.DeviceRepository.mPartitionLookup.ContainsKey(JobItems[0].SourcePath[0]))
+               if (JobItems.Count > 0 && DeviceRepository.mPartitionLookup.ContainsKey(JobItems[0].SourcePath[0]))
                {
                   // A '-' at index 8 means the value is in GUID layout, and its first 36
                   // characters are kept. Otherwise the first 10 are kept, e.g. "0x" plus 8 hex
                   // digits.
-                  if (BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].SourcePath[0])][8] == '-')
-                     sourceSig.InnerText = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[JobItems[0].SourcePath[0]].Substring(0, 36);
+                  if (DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].SourcePath[0])][8] == '-')
+                     sourceSig.InnerText = DeviceRepository.mPartitionLookup[JobItems[0].SourcePath[0]].Substring(0, 36);
                   else
-                     sourceSig.InnerText = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[JobItems[0].SourcePath[0]].Substring(0, 10);
+                     sourceSig.InnerText = DeviceRepository.mPartitionLookup[JobItems[0].SourcePath[0]].Substring(0, 10);
                }
                else
                   sourceSig.InnerText = 0.ToString();
@@ -384,17 +394,17 @@ namespace BackupSettings.Model
                // network job's target signature.
                if (netjob)
                   targetSig.InnerText  = "0x87654321";
-               else if (JobItems.Count > 0 && BackupSettings.DataAccess.DeviceRepository.mPartitionLookup.ContainsKey(Char.ToUpper(JobItems[0].TargetPath[0])))
+               else if (JobItems.Count > 0 && DeviceRepository.mPartitionLookup.ContainsKey(Char.ToUpper(JobItems[0].TargetPath[0])))
                {
-                  var signature = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])];
+                  var signature = DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])];
 
                   if (signature[8] == '-')
-                     targetSig.InnerText = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])].Substring(0, 36);
+                     targetSig.InnerText = DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])].Substring(0, 36);
                   else if (signature[0] == '0' && signature[1] == 'x')
-                     targetSig.InnerText = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])].Substring(0, 10);
+                     targetSig.InnerText = DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])].Substring(0, 10);
                   else
                   {
-                     var signati = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])];
+                     var signati = DeviceRepository.mPartitionLookup[Char.ToUpper(JobItems[0].TargetPath[0])];
                      // For any other form, everything before the last '-' is kept.
                      targetSig.InnerText = signati.Substring(0, signati.LastIndexOf("-"));
                   }
@@ -448,8 +458,8 @@ namespace BackupSettings.Model
                   // Unlike FlushJobChanges there is no network queue here. An unknown drive letter
                   // stores the raw path, and an empty TargetPath throws, so the job is not
                   // appended.
-                  if (BackupSettings.DataAccess.DeviceRepository.mPartitionLookup.ContainsKey(Char.ToUpper(jobItem.TargetPath[0])))
-                     destin.InnerText  = BackupSettings.DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(jobItem.TargetPath[0])] + jobItem.TargetPath.Remove(0, 2);
+                  if (DeviceRepository.mPartitionLookup.ContainsKey(Char.ToUpper(jobItem.TargetPath[0])))
+                     destin.InnerText  = DeviceRepository.mPartitionLookup[Char.ToUpper(jobItem.TargetPath[0])] + jobItem.TargetPath.Remove(0, 2);
                   else
                      destin.InnerText  = jobItem.TargetPath;
                   item.AppendChild(destin);
@@ -557,7 +567,7 @@ namespace BackupSettings.Model
             }
             catch (Exception ex)
             {
-               MainWindow.mAppLog.LogError("RemoveSchedule: Exception error removing schedule triggers=" + ex.Message);
+               mAppLog.LogError("RemoveSchedule: Exception error removing schedule triggers=" + ex.Message);
                return;
             }
          }
@@ -624,7 +634,7 @@ namespace BackupSettings.Model
          if (purgeJob)
             m.message   += " /PURGE";
          MainWindow.mServicePipe.SendMessage(m);
-         MainWindow.mAppLog.LogText("ServerUpdateJob: SendMessage=UpdateBackupJobsFromExtList");
+         mAppLog.LogText("ServerUpdateJob: SendMessage=UpdateBackupJobsFromExtList");
       }
 
       /// <summary>Tell the server to start the file watcher.</summary>
@@ -635,7 +645,7 @@ namespace BackupSettings.Model
          // This message carries no job id.
          m.id        = PipeServer.MessageFlag.StartFileWatcher;
          MainWindow.mServicePipe.SendMessage(m);
-         MainWindow.mAppLog.LogText("ServerUpdateJob: SendMessage=StartFileWatcher");
+         mAppLog.LogText("ServerUpdateJob: SendMessage=StartFileWatcher");
       }
 
       // INotifyPropertyChanged implementation

@@ -3,8 +3,14 @@ using System.ComponentModel;
 using System.Windows;
 
 using BackupUtilities;
+#if RESTOREDATA
+using RestoreData;
+using RestoreData.DataAccess;
+using RestoreData.Resources;
+#else
 using BackupSettings.DataAccess;
 using BackupSettings.Resources;
+#endif
 
 namespace BackupSettings.Model {
 	public class BackupTargets : INotifyPropertyChanged {

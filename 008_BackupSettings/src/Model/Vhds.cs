@@ -7,7 +7,11 @@ using System.Linq.Expressions;
 
 using Alphaleonis.Win32.Filesystem;
 
+#if RESTOREDATA
+using RestoreData.Resources;
+#else
 using BackupSettings.Resources;
+#endif
 using BackupUtilities;
 
 

@@ -166,8 +166,10 @@ namespace BackupSettings.TreeBrowser
                     }
                     tabCount += 1;
                 }
+#if !RESTOREDATA
                 // Select the first tab
                 Dialogs.BackupJobBrowser.mInst.JobTabs[0].IsTabSelected = true;
+#endif
             }));
         }
 
