@@ -21,8 +21,6 @@ namespace BackupUtilities
             return value == null ? defaultValue : value == "1";
         }
 
-        public bool SiteLicenseEnabled { get { return File.Exists(Path.Combine(Logging.GetAppPath(), mSiteLicenseName)); } }
-
         // What the install wizard may show
         public bool AllowTargetDuringInstall { get { return GetSiteBool("AllowTargetDuringInstall", true); } }
         public bool AllowOptionsDuringInstall { get { return GetSiteBool("AllowOptionsDuringInstall", true); } }

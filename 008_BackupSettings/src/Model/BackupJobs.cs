@@ -633,7 +633,11 @@ namespace BackupSettings.Model
             m.message   += " /READJOBLISTONLY";
          if (purgeJob)
             m.message   += " /PURGE";
+#if RESTOREDATA
+         MainWindow.Instance.mServicePipe.SendMessage(m);
+#else
          MainWindow.mServicePipe.SendMessage(m);
+#endif
          mAppLog.LogText("ServerUpdateJob: SendMessage=UpdateBackupJobsFromExtList");
       }
 
@@ -644,7 +648,11 @@ namespace BackupSettings.Model
 
          // This message carries no job id.
          m.id        = PipeServer.MessageFlag.StartFileWatcher;
+#if RESTOREDATA
+         MainWindow.Instance.mServicePipe.SendMessage(m);
+#else
          MainWindow.mServicePipe.SendMessage(m);
+#endif
          mAppLog.LogText("ServerUpdateJob: SendMessage=StartFileWatcher");
       }
 

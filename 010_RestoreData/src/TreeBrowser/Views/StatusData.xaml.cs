@@ -1,4 +1,5 @@
 using System;
+using BackupUtilities;
 using RestoreData.DataAccess;
 using RestoreData.Dialogs;
 using RestoreData.Model;
@@ -258,10 +259,10 @@ namespace RestoreData.TreeBrowser.Views
         {
             if ( isOpenHandles == true )
             {
-                var message = BackupUtilities.BackupUtil.GetOpenHandleMessage( output );
+                var handleMessage = BackupUtilities.BackupUtil.GetOpenHandleMessage( output );
 
                 gridRansom.IsEnabled = true;
-                var popup = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName, message, true, true);
+                var popup = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName, handleMessage, true, true);
                 bool? bRet = popup.ShowDialog();
                 if (bRet == false)
                 {
