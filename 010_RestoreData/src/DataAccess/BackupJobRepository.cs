@@ -189,17 +189,16 @@ namespace RestoreData.DataAccess
 
                                     if (xjob.IsVhdSystemBackup)
                                     {
-                                        // i is the position in the XML. Skipped and failed jobs
-                                        // are not added, so this can differ from the index in
-                                        // mJobs.
-                                        mSystemVhdJobIndex = (int)i;
+                                        // The index the job takes in mJobs when it is added
+                                        // below (skipped jobs are not added).
+                                        mSystemVhdJobIndex = mJobs.Count;
 
                                         if (xjob.IsInitialBackupComplete)
                                             mIsSystemVhdJobCreated = true;
                                     }
                                     else if (xjob.IsSystemBackup)
                                     {
-                                        mSystemJobIndex = (int)i;
+                                        mSystemJobIndex = mJobs.Count;
 
                                         if (xjob.IsInitialBackupComplete)
                                             mIsSystemJobCreated = true;

@@ -476,7 +476,7 @@ namespace RestoreData.DataAccess
                                 job.mUniqueTargets[i] = mDriveLetterLookup[nextSignature].ToString() + ":\\" + job.mUniqueTargets[i].Substring(39);
                         }
                     }
-                    else if ((job.mUniqueTargets[i].Substring(0, 2) != "0x") || (job.mUniqueTargets[i].Substring(0, 4) != "\\\\?\\"))
+                    else if (job.mUniqueTargets[i].StartsWith("0x") || job.mUniqueTargets[i].StartsWith("\\\\?\\"))
                     {
                         // try 12 characters for signature, then the part up to the next backslash
                         int pathLength = 12;
@@ -544,9 +544,9 @@ namespace RestoreData.DataAccess
                             if (mDriveLetterLookup.ContainsKey(nextSignature))
                                 if (mDriveLetterLookup[nextSignature] != ' ')
                                 {
-                                    // With no backslash, the whole target is used as the key.
+                                    // With no backslash, the target is the drive root.
                                     if (item.TargetPath.IndexOf("\\") == -1)
-                                        item.TargetPath = mDriveLetterLookup[item.TargetPath].ToString() + ":\\";
+                                        item.TargetPath = mDriveLetterLookup[nextSignature].ToString() + ":\\";
                                     else
                                     {
                                         // Keeps everything from the first backslash onward.
@@ -574,7 +574,7 @@ namespace RestoreData.DataAccess
                                 if (mDriveLetterLookup[nextSignature] != ' ')
                                 {
                                     if (item.TargetPath.IndexOf("\\") == -1)
-                                        item.TargetPath = mDriveLetterLookup[item.TargetPath].ToString() + ":\\";
+                                        item.TargetPath = mDriveLetterLookup[nextSignature].ToString() + ":\\";
                                     else
                                     {
                                         // Remove keeps the separator after the key, so

@@ -41,7 +41,7 @@ namespace  RestoreData.Model
                 DeviceCapacityStr = devCapacityStr,
                 DeviceBytesPerSector = Convert.ToUInt32(devBytesPerSector, 16),
                 ScheduleString  = ScheduleString,
-                WriteCache      = Convert.ToUInt32(devBytesPerSector, 16),
+                WriteCache      = Convert.ToUInt32(WriteCache, 16),
                 DeviceUsedSpace = Convert.ToUInt64(devUsedSpace,16),
                 DeviceInterface = devInterface,
                 DeviceType      = (DeviceInterfaces) Convert.ToUInt32(devType,16),

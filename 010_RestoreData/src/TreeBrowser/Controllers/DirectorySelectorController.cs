@@ -194,11 +194,10 @@ namespace RestoreData.TreeBrowser.Controllers
                             computerName = computerName.Substring(0, computerName.LastIndexOf('-'));
 
                             // start after 'computerName-'
-                            string timeString = vhd.VhdPath.Replace(computerName, "");
-                            // Every occurrence of the computer name is removed from the whole
-                            // path, and the four characters after the first remaining '-' are read
-                            // as HHmm. This relies on no '-' in the folder part of the path. In
-                            // the example above this gives "1530".
+                            string timeString = vhd.VhdPath.Substring(vhd.VhdPath.LastIndexOf('\\') + 1).Substring(computerName.Length);
+                            // The four characters after the '-' that follows the computer name in
+                            // the file name are read as HHmm. In the example above this gives
+                            // "1530".
                             timeString = timeString.Substring(timeString.IndexOf('-') + 1, 4);
 
                             // The eight characters after the last '-' are the date, and the time

@@ -85,6 +85,7 @@ namespace RestoreData.TreeBrowser.Views
             {
                 DirectoryInfo di = new DirectoryInfo( mFolderName );
                 tbAttrib.Text = di.Attributes.ToString();
+                BackupUtil.RemoveVersionFolder( mFolderName, ref mIsVersionFolder );
                 tbReparse.Visibility = mIsVersionFolder ? Visibility.Hidden : Visibility.Visible;
                 tbReparseDesc.Visibility = mIsVersionFolder ? Visibility.Hidden : Visibility.Visible;
             }

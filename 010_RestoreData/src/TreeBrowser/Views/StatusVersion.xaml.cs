@@ -161,10 +161,10 @@ namespace RestoreData.TreeBrowser.Views
             {
                 Mouse.OverrideCursor = Cursors.Wait;
                 BackupUtil.DelTree( mFolderName );
-                // Only the first root marked as a data job is searched for the version item.
+                // The data job root that holds the selected version item.
                 foreach ( DirectoryDisplayItem root in DirectorySelectorController.mRootItem )
                 {
-                    if ( root.IsDataJob )
+                    if ( root.IsDataJob && root.ChildItems.Contains( DirectorySelectorController.mSelectedTreeItem ) )
                     {
                         RemoveVersionTreeItem( root );
                         DirectorySelectorView.FocusDirectoryTreeCallback.Invoke( true );
