@@ -13,7 +13,7 @@ namespace Tests.BackupServerTests
         // A copy of the programs in a fresh folder with the state 012's trial path leaves: the
         // activation step passed (its setting) and the trial record, dated today, in the (Mono)
         // registry of the user the server runs as.
-        static string LicenceStepHome(ulong trialDays)
+        internal static string LicenceStepHome(ulong trialDays)
         {
             string home = Path.Combine(Path.GetTempPath(), "srv" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(home, "app"));
@@ -34,14 +34,14 @@ namespace Tests.BackupServerTests
             return home;
         }
 
-        static Process StartServer(string home)
+        internal static Process StartServer(string home)
         {
             var info = new ProcessStartInfo("mono", "BackupServer.exe") { WorkingDirectory = Path.Combine(home, "app"), UseShellExecute = false };
             info.EnvironmentVariables["HOME"] = home;
             return Process.Start(info);
         }
 
-        static PipeServer.MessageStruct ToMessage(byte[] bytes)
+        internal static PipeServer.MessageStruct ToMessage(byte[] bytes)
         {
             IntPtr ptr = Marshal.AllocHGlobal(bytes.Length);
             Marshal.Copy(bytes, 0, ptr, bytes.Length);
