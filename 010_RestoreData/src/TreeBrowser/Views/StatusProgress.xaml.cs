@@ -142,9 +142,7 @@ namespace RestoreData.TreeBrowser.Views
             tbStatus.Foreground = new SolidColorBrush(Colors.Green);
             tbStatus.Text = "Restore completed.";
             mResetNeeded = true;
-            btnRestore.IsEnabled = true;
-            // The restored files may be in the destination tree.
-            BackupSettings.TreeBrowser.Mediator.NotifyColleagues("externalDeviceConnected", null);
+            RestoreItemChecked();
         }
 
         /// <summary>
