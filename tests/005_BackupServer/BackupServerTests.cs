@@ -8,6 +8,8 @@ using Xunit;
 
 namespace Tests.BackupServerTests
 {
+    // The servers the tests start share one pipe name: their classes run one after the other
+    [Collection("BackupServer")]
     public class BackupServerTests
     {
         // A copy of the programs in a fresh folder with the state 012's trial path leaves: the

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.RestoreData
 {
+    [Collection("BackupServer")]
     public class RestoreJobTests
     {
         // The restore job as the restore window writes it (BackupJobs.CreateRestoreJob): one item
