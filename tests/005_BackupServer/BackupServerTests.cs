@@ -8,9 +8,9 @@ using Xunit;
 
 namespace Tests.BackupServerTests
 {
-    // The servers the tests start share one pipe name: their classes run one after the other
+    // One server at a time: every server opens the same service pipe.
     [Collection("BackupServer")]
-    public class BackupServerTests
+    public partial class BackupServerTests
     {
         // A copy of the programs in a fresh folder with the state 012's trial path leaves: the
         // activation step passed (its setting) and the trial record, dated today, in the (Mono)

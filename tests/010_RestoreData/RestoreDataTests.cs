@@ -6,10 +6,11 @@ using System.Threading;
 using BackupUtilities;
 using Xunit;
 
-namespace Tests.RestoreData
+namespace Tests.BackupServerTests
 {
-    [Collection("BackupServer")]
-    public class RestoreJobTests
+    // The restore window's (010) restore job run by the real service; in the service tests' class,
+    // so no two services hold the service pipe at once.
+    public partial class BackupServerTests
     {
         // The restore job as the restore window writes it (BackupJobs.CreateRestoreJob): one item
         // with a source and destination pair per restore item, then cloudid and delete
@@ -40,7 +41,7 @@ namespace Tests.RestoreData
         [Fact]
         public void ServerRunsTheRestoreJobOfTheRestoreWindow()
         {
-            string home = BackupServerTests.BackupServerTests.LicenceStepHome(30);
+            string home = LicenceStepHome(30);
             string app = Path.Combine(home, "app");
             string store = Path.Combine(app, "CloudStore");
             string outFolder = Path.Combine(home, "out");
@@ -52,10 +53,10 @@ namespace Tests.RestoreData
             string id = Guid.NewGuid().ToString("N");
             File.WriteAllText(Path.Combine(store, id), "cloud");
 
-            Process server = BackupServerTests.BackupServerTests.StartServer(home);
+            Process server = StartServer(home);
             var client = new PipeClient(PipeAccess.Service, Logging.LogFile.Options);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            client.MessageFromServer += bytes => replies.Add(BackupServerTests.BackupServerTests.ToMessage(bytes));
+            client.MessageFromServer += bytes => replies.Add(ToMessage(bytes));
             try
             {
                 for (int tries = 0; tries < 40 && !client.Connected; tries++)
