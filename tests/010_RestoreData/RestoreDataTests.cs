@@ -90,3 +90,37 @@ namespace Tests.BackupServerTests
         }
     }
 }
+
+namespace Tests.RestoreData
+{
+    public class RestoreDataTests
+    {
+        // A file of a backup version is restored to its original place, and its other versions
+        // come from the job's versions database in the same form as the version it was found in
+        [Fact]
+        public void VersionPathsGiveTheOriginalPlaceAndTheFileVersions()
+        {
+            bool isVersion = false;
+            Assert.Equal("C:\\Users\\a.txt", BackupUtil.RemoveVersionFolder("E:\\Backups\\230102-1530@~#\\C\\Users\\a.txt", ref isVersion));
+            Assert.True(isVersion);
+            Assert.Equal("C:\\Users\\a.txt", BackupUtil.RemoveVersionFolder("C:\\Users\\a.txt", ref isVersion));
+            Assert.False(isVersion);
+
+            string job = ((ShortGuid)Guid.NewGuid()).ToString();
+            var versions = new SqlItemQueue.SQLiteFileVersions(job, false, new Logging(Logging.LogFile.Restore));
+            try
+            {
+                versions.AccessVersions("C:\\Users\\a.txt", "E:\\Backups\\230102-1530@~#\\C", SqlItemQueue.DatabaseAccessType.Insert);
+                versions.AccessVersions("C:\\Users\\b.txt", "E:\\Backups\\230103-1530@~&\\C", SqlItemQueue.DatabaseAccessType.Insert);
+                versions.AccessVersions("C:\\Users\\a.txt", "E:\\Backups\\230104-1530@~&\\C", SqlItemQueue.DatabaseAccessType.Insert);
+                versions.AccessVersions("C:\\Users\\a.txt", "F:\\Other\\230105-1530@~&\\C", SqlItemQueue.DatabaseAccessType.Insert);
+                Assert.Equal(new[] { "E:\\Backups\\230102-1530@~#\\C\\", "E:\\Backups\\230104-1530@~&\\C\\" },
+                    versions.GetFileVersions("C:\\Users\\a.txt", "E:\\Backups\\230104-1530@~&\\C\\"));
+            }
+            finally
+            {
+                File.Delete(Logging.GetVersionsDatabasePath(job));
+            }
+        }
+    }
+}
