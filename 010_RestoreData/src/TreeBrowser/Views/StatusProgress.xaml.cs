@@ -116,6 +116,8 @@ namespace RestoreData.TreeBrowser.Views
         /// </summary>
         public void ScanCompleted(string totals)
         {
+            if (!mRestoreRunning)
+                return;
             try
             {
                 string[] parts = totals.Split(' ');
