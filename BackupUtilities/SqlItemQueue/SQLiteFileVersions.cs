@@ -9,7 +9,7 @@ namespace SqlItemQueue
     /// The file versions of one job (Logging.GetVersionsDatabasePath): each copy of a file is
     /// recorded with the version folder it went to.
     /// </summary>
-    public class SQLiteFileVersions
+    public partial class SQLiteFileVersions
     {
         private const string CreateSql = "CREATE TABLE IF NOT EXISTS Versions (Id INTEGER PRIMARY KEY AUTOINCREMENT, Source TEXT, VersionFolder TEXT, BackupDate TEXT)";
 

@@ -7,12 +7,16 @@ using System.Linq.Expressions;
 
 using Alphaleonis.Win32.Filesystem;
 
+#if RESTOREDATA
+using RestoreData.Resources;
+#else
 using BackupSettings.Resources;
+#endif
 using BackupUtilities;
 
 
 namespace BackupSettings.Model {
-	public class Vhds : IDataErrorInfo, INotifyPropertyChanged {
+	public partial class Vhds : IDataErrorInfo, INotifyPropertyChanged {
 		public static Vhds CreateNewVhd() {
 			return new Vhds();
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BackupUtilities;
 
 namespace BackupSettings.TreeBrowser
 {
@@ -166,8 +167,10 @@ namespace BackupSettings.TreeBrowser
                     }
                     tabCount += 1;
                 }
+#if !RESTOREDATA
                 // Select the first tab
                 Dialogs.BackupJobBrowser.mInst.JobTabs[0].IsTabSelected = true;
+#endif
             }));
         }
 

@@ -41,7 +41,7 @@ namespace  RestoreData.Model
                 DeviceCapacityStr = devCapacityStr,
                 DeviceBytesPerSector = Convert.ToUInt32(devBytesPerSector, 16),
                 ScheduleString  = ScheduleString,
-                WriteCache      = Convert.ToUInt32(devBytesPerSector, 16),
+                WriteCache      = Convert.ToUInt32(WriteCache, 16),
                 DeviceUsedSpace = Convert.ToUInt64(devUsedSpace,16),
                 DeviceInterface = devInterface,
                 DeviceType      = (DeviceInterfaces) Convert.ToUInt32(devType,16),
@@ -596,7 +596,7 @@ namespace  RestoreData.Model
         {
             if (IsStringMissing(DeviceId))
             {
-                return RestoreData.Properties.Strings.Device_Error_MissingDeviceID;
+                return BackupSettings.Properties.Strings.Device_Error_MissingDeviceID;
             }
 
             return null;
@@ -605,7 +605,7 @@ namespace  RestoreData.Model
         {
             if (IsStringMissing(DeviceInterface))
             {
-                return RestoreData.Properties.Strings.Device_Error_MissingDeviceInterface;
+                return BackupSettings.Properties.Strings.Device_Error_MissingDeviceInterface;
             }
 
             return null;

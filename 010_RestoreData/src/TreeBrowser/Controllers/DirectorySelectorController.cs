@@ -13,10 +13,12 @@ using Alphaleonis.Win32.Filesystem;
 
 using BackupUtilities;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.TreeBrowser;
 using RestoreData.TreeBrowser.Model;
 using RestoreData.TreeBrowser.Views;
 using RestoreData.DataAccess;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Controllers
 {
@@ -192,11 +194,10 @@ namespace RestoreData.TreeBrowser.Controllers
                             computerName = computerName.Substring(0, computerName.LastIndexOf('-'));
 
                             // start after 'computerName-'
-                            string timeString = vhd.VhdPath.Replace(computerName, "");
-                            // Every occurrence of the computer name is removed from the whole
-                            // path, and the four characters after the first remaining '-' are read
-                            // as HHmm. This relies on no '-' in the folder part of the path. In
-                            // the example above this gives "1530".
+                            string timeString = vhd.VhdPath.Substring(vhd.VhdPath.LastIndexOf('\\') + 1).Substring(computerName.Length);
+                            // The four characters after the '-' that follows the computer name in
+                            // the file name are read as HHmm. In the example above this gives
+                            // "1530".
                             timeString = timeString.Substring(timeString.IndexOf('-') + 1, 4);
 
                             // The eight characters after the last '-' are the date, and the time
@@ -214,7 +215,7 @@ namespace RestoreData.TreeBrowser.Controllers
                             // if VHD is already mounted, show mounted drives
                             if (vhd.IsVhdAttached)
                             {
-                                List<char> driveLetters = vhd.GetVhdDriveLetters();
+                                var driveLetters = vhd.GetVhdDriveLetters();
 
                                 foreach (char driveLetter in driveLetters)
                                 {
@@ -474,7 +475,7 @@ namespace RestoreData.TreeBrowser.Controllers
                     DispatcherPriority.Send,
                         new ThreadStart(() =>
                         {
-                            TreeBrowser.Mediator.NotifyColleagues("directoryChanged", mTreeViewItem);
+                            Mediator.NotifyColleagues("directoryChanged", mTreeViewItem);
                         }));
 
             }

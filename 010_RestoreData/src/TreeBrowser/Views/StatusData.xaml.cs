@@ -1,7 +1,9 @@
 using System;
+using BackupUtilities;
 using RestoreData.DataAccess;
 using RestoreData.Dialogs;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.Resources;
 using RestoreData.TreeBrowser.Controllers;
 using System.Linq;
@@ -14,6 +16,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.ServiceProcess;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Views
 {
@@ -256,10 +259,10 @@ namespace RestoreData.TreeBrowser.Views
         {
             if ( isOpenHandles == true )
             {
-                var message = BackupUtilities.BackupUtil.GetOpenHandleMessage( output );
+                var handleMessage = BackupUtilities.BackupUtil.GetOpenHandleMessage( output );
 
                 gridRansom.IsEnabled = true;
-                var popup = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName, message, true, true);
+                var popup = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName, handleMessage, true, true);
                 bool? bRet = popup.ShowDialog();
                 if (bRet == false)
                 {

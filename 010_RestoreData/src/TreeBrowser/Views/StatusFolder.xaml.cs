@@ -13,10 +13,11 @@ using System.Windows.Media.Imaging;
 
 using BackupUtilities;
 using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.TreeBrowser.Controllers;
 using RestoreData.TreeBrowser.Model;
 using SqlItemQueue;
-using PipeServer;
+using static BackupUtilities.PipeServer;
 
 #endregion
 
@@ -84,6 +85,7 @@ namespace RestoreData.TreeBrowser.Views
             {
                 DirectoryInfo di = new DirectoryInfo( mFolderName );
                 tbAttrib.Text = di.Attributes.ToString();
+                BackupUtil.RemoveVersionFolder( mFolderName, ref mIsVersionFolder );
                 tbReparse.Visibility = mIsVersionFolder ? Visibility.Hidden : Visibility.Visible;
                 tbReparseDesc.Visibility = mIsVersionFolder ? Visibility.Hidden : Visibility.Visible;
             }

@@ -1,3 +1,4 @@
+using BackupSettings.TreeBrowser;
 namespace RestoreData.TreeBrowser.Views
 {
     using System;
@@ -17,6 +18,7 @@ namespace RestoreData.TreeBrowser.Views
     using System.Runtime.InteropServices;
     using System.Reflection;
     using RestoreData.Model;
+    using BackupSettings.Model;
     using BackupUtilities;
     using RestoreData.TreeBrowser.Controllers;
 
@@ -25,7 +27,7 @@ namespace RestoreData.TreeBrowser.Views
     /// </summary>
     public partial class StatusVhd : UserControl
     {
-        private RestoreData.Model.Vhds mVhd;
+        private BackupSettings.Model.Vhds mVhd;
         private DispatcherTimer mStatusTimer;
         private bool mCreateMenu = true;
 
@@ -327,6 +329,17 @@ namespace RestoreData.TreeBrowser.Views
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             BringTreeNodeIntoView();
+        }
+
+        /// <summary>
+        /// A folder check box click: "folderChecked" when now checked, otherwise "folderUnchecked".
+        /// </summary>
+        private void FolderCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            DirectoryDisplayItem item = ((FrameworkElement)sender).DataContext as DirectoryDisplayItem;
+            if (item == null)
+                return;
+            Mediator.NotifyColleagues(item.IsChecked == true ? "folderChecked" : "folderUnchecked", item);
         }
         public void FocusDirectoryTree(bool parent)
         {

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using RestoreData.TreeBrowser.Controllers;
 using RestoreData.DataAccess;
 using System.Collections.Generic;
+using BackupSettings.TreeBrowser;
 
 namespace RestoreData.TreeBrowser.Views
 {
@@ -63,6 +64,15 @@ namespace RestoreData.TreeBrowser.Views
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
             contextMenu.IsOpen = false;
+        }
+
+        /// <summary>
+        /// "Create Folder" opens the name box for the node selected in the destination tree.
+        /// </summary>
+        private void menuCreateFolder_Click(object sender, RoutedEventArgs e)
+        {
+            if (Controller.CurrentItem != null)
+                Controller.mCreateFolderCallback?.Invoke(Controller.CurrentItem);
         }
 
         /// <summary>
