@@ -84,6 +84,12 @@ namespace BackupUtilities
                 byte[] message;
                 while ((message = ReadFrame(pipe)) != null)
                 {
+                    // The pipe opens when it is created, before its owner subscribes: a message
+                    // that comes first waits for the handler.
+                    while (MessageFromClient == null && !mDisposed)
+                    {
+                        Thread.Sleep(100);
+                    }
                     MessageFromClient?.Invoke(message);
                 }
             }

@@ -36,11 +36,21 @@ namespace Tests.BackupServerTests
             return home;
         }
 
+        static Process mLastServer;
+
+        // A server that an earlier test left running (a failed test, a slow stop) would still hold
+        // the service pipe and answer the next test's client: it is ended first.
         internal static Process StartServer(string home)
         {
+            if (mLastServer != null && !mLastServer.HasExited)
+            {
+                mLastServer.Kill();
+                mLastServer.WaitForExit(10000);
+            }
             var info = new ProcessStartInfo("mono", "BackupServer.exe") { WorkingDirectory = Path.Combine(home, "app"), UseShellExecute = false };
             info.EnvironmentVariables["HOME"] = home;
-            return Process.Start(info);
+            mLastServer = Process.Start(info);
+            return mLastServer;
         }
 
         internal static PipeServer.MessageStruct ToMessage(byte[] bytes)
