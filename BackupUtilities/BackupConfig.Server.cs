@@ -268,12 +268,13 @@ namespace BackupUtilities
             }
 
             /// <summary>
-            /// Points the job's items at a new version folder, "yyMMdd-HHmm" and its kind:
-            /// "@~%" realtime (0), "@~&amp;" incremental (1), "@~#" full (2).
+            /// Points the job's items at a new version folder, "yyMMdd-HHmm", its kind ("@~%"
+            /// realtime (0), "@~&amp;" incremental (1), "@~#" full (2)) and the job's short guid,
+            /// which names its versions database (restore skips the 25 characters from "@~").
             /// </summary>
             public void UpdateVersionTargetFolder(int target)
             {
-                string version = DateTime.Now.ToString("yyMMdd-HHmm") + (target == 0 ? "@~%" : target == 2 ? "@~#" : "@~&");
+                string version = DateTime.Now.ToString("yyMMdd-HHmm") + (target == 0 ? "@~%" : target == 2 ? "@~#" : "@~&") + ((ShortGuid)setGuid).ToString();
                 EditJob(job =>
                 {
                     foreach (XmlNode destin in job.SelectNodes("item/destin"))

@@ -178,6 +178,11 @@ namespace RestoreData
                             if (control is StatusVhd) ((StatusVhd)control).ActionComplete(isAttached, vhdError);
                             break;
 
+                        case PipeServer.MessageFlag.EncryptChangePassword1:
+                            // "1" when the backup drive's password was changed
+                            if (control is StatusDrive) ((StatusDrive)control).ChangePasswordCompleted(text == "1");
+                            break;
+
                         case PipeServer.MessageFlag.ScanProcessDone:
                             DirectorySelectorController.mProgressControl?.ScanCompleted(text);
                             break;
