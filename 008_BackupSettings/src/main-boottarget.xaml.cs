@@ -202,7 +202,7 @@ namespace BackupSettings
 				}
 
 				SetTargetDevice(device);
-				mMainWin.DisplayUiPage(UiPage.LaunchOptionsPage);
+				GoOnFromTarget();
 			}
 			catch (Exception ex)
 			{
@@ -229,7 +229,7 @@ namespace BackupSettings
 				device.IsDriverInstalled = true;
 				SetTargetDevice(device);
 				mDriverInstall = false;
-				mMainWin.DisplayUiPage(UiPage.LaunchOptionsPage);
+				GoOnFromTarget();
 			}
 			catch (Exception ex)
 			{
@@ -261,6 +261,24 @@ namespace BackupSettings
 			catch (Exception ex)
 			{
 				MainWindow.mAppLog.LogError("ChangeBackupTarget: Exception error=" + ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// A transfer, a restore and a backup launched for an existing job go straight on to the
+		/// partitions (Back from there returns here or to the job list); a new setup goes on to the
+		/// launch options first.
+		/// </summary>
+		private void GoOnFromTarget()
+		{
+			if (MainWindow.mBackupConfig.ConfigCloningSoftware || MainWindow.ArgsIsRestoreProcess || MainWindow.ArgsIsJobGuid
+				|| (mMainWin.mBackupJobListPage != null && mMainWin.mBackupJobListPage.mLaunchBackup))
+			{
+				mMainWin.LaunchFormatterScreen();
+			}
+			else
+			{
+				mMainWin.DisplayUiPage(UiPage.LaunchOptionsPage);
 			}
 		}
 
