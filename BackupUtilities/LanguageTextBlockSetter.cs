@@ -1,31 +1,24 @@
 using System;
-using System.Globalization;
 
 namespace BackupUtilities
 {
     /// <summary>
-    /// The font the texts of a window take for the user's language, set as the window's
-    /// DataContext: the original font, Meiryo for Japanese, Tahoma on Windows XP.
+    /// The font of the windows' text for the language Windows shows: the original font for
+    /// English, a localized one (whose texts run longer, so windows shrink their sizes) otherwise.
     /// </summary>
     public class LanguageTextBlockSetter
     {
         public enum FONT_TYPE
         {
             ORIGINAL,
-            MEIRYO,
-            TAHOMA
+            LOCALIZED
         }
 
-        public FONT_TYPE FontType { get; set; }
+        public FONT_TYPE FontType { get; private set; }
 
         public LanguageTextBlockSetter()
         {
-            if (CultureInfo.CurrentUICulture.LCID == 1041)
-                FontType = FONT_TYPE.MEIRYO;
-            else if (OSVersionInfo.IsWinXp32or64)
-                FontType = FONT_TYPE.TAHOMA;
-            else
-                FontType = FONT_TYPE.ORIGINAL;
+            FontType = BackupConfig.IsLangEnglish ? FONT_TYPE.ORIGINAL : FONT_TYPE.LOCALIZED;
         }
     }
 }

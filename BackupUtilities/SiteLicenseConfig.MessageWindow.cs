@@ -3,12 +3,11 @@ using System.IO;
 
 namespace BackupUtilities
 {
-    /// <summary>
-    /// Whether a site licence is in force, as the licence agreement (012) asks.
-    /// </summary>
     public partial class SiteLicenseConfig
     {
-        // The site-licence file names a licensee
+        /// <summary>
+        /// A site licence is in force when the site-licence file names a licensee.
+        /// </summary>
         public bool SiteLicenseEnabled
         {
             get { return !string.IsNullOrEmpty(BackupConfig.Instance.ReadConfigSetting(Path.Combine(Logging.GetAppPath(), mSiteLicenseName), "Licensee")); }
