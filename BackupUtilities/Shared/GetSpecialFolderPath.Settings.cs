@@ -15,11 +15,6 @@ namespace BackupUtilities.Shared
         /// </summary>
         public static bool? mIsWinPeXp = null;
 
-        public static string GetProgramFilesX86Folder()
-        {
-            return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-        }
-
         public static string GetCommonAppDataFolder()
         {
             return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
