@@ -312,14 +312,6 @@ namespace BackupSettings
 		    mBootTargetPage = new CtrlBootTarget();
             Grid.SetRow(mBootTargetPage, 1);
             Tab3Grid.Children.Add(mBootTargetPage);
-
-			// The WinPE flash drive click shows pages and the boot target list, so it runs once
-			// both exist.
-			if (ArgsIsCreateFlashDriveNow)
-			{
-			    btnTabItem1Usb_Click(null, null);
-			    mAppLog.LogText(@"MainWindow: User chose to access WinPE.");
-			}
 		    // The do-while always scans at least once. It rescans every 250 ms, up to 24 passes
 		    // (about 6 seconds), until a source disk is found. Under WinPE the condition fails
 		    // after the first pass.
@@ -330,6 +322,14 @@ namespace BackupSettings
                 devices = new DeviceRepository(mAppLog);
 			} while (--count > 0 && !mBackupConfig.ConfigWinPE && devices.mSourceDevicePtr == null);
 			mAppLog.LogText(@"MainWindow: DeviceList OK");
+
+			// The WinPE flash drive click shows pages and the boot target list, so it runs once
+			// they and the device list exist.
+			if (ArgsIsCreateFlashDriveNow)
+			{
+			    btnTabItem1Usb_Click(null, null);
+			    mAppLog.LogText(@"MainWindow: User chose to access WinPE.");
+			}
 
             // Only set on a fresh install, not on a restore, and only when a source disk was
             // found.
