@@ -52,6 +52,29 @@ namespace Tests.BackupServerTests
             Convert.ToInt32(results[5]);
             StopSettingsServer(client, server);
         }
+
+        [Fact]
+        public void TheLaunchOptionsExclusionChoiceOutlivesTheServicesOwnUntilItsFileIsDeleted()
+        {
+            Guid job = Guid.NewGuid();
+            File.WriteAllText(Logging.GetBackupJobsPath(), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>0</initialbackup><lastbackup> </lastbackup>" +
+                "<sourcesignature>0</sourcesignature><targetsignature>0</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000001</type>" +
+                "<fullbackupmask>0x0</fullbackupmask><triggercount>0</triggercount></schedule><item><source>C:\\Docs\\</source><destin>E:\\Backups</destin></item></job></backupjobs>");
+            BackupConfig config = BackupConfig.Instance;
+            config.ReadBackupJobs(false);
+
+            // CtrlLaunchOptions.chkExcludeData_Click, then the service's own folders-only list
+            config.CreateExclusionList(dirOnly: false);
+            config.CreateExclusionList(dirOnly: true);
+            config.ReadBackupJobs(false);
+            Assert.True(config[job].Exclusions.LookupExclusion("PAGEFILE.SYS", "C:\\PAGEFILE.SYS", false, true));
+
+            // unchecking the box deletes the file
+            File.Delete(Logging.GetSmallDriveExclusionsPath());
+            config.ReadBackupJobs(false);
+            Assert.False(config[job].Exclusions.LookupExclusion("PAGEFILE.SYS", "C:\\PAGEFILE.SYS", false, true));
+            Assert.True(config[job].Exclusions.LookupExclusion("$RECYCLE.BIN", "C:\\$RECYCLE.BIN\\", false, true));
+        }
     }
 }
 
