@@ -15,7 +15,7 @@ using BackupSettings.Resources;
 using BackupUtilities;
 using FolderBrowser;
 using Microsoft.Win32;
-using static global::Shared.SkinSettingsAccess;
+using static Shared.SkinSettingsAccess;
 
 namespace BackupSettings
 {
