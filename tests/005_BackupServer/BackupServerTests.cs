@@ -6,6 +6,10 @@ using System.Threading;
 using BackupUtilities;
 using Xunit;
 
+// Under Mono, test collections loading the same assemblies on parallel threads now and then get
+// "Method has zero rva" for every test of a run: the collections run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests.BackupServerTests
 {
     // One server at a time: every server opens the same service pipe.
