@@ -44,13 +44,14 @@ namespace BackupSettings
 		}
 
 		/// <summary>
-		/// The scan totals, sent by the service as "files folders bytes".
+		/// The scan totals, sent by the service as "files folders bytes", or as "/T files folders
+		/// bytes" when an incremental run reads them from its queue.
 		/// </summary>
 		public void SetBackupDisplayFileAndByteTotals(string totals, Guid jobGuid)
 		{
 			try
 			{
-				string[] parts = totals.Trim().Split(' ');
+				string[] parts = totals.Replace("/T ", string.Empty).Trim().Split(' ');
 				mFileTotal = Convert.ToUInt64(parts[0]);
 				mFolderTotal = Convert.ToUInt64(parts[1]);
 				mUsedCapacity = Convert.ToUInt64(parts[2]);
