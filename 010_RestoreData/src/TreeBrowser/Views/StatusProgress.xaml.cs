@@ -203,6 +203,8 @@ namespace RestoreData.TreeBrowser.Views
             if (isFolder && node.Path != null && node.IsChecked == true)
             {
                 string folder = node.Path.TrimEnd('\\');
+                if (!node.IsCloudPath && string.IsNullOrEmpty(TargetRootView.Controller?.TargetPath) && AddOriginalContents(folder, items))
+                    return;
                 string source = node.IsCloudPath ? "\\" + node.CloudId + "\\" + (string)node.mObj : folder + "\\";
                 items.Add(BackupJobItem.CreateJobItem(source, GetDestination(folder)));
                 return;
@@ -220,6 +222,34 @@ namespace RestoreData.TreeBrowser.Views
 
             foreach (DirectoryDisplayItem child in node.ChildItems)
                 AddRestoreItems(child, items);
+        }
+
+        /// <summary>
+        /// Restored to where they came from, a version folder and its drive folders ("...\C", which
+        /// was "C:\") give their contents, each to its original folder: the restore engine puts a
+        /// folder below the destination under its own name. False for any other folder.
+        /// </summary>
+        private bool AddOriginalContents(string folder, List<BackupJobItem> items)
+        {
+            bool isVersion = false;
+            string original = BackupUtil.RemoveVersionFolder(folder, ref isVersion);
+            if (!isVersion || (original != folder && original.Length > 3))
+                return false;
+
+            var info = new Alphaleonis.Win32.Filesystem.DirectoryInfo(folder);
+            foreach (var dir in info.EnumerateDirectories())
+            {
+                if (original == folder)
+                    AddOriginalContents(dir.FullName, items);
+                else
+                    items.Add(BackupJobItem.CreateJobItem(dir.FullName + "\\", original));
+            }
+            if (original != folder)
+            {
+                foreach (var file in info.EnumerateFiles())
+                    items.Add(BackupJobItem.CreateJobItem(file.FullName, original));
+            }
+            return true;
         }
 
         /// <summary>
