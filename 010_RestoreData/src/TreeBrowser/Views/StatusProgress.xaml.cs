@@ -236,18 +236,25 @@ namespace RestoreData.TreeBrowser.Views
             if (!isVersion || (original != folder && original.Length > 3))
                 return false;
 
-            var info = new Alphaleonis.Win32.Filesystem.DirectoryInfo(folder);
-            foreach (var dir in info.EnumerateDirectories())
+            try
             {
-                if (original == folder)
-                    AddOriginalContents(dir.FullName, items);
-                else
-                    items.Add(BackupJobItem.CreateJobItem(dir.FullName + "\\", original));
+                var info = new Alphaleonis.Win32.Filesystem.DirectoryInfo(folder);
+                foreach (var dir in info.EnumerateDirectories())
+                {
+                    if (original == folder)
+                        AddOriginalContents(dir.FullName, items);
+                    else
+                        items.Add(BackupJobItem.CreateJobItem(dir.FullName + "\\", original));
+                }
+                if (original != folder)
+                {
+                    foreach (var file in info.EnumerateFiles())
+                        items.Add(BackupJobItem.CreateJobItem(file.FullName, original));
+                }
             }
-            if (original != folder)
+            catch (Exception ex)
             {
-                foreach (var file in info.EnumerateFiles())
-                    items.Add(BackupJobItem.CreateJobItem(file.FullName, original));
+                MainWindow.Instance.mAppLog.LogError("AddOriginalContents: Exception error=" + ex.Message + " folder=" + folder);
             }
             return true;
         }
