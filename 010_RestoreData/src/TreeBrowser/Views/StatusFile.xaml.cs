@@ -483,7 +483,9 @@ namespace RestoreData.TreeBrowser.Views
 			string src = DataSource[lvVersions.SelectedIndex].path;
 			// For cloud sources the file name is appended to the target path; local restores get
 			// the target path alone.
-			string dst = mIsCloudFolder ? TargetRootView.Controller.TargetPath + Path.GetFileName(src) : TargetRootView.Controller.TargetPath;
+			// With no destination picked, the version goes back to the folder it was backed up from.
+			string target = string.IsNullOrEmpty(TargetRootView.Controller.TargetPath) ? tbFolder.Text.TrimEnd('\\') + "\\" : TargetRootView.Controller.TargetPath;
+			string dst = mIsCloudFolder ? target + Path.GetFileName(src) : target;
 			List < BackupJobItem > items = new List < BackupJobItem > ();
 			items.Add(BackupJobItem.CreateJobItem(src, dst));
 			new BackupJobs().CreateRestoreJob(items);
