@@ -153,7 +153,7 @@ namespace ScheduleLauncher
                     //                 on disk, then we want to exit.
 
                     if( MainWindow.mLaunchedByScheduler && BackupConfig.Instance.BitLockerLocked && 
-                        deviceList.mBackupDevice.bitlockerString == string.Empty )
+                        ( deviceList.mBackupDevice == null || deviceList.mBackupDevice.bitlockerString == string.Empty ) )
                         {
                         // ExitWithError already ends the process inside its dispatcher call; the
                         // next exit runs only if that call returns.
