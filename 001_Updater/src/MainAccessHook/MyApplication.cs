@@ -10,12 +10,13 @@ namespace MainAccessHook
         {
             bool createdNew = true;
             // The named mutex is held for the whole run, so a second launch gets createdNew false
-            // and quits.
+            // and quits. Exit code 1 means an update was found (009 reads it), so the other ends
+            // give 0.
             using (new Mutex(true, "Updater", out createdNew))
             {
                 if (!createdNew)
                 {
-                    Environment.Exit(1);
+                    Environment.Exit(0);
                 }
                 try
                 {
@@ -27,7 +28,7 @@ namespace MainAccessHook
                 {
                 }
             }
-            Environment.Exit(1);
+            Environment.Exit(0);
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Updater
                         }
                         targetUri = baseUri + ftpPath + mVersion + "/" + INSTALLER_FILENAME + ".zip";
                         mLog.LogText("MainWindow: Installer file path = " + targetUri);
-                        if (!Download(targetUri, Logging.GetPublisherPath() + "\\" + mVersion + ".exe").GetAwaiter().GetResult())
+                        if (!File.Exists(Logging.GetPublisherPath() + "\\" + mVersion + ".exe") && !Download(targetUri, Logging.GetPublisherPath() + "\\" + mVersion + ".exe").GetAwaiter().GetResult())
                         {
                             mLog.LogText("MainWindow: " + UpdaterStrings.Error_DownloadFailed + " -> " + targetUri);
                             PopupDialog popupDialog = new PopupDialog(SkinSettingsAccess.ProductName, UpdaterStrings.Error_DownloadFailed, false);
@@ -226,7 +226,7 @@ namespace Updater
                 mLog.LogText("ReadUpdateXml: Current version = " + currentVersion.ToString());
                 mLog.LogText("ReadUpdateXml: New version     = " + newVersion.ToString());
                 bool updateNeeded = newVersion > currentVersion;
-                downloadNeeded = updateNeeded && !File.Exists(Logging.GetPublisherPath() + "\\" + version + ".exe");
+                downloadNeeded = updateNeeded;
                 return true;
             }
             catch (Exception)

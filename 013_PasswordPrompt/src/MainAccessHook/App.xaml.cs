@@ -13,13 +13,13 @@ namespace MainAccessHook
         {
             bool firstInstance;
 
-            // Named, initially owned mutex. A second copy exits with code 1 before showing any
-            // window.
+            // Named, initially owned mutex. A second copy exits with code 0 (not unlocked) before
+            // showing any window.
             using (Mutex mutex = new Mutex(true, "PasswordPrompt", out firstInstance))
             {
                 if (!firstInstance)
                 {
-                    Environment.Exit(1);
+                    Environment.Exit(0);
                 }
 
                 try
@@ -33,8 +33,9 @@ namespace MainAccessHook
                 { }
             }
 
-            // The exit code is 1 on every path, including after exceptions swallowed above.
-            Environment.Exit(1);
+            // Reached only after an exception swallowed above: 0, as 007 and 008 read any other
+            // code as unlocked.
+            Environment.Exit(0);
         }
     }
 }

@@ -144,8 +144,8 @@ namespace PasswordPrompt
         public static BackupUtilities.BackupConfig mBackupConfig = BackupUtilities.BackupConfig.Instance;
 
         /// <summary>
-        /// The window stays hidden until the status reply arrives. Without /LockStatus the process
-        /// exits at once with code 0.
+        /// The window stays hidden until the status reply arrives. Without /LockStatus, or without
+        /// the service, the process exits at once with code 0.
         /// </summary>
         public MainWindow()
         {
@@ -158,7 +158,7 @@ namespace PasswordPrompt
 
                 if (!mServicePipe.Connected)
                 {
-                    Close();
+                    Environment.Exit(0);
                 }
                 Visibility = Visibility.Hidden;
 
