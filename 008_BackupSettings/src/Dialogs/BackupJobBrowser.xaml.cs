@@ -11,6 +11,7 @@ using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupSettings.TreeBrowser;
 using BackupSettings.TreeBrowser.Controllers;
+using RestoreData.TreeBrowser.Controllers;
 
 namespace BackupSettings.Dialogs
 {
@@ -186,7 +187,13 @@ namespace BackupSettings.Dialogs
             // Folders of the selected target
             TreeView targetTree = new TreeView { ItemTemplate = FindResource("TargetItemTemplate") as DataTemplate };
             targetTree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.TargetTree });
-            targetTree.SelectedItemChanged += (s, e) => jobTab.TargetTree.CurrentItem = e.NewValue as DirectoryDisplayItem;
+            targetTree.AddHandler(TreeView.SelectedItemChangedEvent, new RoutedEventHandler(jobTab.TargetTree.ItemSelected));
+            targetTree.AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(jobTab.TargetTree.ItemExpanded));
+            // The new folder takes the name typed in the box, under the selected folder.
+            TextBox newFolderName = new TextBox { Margin = new Thickness(0, 5, 0, 0) };
+            jobTab.TargetTree.mCreateFolderCallback = tdi => jobTab.TargetTree.MessageNotification("createTargetRootFolder", newFolderName.Text);
+            // An edited job's target folder is shown as the tab's target path.
+            jobTab.TargetTree.mExpandTargetPathCallback = (target, tabCount) => jobTab.TargetTree.TargetPath = target;
             Button newFolder = new Button { Content = "New Folder", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0), Padding = new Thickness(8, 2, 8, 2),
                 Command = FindResource("TargetRootAddFolderCommand") as System.Windows.Input.ICommand, CommandParameter = jobTab.TargetTree };
             TextBlock targetPath = new TextBlock { Margin = new Thickness(0, 5, 0, 0) };
@@ -212,6 +219,7 @@ namespace BackupSettings.Dialogs
             AddToGrid(grid, targets, 1, 2);
             StackPanel targetButtons = new StackPanel();
             targetButtons.Children.Add(targetPath);
+            targetButtons.Children.Add(newFolderName);
             targetButtons.Children.Add(newFolder);
             AddToGrid(grid, targetButtons, 2, 2);
 

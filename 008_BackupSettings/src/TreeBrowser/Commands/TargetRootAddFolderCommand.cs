@@ -1,5 +1,6 @@
 using BackupSettings.Shared;
 using BackupSettings.TreeBrowser.Controllers;
+using RestoreData.TreeBrowser.Controllers;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 

@@ -120,6 +120,12 @@ namespace BackupSettings.TreeBrowser.Controllers
 
         public FileAttributes Attrib { get; set; }
 
+        /// <summary>
+        /// Set on a folder below a backup version, whose hidden system folders are listed too. The
+        /// target tree (TargetRootController) reads it; the job browser never sets it.
+        /// </summary>
+        public bool IsParentVer { get; set; }
+
         public bool IsRootLevel
         {
             get { return mIsRootItem; }

@@ -1,4 +1,7 @@
 using System.Windows.Media;
+#if !RESTOREDATA
+using BackupSettings.TreeBrowser.Controllers;
+#endif
 
 namespace RestoreData.TreeBrowser.Controllers
 {

@@ -11,11 +11,19 @@ using BackupUtilities;
 using Directory = Alphaleonis.Win32.Filesystem.Directory;
 using DirectoryInfo = Alphaleonis.Win32.Filesystem.DirectoryInfo;
 using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
+#if RESTOREDATA
 using RestoreData.TreeBrowser.Model;
+#else
+using BackupSettings.TreeBrowser.Controllers;
+#endif
 using BackupUtilities.Shared;
 using RestoreData.NetworkEnumerator;
 using System.Text;
+#if RESTOREDATA
 using RestoreData.Resources;
+#else
+using BackupSettings.Resources;
+#endif
 using BackupSettings.TreeBrowser;
 
 
@@ -37,6 +45,11 @@ namespace RestoreData.TreeBrowser.Controllers
         /// handling.
         /// </summary>
         public static bool _IgnoreSelections = false;
+#if RESTOREDATA
+        private static Logging mAppLog { get { return MainWindow.Instance.mAppLog; } }
+#else
+        private static Logging mAppLog { get { return BackupSettings.MainWindow.mAppLog; } }
+#endif
         public bool SystemPathSelected = false;
 
         public IList<TargetDisplayItem> mRootItem;
@@ -112,7 +125,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             catch (Exception ex)
             {
-                MainWindow.Instance.mAppLog.LogError("TargetRootController: mTabNumber exception error=" + ex.Message);
+                mAppLog.LogError("TargetRootController: mTabNumber exception error=" + ex.Message);
             }
             try
             {
@@ -120,7 +133,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             catch (Exception ex)
             {
-                MainWindow.Instance.mAppLog.LogError("TargetRootController: Mediator.Register exception error=" + ex.Message);
+                mAppLog.LogError("TargetRootController: Mediator.Register exception error=" + ex.Message);
             }
             try
             {
@@ -128,7 +141,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             catch (Exception ex)
             {
-                MainWindow.Instance.mAppLog.LogError("TargetRootController: mRootItem exception error=" + ex.Message);
+                mAppLog.LogError("TargetRootController: mRootItem exception error=" + ex.Message);
             }
 
         }
@@ -152,7 +165,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             catch (Exception ex)
             {
-                MainWindow.Instance.mAppLog.LogError("ItemExpanded: Exception error=" + ex.Message);
+                mAppLog.LogError("ItemExpanded: Exception error=" + ex.Message);
             }
             finally
             {
@@ -202,7 +215,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             catch (Exception ex)
             {
-                MainWindow.Instance.mAppLog.LogError("ItemSelected: Exception error=" + ex.Message);
+                mAppLog.LogError("ItemSelected: Exception error=" + ex.Message);
             }
             finally
             {
@@ -233,7 +246,7 @@ namespace RestoreData.TreeBrowser.Controllers
                         // there are the media folders listed ahead of the ordinary subfolders.
                         if (dir.Path == GetSpecialFolderPath.GetWindowsFolder().Substring(0, 3))
                         {
-                            mSpecialFolderList = new MediaFolders().GetMediaFolders(MainWindow.Instance.mAppLog);
+                            mSpecialFolderList = new MediaFolders().GetMediaFolders(mAppLog);
                             foreach (var dt in mSpecialFolderList.Select(x => new TargetDisplayItem(false)
                             {
                                 Name = x.mDisplayName,
@@ -269,7 +282,7 @@ namespace RestoreData.TreeBrowser.Controllers
                             }
                             catch (Exception ex)
                             {
-                                MainWindow.Instance.mAppLog.LogError("ItemExpanded: Child item error=" + ex.Message + 
+                                mAppLog.LogError("ItemExpanded: Child item error=" + ex.Message + 
                                     " Name=" + fld.Name);
                             }
                         }
@@ -281,7 +294,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             catch (Exception ex)
             {
-                MainWindow.Instance.mAppLog.LogError("ExpandFolder: Exception error=" + ex.Message);
+                mAppLog.LogError("ExpandFolder: Exception error=" + ex.Message);
             }
         }
 
@@ -327,7 +340,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             catch (Exception ex)
             {
-                MainWindow.Instance.mAppLog.LogError("LoadNetworkShares: Exception error=" + ex.Message);
+                mAppLog.LogError("LoadNetworkShares: Exception error=" + ex.Message);
             }
         }
 
@@ -439,7 +452,7 @@ namespace RestoreData.TreeBrowser.Controllers
                 }
                 catch (Exception ex)
                 {
-                    MainWindow.Instance.mAppLog.LogError("MessageNotification: TargetSelectedChanged error=" + ex.Message);
+                    mAppLog.LogError("MessageNotification: TargetSelectedChanged error=" + ex.Message);
                 }
                 finally
                 {
@@ -483,7 +496,7 @@ namespace RestoreData.TreeBrowser.Controllers
                 }
                 catch (Exception ex)
                 {
-                    MainWindow.Instance.mAppLog.LogError("MessageNotification: CreateTargetRootFolder error=" + ex.Message);
+                    mAppLog.LogError("MessageNotification: CreateTargetRootFolder error=" + ex.Message);
                 }
             }
         }
@@ -493,6 +506,14 @@ namespace RestoreData.TreeBrowser.Controllers
         public delegate void EnableSystemPaneDelegate(bool enable);
 
         public delegate void ExpandTargetPathDelegate(string target, int tabCount);
+
+        /// <summary>
+        /// The folder picked in the tree, which the job browser writes as the job items' target.
+        /// </summary>
+        public override string GetTargetTreePath()
+        {
+            return TargetPath;
+        }
 
         public override void SetTargetTreePath(string target, int tabCount)
         {
