@@ -66,6 +66,44 @@ namespace Tests.BackupServerTests
             return message;
         }
 
+        // A client of the service pipe, as the programs make one, connected once the server is up
+        internal static PipeClient Connect(System.Collections.Concurrent.BlockingCollection<PipeServer.MessageStruct> replies)
+        {
+            var client = new PipeClient(PipeAccess.Service, Logging.LogFile.Options);
+            client.MessageFromServer += bytes => replies.Add(ToMessage(bytes));
+            for (int tries = 0; tries < 40 && !client.Connected; tries++)
+            {
+                Thread.Sleep(500);
+                client.Connect();
+            }
+            return client;
+        }
+
+        // The first reply of that kind, skipping the service's other messages
+        internal static PipeServer.MessageStruct Reply(System.Collections.Concurrent.BlockingCollection<PipeServer.MessageStruct> replies, PipeServer.MessageFlag id)
+        {
+            PipeServer.MessageStruct reply;
+            while (replies.TryTake(out reply, 30000))
+            {
+                if (reply.id == id)
+                {
+                    return reply;
+                }
+            }
+            throw new TimeoutException("no " + id);
+        }
+
+        // The next test's client must not reach a service that is still stopping
+        internal static void Stop(PipeClient client, Process server)
+        {
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopAllServices, message = "" });
+            if (!server.WaitForExit(20000))
+            {
+                server.Kill();
+                server.WaitForExit();
+            }
+        }
+
         [Fact]
         public void MessageStructSurvivesMarshallingWithItsFlagFirst()
         {

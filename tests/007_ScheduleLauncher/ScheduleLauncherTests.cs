@@ -15,7 +15,7 @@ namespace Tests.BackupServerTests
         {
             Process server = StartServer(LicenceStepHome(30));
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectMonitor(replies);
+            PipeClient client = Connect(replies);
 
             // what LaunchSystemBackup sends for a job; its reply handler drops three characters and
             // reads files, folders and bytes

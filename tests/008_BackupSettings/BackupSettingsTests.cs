@@ -13,42 +13,6 @@ namespace Tests.BackupServerTests
     // no two services hold the service pipe at once.
     public partial class BackupServerTests
     {
-        static PipeClient ConnectSettings(BlockingCollection<PipeServer.MessageStruct> replies)
-        {
-            var client = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupSettings);
-            client.MessageFromServer += bytes => replies.Add(ToMessage(bytes));
-            for (int tries = 0; tries < 40 && !client.Connected; tries++)
-            {
-                Thread.Sleep(500);
-                client.Connect();
-            }
-            return client;
-        }
-
-        static PipeServer.MessageStruct SettingsReply(BlockingCollection<PipeServer.MessageStruct> replies, PipeServer.MessageFlag id)
-        {
-            PipeServer.MessageStruct reply;
-            while (replies.TryTake(out reply, 30000))
-            {
-                if (reply.id == id)
-                {
-                    return reply;
-                }
-            }
-            throw new TimeoutException("no " + id);
-        }
-
-        // The next test's client must not reach a service that is still stopping
-        static void StopSettingsServer(PipeClient client, Process server)
-        {
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopAllServices, message = "" });
-            if (!server.WaitForExit(20000))
-            {
-                server.Kill();
-                server.WaitForExit();
-            }
-        }
-
         [Fact]
         public void JobSavedThenRemovedIsHandledInOrderUpToTheScheduleRemoval()
         {
@@ -60,7 +24,7 @@ namespace Tests.BackupServerTests
                 "<triggercount>0</triggercount></schedule><item><source>C:\\Docs\\</source><destin>E:\\Backups</destin></item></job></backupjobs>");
             Process server = StartServer(home);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectSettings(replies);
+            PipeClient client = Connect(replies);
             try
             {
                 // BackupJobs.ServerUpdateJob after the job browser saved the job
@@ -70,11 +34,11 @@ namespace Tests.BackupServerTests
                 client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.FM9_DeleteBackupJob, message = "/PURGE /GUID " + job });
                 client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.CreateSchedule, message = "/GUID " + job + " /R" });
 
-                Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.CreateSchedule1).message);
+                Assert.NotNull(Reply(replies, PipeServer.MessageFlag.CreateSchedule1).message);
             }
             finally
             {
-                StopSettingsServer(client, server);
+                Stop(client, server);
             }
         }
 
@@ -83,21 +47,21 @@ namespace Tests.BackupServerTests
         {
             Process server = StartServer(LicenceStepHome(30));
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectSettings(replies);
+            PipeClient client = Connect(replies);
             try
             {
                 // CtrlVhdManager's constructor; MainWindow.MessageReceived goes on to InitializeVhdPage
                 // on DefaultPartitionsDone, and reloads the device list only on "/NEWSIG"
                 client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.GetExcludeSize, message = "/SRC" });
-                Assert.DoesNotContain("/NEWSIG", SettingsReply(replies, PipeServer.MessageFlag.DefaultPartitionsDone).message);
+                Assert.DoesNotContain("/NEWSIG", Reply(replies, PipeServer.MessageFlag.DefaultPartitionsDone).message);
 
                 // InitializeVhdPage on a protected host; the answer refreshes the VHD list
                 client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopVolumeMonitoring, message = "/GUID " + Guid.NewGuid() + " /UNLOCK" });
-                Assert.NotNull(SettingsReply(replies, PipeServer.MessageFlag.UpdateVHDStatus).message);
+                Assert.NotNull(Reply(replies, PipeServer.MessageFlag.UpdateVHDStatus).message);
             }
             finally
             {
-                StopSettingsServer(client, server);
+                Stop(client, server);
             }
         }
     }

@@ -37,7 +37,7 @@ namespace Tests.BackupServerTests
             Guid job = WriteDataJob(home);
             Process server = StartServer(home);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectSettings(replies);
+            PipeClient client = Connect(replies);
             // the service opens its pipe before it subscribes its handler
             Thread.Sleep(3000);
 
@@ -45,12 +45,12 @@ namespace Tests.BackupServerTests
             client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.INCREMENTAL_BACK_UP, message = "/GUID " + job + " /FULL" });
 
             // the in-progress page enables Pause on this notice
-            Assert.Contains(job.ToString(), SettingsReply(replies, PipeServer.MessageFlag.BackupRestoreReadyToStart).message);
+            Assert.Contains(job.ToString(), Reply(replies, PipeServer.MessageFlag.BackupRestoreReadyToStart).message);
             // DisplayBackupResultsPage: "files@folders@bytes@elapsed@MB per minute@status"
-            string[] results = SettingsReply(replies, PipeServer.MessageFlag.BackupComplete).message.Split('@');
+            string[] results = Reply(replies, PipeServer.MessageFlag.BackupComplete).message.Split('@');
             Assert.Equal(6, results.Length);
             Convert.ToInt32(results[5]);
-            StopSettingsServer(client, server);
+            Stop(client, server);
         }
 
         [Fact]

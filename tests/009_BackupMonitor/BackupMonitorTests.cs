@@ -13,43 +13,12 @@ namespace Tests.BackupServerTests
     // services hold the service pipe at once.
     public partial class BackupServerTests
     {
-        static PipeClient ConnectMonitor(BlockingCollection<PipeServer.MessageStruct> replies)
-        {
-            var client = new PipeClient(PipeAccess.Service, Logging.LogFile.MonitorLog);
-            client.MessageFromServer += bytes => replies.Add(ToMessage(bytes));
-            for (int tries = 0; tries < 40 && !client.Connected; tries++)
-            {
-                Thread.Sleep(500);
-                client.Connect();
-            }
-            return client;
-        }
-
-        static PipeServer.MessageStruct Reply(BlockingCollection<PipeServer.MessageStruct> replies, PipeServer.MessageFlag id)
-        {
-            PipeServer.MessageStruct reply;
-            while (replies.TryTake(out reply, 20000))
-            {
-                if (reply.id == id)
-                {
-                    return reply;
-                }
-            }
-            throw new TimeoutException("no " + id);
-        }
-
-        static void Stop(PipeClient client, Process server)
-        {
-            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopAllServices, message = "" });
-            server.WaitForExit(20000);
-        }
-
         [Fact]
         public void SafeModeToggleOfTheMonitorIsAnsweredAsFailedWithoutBcdedit()
         {
             Process server = StartServer(LicenceStepHome(30));
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectMonitor(replies);
+            PipeClient client = Connect(replies);
 
             // what ToggleSafeModeCommand sends from the Windows boot menu with safe mode off
             client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.ToggleSafeMode, message = "/W /R /Y /MENU Backup Suite /TARGET 0x12345678" });
@@ -63,7 +32,7 @@ namespace Tests.BackupServerTests
         {
             Process server = StartServer(LicenceStepHome(30));
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = ConnectMonitor(replies);
+            PipeClient client = Connect(replies);
 
             client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.ChkOpenHandlesMonitor, message = "/D EF /P MONITOR" });
             string answer = Reply(replies, PipeServer.MessageFlag.CheckForOpenHandlesDone).message;

@@ -18,7 +18,7 @@ namespace Tests.BackupOptionsTests
             string home = BackupServerTests.BackupServerTests.LicenceStepHome(30);
             Process server = BackupServerTests.BackupServerTests.StartServer(home);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = PasswordPromptPipeTests.Connect(replies);
+            PipeClient client = BackupServerTests.BackupServerTests.Connect(replies);
             try
             {
                 // run on connect off: the server turns AutoPlay off in the (Mono) registry of its user

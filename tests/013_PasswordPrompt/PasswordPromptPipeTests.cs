@@ -12,18 +12,6 @@ namespace Tests.PasswordPromptTests
     [Collection("BackupServer")]
     public class PasswordPromptPipeTests
     {
-        internal static PipeClient Connect(BlockingCollection<PipeServer.MessageStruct> replies)
-        {
-            var client = new PipeClient(PipeAccess.Service, Logging.LogFile.PasswordPrompt);
-            client.MessageFromServer += bytes => replies.Add(BackupServerTests.BackupServerTests.ToMessage(bytes));
-            for (int tries = 0; tries < 40 && !client.Connected; tries++)
-            {
-                Thread.Sleep(500);
-                client.Connect();
-            }
-            return client;
-        }
-
         [Fact]
         public void ServerAnswersTheStatusUnlockAndLockOnCompletionOf013()
         {
@@ -33,7 +21,7 @@ namespace Tests.PasswordPromptTests
                 (int)BackupConfig.BitLockerStatus.Locked + "</BitLockerStatus></Settings>");
             Process server = BackupServerTests.BackupServerTests.StartServer(home);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
-            PipeClient client = Connect(replies);
+            PipeClient client = BackupServerTests.BackupServerTests.Connect(replies);
             try
             {
                 // the status reply as 013 reads it: "<status> <auto-unlock> ..."
