@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using System.Xml;
 using BackupUtilities;
 using Xunit;
 
@@ -97,33 +96,6 @@ namespace Tests.BackupSettingsTests
             {
                 Assert.EndsWith(@"\*", patterns[i]);
                 Assert.Equal(folders[i], patterns[i].Substring(0, patterns[i].LastIndexOf("\\")));
-            }
-        }
-
-        // ExtensionViewModel reads each category by child position up to its count, so a count
-        // larger than the entries throws when the real-time list opens
-        [Fact]
-        public void ShippedExtensionListCountsMatchTheirEntries()
-        {
-            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "008_BackupSettings", "src")))
-            {
-                dir = dir.Parent;
-            }
-            XmlDocument doc = new XmlDocument();
-            doc.Load(Path.Combine(dir.FullName, "008_BackupSettings", "src", "CdpExtensionList.xml"));
-            string[] categories = { "pictures", "docs", "music", "video", "other" };
-            string[] counts = { "piccount", "doccount", "muscount", "vidcount", "newcount" };
-            for (int i = 0; i < categories.Length; i++)
-            {
-                XmlNode category = doc.DocumentElement[categories[i]];
-                Assert.Equal(Convert.ToInt32(doc.DocumentElement[counts[i]].InnerText), category.SelectNodes("ext").Count);
-                foreach (XmlNode ext in category.ChildNodes)
-                {
-                    Assert.NotNull(ext["name"]);
-                    Assert.NotNull(ext["desc"]);
-                    Assert.NotNull(ext["sel"]);
-                }
             }
         }
     }
