@@ -67,16 +67,12 @@ namespace FolderBrowser
 
                 DisplayFolder = dialog.SelectedPath;
 
-                // The format choice the browser offers for a local drive.
+                // The browser's format button: a local drive goes to the format callback, which
+                // asks the user itself.
                 if (mShowFormat && mFormatCallback != null && DisplayFolder.Length > 1 && DisplayFolder[1] == ':')
                 {
-                    char drive = Char.ToUpper(DisplayFolder[0]);
-                    string name = mFormatCallback(true, drive);
-                    if (MessageBox.Show("Format drive " + drive + ": " + name + " as the VHD host?", "Format", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
-                    {
-                        if (!String.IsNullOrEmpty(mFormatCallback(false, drive)))
-                            IsEnabled = false;
-                    }
+                    if (!String.IsNullOrEmpty(mFormatCallback(false, Char.ToUpper(DisplayFolder[0]))))
+                        IsEnabled = false;
                 }
                 return true;
             }
