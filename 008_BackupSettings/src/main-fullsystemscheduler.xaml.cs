@@ -4,14 +4,15 @@ using System.Windows.Controls;
 using BackupSettings.Dialogs;
 using BackupSettings.Model;
 using BackupSettings.Resources;
+using BackupUtilities;
 using Shared;
 
 namespace BackupSettings
 {
 	/// <summary>
 	/// Interaction logic for main-fullsystemscheduler.xaml
-	/// The drive that holds the VHDs of a full-system VHD job: its capacity is recorded for the
-	/// service, and older VHDs may be purged.
+	/// The drive that holds the VHDs of a full-system VHD job: the share of its capacity chosen
+	/// with the slider is recorded for the service, and older VHDs may be purged.
 	/// </summary>
 	public partial class CtrlFullSystemScheduler : UserControl
 	{
@@ -32,13 +33,17 @@ namespace BackupSettings
 			tbHostModel.Text = host?.DeviceModel ?? AppStrings.Misc_DeviceUnidentified;
 			tbHostCapacity.Text = host?.DeviceCapacityStr ?? string.Empty;
 			tbHostStatus.Text = (host != null && host.IsDeviceConnected) ? AppStrings.App_Attached : AppStrings.App_Disconnected;
+			// The recorded share in percent of the host; the whole drive while none is recorded.
+			sliderHostShare.Value = (host == null || host.VhdHostCapacity == 0 || host.DeviceCapacity == 0) ? 100 : Math.Ceiling(host.VhdHostCapacity * 100.0 / host.DeviceCapacity);
+			sliderHostShare_ValueChanged(null, null);
 			chkPurgeVhds.IsChecked = MainWindow.mJobs.mCurrentJob != null && MainWindow.mJobs.mCurrentJob.IsPurgeVhds;
 			mMainWin.btnNext.IsEnabled = true;
 			mMainWin.btnBack.IsEnabled = true;
 		}
 
 		/// <summary>
-		/// Next: records the host's capacity in the device list and the purge choice in the job.
+		/// Next: records the share of the host's capacity (bytes) in the device list and the purge
+		/// choice in the job.
 		/// False, with a message, when the host is not connected.
 		/// </summary>
 		public bool UpdateHostCapacity()
@@ -52,7 +57,7 @@ namespace BackupSettings
 					return false;
 				}
 
-				mMainWin.devices.SetVhdHostCapacity(host.DeviceSignature, host.DeviceCapacity);
+				mMainWin.devices.SetVhdHostCapacity(host.DeviceSignature, GetHostShare(host));
 				MainWindow.mJobs.mCurrentJob.IsPurgeVhds = chkPurgeVhds.IsChecked == true;
 				MainWindow.mJobs.mCurrentJob.FlushJobChanges();
 				return true;
@@ -61,6 +66,25 @@ namespace BackupSettings
 			{
 				MainWindow.mAppLog.LogError("UpdateHostCapacity: Exception error=" + ex.Message);
 				return false;
+			}
+		}
+
+		/// <summary>
+		/// The bytes of the host dedicated to backup: the slider's percent of its capacity, so 50 on
+		/// a 1 TB host gives 500 GB. The service compares the VHDs' sizes with it.
+		/// </summary>
+		private UInt64 GetHostShare(Devices host)
+		{
+			return (UInt64)(host.DeviceCapacity * (sliderHostShare.Value / 100));
+		}
+
+		private void sliderHostShare_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+		{
+			// ValueChanged fires while the XAML sets Value, before the page is initialized.
+			Devices host = IsInitialized ? GetHostDevice() : null;
+			if (host != null)
+			{
+				tbHostShare.Text = sliderHostShare.Value + "% (" + GetHostShare(host).ToFileSize() + ")";
 			}
 		}
 
