@@ -275,6 +275,9 @@ namespace BackupSettings
               btnLaunch_Click(null,null);
             }
           }
+          // The schedule turned on for a job with none goes to the scheduler page, as for a new job.
+          else if (result == true && Dialogs.BackupJobBrowser.Inst.tsSchedule.IsChecked == true && !MainWindow.mJobs.mCurrentJob.IsScheduledBackup)
+            btnSchedule_Click(null, null);
           lvBackupJobs.Focus();
         }
       }

@@ -50,7 +50,10 @@ namespace BackupSettings.Dialogs
             public event PropertyChangedEventHandler PropertyChanged;
         }
 
+        /// <summary>The open browser; null once it has closed.</summary>
         public static BackupJobBrowser mInst = null;
+        /// <summary>The last browser built: callers read its Result and tsSchedule after it has closed.</summary>
+        private static BackupJobBrowser mLast = null;
         public static bool mReset = false;
         public static bool mIsEdit = false;
         public static bool IsSourceItemsChecked = false;
@@ -71,19 +74,19 @@ namespace BackupSettings.Dialogs
         {
             get
             {
-                if (mInst == null || mReset)
+                if (mLast == null || mReset)
                 {
                     mReset = false;
-                    mInst = new BackupJobBrowser();
+                    mLast = new BackupJobBrowser();
                 }
-                return mInst;
+                return mLast;
             }
         }
 
         public BackupJobBrowser()
         {
             // The controllers' handlers reach the browser through Inst while it is being built.
-            mInst = this;
+            mInst = mLast = this;
             InitializeComponent();
             Title = global::Shared.SkinSettingsAccess.ProductName + " - " + AppStrings.App_BackupJob;
             try
@@ -295,6 +298,14 @@ namespace BackupSettings.Dialogs
                     if (tbxJobName.Text.Trim() != string.Empty)
                         mJob.JobName = tbxJobName.Text.Trim();
                     mJob.IsRealTimeBackup = tsRealtime.IsChecked == true;
+                    // The schedule turned off is removed, as the launch options page removes it; turned
+                    // on for a job with none, the job list opens the scheduler page.
+                    if (tsSchedule.IsChecked != true && mJob.IsScheduledBackup)
+                    {
+                        MainWindow.mServicePipe.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.MsgRemoveJobSchedule, message = "/GUID " + mJob.JobId.ToString() + " /R" });
+                        MainWindow.mAppLog.LogText("BackupJobBrowser: SendMessage=CreateSchedule (remove)");
+                        mJob.RemoveSchedule();
+                    }
                     MainWindow.mJobs.mCurrentJob = mJob;
                 }
                 MainWindow.mJobs.mCurrentJob.FlushJobChanges();
@@ -333,7 +344,8 @@ namespace BackupSettings.Dialogs
 
         private void BackupJobBrowser_Closed(object sender, EventArgs e)
         {
-            // mInst stays: the callers read Result after the window has closed.
+            // Closed: device changes no longer update it. Inst still returns it for its Result.
+            mInst = null;
             DirectorySelectorController.mPublicJobBrowser = false;
         }
     }
