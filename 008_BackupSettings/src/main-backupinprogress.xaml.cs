@@ -133,17 +133,17 @@ namespace BackupSettings
 
 		public void UpdateProgressForShadowCopy()
 		{
-			SetStage("Preparing the shadow copy...");
+			SetStage(AppStrings.Page5_tbShadowCopy);
 		}
 
 		public void UpdateProgressForRegistryBackup()
 		{
-			SetStage("Backing up the registry...");
+			SetStage(AppStrings.Page5_tbRegBackup);
 		}
 
 		public void UpdateProgressForPurgingVersions()
 		{
-			SetStage("Removing old versions...");
+			SetStage(AppStrings.Page6_tbPurgeVersions);
 		}
 
 		private void SetStage(string text)

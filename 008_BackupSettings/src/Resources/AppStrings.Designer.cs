@@ -832,6 +832,18 @@ namespace BackupSettings.Resources {
             }
         }
         
+        public static string Page5_tbRegBackup {
+            get {
+                return ResourceManager.GetString("Page5_tbRegBackup", resourceCulture);
+            }
+        }
+        
+        public static string Page5_tbShadowCopy {
+            get {
+                return ResourceManager.GetString("Page5_tbShadowCopy", resourceCulture);
+            }
+        }
+        
         public static string Page5_tbTitleBackup {
             get {
                 return ResourceManager.GetString("Page5_tbTitleBackup", resourceCulture);
@@ -853,6 +865,12 @@ namespace BackupSettings.Resources {
         public static string Page5_tbTransferData {
             get {
                 return ResourceManager.GetString("Page5_tbTransferData", resourceCulture);
+            }
+        }
+        
+        public static string Page6_tbPurgeVersions {
+            get {
+                return ResourceManager.GetString("Page6_tbPurgeVersions", resourceCulture);
             }
         }
         
