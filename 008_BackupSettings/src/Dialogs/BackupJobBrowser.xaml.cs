@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using BackupUtilities;
 using BackupSettings.DataAccess;
 using BackupSettings.Model;
@@ -172,70 +171,9 @@ namespace BackupSettings.Dialogs
             jobTab.Targets = new TargetSelectorController();
             jobTab.TargetTree = new TargetRootController();
 
-            // Source folder tree
-            TreeView sourceTree = new TreeView { ItemTemplate = FindResource("SourceItemTemplate") as DataTemplate };
-            sourceTree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.Source });
-            sourceTree.SelectedItemChanged += (s, e) => jobTab.Source.ItemSelected(s, e);
-            sourceTree.AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(jobTab.Source.ItemExpanded));
-
-            // Files of the selected folder
-            ListView fileList = new ListView { ItemTemplate = FindResource("FileItemTemplate") as DataTemplate };
-            fileList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.Files });
-
-            // Targets; the list is rebuilt by the controller when a device comes or goes.
-            ListBox targetList = new ListBox { ItemTemplate = FindResource("TargetTemplate") as DataTemplate, ItemContainerStyle = FindResource("TargetItemStyle") as Style,
-                ItemsSource = jobTab.Targets.mBackupTargets };
-            jobTab.Targets.DeviceConnectedRoutine += () => targetList.ItemsSource = jobTab.Targets.mBackupTargets;
-
-            // Folders of the selected target
-            TreeView targetTree = new TreeView { ItemTemplate = FindResource("TargetItemTemplate") as DataTemplate };
-            targetTree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("DataSource") { Source = jobTab.TargetTree });
-            targetTree.AddHandler(TreeView.SelectedItemChangedEvent, new RoutedEventHandler(jobTab.TargetTree.ItemSelected));
-            targetTree.AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(jobTab.TargetTree.ItemExpanded));
-            // The new folder takes the name typed in the box, under the selected folder.
-            TextBox newFolderName = new TextBox { Margin = new Thickness(0, 5, 0, 0) };
-            jobTab.TargetTree.mCreateFolderCallback = tdi => jobTab.TargetTree.MessageNotification("createTargetRootFolder", newFolderName.Text);
-            // An edited job's target folder is shown as the tab's target path.
-            jobTab.TargetTree.mExpandTargetPathCallback = (target, tabCount) => jobTab.TargetTree.TargetPath = target;
-            Button newFolder = new Button { Content = "New Folder", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0), Padding = new Thickness(8, 2, 8, 2),
-                Command = FindResource("TargetRootAddFolderCommand") as System.Windows.Input.ICommand, CommandParameter = jobTab.TargetTree };
-            TextBlock targetPath = new TextBlock { Margin = new Thickness(0, 5, 0, 0) };
-            targetPath.SetBinding(TextBlock.TextProperty, new Binding("TargetPath") { Source = jobTab.TargetTree });
-
-            Grid grid = new Grid { Margin = new Thickness(5) };
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            grid.RowDefinitions.Add(new RowDefinition());
-            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-
-            AddToGrid(grid, new TextBlock { Text = AppStrings.ItemBrowser_NodeSource, FontWeight = FontWeights.Bold }, 0, 0);
-            AddToGrid(grid, sourceTree, 1, 0);
-            AddToGrid(grid, fileList, 1, 1);
-            AddToGrid(grid, new TextBlock { Text = AppStrings.App_Transfer, FontWeight = FontWeights.Bold }, 0, 2);
-            DockPanel targets = new DockPanel();
-            DockPanel.SetDock(targetList, Dock.Top);
-            targetList.MaxHeight = 150;
-            targets.Children.Add(targetList);
-            targets.Children.Add(targetTree);
-            AddToGrid(grid, targets, 1, 2);
-            StackPanel targetButtons = new StackPanel();
-            targetButtons.Children.Add(targetPath);
-            targetButtons.Children.Add(newFolderName);
-            targetButtons.Children.Add(newFolder);
-            AddToGrid(grid, targetButtons, 2, 2);
-
-            jobTab.Tab = new TabItem { Header = header, Content = grid };
+            jobTab.Tab = new TabItem { Header = header, Content = new BackupJobTab(jobTab) };
             tcBackupItems.Items.Add(jobTab.Tab);
             JobTabs.Add(jobTab);
-        }
-
-        private static void AddToGrid(Grid grid, UIElement element, int row, int column)
-        {
-            Grid.SetRow(element, row);
-            Grid.SetColumn(element, column);
-            grid.Children.Add(element);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 using BackupSettings.Resources;
 using BackupSettings.Shared;
 
@@ -11,34 +10,20 @@ namespace BackupSettings.Dialogs
     /// Runs the source data scan (ScanningForDataExclusion.CreateScanningDictionary) on a worker
     /// thread, showing the folder being scanned, and closes itself when the scan is done.
     /// </summary>
-    public class ScanningLauncher : Window
+    public partial class ScanningLauncher : Window
     {
         public delegate void UpdateScanningPathDelegate(string path);
 
-        private readonly TextBlock mPath;
-
         public ScanningLauncher()
         {
-            WindowStyle = WindowStyle.None;
-            ResizeMode = ResizeMode.NoResize;
-            SizeToContent = SizeToContent.WidthAndHeight;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ShowInTaskbar = false;
+            InitializeComponent();
             Title = global::Shared.SkinSettingsAccess.ProductName;
-
-            mPath = new TextBlock { Width = 400, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 10, 0, 0) };
-            StackPanel panel = new StackPanel { Margin = new Thickness(20) };
-            panel.Children.Add(new TextBlock { Text = AppStrings.App_Calculating });
-            panel.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 16, Margin = new Thickness(0, 10, 0, 0) });
-            panel.Children.Add(mPath);
-            Content = new Border { BorderThickness = new Thickness(1), BorderBrush = System.Windows.Media.Brushes.Gray, Child = panel };
-
-            Loaded += ScanningLauncher_Loaded;
+            tbCalculating.Text = AppStrings.App_Calculating;
         }
 
         public void UpdateScanningPath(string path)
         {
-            Dispatcher.BeginInvoke(new Action(() => mPath.Text = path));
+            Dispatcher.BeginInvoke(new Action(() => tbPath.Text = path));
         }
 
         private void ScanningLauncher_Loaded(object sender, RoutedEventArgs e)

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using BackupUtilities;
 using BackupSettings.Resources;
 using BackupSettings.Shared;
@@ -15,40 +14,16 @@ namespace BackupSettings.Dialogs
     /// out, and asks to go on (true) or go back (false).
     /// Without prompting it closes with true once the scan is done.
     /// </summary>
-    public class ExclusionScanning : Window
+    public partial class ExclusionScanning : Window
     {
         private readonly bool mPrompt;
-        private readonly TextBlock mMessage;
-        private readonly Button mContinue;
 
         public ExclusionScanning(bool prompt)
         {
             mPrompt = prompt;
-            WindowStyle = WindowStyle.ToolWindow;
-            ResizeMode = ResizeMode.NoResize;
-            SizeToContent = SizeToContent.WidthAndHeight;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ShowInTaskbar = false;
+            InitializeComponent();
             Title = global::Shared.SkinSettingsAccess.ProductName;
-
-            mMessage = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 450, Margin = new Thickness(0, 0, 0, 15) };
-            mContinue = new Button { Content = AppStrings.Button_OK, MinWidth = 75, IsDefault = true };
-            Button cancel = new Button { Content = "Cancel", MinWidth = 75, Margin = new Thickness(5, 0, 0, 0), IsCancel = true };
-            Button folders = new Button { Content = "Choose Folders...", MinWidth = 75, Margin = new Thickness(0, 0, 5, 0) };
-            mContinue.Click += (s, e) => DialogResult = true;
-            cancel.Click += (s, e) => DialogResult = false;
-            folders.Click += (s, e) => ChooseFolders();
-
-            StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(folders);
-            buttons.Children.Add(mContinue);
-            buttons.Children.Add(cancel);
-            StackPanel panel = new StackPanel { Margin = new Thickness(15) };
-            panel.Children.Add(mMessage);
-            panel.Children.Add(buttons);
-            Content = panel;
-
-            Loaded += ExclusionScanning_Loaded;
+            btnContinue.Content = AppStrings.Button_OK;
         }
 
         /// <summary>
@@ -57,7 +32,7 @@ namespace BackupSettings.Dialogs
         public void ConfigureScreen()
         {
             ScanningForDataExclusion scan = ScanningForDataExclusion.Inst;
-            mMessage.Text = AppStrings.Ssd_MsgTargetWontFit + Environment.NewLine + Environment.NewLine +
+            tbMessage.Text = AppStrings.Ssd_MsgTargetWontFit + Environment.NewLine + Environment.NewLine +
                 "Source data: " + scan.mSourceDataTotal.ToFileSize() + Environment.NewLine +
                 "Target capacity: " + scan.mTargetCapacity.ToFileSize() + Environment.NewLine +
                 "Data to leave out: " + scan.mExclusionTotal.ToFileSize();
@@ -68,7 +43,7 @@ namespace BackupSettings.Dialogs
         /// out. Its tree is the only Mediator table while it is open, and it is kept for the next
         /// opening; the job browser's tab mode is restored after it.
         /// </summary>
-        private void ChooseFolders()
+        private void btnFolders_Click(object sender, RoutedEventArgs e)
         {
             bool isTabs = DirectorySelectorController.mIsTabs;
             Mediator.Clean();
@@ -80,6 +55,11 @@ namespace BackupSettings.Dialogs
             FolderList.Inst.ShowDialog();
             DirectorySelectorController.mIsTabs = isTabs;
             ConfigureScreen();
+        }
+
+        private void btnContinue_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
         }
 
         private void ExclusionScanning_Loaded(object sender, RoutedEventArgs e)
