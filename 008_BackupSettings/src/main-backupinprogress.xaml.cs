@@ -161,7 +161,6 @@ namespace BackupSettings
 			MainWindow.mServicePipe.SendMessage(message);
 			MainWindow.mAppLog.LogText("btnTab5Pause_Click: SendMessage=" + message.id);
 			MainWindowBindingSettings.Instance.PauseDisplayed = !pause;
-			mFlashingTextProgress.FlashingText = pause ? "Paused" : AppStrings.Page5_tbTransferData;
 		}
 	}
 }
