@@ -39,7 +39,7 @@ namespace BackupUtilities
             Load();
             foreach (Vhd vhd in mVhds)
             {
-                VhdAttachStatus status = !File.Exists(vhd.vhdPath) ? VhdAttachStatus.NotFound : IsInUse(vhd.vhdPath) ? VhdAttachStatus.Attached : VhdAttachStatus.Detached;
+                VhdAttachStatus status = !File.Exists(vhd.vhdPath) ? VhdAttachStatus.NotFound : BackupUtil.IsFileinUse(new Alphaleonis.Win32.Filesystem.FileInfo(vhd.vhdPath)) ? VhdAttachStatus.Attached : VhdAttachStatus.Detached;
                 mStatusChanged |= status != vhd.vhdAttachStatus;
                 vhd.vhdAttachStatus = status;
             }
@@ -86,21 +86,6 @@ namespace BackupUtilities
         {
             mBootPath = path;
             Save();
-        }
-
-        private static bool IsInUse(string path)
-        {
-            try
-            {
-                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
-                {
-                    return false;
-                }
-            }
-            catch (IOException)
-            {
-                return true;
-            }
         }
 
         private void Load()

@@ -1,12 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace BackupSettings
 {
 	/// <summary>
 	/// The Win32 calls of the settings window: the shell format dialog, window placement, disk
-	/// geometry, shell display names, mapped drives and the recycle bin size.
+	/// geometry, the shell file info flags and the recycle bin size.
 	/// </summary>
 	internal static class NativeMethods
 	{
@@ -33,18 +32,6 @@ namespace BackupSettings
 			public int Top;
 			public int Right;
 			public int Bottom;
-		}
-
-		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-		public struct SHFILEINFO
-		{
-			public IntPtr hIcon;
-			public int iIcon;
-			public uint dwAttributes;
-			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-			public string szDisplayName;
-			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
-			public string szTypeName;
 		}
 
 		/// <summary>
@@ -85,12 +72,6 @@ namespace BackupSettings
 		[DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
 		[return: MarshalAs(UnmanagedType.Bool)]
 		public static extern bool GetDiskFreeSpace(string lpRootPathName, out uint lpSectorsPerCluster, out uint lpBytesPerSector, out uint lpNumberOfFreeClusters, out uint lpTotalNumberOfClusters);
-
-		[DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-		public static extern uint SHGetFileInfo(string pszPath, uint dwFileAttributes, out SHFILEINFO psfi, uint cbFileInfo, uint uFlags);
-
-		[DllImport("mpr.dll", CharSet = CharSet.Unicode)]
-		public static extern int WNetGetConnection(string localName, StringBuilder remoteName, ref int length);
 
 		public const uint SHERB_NOCONFIRMATION = 0x00000001;
 		public const uint SHERB_NOPROGRESSUI = 0x00000002;

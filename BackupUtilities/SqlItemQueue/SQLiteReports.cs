@@ -9,49 +9,19 @@ namespace SqlItemQueue
     /// </summary>
     public class SQLiteReports
     {
+        private const string CreateSql = "CREATE TABLE IF NOT EXISTS Reports (JobGuid TEXT, Start TEXT, Stop TEXT, Full INTEGER, Files INTEGER, Bytes INTEGER, DelErrors INTEGER, ShaErrors INTEGER, ShaBytes INTEGER, Status INTEGER)";
+
         private static readonly object mDbLock = new object();
-        private readonly string mConnectionString;
+        private readonly string mDbPath;
         private readonly Logging mLog;
 
         public SQLiteReports(SqlDatabaseType type, Logging log)
         {
             mLog = log ?? new Logging(Logging.LogFile.Server);
-            mConnectionString = new SqliteConnectionStringBuilder { DataSource = Logging.GetSqlDatabasePath(type) }.ToString();
+            mDbPath = Logging.GetSqlDatabasePath(type);
             lock (mDbLock)
             {
-                using (SqliteConnection connection = Open())
-                {
-                    Execute(connection, "CREATE TABLE IF NOT EXISTS Reports (JobGuid TEXT, Start TEXT, Stop TEXT, Full INTEGER, Files INTEGER, Bytes INTEGER, DelErrors INTEGER, ShaErrors INTEGER, ShaBytes INTEGER, Status INTEGER)", null);
-                }
-            }
-        }
-
-        private SqliteConnection Open()
-        {
-            SqliteConnection connection = new SqliteConnection(mConnectionString);
-            connection.Open();
-            return connection;
-        }
-
-        private static void Execute(SqliteConnection connection, string sql, SQLiteReportItem item)
-        {
-            using (SqliteCommand command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                if (item != null)
-                {
-                    command.Parameters.AddWithValue("$job", item.JobGuid.ToString());
-                    command.Parameters.AddWithValue("$start", item.Start ?? string.Empty);
-                    command.Parameters.AddWithValue("$stop", item.Stop ?? string.Empty);
-                    command.Parameters.AddWithValue("$full", item.Full);
-                    command.Parameters.AddWithValue("$files", item.Files);
-                    command.Parameters.AddWithValue("$bytes", (long)item.Bytes);
-                    command.Parameters.AddWithValue("$del", item.DelErrors);
-                    command.Parameters.AddWithValue("$sha", item.ShaErrors);
-                    command.Parameters.AddWithValue("$shabytes", (long)item.ShaBytes);
-                    command.Parameters.AddWithValue("$status", item.Status);
-                }
-                command.ExecuteNonQuery();
+                SQLiteDatabase.Open(mDbPath, CreateSql).Dispose();
             }
         }
 
@@ -64,9 +34,10 @@ namespace SqlItemQueue
             {
                 lock (mDbLock)
                 {
-                    using (SqliteConnection connection = Open())
+                    using (SqliteConnection db = SQLiteDatabase.Open(mDbPath, CreateSql))
                     {
-                        Execute(connection, "INSERT INTO Reports VALUES ($job, $start, $stop, $full, $files, $bytes, $del, $sha, $shabytes, $status)", item);
+                        SQLiteDatabase.Command(db, "INSERT INTO Reports VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)", item.JobGuid.ToString(), item.Start ?? string.Empty,
+                            item.Stop ?? string.Empty, item.Full, item.Files, (long)item.Bytes, item.DelErrors, item.ShaErrors, (long)item.ShaBytes, item.Status).ExecuteNonQuery();
                         return true;
                     }
                 }

@@ -155,7 +155,7 @@ namespace BackupSettings.TreeBrowser
                     {
                         System.Text.StringBuilder targetNetPath = new System.Text.StringBuilder(512);
                         int size = targetNetPath.Capacity;
-                        NativeMethods.WNetGetConnection(target[0].ToString() + ":", targetNetPath, ref size);
+                        BackupUtilities.NativeMethods.WNetGetConnection(target[0].ToString() + ":", targetNetPath, ref size);
                         if (targetNetPath.Length > 0)
                         {
                             targetDrive = target.Replace(target[0].ToString() + ":", targetNetPath.ToString());

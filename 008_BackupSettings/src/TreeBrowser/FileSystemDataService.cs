@@ -55,26 +55,6 @@ namespace BackupSettings.TreeBrowser
             }
         }
 
-        /// <summary>
-        /// The sub-folders of path by name for the target tree (010's TargetRootController). Below a
-        /// backup version (isParentVer) every folder is listed; elsewhere hidden system folders
-        /// ("System Volume Information", "$RECYCLE.BIN") are left out.
-        /// </summary>
-        public static IList<DirectoryInfo> GetChildDirectories(string path, bool isParentVer)
-        {
-            try
-            {
-                System.IO.FileAttributes hiddenSystem = System.IO.FileAttributes.Hidden | System.IO.FileAttributes.System;
-                return new DirectoryInfo(path).GetDirectories()
-                    .Where(x => isParentVer || (x.Attributes & hiddenSystem) != hiddenSystem)
-                    .OrderBy(x => x.Name).ToList();
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
         public static IList<FileInfo> GetChildFiles(string path)
         {
             try

@@ -443,10 +443,10 @@ namespace BackupSettings.TreeBrowser.Controllers
 											}
 										}
 
-										NativeMethods.SHFILEINFO shfi = new NativeMethods.SHFILEINFO();
+										BackupUtilities.NativeMethods.SHFILEINFO shfi = new BackupUtilities.NativeMethods.SHFILEINFO();
 										// The shell display name replaces the raw name only when
 										// the call succeeds.
-										if (NativeMethods.SHGetFileInfo(child.Path, (uint)FileAttributes.Normal, out shfi, (uint)Marshal.SizeOf(typeof(NativeMethods.SHFILEINFO)),
+										if (BackupUtilities.NativeMethods.SHGetFileInfo(child.Path, (uint)FileAttributes.Normal, out shfi, (uint)Marshal.SizeOf(typeof(BackupUtilities.NativeMethods.SHFILEINFO)),
 											(uint)NativeMethods.FileInfoFlags.SHGFI_DISPLAYNAME) != 0)
 										{
 											child.Name = shfi.szDisplayName;

@@ -187,7 +187,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                     StringBuilder sb = new StringBuilder(512);
                     int size = sb.Capacity;
 
-                    NativeMethods.WNetGetConnection(driveLetter.ToString() + ":", sb, ref size);
+                    BackupUtilities.NativeMethods.WNetGetConnection(driveLetter.ToString() + ":", sb, ref size);
                     if (sb.Length > 0)
                     {
                         BackupTargets target = new BackupTargets(sb.ToString(), driveLetter.ToString() + ":\\", sb.ToString(), 0, 0, DeviceInterfaces.Unknown, true);

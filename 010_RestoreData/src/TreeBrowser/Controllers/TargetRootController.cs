@@ -15,6 +15,7 @@ using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
 using RestoreData.TreeBrowser.Model;
 #else
 using BackupSettings.TreeBrowser.Controllers;
+using FileSystemDataService = RestoreData.TreeBrowser.Model.FileSystemDataService;
 #endif
 using BackupUtilities.Shared;
 using RestoreData.NetworkEnumerator;

@@ -54,26 +54,6 @@ namespace RestoreData.TreeBrowser.Model
         }
 
         /// <summary>
-        /// The sub-folders of path by name. Within a backup version (isParentVer) every folder is
-        /// backed-up data and is listed; elsewhere, e.g. a drive root, hidden system folders
-        /// ("System Volume Information", "$RECYCLE.BIN") are left out.
-        /// </summary>
-        public static IList<DirectoryInfo> GetChildDirectories(string path, bool isParentVer)
-        {
-            try
-            {
-                FileAttributes hiddenSystem = FileAttributes.Hidden | FileAttributes.System;
-                return new DirectoryInfo(path).GetDirectories()
-                    .Where(x => isParentVer || (x.Attributes & hiddenSystem) != hiddenSystem)
-                    .OrderBy(x => x.Name).ToList();
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
-        /// <summary>
         /// The files of path by name, as rows of the file list.
         /// </summary>
         public static IEnumerable<FileDisplayItem> GetChildFiles(string path)
