@@ -34,7 +34,7 @@ namespace BackupUtilities
             set { SetSetting("UniqueId", value); }
         }
 
-        public bool ConfigWinPE // shared: also needed by 005, 008, 012
+        public bool ConfigWinPE
         {
             get { return GetBool("ConfigWinPE"); }
             set { SetBool("ConfigWinPE", value); }

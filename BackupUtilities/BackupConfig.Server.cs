@@ -75,15 +75,15 @@ namespace BackupUtilities
         public bool ConfigCloningSoftware { get { return GetBool("CloningSoftware"); } set { SetBool("CloningSoftware", value); } }
         public bool ConfigFlashInstallerSoftware { get { return GetBool("FlashInstallerSoftware"); } set { SetBool("FlashInstallerSoftware", value); } }
         public bool ConfigSecureBootSoftware { get { return GetBool("SecureBootSoftware"); } set { SetBool("SecureBootSoftware", value); } }
-        public bool ConfigProfessionalSoftware { get { return GetBool("ProfessionalSoftware"); } set { SetBool("ProfessionalSoftware", value); } }   // shared: also needed by 001
-        public bool ConfigTransferPreactivated { get { return GetBool("TransferPreactivated"); } set { SetBool("TransferPreactivated", value); } }   // shared: also needed by 012
+        public bool ConfigProfessionalSoftware { get { return GetBool("ProfessionalSoftware"); } set { SetBool("ProfessionalSoftware", value); } }
+        public bool ConfigTransferPreactivated { get { return GetBool("TransferPreactivated"); } set { SetBool("TransferPreactivated", value); } }
 
         // Server options
         public bool ConfigMappedDriveAccess { get { return GetBool("MappedDriveAccess"); } set { SetBool("MappedDriveAccess", value); } }
         public bool ConfigVhdAccess { get { return GetBool("VhdAccess"); } set { SetBool("VhdAccess", value); } }
         public bool ConfigUsbBoot { get { return GetBool("UsbBoot"); } set { SetBool("UsbBoot", value); } }
-        public bool ConfigVerbosity { get { return GetBool("Verbosity"); } set { SetBool("Verbosity", value); } }   // shared: also needed by 012
-        public bool ConfigLargeFileInc { get { return GetBool("LargeFileInc"); } set { SetBool("LargeFileInc", value); } }   // shared: also needed by 011
+        public bool ConfigVerbosity { get { return GetBool("Verbosity"); } set { SetBool("Verbosity", value); } }
+        public bool ConfigLargeFileInc { get { return GetBool("LargeFileInc"); } set { SetBool("LargeFileInc", value); } }
         public uint ConfigSettings { get { return GetUInt("Settings"); } set { SetUInt("Settings", value); } }
         public ulong ConfigRealtimeMaxFileSize { get { return GetUInt("RealtimeMaxFileSizeMB", 1024) * 1024UL * 1024UL; } }
         public ulong ConfigRealtimeMinVolSize { get { return GetUInt("RealtimeMinVolSizeMB", 0) * 1024UL * 1024UL; } }
@@ -93,7 +93,7 @@ namespace BackupUtilities
         public bool BitLockerLockOnCompletion { get { return GetBool("BitLockerLockOnCompletion"); } set { SetBool("BitLockerLockOnCompletion", value); } }
 
         // Installation and boot state
-        public bool IsActivationCodeEntered { get { return GetBool("ActivationCodeEntered"); } set { SetBool("ActivationCodeEntered", value); } }   // shared: also needed by 012
+        public bool IsActivationCodeEntered { get { return GetBool("ActivationCodeEntered"); } set { SetBool("ActivationCodeEntered", value); } }
         public bool IsInstallationJustStarted { get { return !IsActivationCodeEntered; } }
         public bool IsBackupDriveBooted { get { return GetBool("BackupDriveBooted"); } set { SetBool("BackupDriveBooted", value); } }
         public bool IsBackupJobCreated { get { return GetBool("BackupJobCreated"); } set { SetBool("BackupJobCreated", value); } }

@@ -10,8 +10,8 @@ namespace BackupUtilities
     /// </summary>
     public partial class Logging
     {
-        public static string mDeviceListName = "DeviceList.xml";   // shared: also needed by 012
-        public static string mVhdListName = "VhdList.xml";         // shared: also needed by 010, 012
+        public static string mDeviceListName = "DeviceList.xml";
+        public static string mVhdListName = "VhdList.xml";
 
         public static string GetProductString
         {

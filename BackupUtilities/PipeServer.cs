@@ -282,7 +282,6 @@ namespace BackupUtilities
             IsBootingSafeMode1,
             SysWinPeModeDone = IsBootingSafeMode1,
             ToggleSafeMode,
-            VIRUS_SCAN = ToggleSafeMode,
             ToggleSafeMode1,
             ToggleSafeModeDone = ToggleSafeMode1,
             ToggleLogging,

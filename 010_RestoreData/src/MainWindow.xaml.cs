@@ -47,13 +47,6 @@ namespace RestoreData
             Title = global::Shared.SkinSettingsAccess.ProductName + " - Restore Data";
 
             mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.Restore);
-            int retries = 10;
-            while (!mServicePipe.Connected && retries-- > 0)
-            {
-                mServicePipe.Connect();
-                if (!mServicePipe.Connected)
-                    Thread.Sleep(500);
-            }
             if (mServicePipe.Connected)
                 mServicePipe.MessageFromServer += MessageReceived;
             else

@@ -91,7 +91,7 @@ namespace SqlItemQueue
         /// <summary>
         /// The job's files (rows that are not folders), their bytes, and the rows that failed.
         /// </summary>
-        public void GetFileTotalsForJob(Guid jobGuid, ref uint fileTotal, ref ulong byteTotal, ref uint errorTotal)   // shared: also needed by 007
+        public void GetFileTotalsForJob(Guid jobGuid, ref uint fileTotal, ref ulong byteTotal, ref uint errorTotal)
         {
             using (SqliteConnection db = OpenDatabase())
             using (SqliteDataReader reader = SQLiteDatabase.Command(db, "SELECT COUNT(*), IFNULL(SUM(Size), 0), IFNULL(SUM(Result <> 0), 0) FROM Files WHERE SetGuid = @p0 AND (Dir & 1) = 0", jobGuid.ToString()).ExecuteReader())

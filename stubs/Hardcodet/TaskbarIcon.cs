@@ -1,3 +1,6 @@
+// Stands in for Hardcodet's tray icon library (Hardcodet.Wpf.TaskbarNotification: TaskbarIcon and
+// BalloonIcon), which is not served as a package. TaskbarIcon derives from H.NotifyIcon.Wpf's and
+// adds only the names the monitor uses that differ there.
 using H.NotifyIcon.Core;
 
 namespace Hardcodet.Wpf.TaskbarNotification

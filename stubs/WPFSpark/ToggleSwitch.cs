@@ -1,3 +1,5 @@
+// Stands in for WPFSpark's ToggleSwitch (WPFSpark.ToggleSwitch), a switch control that is not
+// served as a package. Only the members the XAML and code use are here.
 using System.Windows;
 using System.Windows.Controls.Primitives;
 

@@ -55,13 +55,13 @@ namespace BackupSettings.DataAccess
         public MainWindow mMainWin = Application.Current.MainWindow as MainWindow;
 
         /// <summary>
-        /// Initializes a new instance of the BackupSettings.DataAccess.DeviceRepository.cs class.
-        /// </summary>
-        /// <summary>
         /// The repository made last (null before the first one is made).
         /// </summary>
         public static DeviceRepository Instance { get; private set; }
 
+        /// <summary>
+        /// Initializes a new instance of the BackupSettings.DataAccess.DeviceRepository.cs class.
+        /// </summary>
         public DeviceRepository(Logging log)
         {
             mAppLog = log;
