@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -28,7 +29,8 @@ namespace BackupUtilities
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string driveLetters = string.Empty;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string deviceModel = string.Empty;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)] public string bitlockerString = string.Empty;
-            public ulong capacity;
+            // The size in bytes as the launcher shows it, e.g. "500,103,450,112".
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string capacity = string.Empty;
             public uint bytesPerSector;
             public uint deviceType;
             public uint disableDevice;
@@ -135,7 +137,7 @@ namespace BackupUtilities
                     device.accessString = Convert.ToString(disk["DeviceID"]);
                     device.alternateString = Convert.ToString(disk["PNPDeviceID"]);
                     device.deviceModel = Convert.ToString(disk["Model"]);
-                    device.capacity = Convert.ToUInt64(disk["Size"] ?? 0UL);
+                    device.capacity = Convert.ToUInt64(disk["Size"] ?? 0UL).ToString("N0");
                     device.bytesPerSector = Convert.ToUInt32(disk["BytesPerSector"] ?? 512U);
                     device.deviceType = Convert.ToString(disk["InterfaceType"]) == "USB" ? UsbDevice : 0;
                     device.deviceType |= Convert.ToString(disk["Model"]).IndexOf("Virtual", StringComparison.OrdinalIgnoreCase) != -1 ? VhdDevice : 0;
@@ -233,7 +235,7 @@ namespace BackupUtilities
                         deviceSignature = node["signature"].InnerText,
                         deviceModel = node["model"].InnerText,
                         driveLetters = node["driveletters"].InnerText,
-                        capacity = Convert.ToUInt64(node["capacity"].InnerText, 16),
+                        capacity = Convert.ToUInt64(node["capacity"].InnerText, 16).ToString("N0"),
                         bytesPerSector = Convert.ToUInt32(node["bytespersector"].InnerText, 16),
                         bitlockerString = node["schedulestring"].InnerText,
                         deviceType = Convert.ToUInt32(node["type"].InnerText, 16),
@@ -287,11 +289,12 @@ namespace BackupUtilities
             foreach (BackupDevice device in mDevices)
             {
                 XmlElement node = doc.CreateElement("device");
+                ulong capacity = ulong.Parse(device.capacity, NumberStyles.Number);
                 string[,] values =
                 {
                     { "deviceid", device.accessString }, { "alternateid", device.alternateString }, { "signature", device.deviceSignature },
-                    { "model", device.deviceModel }, { "driveletters", device.driveLetters }, { "capacity", device.capacity.ToString("X") },
-                    { "capacitystr", device.capacity.ToFileSize() }, { "bytespersector", device.bytesPerSector.ToString("X") }, { "schedulestring", device.bitlockerString },
+                    { "model", device.deviceModel }, { "driveletters", device.driveLetters }, { "capacity", capacity.ToString("X") },
+                    { "capacitystr", capacity.ToFileSize() }, { "bytespersector", device.bytesPerSector.ToString("X") }, { "schedulestring", device.bitlockerString },
                     { "writecache", "0" }, { "usedspace", "0" }, { "interface", device.IsUsbDevice ? "USB" : "ATA" }, { "type", device.deviceType.ToString("X") },
                     { "connected", device.IsDeviceConnected ? "1" : "0" }, { "disabledevice", device.disableDevice.ToString() }, { "autolaunch", "0" },
                     { "driverinstall", device.IsDriverInstalled ? "1" : "0" }, { "source", device.isSource ? "1" : "0" }, { "backup", device.isBackup ? "1" : "0" }, { "vhdhostcap", device.vhdHostCapacity.ToString("X") }
@@ -354,7 +357,7 @@ namespace BackupUtilities
         /// </summary>
         public void AddVhdDevice(ulong capacityMB)
         {
-            mVhdDevice = new BackupDevice { deviceSignature = mVhdSignature, deviceModel = "VHD", capacity = capacityMB * 1024 * 1024, deviceType = VhdDevice, IsDeviceConnected = true };
+            mVhdDevice = new BackupDevice { deviceSignature = mVhdSignature, deviceModel = "VHD", capacity = (capacityMB * 1024 * 1024).ToString("N0"), deviceType = VhdDevice, IsDeviceConnected = true };
             mBackupDevice = mVhdDevice;
         }
 

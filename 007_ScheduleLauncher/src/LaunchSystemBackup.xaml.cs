@@ -59,7 +59,7 @@ namespace ScheduleLauncher
                 if (backups.mBackupDevice != null)
                 {
                     lblOnConnectModel.Text = backups.mBackupDevice.deviceModel;
-                    lblOnConnectCapacity.Text = backups.mBackupDevice.capacity.ToFileSize();
+                    lblOnConnectCapacity.Text = backups.mBackupDevice.capacity;
                     lblOnConnectLetters.Text = backups.mBackupDevice.driveLetters;
                 }
 
