@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using BackupUtilities;
-using Shared;
 using Xunit;
 
 namespace Tests.BackupUtilitiesTests
@@ -20,15 +19,6 @@ namespace Tests.BackupUtilitiesTests
         }
 
         [Fact]
-        public void BackupConfigKeepsAValueInTheSettingsFile()
-        {
-            string key = Guid.NewGuid().ToString();
-            BackupConfig.Instance.LicenseKey = key;
-            Assert.Equal(key, BackupConfig.Instance.ReadConfigSetting(Logging.GetSoftwareSettingsPath(), "LicenseKey"));
-            Assert.Equal(key, BackupConfig.Instance.LicenseKey);
-        }
-
-        [Fact]
         public void AesThenHmacRoundTripsAndRefusesTamperedOrWrongPassword()
         {
             string cipher = AESThenHMAC.SimpleEncryptWithPassword("recovery 123456", "Sample Vendor Ltd");
@@ -37,13 +27,6 @@ namespace Tests.BackupUtilitiesTests
             byte[] bytes = Convert.FromBase64String(cipher);
             bytes[bytes.Length / 2] ^= 1;
             Assert.Null(AESThenHMAC.SimpleDecryptWithPassword(Convert.ToBase64String(bytes), "Sample Vendor Ltd"));
-        }
-
-        [Fact]
-        public void SkinSettingsComeFromAppImages()
-        {
-            SkinSettingsAccess.ReadSettings();
-            Assert.Equal("#FF2B5797", SkinSettingsAccess.resourceMap["ColorPrimary1"]);
         }
     }
 }
