@@ -23,6 +23,8 @@ namespace BackupUtilities
             public string vhdSignature;
             public ulong vhdCapacity;
             public VhdAttachStatus vhdAttachStatus;
+            // The element as read, for the values the windows write and this list doesn't set
+            public XmlNode vhdNode;
         }
 
         private readonly List<Vhd> mVhds = new List<Vhd>();
@@ -126,7 +128,8 @@ namespace BackupUtilities
                         vhdDate = node["date"].InnerText,
                         vhdSignature = node["signature"].InnerText,
                         vhdCapacity = Convert.ToUInt64(node["capacity"].InnerText, 16),
-                        vhdAttachStatus = (VhdAttachStatus)Convert.ToUInt32(node["attached"].InnerText)
+                        vhdAttachStatus = (VhdAttachStatus)Convert.ToUInt32(node["attached"].InnerText),
+                        vhdNode = node
                     };
                     mVhds.Add(vhd);
                     DateTime date;
@@ -143,6 +146,12 @@ namespace BackupUtilities
             }
         }
 
+        // The value read for an element this list doesn't set, or the value of a new VHD
+        private static string Kept(Vhd vhd, string name, string value)
+        {
+            return vhd.vhdNode?[name]?.InnerText ?? value;
+        }
+
         private void Save()
         {
             try
@@ -156,8 +165,8 @@ namespace BackupUtilities
                     string[,] values =
                     {
                         { "vhdid", vhd.vhdId }, { "name", vhd.vhdName }, { "root", vhd.vhdRoot }, { "path", vhd.vhdPath }, { "date", vhd.vhdDate },
-                        { "signature", vhd.vhdSignature }, { "driveletters", string.Empty }, { "parent", string.Empty }, { "capacitystr", vhd.vhdCapacity.ToFileSize() },
-                        { "capacity", "0x" + vhd.vhdCapacity.ToString("X16") }, { "filetotal", "0" }, { "bytetotal", "0" }, { "bytespersector", "512" },
+                        { "signature", vhd.vhdSignature }, { "driveletters", Kept(vhd, "driveletters", string.Empty) }, { "parent", Kept(vhd, "parent", string.Empty) }, { "capacitystr", vhd.vhdCapacity.ToFileSize() },
+                        { "capacity", "0x" + vhd.vhdCapacity.ToString("X16") }, { "filetotal", Kept(vhd, "filetotal", "0") }, { "bytetotal", Kept(vhd, "bytetotal", "0") }, { "bytespersector", Kept(vhd, "bytespersector", "512") },
                         { "attached", ((uint)vhd.vhdAttachStatus).ToString() }
                     };
                     for (int i = 0; i < values.GetLength(0); i++)
