@@ -35,12 +35,12 @@ namespace BackupUtilities
             Available,
             Enabled,
             ENABLED = Enabled,
-            Locked,
+            Locked = 0x08,      // bit3, as 008's encryption page reads and sets it
             LOCKED = Locked,
             VolumeLocked = Locked,
             EncryptedLocked = Locked,   // what GetDeviceStatus answers for a locked drive; its readers test Locked/LOCKED
-            Unlocked,
-            NotEncrypted,
+            Unlocked = 0x04,    // bit2
+            NotEncrypted = 0x10,
             EncryptedUnlocked,
             EncryptedEncryptedNumeric,
             EncryptedReboot

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using BackupUtilities;
 using Xunit;
@@ -41,10 +42,34 @@ namespace Tests.BackupServerTests
             }
         }
 
+        // CtrlFormatter's partition request for a drive the service can't reach: the wizard reads
+        // the failure in its BackupComplete branch
+        [Fact]
+        public void AFailedPartitionReachesTheWizardAsBackupComplete()
+        {
+            Process server = StartServer(LicenceStepHome(30));
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = Connect(replies);
+            try
+            {
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PartitionAndFormatDevice, message = "/GUID " + Guid.NewGuid() + " " });
+                Assert.Equal("partition error", Reply(replies, PipeServer.MessageFlag.BackupComplete).message);
+            }
+            finally
+            {
+                Stop(client, server);
+            }
+        }
+
         [Fact]
         public void VhdManagerGetsTheSourceSizesDoneAndTheVhdStatus()
         {
-            Process server = StartServer(LicenceStepHome(30));
+            string home = LicenceStepHome(30);
+            // an attached VHD as the windows' VhdRepository wrote it; its file is gone, so the service saves the list
+            File.WriteAllText(Path.Combine(home, "app", Logging.mVhdListName), "<vhdlist><vhdbootpath></vhdbootpath><vhd><vhdid>1</vhdid><name>Sys</name><root>E:\\</root>" +
+                "<path>E:\\Vhd\\Sys.vhdx</path><date>2024-05-01 10:00:00</date><signature>0x12345678</signature><driveletters>F</driveletters><parent>E</parent><capacitystr>1 MB</capacitystr>" +
+                "<capacity>0x0000000000100000</capacity><filetotal>12</filetotal><bytetotal>3456</bytetotal><bytespersector>4096</bytespersector><attached>1</attached></vhd></vhdlist>");
+            Process server = StartServer(home);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
             PipeClient client = Connect(replies);
             try
@@ -57,6 +82,10 @@ namespace Tests.BackupServerTests
                 // InitializeVhdPage on a protected host; the answer refreshes the VHD list
                 client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.StopVolumeMonitoring, message = "/GUID " + Guid.NewGuid() + " /UNLOCK" });
                 Assert.NotNull(Reply(replies, PipeServer.MessageFlag.UpdateVHDStatus).message);
+                var vhd = new System.Xml.XmlDocument();
+                vhd.Load(Path.Combine(home, "app", Logging.mVhdListName));
+                Assert.NotEqual("1", vhd.DocumentElement["vhd"]["attached"].InnerText);
+                Assert.Equal("F E 12 3456 4096", string.Join(" ", new[] { "driveletters", "parent", "filetotal", "bytetotal", "bytespersector" }.Select(name => vhd.DocumentElement["vhd"][name].InnerText)));
             }
             finally
             {
