@@ -291,18 +291,34 @@ namespace BackupUtilities
             }
 
             /// <summary>
-            /// Deletes the job's earlier version folders and their versions database.
+            /// Deletes the job's earlier version folders and their records in its versions
+            /// database, as the server's PurgeDataBackupFolders does for all of them; the version
+            /// the job's items point at, the run that has just completed, is kept.
             /// </summary>
             public void PurgePreviousJobVersions()
             {
-                foreach (string path in new SqlItemQueue.SQLiteFileVersions(((ShortGuid)setGuid).ToString(), false, new Logging(Logging.LogFile.Server)).GetVersionFolders())
+                Logging log = new Logging(Logging.LogFile.Server);
+                string current = ItemArray.Length > 0 ? ItemArray[0].mDestPath.TrimEnd('\\') : string.Empty;
+                current = current.Substring(current.LastIndexOf('\\') + 1);
+                SqlItemQueue.SQLiteFileVersions versions = new SqlItemQueue.SQLiteFileVersions(((ShortGuid)setGuid).ToString(), false, log);
+                foreach (string path in versions.GetVersionFolders())
                 {
-                    if (System.IO.Directory.Exists(path))
+                    if (!path.Contains(current))
                     {
-                        System.IO.Directory.Delete(path, true);
+                        try
+                        {
+                            if (System.IO.Directory.Exists(path))
+                            {
+                                System.IO.Directory.Delete(path, true);
+                            }
+                            versions.RemoveVersionFolder(path);
+                        }
+                        catch (Exception ex)
+                        {
+                            log.LogError("PurgePreviousJobVersions: delete backup path exception error=" + ex.Message);
+                        }
                     }
                 }
-                System.IO.File.Delete(Logging.GetVersionsDatabasePath(((ShortGuid)setGuid).ToString()));
             }
 
             private void EditJob(Action<XmlNode> edit)

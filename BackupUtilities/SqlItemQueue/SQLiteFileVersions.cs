@@ -57,6 +57,15 @@ namespace SqlItemQueue
             }
         }
 
+        // Removes the records of one version folder
+        public void RemoveVersionFolder(string versionFolder)
+        {
+            using (SqliteConnection db = SQLiteDatabase.Open(mDbPath, CreateSql))
+            {
+                SQLiteDatabase.Command(db, "DELETE FROM Versions WHERE VersionFolder = @p0", versionFolder).ExecuteNonQuery();
+            }
+        }
+
         // The version folders of the job, oldest first
         public List<string> GetVersionFolders()
         {

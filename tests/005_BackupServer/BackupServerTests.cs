@@ -172,5 +172,33 @@ namespace Tests.BackupServerTests
             Assert.True(config[job].Exclusions.LookupExclusion("PAGEFILE.SYS", "C:\\PAGEFILE.SYS", false, true));
             Assert.False(config[job].Exclusions.LookupExclusion("a.txt", "C:\\Docs\\a.txt", true, true));
         }
+
+        // Purge after a successful run (ScheduledBackup): the versions the engine recorded before the
+        // run go, the version the job's items now point at stays with its records
+        [Fact]
+        public void PurgeAfterARunKeepsTheVersionOfTheRun()
+        {
+            Guid job = Guid.NewGuid();
+            string sg = ((ShortGuid)job).ToString();
+            string root = Path.Combine(Path.GetTempPath(), "bk" + sg) + "\\";
+            string[] folders = { root + "230101-1000@~&" + sg, root + "230102-1000@~&" + sg, root + "230103-1000@~#" + sg };
+            var versions = new SqlItemQueue.SQLiteFileVersions(sg, false, new Logging(Logging.LogFile.Backup));
+            foreach (string folder in folders)
+            {
+                Directory.CreateDirectory(folder + "\\Docs");
+                File.WriteAllText(folder + "\\Docs\\a.txt", folder);
+                versions.AccessVersions("C:\\Docs\\a.txt", folder + "\\", SqlItemQueue.DatabaseAccessType.Insert);
+            }
+            File.WriteAllText(Logging.GetBackupJobsPath(), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>1</initialbackup><lastbackup> </lastbackup>" +
+                "<sourcesignature>0</sourcesignature><targetsignature>0</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000001</type>" +
+                "<fullbackupmask>0x0</fullbackupmask><triggercount>0</triggercount></schedule><item><source>C:\\Docs\\</source><destin>" + folders[2] + "</destin></item></job></backupjobs>");
+            BackupConfig.Instance.ReadBackupJobs(false);
+
+            BackupConfig.Instance[job].PurgePreviousJobVersions();
+
+            Assert.False(Directory.Exists(folders[0]) || Directory.Exists(folders[1]));
+            Assert.Equal(folders[2], File.ReadAllText(folders[2] + "\\Docs\\a.txt"));
+            Assert.Equal(new[] { folders[2] + "\\" }, versions.GetVersionFolders());
+        }
     }
 }
