@@ -265,6 +265,8 @@ namespace BackupUtilities
                     job["lastbackup"].InnerText = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
                     job["initialbackup"].InnerText = "1";
                 });
+                // the date the monitor's tooltip counts the days from (ElapsedBackupDays)
+                Instance.LastBackupDate = DateTime.Now.ToString();
             }
 
             /// <summary>
