@@ -30,6 +30,8 @@ namespace RestoreData
         public DeviceRepository devices;
         public BackupJobRepository mJobs;
         public PipeClient mServicePipe;
+        // Set by a panel that sent TargetStatus; its reply is the next TargetStatus1
+        public bool mWaitingForTargetStatus;
 
         public DirectorySelectorView mDirectoryView;
         public FileSelectorView mFileView;
@@ -146,15 +148,23 @@ namespace RestoreData
                     switch (id)
                     {
                         case PipeServer.MessageFlag.CheckForOpenHandles1:
-                            // "YES /P <letters> /O <files>" when files are open on the drive
+                            // "YES /P RESTORE /O <files>" when files are open on the drive; the
+                            // service echoes the requester's tag, and other programs' replies are left
+                            if (!text.Contains("/P RESTORE"))
+                                break;
                             bool isOpen = text.StartsWith("YES");
-                            if (control is StatusSystem) ((StatusSystem)control).OpenHandlesCompleted(isOpen, text);
-                            else if (control is StatusData) ((StatusData)control).OpenHandlesCompleted(isOpen, text);
-                            else if (control is StatusVhdJob) ((StatusVhdJob)control).OpenHandlesCompleted(isOpen, text);
+                            string openFiles = text.Substring(text.IndexOf("/O ") + 3);
+                            if (control is StatusSystem) ((StatusSystem)control).OpenHandlesCompleted(isOpen, openFiles);
+                            else if (control is StatusData) ((StatusData)control).OpenHandlesCompleted(isOpen, openFiles);
+                            else if (control is StatusVhdJob) ((StatusVhdJob)control).OpenHandlesCompleted(isOpen, openFiles);
                             break;
 
                         case PipeServer.MessageFlag.TargetStatus1:
-                            // "1" when the drive took the state asked for
+                            // "1" when the drive took the state asked for; the replies to other
+                            // programs' requests come while no panel waits
+                            if (!mWaitingForTargetStatus)
+                                break;
+                            mWaitingForTargetStatus = false;
                             bool offlineError = text != "1";
                             if (control is StatusSystem) ((StatusSystem)control).OfflineCompleted(offlineError);
                             else if (control is StatusData) ((StatusData)control).OfflineCompleted(offlineError);
@@ -191,6 +201,8 @@ namespace RestoreData
                         case PipeServer.MessageFlag.DeleteCloudDataComplete:
                             if (control is StatusFile)
                             {
+                                // the wait cursor of a file version's restore (btnRestore_Click)
+                                System.Windows.Input.Mouse.OverrideCursor = null;
                                 if (StatusFile.mWaitingForCloud) ((StatusFile)control).OpenTempCloudFile();
                                 else ((StatusFile)control).DeleteFile(true);
                             }

@@ -284,6 +284,7 @@ namespace RestoreData.TreeBrowser.Views
             PipeServer.MessageStruct message = new PipeServer.MessageStruct();
             message.id = PipeServer.MessageFlag.ServicePipe_NotifyGoOffline;
             message.message = "/L " + offLine + " /D " + mDevice.DeviceSignature;
+            MainWindow.Instance.mWaitingForTargetStatus = true;
             MainWindow.Instance.mServicePipe.SendMessage(message);
             MainWindow.Instance.mAppLog.LogText("OfflineClick: SendMessage=TargetStatus -> " + mDevice.AlternateId);
         }

@@ -404,6 +404,7 @@ namespace RestoreData.TreeBrowser.Views
             // For example "/L 1 /D " followed by the device signature. The outcome comes back
             // through OfflineCompleted.
             msgA.message = "/L " + str + " /D " + mDevice.DeviceSignature;
+            MainWindow.Instance.mWaitingForTargetStatus = true;
             MainWindow.Instance.mServicePipe.SendMessage(msgA);
             MainWindow.Instance.mAppLog.LogText("OfflineClick: SendMessage=TargetStatus -> " + mDevice.AlternateId);
         }

@@ -146,6 +146,7 @@ namespace RestoreData.TreeBrowser.Views
                 id = PipeServer.MessageFlag.TargetStatus,
                 message = "/L " + taking_offline + " /D " + mHostDevice.DeviceSignature
             };
+            MainWindow.Instance.mWaitingForTargetStatus = true;
             MainWindow.Instance.mServicePipe.SendMessage(msg);
             MainWindow.Instance.mAppLog.LogText("OfflineClick: SendMessage=TargetStatus -> " + mHostDevice.AlternateId);
         }
