@@ -1,6 +1,9 @@
 // Stands in for the product's native device library (partitioning, VHD, driver, boot and
 // device-hiding exports that the server calls). No device can be reached here: every export
-// answers with the failure code its callers check for.
+// answers with the failure its callers check for. DISABLE_HOST_DEVICE_ACCESS (state 0 show, 1 hide,
+// 2 ask) answers the drive's state after the call, 0 visible or 1 hidden, as the server's
+// UpdateDisabledDevice reads the ask and its retry alike. No drive is ever hidden here, so it
+// answers 0: a hide is reported failed, a show done.
 using System;
 using System.Text;
 
@@ -13,7 +16,7 @@ namespace Stubs
         public static uint GET_DISK_NUMBER(string accessString) { return UInt32.MaxValue; }
         public static uint ROLLBACK_DEVICE_DRIVER(string deviceId, uint settings) { return Failed; }
         public static uint IS_DATA_VAULT(string source, string target) { return 0; }
-        public static uint DISABLE_HOST_DEVICE_ACCESS(uint state, string accessString, string alternateString) { return Failed; }
+        public static uint DISABLE_HOST_DEVICE_ACCESS(uint state, string accessString, string alternateString) { return 0; }
         public static uint DISABLE_DRIVE_ACCESS(uint state, string deviceId, string driveLetters) { return Failed; }
         public static uint UPDATE_ZENLEREN_BOOT_VALUES(IntPtr device, int settings) { return Failed; }
         public static uint UPDATE_USB_STARTUP_VALUES() { return Failed; }
