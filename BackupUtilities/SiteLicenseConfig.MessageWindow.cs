@@ -1,16 +1,14 @@
-using System;
-using System.IO;
-
 namespace BackupUtilities
 {
     public partial class SiteLicenseConfig
     {
         /// <summary>
-        /// A site licence is in force when the site-licence file names a licensee.
+        /// A site licence is granted by the licensing service, which can't be had here: no file,
+        /// setting or start puts one in force.
         /// </summary>
         public bool SiteLicenseEnabled
         {
-            get { return !string.IsNullOrEmpty(BackupConfig.Instance.ReadConfigSetting(Path.Combine(Logging.GetAppPath(), mSiteLicenseName), "Licensee")); }
+            get { return false; }
         }
     }
 }

@@ -6,7 +6,8 @@ namespace BackupUtilities
     /// <summary>
     /// The options of a site (enterprise) licence, read once from the site-licence file beside
     /// the programs (same format as the settings file: one element per option). Without the
-    /// file no site licence is in force and every option keeps its default.
+    /// file every option keeps its default. The file puts no site licence in force: only the
+    /// licensing service grants one, and it can't be had here.
     /// </summary>
     public partial class SiteLicenseConfig
     {
@@ -18,15 +19,14 @@ namespace BackupUtilities
             get { return mInstance.Value; }
         }
 
-        public bool IsLicensedToZentevik { get; private set; }
+        // A site licence to that licensee; none is in force here (see SiteLicenseEnabled)
+        public bool IsLicensedToZentevik { get { return false; } }
         // Folder where the recovery keys of encrypted backup drives are kept (encrypted)
         public string EncryptionKeyPath { get; private set; }
 
         private SiteLicenseConfig()
         {
             string path = Path.Combine(Logging.GetAppPath(), mSiteLicenseName);
-            string licensee = BackupConfig.Instance.ReadConfigSetting(path, "Licensee") ?? string.Empty;
-            IsLicensedToZentevik = licensee.Equals("Zentevik", StringComparison.OrdinalIgnoreCase);
             EncryptionKeyPath = BackupConfig.Instance.ReadConfigSetting(path, "EncryptionKeyPath") ?? string.Empty;
         }
     }

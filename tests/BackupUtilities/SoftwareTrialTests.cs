@@ -65,5 +65,24 @@ namespace Tests.BackupUtilitiesTests
                 SoftwareTrial.TrialCode = SoftwareTrial.AccessTrialCode;
             }
         }
+
+        // A site-licence file beside the programs puts no licence in force (012 would skip
+        // activation, 004 and 008 treat the install as licensed); its options are still read
+        [Fact]
+        public void SiteLicenceFileGrantsNoLicence()
+        {
+            string path = System.IO.Path.Combine(Logging.GetAppPath(), SiteLicenseConfig.mSiteLicenseName);
+            System.IO.File.WriteAllText(path, "<Settings><Licensee>Zentevik</Licensee><AllowBitLocker>1</AllowBitLocker></Settings>");
+            try
+            {
+                Assert.False(SiteLicenseConfig.Instance.SiteLicenseEnabled);
+                Assert.False(SiteLicenseConfig.Instance.IsLicensedToZentevik);
+                Assert.True(SiteLicenseConfig.Instance.AllowBitLocker);
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
+        }
     }
 }
