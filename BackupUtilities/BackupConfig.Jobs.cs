@@ -74,7 +74,12 @@ namespace BackupUtilities
             public string mSourcePath;
             public string mDestPath;
             public int mItemNum;
-            public bool IsLetterAssignedToTarget;
+
+            // The destination is a drive path (DeviceList gives a signature path its letter) or a network path
+            public bool IsLetterAssignedToTarget
+            {
+                get { return mDestPath != null && ((mDestPath.Length > 2 && char.IsLetter(mDestPath[0]) && mDestPath[1] == ':') || mDestPath.StartsWith(@"\\")); }
+            }
         }
 
         public delegate bool ExcludeLookupDelegate(string path, string exclusionFile);
@@ -243,13 +248,11 @@ namespace BackupUtilities
                                 List<ItemData> items = new List<ItemData>();
                                 foreach (XmlNode item in job.SelectNodes("item"))
                                 {
-                                    string destin = item["destin"].InnerText;
                                     items.Add(new ItemData
                                     {
                                         mSourcePath = item["source"].InnerText,
-                                        mDestPath = destin,
-                                        mItemNum = items.Count,
-                                        IsLetterAssignedToTarget = destin.Length > 2 && char.IsLetter(destin[0]) && destin[1] == ':'
+                                        mDestPath = item["destin"].InnerText,
+                                        mItemNum = items.Count
                                     });
                                 }
                                 data.ItemArray = items.ToArray();

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Xml;
+using BackupUtilities.Shared;
 
 namespace BackupUtilities
 {
@@ -175,28 +177,55 @@ namespace BackupUtilities
         public void CreateExclusionList(bool dirOnly)
         {
             mSystemExclusionsDirOnly = dirOnly;
-            AddSystemExclusions(dirOnly);
 
-            // The wizard's choice (008) to leave the system's files out as well is kept in the
-            // small-drive exclusions file, which every later read of the jobs honours.
+            // The wizard's choice (008) to leave the system's files, the temp folders and the
+            // Downloads folder out as well is kept in the small-drive exclusions file, which every
+            // later read of the jobs honours. The wizard runs as the user: it names that user's folders.
             if (!dirOnly)
             {
                 try
                 {
-                    System.IO.File.WriteAllText(Logging.GetSmallDriveExclusionsPath(), "<exclusions><dironly>0</dironly></exclusions>");
+                    XmlDocument doc = new XmlDocument();
+                    XmlNode root = doc.AppendChild(doc.CreateElement("exclusions"));
+                    root.AppendChild(doc.CreateElement("dironly")).InnerText = "0";
+                    List<string> folders = BackupUtil.GetExclusionList(true);
+                    folders.Add(GetSpecialFolderPath.GetDownloadsFolder());
+                    foreach (string folder in folders)
+                    {
+                        root.AppendChild(doc.CreateElement("folder")).InnerText = folder + @"\";
+                    }
+                    doc.Save(Logging.GetSmallDriveExclusionsPath());
                 }
                 catch (Exception ex)
                 {
                     new Logging(Logging.LogFile.Server).LogError("CreateExclusionList: Exclusions file exception error=" + ex.Message);
                 }
             }
+            AddSystemExclusions(dirOnly);
         }
 
         private void AddSystemExclusions(bool dirOnly)
         {
             string windowsTemp = Environment.GetEnvironmentVariable("windir") + @"\TEMP";
+            // The folders the wizard left out (CreateExclusionList)
+            XmlDocument userFolders = new XmlDocument();
+            try
+            {
+                if (System.IO.File.Exists(Logging.GetSmallDriveExclusionsPath()))
+                {
+                    userFolders.Load(Logging.GetSmallDriveExclusionsPath());
+                }
+            }
+            catch (Exception ex)
+            {
+                new Logging(Logging.LogFile.Server).LogError("AddSystemExclusions: Exclusions file exception error=" + ex.Message);
+            }
             foreach (JobData job in mBackupJobs)
             {
+                foreach (XmlNode folder in userFolders.SelectNodes("exclusions/folder"))
+                {
+                    job.Exclusions.AddExclusion(folder.InnerText);
+                }
                 foreach (ItemData item in job.ItemArray)
                 {
                     if (item.mSourcePath == null || item.mSourcePath.Length < 3 || item.mSourcePath[1] != ':')
@@ -241,20 +270,23 @@ namespace BackupUtilities
             }
 
             /// <summary>
-            /// The signature of the device holding the job's VHD (the VHD list entry of its target).
+            /// The signature of the device holding the job's VHD, read from its vhdsignature as
+            /// BackupSettings reads it: "0x1234ABCD-3\..." gives "0x1234ABCD", a GPT form its
+            /// first 36 characters, anything shorter nothing.
             /// </summary>
             public string VhdHost
             {
                 get
                 {
-                    foreach (VhdList.Vhd vhd in new VhdList(string.Empty, false, null).EnumerateVhds())
+                    if (vhdSigniture == null)
                     {
-                        if (!string.IsNullOrEmpty(vhd.vhdSignature) && targetSigniture.StartsWith(vhd.vhdSignature) && vhd.vhdPath.Length > 1)
-                        {
-                            return new DeviceList(false, null).BackupDeviceFromDriveLetter(vhd.vhdPath[0])?.deviceSignature ?? string.Empty;
-                        }
+                        return string.Empty;
                     }
-                    return string.Empty;
+                    if (vhdSigniture.StartsWith("0x"))
+                    {
+                        return vhdSigniture.LastIndexOf('-') != -1 ? vhdSigniture.Remove(vhdSigniture.LastIndexOf('-')) : vhdSigniture;
+                    }
+                    return vhdSigniture.Length < 36 ? string.Empty : vhdSigniture.Substring(0, 36);
                 }
             }
 
@@ -273,21 +305,22 @@ namespace BackupUtilities
             /// Points the job's items at a new version folder, "yyMMdd-HHmm", its kind ("@~%"
             /// realtime (0), "@~&amp;" incremental (1), "@~#" full (2)) and the job's short guid,
             /// which names its versions database (restore skips the 25 characters from "@~").
+            /// Below it each item has the folder of its source drive, as RestoreData reads a
+            /// backup: "target\version\C"; the next run replaces both folders.
             /// </summary>
             public void UpdateVersionTargetFolder(int target)
             {
                 string version = DateTime.Now.ToString("yyMMdd-HHmm") + (target == 0 ? "@~%" : target == 2 ? "@~#" : "@~&") + ((ShortGuid)setGuid).ToString();
                 EditJob(job =>
                 {
-                    foreach (XmlNode destin in job.SelectNodes("item/destin"))
+                    foreach (XmlNode item in job.SelectNodes("item"))
                     {
-                        string path = destin.InnerText.TrimEnd('\\');
-                        string last = path.Substring(path.LastIndexOf('\\') + 1);
-                        if (last.Length >= 13 && last[6] == '-' && last.Contains("@~"))
+                        string path = item["destin"].InnerText.TrimEnd('\\');
+                        if (path.IndexOf("@~") != -1)
                         {
-                            path = path.Substring(0, path.LastIndexOf('\\'));
+                            path = path.Substring(0, path.LastIndexOf('\\', path.IndexOf("@~")));
                         }
-                        destin.InnerText = path + "\\" + version;
+                        item["destin"].InnerText = path + "\\" + version + "\\" + char.ToUpper(item["source"].InnerText[0]);
                     }
                 });
             }
@@ -300,7 +333,7 @@ namespace BackupUtilities
             public void PurgePreviousJobVersions()
             {
                 Logging log = new Logging(Logging.LogFile.Server);
-                string current = ItemArray.Length > 0 ? ItemArray[0].mDestPath.TrimEnd('\\') : string.Empty;
+                string current = ItemArray.Length > 0 ? VersionFolder(ItemArray[0].mDestPath) : string.Empty;
                 current = current.Substring(current.LastIndexOf('\\') + 1);
                 SqlItemQueue.SQLiteFileVersions versions = new SqlItemQueue.SQLiteFileVersions(((ShortGuid)setGuid).ToString(), false, log);
                 foreach (string path in versions.GetVersionFolders())
@@ -309,9 +342,10 @@ namespace BackupUtilities
                     {
                         try
                         {
-                            if (System.IO.Directory.Exists(path))
+                            // the whole version folder, with the folders of all its source drives
+                            if (System.IO.Directory.Exists(VersionFolder(path)))
                             {
-                                System.IO.Directory.Delete(path, true);
+                                System.IO.Directory.Delete(VersionFolder(path), true);
                             }
                             versions.RemoveVersionFolder(path);
                         }
@@ -321,6 +355,13 @@ namespace BackupUtilities
                         }
                     }
                 }
+            }
+
+            // "target\version" of a path in or below a version folder; any other path as it is
+            private static string VersionFolder(string path)
+            {
+                int marker = path.IndexOf("@~");
+                return marker == -1 ? path.TrimEnd('\\') : (path + "\\").Substring(0, (path + "\\").IndexOf('\\', marker));
             }
 
             private void EditJob(Action<XmlNode> edit)

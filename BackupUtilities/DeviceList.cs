@@ -389,10 +389,11 @@ namespace BackupUtilities
             }
         }
 
-        // "sig-n\path", partition n of the device with that signature, becomes "X:\path"
+        // "sig-n\path", partition n of the device with that signature (GPT "1a2b...-n" or MBR
+        // "0x1A2B3C4D-n"), becomes "X:\path"
         private string ToLetters(string path)
         {
-            if (path == null || path.Length <= 12 || path[8] != '-' || path[0] == '\\')
+            if (path == null || path.Length < 12 || (path[8] != '-' && !path.StartsWith("0x")) || path[0] == '\\')
             {
                 return path;
             }

@@ -33,9 +33,10 @@ namespace BackupUtilities
             return Path.Combine(GetAppPath(), mVhdListName);
         }
 
+        // The drives hidden for ransomware protection are the device list's (its disabledevice element)
         public static string GetRansomwareDeviceListPath()
         {
-            return Path.Combine(GetAppPath(), "RansomwareDeviceList.xml");
+            return GetDeviceListPath();
         }
 
         // The partition layout made for a target device, and the one the user edited

@@ -5,10 +5,10 @@ namespace Shared
     /// </summary>
     public static partial class SkinSettingsAccess
     {
-        // The suite and the product's name and level, e.g. "Backup Suite - Backup Standard"
+        // The product's name and level, e.g. "Backup Suite Standard"
         public static string ProductFullName
         {
-            get { return ProductSoftware + " - " + ProductName; }
+            get { return (ProductName + " " + ProductLevel).Trim(); }
         }
     }
 }

@@ -24,10 +24,10 @@ namespace Shared
             get { return GetString("StringAppLevel1"); }
         }
 
-        // Name and level, as captions show it
+        // The product as captions show it and as the boot entry is named: the assemblies' product (AssemblyProduct)
         public static string ProductName
         {
-            get { return (ProductAppName + " " + ProductLevel).Trim(); }
+            get { return ProductSoftware; }
         }
 
         // Discount and coupon of the partner the installation was sold through; empty for none

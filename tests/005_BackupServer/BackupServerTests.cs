@@ -147,18 +147,21 @@ namespace Tests.BackupServerTests
             Assert.Equal(1, server.ExitCode);
         }
 
+        // A job as 008 saves it, its items naming their targets by GPT and MBR partition keys,
+        // read by the server with a device list that holds both drives
         [Fact]
         public void JobsFileGivesTriggersLettersAndSystemExclusions()
         {
             const string sig = "12345678-aaaa-bbbb-cccc-1234567890ab";
-            File.WriteAllText(Logging.GetDeviceListPath(), "<devicelist><devicecount>1</devicecount><device><deviceid>\\\\.\\PHYSICALDRIVE1</deviceid><alternateid></alternateid><signature>" + sig +
-                "</signature><model>Disk</model><driveletters>E</driveletters><capacity>0</capacity><bytespersector>200</bytespersector><schedulestring></schedulestring><type>0</type><connected>1</connected>" +
-                "<disabledevice>0</disabledevice><source>0</source><backup>1</backup><vhdhostcap>0</vhdhostcap></device></devicelist>");
+            const string device = "<alternateid></alternateid><model>Disk</model><capacity>0</capacity><bytespersector>200</bytespersector><schedulestring></schedulestring><type>0</type><connected>1</connected>" +
+                "<disabledevice>0</disabledevice><source>0</source><backup>1</backup><vhdhostcap>0</vhdhostcap></device>";
+            File.WriteAllText(Logging.GetDeviceListPath(), "<devicelist><devicecount>2</devicecount><device><deviceid>\\\\.\\PHYSICALDRIVE1</deviceid><signature>" + sig + "</signature><driveletters>E</driveletters>" + device +
+                "<device><deviceid>\\\\.\\PHYSICALDRIVE2</deviceid><signature>0x1A2B3C4D</signature><driveletters>F</driveletters>" + device + "</devicelist>");
             Guid job = Guid.NewGuid();
             File.WriteAllText(Logging.GetBackupJobsPath(), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>0</initialbackup><lastbackup> </lastbackup>" +
                 "<sourcesignature>0</sourcesignature><targetsignature>" + sig + "-0</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000001</type>" +
                 "<fullbackupmask>0x0</fullbackupmask><triggercount>2</triggercount><daily>14:30</daily><day31>01:05</day31></schedule>" +
-                "<item><source>C:\\Docs\\</source><destin>" + sig + "-0\\Backups</destin></item></job></backupjobs>");
+                "<item><source>C:\\Docs\\</source><destin>" + sig + "-0\\Backups</destin></item><item><source>D:\\Pictures\\</source><destin>0x1A2B3C4D-0\\Backups</destin></item></job></backupjobs>");
             BackupConfig config = BackupConfig.Instance;
             config.ReadBackupJobs(false);
             config.CreateExclusionList(false);
@@ -169,12 +172,23 @@ namespace Tests.BackupServerTests
             Assert.Equal((14 << 8) + 30, config[job].Schedule.triggers[0]);
             Assert.Equal((1 << 8) + 5, config[job].Schedule.triggers[38]);
             Assert.Equal("E:\\Backups", config[job].ItemArray[0].mDestPath);
+            Assert.Equal("F:\\Backups", config[job].ItemArray[1].mDestPath);
+            Assert.True(config[job].ItemArray[0].IsLetterAssignedToTarget && config[job].ItemArray[1].IsLetterAssignedToTarget);
             Assert.True(config[job].Exclusions.LookupExclusion("PAGEFILE.SYS", "C:\\PAGEFILE.SYS", false, true));
+            Assert.True(config[job].Exclusions.LookupExclusion("a.zip", BackupUtilities.Shared.GetSpecialFolderPath.GetDownloadsFolder() + "\\a.zip", true, true));
             Assert.False(config[job].Exclusions.LookupExclusion("a.txt", "C:\\Docs\\a.txt", true, true));
+
+            // the next run's version folder holds a folder per source drive, where RestoreData looks
+            config[job].UpdateVersionTargetFolder(1);
+            config.ReadBackupJobs(false);
+            new DeviceList(false, null).ConvertBackupJobItemsFromStringsToLetters();
+            Assert.Matches(@"^E:\\Backups\\\d{6}-\d{4}@~&" + System.Text.RegularExpressions.Regex.Escape(((ShortGuid)job).ToString()) + @"\\C$", config[job].ItemArray[0].mDestPath);
+            bool isVersion = false;
+            Assert.Equal("C:\\Docs\\a.txt", BackupUtil.RemoveVersionFolder(config[job].ItemArray[0].mDestPath + "\\Docs\\a.txt", ref isVersion));
         }
 
-        // Purge after a successful run (ScheduledBackup): the versions the engine recorded before the
-        // run go, the version the job's items now point at stays with its records
+        // Purge after a successful run (ScheduledBackup): the version folders the engine recorded before
+        // the run go whole, the version the job's items now point at stays with its records
         [Fact]
         public void PurgeAfterARunKeepsTheVersionOfTheRun()
         {
@@ -185,20 +199,20 @@ namespace Tests.BackupServerTests
             var versions = new SqlItemQueue.SQLiteFileVersions(sg, false, new Logging(Logging.LogFile.Backup));
             foreach (string folder in folders)
             {
-                Directory.CreateDirectory(folder + "\\Docs");
-                File.WriteAllText(folder + "\\Docs\\a.txt", folder);
-                versions.AccessVersions("C:\\Docs\\a.txt", folder + "\\", SqlItemQueue.DatabaseAccessType.Insert);
+                Directory.CreateDirectory(folder + "\\C\\Docs");
+                File.WriteAllText(folder + "\\C\\Docs\\a.txt", folder);
+                versions.AccessVersions("C:\\Docs\\a.txt", folder + "\\C\\", SqlItemQueue.DatabaseAccessType.Insert);
             }
             File.WriteAllText(Logging.GetBackupJobsPath(), "<backupjobs><jobcount>1</jobcount><job><name>Docs</name><id>" + job + "</id><initialbackup>1</initialbackup><lastbackup> </lastbackup>" +
                 "<sourcesignature>0</sourcesignature><targetsignature>0</targetsignature><vhdsignature>0</vhdsignature><schedule><name>s</name><type>0x00000001</type>" +
-                "<fullbackupmask>0x0</fullbackupmask><triggercount>0</triggercount></schedule><item><source>C:\\Docs\\</source><destin>" + folders[2] + "</destin></item></job></backupjobs>");
+                "<fullbackupmask>0x0</fullbackupmask><triggercount>0</triggercount></schedule><item><source>C:\\Docs\\</source><destin>" + folders[2] + "\\C</destin></item></job></backupjobs>");
             BackupConfig.Instance.ReadBackupJobs(false);
 
             BackupConfig.Instance[job].PurgePreviousJobVersions();
 
             Assert.False(Directory.Exists(folders[0]) || Directory.Exists(folders[1]));
-            Assert.Equal(folders[2], File.ReadAllText(folders[2] + "\\Docs\\a.txt"));
-            Assert.Equal(new[] { folders[2] + "\\" }, versions.GetVersionFolders());
+            Assert.Equal(folders[2], File.ReadAllText(folders[2] + "\\C\\Docs\\a.txt"));
+            Assert.Equal(new[] { folders[2] + "\\C\\" }, versions.GetVersionFolders());
         }
     }
 }
