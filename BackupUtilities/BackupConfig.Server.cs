@@ -42,9 +42,9 @@ namespace BackupUtilities
             VolumeLocked = Locked,
             EncryptedLocked = Locked,   // what GetDeviceStatus answers for a locked drive; its readers test Locked/LOCKED
             Unlocked = 0x04,    // bit2
+            EncryptedUnlocked = Unlocked,   // and for a drive the user unlocks; 008 tests Unlocked
+            EncryptedEncryptedNumeric = 0x03,   // one digit: 008 reads the flag after "<status> "
             NotEncrypted = 0x10,
-            EncryptedUnlocked,
-            EncryptedEncryptedNumeric,
             EncryptedReboot
         }
 

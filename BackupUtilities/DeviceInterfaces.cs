@@ -25,7 +25,8 @@ namespace BackupUtilities
         OneDrive = 0x0800,
         UasP = 0x1000,
         Volume = 0x2000,
-        VerifyDevice = 0x4000,
+        // a VHD target not yet created (008's VHD manager): a VHD to every IsVhdDevice test
+        VerifyDevice = 0x4000 | VHD,
 
         // 008 target spellings
         Usb = USB,

@@ -10,7 +10,7 @@ namespace BackupUtilities
     public partial class DeviceList
     {
         public const uint RemovableDevice = 0x02;
-        public const uint SdDevice = 0x04;
+        public const uint SdDevice = (uint)DeviceInterfaces.SD;
 
         public partial class BackupDevice
         {

@@ -11,7 +11,8 @@ namespace BackupUtilities
 {
     /// <summary>
     /// The disks of this machine as the device list file holds them (Logging.GetDeviceListPath):
-    /// one "device" element per disk, numbers as hex strings, flags as "0"/"1". Building the list
+    /// one "device" element per disk, numbers as hex strings (capacity and usedspace in sectors, as
+    /// BackupSettings and RestoreData read them), flags as "0"/"1". Building the list
     /// reads the disks from Windows (WMI) and keeps the user's choices (source, backup target,
     /// protection, auto launch, driver, stored password) of the devices already listed.
     /// </summary>
@@ -35,10 +36,13 @@ namespace BackupUtilities
             public uint deviceType;
             public uint disableDevice;
             public ulong vhdHostCapacity;
+            // The sectors in use on the disk's volumes
+            public ulong usedSpace;
             [MarshalAs(UnmanagedType.U1)] public bool IsDeviceConnected;
             [MarshalAs(UnmanagedType.U1)] public bool isSource;
             [MarshalAs(UnmanagedType.U1)] public bool isBackup;
             [MarshalAs(UnmanagedType.U1)] public bool IsDriverInstalled;
+            [MarshalAs(UnmanagedType.U1)] public bool autoLaunch;
 
             public bool IsUsbDevice { get { return (deviceType & UsbDevice) != 0; } }
             public bool IsVhdDevice { get { return (deviceType & VhdDevice) != 0; } }
@@ -145,17 +149,23 @@ namespace BackupUtilities
                     device.deviceType |= device.alternateString.StartsWith("SD\\") ? SdDevice : 0;
                     device.deviceSignature = "0x" + Convert.ToUInt32(disk["Signature"] ?? 0U).ToString("X8");
                     device.IsDeviceConnected = true;
+                    ulong used = 0;
                     foreach (ManagementObject partition in disk.GetRelated("Win32_DiskPartition"))
                     {
                         if (Convert.ToString(partition["Type"]).StartsWith("GPT"))
                         {
                             device.deviceSignature = DiskGuid(device.accessString) ?? device.deviceSignature;
                         }
+                        // One character per partition, at its index (the n of "sig-n"), ' ' for a partition without a letter
+                        int index = Convert.ToInt32(partition["Index"]);
+                        device.driveLetters = device.driveLetters.PadRight(index + 1);
                         foreach (ManagementObject volume in partition.GetRelated("Win32_LogicalDisk"))
                         {
-                            device.driveLetters += Convert.ToString(volume["DeviceID"])[0];
+                            device.driveLetters = device.driveLetters.Remove(index, 1).Insert(index, Convert.ToString(volume["DeviceID"]).Substring(0, 1));
+                            used += Convert.ToUInt64(volume["Size"] ?? 0UL) - Convert.ToUInt64(volume["FreeSpace"] ?? 0UL);
                         }
                     }
+                    device.usedSpace = used / device.bytesPerSector;
                     found.Add(device);
                 }
             }
@@ -197,6 +207,7 @@ namespace BackupUtilities
                 device.bitlockerString = known.bitlockerString;
                 device.vhdHostCapacity = known.vhdHostCapacity;
                 device.IsDriverInstalled = known.IsDriverInstalled;
+                device.autoLaunch = known.autoLaunch;
                 mDevices[mDevices.IndexOf(known)] = device;
             }
             foreach (BackupDevice device in mDevices)
@@ -235,7 +246,7 @@ namespace BackupUtilities
                         deviceSignature = node["signature"].InnerText,
                         deviceModel = node["model"].InnerText,
                         driveLetters = node["driveletters"].InnerText,
-                        capacity = Convert.ToUInt64(node["capacity"].InnerText, 16).ToString("N0"),
+                        capacity = (Convert.ToUInt64(node["capacity"].InnerText, 16) * Convert.ToUInt32(node["bytespersector"].InnerText, 16)).ToString("N0"),
                         bytesPerSector = Convert.ToUInt32(node["bytespersector"].InnerText, 16),
                         bitlockerString = node["schedulestring"].InnerText,
                         deviceType = Convert.ToUInt32(node["type"].InnerText, 16),
@@ -244,6 +255,8 @@ namespace BackupUtilities
                         isSource = node["source"].InnerText == "1",
                         isBackup = node["backup"].InnerText == "1",
                         IsDriverInstalled = node["driverinstall"]?.InnerText == "1",
+                        autoLaunch = node["autolaunch"]?.InnerText == "1",
+                        usedSpace = Convert.ToUInt64(node["usedspace"]?.InnerText, 16),
                         vhdHostCapacity = Convert.ToUInt64(node["vhdhostcap"].InnerText, 16)
                     };
                     Add(device);
@@ -293,10 +306,10 @@ namespace BackupUtilities
                 string[,] values =
                 {
                     { "deviceid", device.accessString }, { "alternateid", device.alternateString }, { "signature", device.deviceSignature },
-                    { "model", device.deviceModel }, { "driveletters", device.driveLetters }, { "capacity", capacity.ToString("X") },
+                    { "model", device.deviceModel }, { "driveletters", device.driveLetters }, { "capacity", (capacity / device.bytesPerSector).ToString("X") },
                     { "capacitystr", capacity.ToFileSize() }, { "bytespersector", device.bytesPerSector.ToString("X") }, { "schedulestring", device.bitlockerString },
-                    { "writecache", "0" }, { "usedspace", "0" }, { "interface", device.IsUsbDevice ? "USB" : "ATA" }, { "type", device.deviceType.ToString("X") },
-                    { "connected", device.IsDeviceConnected ? "1" : "0" }, { "disabledevice", device.disableDevice.ToString() }, { "autolaunch", "0" },
+                    { "writecache", "0" }, { "usedspace", device.usedSpace.ToString("X") }, { "interface", device.IsUsbDevice ? "USB" : "ATA" }, { "type", device.deviceType.ToString("X") },
+                    { "connected", device.IsDeviceConnected ? "1" : "0" }, { "disabledevice", device.disableDevice.ToString() }, { "autolaunch", device.autoLaunch ? "1" : "0" },
                     { "driverinstall", device.IsDriverInstalled ? "1" : "0" }, { "source", device.isSource ? "1" : "0" }, { "backup", device.isBackup ? "1" : "0" }, { "vhdhostcap", device.vhdHostCapacity.ToString("X") }
                 };
                 for (int i = 0; i < values.GetLength(0); i++)
@@ -353,11 +366,12 @@ namespace BackupUtilities
         }
 
         /// <summary>
-        /// A VHD about to be created counts as a connected target of that size (MB).
+        /// A VHD about to be created counts as a connected target of that size (512-byte sectors,
+        /// as BackupSettings sends it).
         /// </summary>
-        public void AddVhdDevice(ulong capacityMB)
+        public void AddVhdDevice(ulong sectors)
         {
-            mVhdDevice = new BackupDevice { deviceSignature = mVhdSignature, deviceModel = "VHD", capacity = (capacityMB * 1024 * 1024).ToString("N0"), deviceType = VhdDevice, IsDeviceConnected = true };
+            mVhdDevice = new BackupDevice { deviceSignature = mVhdSignature, deviceModel = "VHD", capacity = (sectors * 512).ToString("N0"), bytesPerSector = 512, deviceType = VhdDevice, IsDeviceConnected = true };
             mBackupDevice = mVhdDevice;
         }
 

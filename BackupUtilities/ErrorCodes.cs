@@ -28,7 +28,9 @@ namespace BackupUtilities
     }
 
     /// <summary>
-    /// The state of a VHD in the VHD list (stored as its number).
+    /// The state of a VHD in the VHD list (stored as its number, which 008 reads as hex: one
+    /// digit). 008's model says Available for Detached and NotAvailable for NotFound, and counts
+    /// a VHD as available when it has the Attached or the Available bit.
     /// </summary>
     public enum VhdAttachStatus : uint
     {
@@ -38,13 +40,13 @@ namespace BackupUtilities
         VHD_ATTACHED = Attached,
         Detached = 2,
         DETACHED = Detached,
+        Available = Detached,
         Attaching = 3,
         ATTACHING = Attaching,
         Detaching = 4,
-        NotFound = 5,
-        Available = 6,
-        NotAvailable = 7,
-        DetachedNoData = 8,
+        DetachedNoData = 5,
+        NotFound = 8,
+        NotAvailable = NotFound,
         DetachedWithData = 9
     }
 }

@@ -7,6 +7,7 @@ namespace BackupUtilities
     {
         public const int SUCCESS_COMPLETE = 0;
         public const int ERROR_OPERATION_CANCELLED_BY_USER = 1223;
-        public const int ERROR_NO_DEVICE_CONNECTED = (int)ErrorCodes.NoDeviceConnected;
+        // Windows' ERROR_DEVICE_NOT_CONNECTED, which 008's results page shows as no device connected
+        public const int ERROR_NO_DEVICE_CONNECTED = 1167;
     }
 }

@@ -34,7 +34,7 @@ namespace BackupSettings
 			tbHostCapacity.Text = host?.DeviceCapacityStr ?? string.Empty;
 			tbHostStatus.Text = (host != null && host.IsDeviceConnected) ? AppStrings.App_Attached : AppStrings.App_Disconnected;
 			// The recorded share in percent of the host; the whole drive while none is recorded.
-			sliderHostShare.Value = (host == null || host.VhdHostCapacity == 0 || host.DeviceCapacity == 0) ? 100 : Math.Ceiling(host.VhdHostCapacity * 100.0 / host.DeviceCapacity);
+			sliderHostShare.Value = (host == null || host.VhdHostCapacity == 0 || host.DeviceCapacity == 0) ? 100 : Math.Ceiling(host.VhdHostCapacity * 100.0 / (host.DeviceCapacity * host.DeviceBytesPerSector));
 			sliderHostShare_ValueChanged(null, null);
 			chkPurgeVhds.IsChecked = MainWindow.mJobs.mCurrentJob != null && MainWindow.mJobs.mCurrentJob.IsPurgeVhds;
 			mMainWin.btnNext.IsEnabled = true;
@@ -70,12 +70,13 @@ namespace BackupSettings
 		}
 
 		/// <summary>
-		/// The bytes of the host dedicated to backup: the slider's percent of its capacity, so 50 on
-		/// a 1 TB host gives 500 GB. The service compares the VHDs' sizes with it.
+		/// The bytes of the host dedicated to backup: the slider's percent of its capacity (sectors
+		/// times bytes per sector), so 50 on a 1 TB host gives 500 GB. The service compares the
+		/// VHDs' sizes with it.
 		/// </summary>
 		private UInt64 GetHostShare(Devices host)
 		{
-			return (UInt64)(host.DeviceCapacity * (sliderHostShare.Value / 100));
+			return (UInt64)(host.DeviceCapacity * host.DeviceBytesPerSector * (sliderHostShare.Value / 100));
 		}
 
 		private void sliderHostShare_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

@@ -51,16 +51,33 @@ namespace Tests.BackupOptionsTests
     [Collection("BackupServer")]
     public class DeviceListDriverTests
     {
+        // The server's rebuild keeps what the programs set (driver, auto launch) and writes the
+        // numbers as BackupSettings (008) reads them: capacity in sectors, capacitystr in bytes
         [Fact]
         public void DriverFlagOfTheFlashBootDeviceSurvivesARebuildOfTheList()
         {
             File.WriteAllText(Logging.GetDeviceListPath(), "<devicelist><devicecount>1</devicecount><device><deviceid>USBSTOR#Disk&amp;Ven_X#0001#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}</deviceid>" +
-                "<alternateid></alternateid><signature>0x0000CAFE</signature><model>Flash</model><driveletters>F</driveletters><capacity>0</capacity><bytespersector>200</bytespersector>" +
-                "<schedulestring></schedulestring><type>1</type><connected>1</connected><disabledevice>0</disabledevice><driverinstall>1</driverinstall><source>0</source><backup>0</backup><vhdhostcap>0</vhdhostcap></device></devicelist>");
+                "<alternateid></alternateid><signature>0x0000CAFE</signature><model>Flash</model><driveletters>F</driveletters><capacity>1DCD650</capacity><bytespersector>200</bytespersector>" +
+                "<schedulestring></schedulestring><usedspace>1000</usedspace><type>1</type><connected>1</connected><disabledevice>0</disabledevice><autolaunch>1</autolaunch><driverinstall>1</driverinstall>" +
+                "<source>0</source><backup>0</backup><vhdhostcap>0</vhdhostcap></device></devicelist>");
             // rebuilding lists the disks again (none here) and rewrites the file
             DeviceList devices = new DeviceList(true, new Logging(Logging.LogFile.Options));
             Assert.True(devices.HasDriverInstalled);
             Assert.Equal("USBSTOR#Disk&Ven_X#0001#{53f56307-b6bf-11d0-94f2-00a0c91efb8b}", devices.GetDeviceListDevices().Find(device => device.IsDriverInstalled).accessString);
+            // 16 GB: the launcher's byte text, and 008's sectors
+            Assert.Equal("16,000,000,000", devices["0x0000CAFE"].capacity);
+
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.Load(Logging.GetDeviceListPath());
+            System.Xml.XmlNode node = doc.DocumentElement["device"];
+            BackupSettings.Model.Devices read = BackupSettings.Model.Devices.CreateDevice(node["deviceid"].InnerText, node["alternateid"].InnerText, node["signature"].InnerText, node["model"].InnerText,
+                node["driveletters"].InnerText, node["capacity"].InnerText, node["capacitystr"].InnerText, node["bytespersector"].InnerText, node["schedulestring"].InnerText, node["writecache"].InnerText,
+                node["usedspace"].InnerText, node["interface"].InnerText, node["type"].InnerText, node["connected"].InnerText, node["disabledevice"].InnerText, node["autolaunch"].InnerText,
+                node["driverinstall"].InnerText, node["source"].InnerText, node["backup"].InnerText, node["vhdhostcap"].InnerText, "0");
+            Assert.Equal(31250000UL, read.DeviceCapacity);
+            Assert.Equal(16000000000UL, read.DeviceCapacity * read.DeviceBytesPerSector);
+            Assert.Equal(0x1000UL, read.DeviceUsedSpace);
+            Assert.True(read.DeviceAutoLaunch);
         }
     }
 }
