@@ -333,7 +333,7 @@ namespace BackupUtilities
             public void PurgePreviousJobVersions()
             {
                 Logging log = new Logging(Logging.LogFile.Server);
-                string current = ItemArray.Length > 0 ? VersionFolder(ItemArray[0].mDestPath) : string.Empty;
+                string current = ItemArray.Length > 0 ? BackupUtil.VersionFolder(ItemArray[0].mDestPath) : string.Empty;
                 current = current.Substring(current.LastIndexOf('\\') + 1);
                 SqlItemQueue.SQLiteFileVersions versions = new SqlItemQueue.SQLiteFileVersions(((ShortGuid)setGuid).ToString(), false, log);
                 foreach (string path in versions.GetVersionFolders())
@@ -343,9 +343,9 @@ namespace BackupUtilities
                         try
                         {
                             // the whole version folder, with the folders of all its source drives
-                            if (System.IO.Directory.Exists(VersionFolder(path)))
+                            if (System.IO.Directory.Exists(BackupUtil.VersionFolder(path)))
                             {
-                                System.IO.Directory.Delete(VersionFolder(path), true);
+                                System.IO.Directory.Delete(BackupUtil.VersionFolder(path), true);
                             }
                             versions.RemoveVersionFolder(path);
                         }
@@ -355,13 +355,6 @@ namespace BackupUtilities
                         }
                     }
                 }
-            }
-
-            // "target\version" of a path in or below a version folder; any other path as it is
-            private static string VersionFolder(string path)
-            {
-                int marker = path.IndexOf("@~");
-                return marker == -1 ? path.TrimEnd('\\') : (path + "\\").Substring(0, (path + "\\").IndexOf('\\', marker));
             }
 
             private void EditJob(Action<XmlNode> edit)

@@ -35,6 +35,17 @@ namespace BackupUtilities
         }
 
         /// <summary>
+        /// "target\version" of a path in or below a version folder, so
+        /// "E:\Backups\230102-1530@~#\C\" gives "E:\Backups\230102-1530@~#"; any other path as
+        /// it is, less a trailing '\'.
+        /// </summary>
+        public static string VersionFolder(string path)
+        {
+            int marker = path.IndexOf("@~");
+            return marker == -1 ? path.TrimEnd('\\') : (path + "\\").Substring(0, (path + "\\").IndexOf('\\', marker));
+        }
+
+        /// <summary>
         /// A file or folder name may not hold any of \ / : * ? " &lt; &gt; |.
         /// </summary>
         public static bool IsIllegalCharacter(string name)

@@ -280,10 +280,11 @@ namespace BackupSettings.Model
                while (xmlNode != null)
                {
                   var destin = xmlNode["destin"].InnerText;
-                  // Keeps everything from the last '-' of the old destination. With target "S2",
-                  // "S1-1\Backup" becomes "S2-1\Backup". A destination with no '-' throws, which
+                  // Keeps everything from the last '-' of the old destination's key, the text
+                  // before its first '\'. With target "S2", "S1-1\Backup\261214-0459@~&g\C"
+                  // becomes "S2-1\Backup\261214-0459@~&g\C". A key with no '-' throws, which
                   // is logged, and the finally still saves what was rewritten up to that point.
-                  xmlNode["destin"].InnerText = target + destin.Substring(destin.LastIndexOf('-'));
+                  xmlNode["destin"].InnerText = target + destin.Substring(destin.Split('\\')[0].LastIndexOf('-'));
                   xmlNode = xmlNode.NextSibling;
                }
 

@@ -31,7 +31,7 @@ namespace RestoreData.TreeBrowser.Model
                 var versionDb = new SQLiteFileVersions(((ShortGuid)job).ToString(), true, MainWindow.Instance.mAppLog);
                 foreach (string folder in versionDb.GetVersionFolders())
                 {
-                    string path = folder.TrimEnd('\\');
+                    string path = BackupUtil.VersionFolder(folder);
                     if (path.StartsWith(targetDir, StringComparison.OrdinalIgnoreCase) && Alphaleonis.Win32.Filesystem.Directory.Exists(path) &&
                         !versions.Any(x => x.FullName.TrimEnd('\\').Equals(path, StringComparison.OrdinalIgnoreCase)))
                     {
