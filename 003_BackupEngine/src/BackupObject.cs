@@ -268,12 +268,15 @@ namespace BackupEngine
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // An error code the copy already returned is kept. Only when the exception cut
-                // into a success does the last Win32 error replace it.
+                // into a success does the last Win32 error replace it, or the exception's HRESULT
+                // when no Win32 error is set.
                 if (result == Constants.ERROR_SUCCESS)
                     result = Marshal.GetLastWin32Error();
+                if (result == Constants.ERROR_SUCCESS)
+                    result = Marshal.GetHRForException(ex);
             }
             finally
             {
@@ -1055,14 +1058,14 @@ namespace BackupEngine
                 else if ((msg.Dir & (int)DirectoryAttributes.Directory) == 0)
                 {
                     string renameSource = string.Empty;
-                    // For files, path becomes the live path before "?". If the old file still
-                    // exists, it is moved to the name after "?" in BackupPath, and the row ends
-                    // there.
+                    // For files, path becomes the path before "?", in the shadow copy in shadow mode.
+                    // If the old file still exists, it is moved to the name after "?" in
+                    // BackupPath, and the row ends there.
                     if (msg.Path.IndexOf("?") != -1)
                     {
                         // split strings
                         renameSource = msg.Path.Substring(msg.Path.IndexOf("?") + 1);
-                        path = msg.Path.Substring(0, msg.Path.IndexOf("?"));
+                        path = path.Substring(0, path.IndexOf("?"));
 
                         // Rename file if it exists from the rename source name
                         if (File.Exists(renameSource))
@@ -1073,7 +1076,7 @@ namespace BackupEngine
                         }
 
                         // don't include the rename destination in the destination path
-                        msg.BackupPath = msg.BackupPath.Substring(0, msg.BackupPath.IndexOf("?"));
+                        msg.BackupPath = msg.BackupPath.Split('?')[0];
                     }
 
                     // A file that is gone since it was recorded is skipped with success and no log
@@ -1093,7 +1096,7 @@ namespace BackupEngine
                     {
                         // transmit backup file symbolic link & file; the link is placed by its
                         // live path ("C:\..."), as the shadow path has no drive root to strip
-                        result = BackupData.Inst.BackupSymbolicLink((mUseShadowCopy && msg.Path.IndexOf("?") == -1) ? msg.Path : path, mDestPath, false, mLog);
+                        result = BackupData.Inst.BackupSymbolicLink(mUseShadowCopy ? msg.Path.Split('?')[0] : path, mDestPath, false, mLog);
 
                         if (result == Constants.ERROR_SUCCESS)
                         {
