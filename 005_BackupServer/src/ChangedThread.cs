@@ -195,7 +195,7 @@ namespace BackupServer
                             else if (!Alphaleonis.Win32.Filesystem.File.Exists(mMsg.OldPath))
                             {
                                 // do full copy if file rename and the old path is a temporary file
-                                mMsg.Dir = 0;		// reset folder event to file event
+                                mMsg.Dir &= 1;		// drop rename bit, keep folder bit
                                 // The old path no longer exists, so the new path is copied whole.
                                 // There is no return here, unlike the branches above, so the
                                 // rename is still recorded below.
