@@ -88,6 +88,7 @@ public class DataScanner
           {
           FileInfo fileInfo = new FileInfo(path);
           mByteTotal += (ulong)fileInfo.Length;
+          mFileTotal++;
           continue;
           }
         //remove file spec from path
@@ -112,6 +113,7 @@ public class DataScanner
           mLog.LogError("TraverseJobs: Folder exclusion exception=" + ex.Message + "error = " + Marshal.GetHRForException(ex) + " for path: " + path + "\\");
           }
         scanReturn = RecurseJobFolders(path, jobGuid);
+        if (scanReturn == 1223) break;
         }
       }
     catch (Exception ex)
@@ -121,8 +123,8 @@ public class DataScanner
     // don't report to interface if scanning has been cancelled
     try
       {
-      // 1223 is the value the folder walk returns when cancelled. scanReturn holds only the result
-      // of the last item processed.
+      // 1223 is the value the folder walk returns when cancelled. A cancelled item ends the loop,
+      // so scanReturn keeps 1223.
       if (scanReturn != 1223)
         {
         // Sent as "files folders bytes", e.g. "12 3 40960".
@@ -294,7 +296,11 @@ public class DataScanner
         || CheckSymbolicLink(subDir.FullName))
           {
           mFolderTotal++;
-          RecurseJobFolders(subDir.FullName, jobGuid);
+          if (RecurseJobFolders(subDir.FullName, jobGuid) == 1223)
+            {
+            hr = 1223;
+            break;
+            }
           }
         }
       }
@@ -475,7 +481,11 @@ public class DataScanner
         if ((subDir.Attributes & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint)
           {
           mFolderTotal++;
-          RecurseRestoreFolders(subDir.FullName);
+          if (RecurseRestoreFolders(subDir.FullName) == 1223)
+            {
+            hr = 1223;
+            break;
+            }
           }
         }
       }
@@ -645,6 +655,7 @@ public class DataScanner
               else
                 scanReturn = RecurseRestoreFolders(sourceItem);
               }
+            if (scanReturn == 1223) break;
             }
           }
         catch (Exception ex)
