@@ -272,10 +272,11 @@ namespace BackupServer
 
                         if (IsFullSystemBackup)
                         {
+                            backupStatus = PreBackup.ERROR_NO_DEVICE_CONNECTED;
                             StartWatcher();
                             // This return still runs the finally block below, with backupStatus
-                            // still at success. It skips the log copy and watcher restart after
-                            // that block, which is why StartWatcher is called first.
+                            // set to the no-device code. It skips the log copy and watcher restart
+                            // after that block, which is why StartWatcher is called first.
                             return;
                         }
                     }
@@ -296,6 +297,7 @@ namespace BackupServer
 
                         if (IsFullSystemBackup)
                         {
+                            backupStatus = PreBackup.ERROR_NO_DEVICE_CONNECTED;
                             StartWatcher();
                             return;
                         }
@@ -782,10 +784,11 @@ namespace BackupServer
                 // If data vault creation was unsuccessful
                 // remove the data vault if it exists
                 // --------------------------------------
-                if (backupStatus != PreBackup.SUCCESS_COMPLETE && IsInitialDataVault)
+                if (backupStatus != PreBackup.SUCCESS_COMPLETE && IsInitialDataVault && devices != null && devices.mBackupDevice != null)
                 {
                     // The new data vault partition is removed only for an initial data vault run
-                    // that did not succeed. This includes the no-device return above.
+                    // that did not succeed and whose backup device is resolved. This includes the
+                    // no-device return above.
                     mBackupLog.LogError("LaunchScheduledBackup -> FAILED BACKUP STATUS - REMOVING DATA VAULT!");
                     DeviceList.BackupDevice targetDevice = devices.mBackupDevice;
                     (new PartitionList(targetDevice.deviceSignature, mBackupLog)).RemoveDataVaultPartition(targetDevice.accessString);
@@ -952,7 +955,7 @@ namespace BackupServer
                 {
                     // Runs only on a booted backup drive after a full system backup. Passes the
                     // first character of the Windows folder path as the drive letter.
-                    if(mBackupConfig.IsBackupDriveBooted && IsFullSystemBackup)
+                    if(mBackupConfig.IsBackupDriveBooted && IsFullSystemBackup && devices != null && devices.mSourceDevice != null && devices.mBackupDevice != null)
                     {
                         mBackupConfig.ResetOriginalDrive(true, 
                                                          BackupUtilities.Shared.GetSpecialFolderPath.GetWindowsFolder()[0], 
@@ -1054,7 +1057,7 @@ namespace BackupServer
                     MessageStruct msg = new MessageStruct();
                     msg.id = MessageFlag.BackupComplete;
                     string additionalStuff = string.Empty;
-                    if (IsFullSystemBackup && devices.IsBackupDeviceGpt)
+                    if (IsFullSystemBackup && devices != null && devices.IsBackupDeviceGpt)
                     {
                         additionalStuff = "/GPT ";
                     }
@@ -1409,7 +1412,7 @@ namespace BackupServer
                         backupSignature = new StringBuilder(backupSignature.ToString().ToLower());
 
                         mBackupLog.LogText("PartitionAndFormatDevice: GET_DEFAULT_PARTITION_STRUCTURE -> New signature=" + newSig.ToLower());
-                        UpdateTargetDeviceSignature(deviceList.mBackupDevice, newSig);
+                        UpdateTargetDeviceSignature(bkpDev, newSig);
                         // Reports 1202 instead of the native status so the caller can see the
                         // signature changed. 1202 is also exempt from the partition list deletion
                         // below.
@@ -1453,7 +1456,7 @@ namespace BackupServer
                     {
                         // Got a new signature - notify server to update with the new signature
                         mBackupLog.LogText("PartitionAndFormatDevice: PARTITION_AND_FORMAT_DEVICE -> New signature=" + backupSignature.ToString().ToLower());
-                        UpdateTargetDeviceSignature(deviceList.mBackupDevice, backupSignature.ToString());
+                        UpdateTargetDeviceSignature(bkpDev, backupSignature.ToString());
                         bkpDev.deviceSignature = backupSignature.ToString();
                     }
 

@@ -53,6 +53,29 @@ namespace Tests.BackupServerTests
             Stop(client, server);
         }
 
+        // WaitingForBackup's LaunchBackup of a system job to a data vault still to be made, whose
+        // backup drive isn't in the device list: the run fails and still ends with its results
+        [Fact]
+        public void ASystemBackupToANewDataVaultWithNoBackupDriveEndsWithTheResults()
+        {
+            string home = LicenceStepHome(30);
+            Guid job = WriteDataJob(home);
+            string jobs = Path.Combine(home, "app", "BackupJobs.xml");
+            File.WriteAllText(jobs, File.ReadAllText(jobs).Replace("<type>0x00000001</type>", "<type>0x00000002</type>"));
+            string devices = Path.Combine(home, "app", Logging.mDeviceListName);
+            File.WriteAllText(devices, File.ReadAllText(devices).Replace("<backup>1</backup>", "<backup>0</backup>"));
+            Process server = StartServer(home);
+            var replies = new BlockingCollection<PipeServer.MessageStruct>();
+            PipeClient client = Connect(replies);
+            Thread.Sleep(3000);
+
+            client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.LaunchBackup, message = "/GUID " + job + " /SYS  /VAULT" });
+
+            string[] results = Reply(replies, PipeServer.MessageFlag.BackupComplete).message.Split('@');
+            Assert.NotEqual(0, Convert.ToInt32(results[5]));
+            Stop(client, server);
+        }
+
         [Fact]
         public void TheLaunchOptionsExclusionChoiceOutlivesTheServicesOwnUntilItsFileIsDeleted()
         {
