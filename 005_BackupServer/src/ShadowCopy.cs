@@ -326,12 +326,19 @@ namespace BackupServer
                     mLog.LogText("Deleting Snapshot Set.");
 
                     mVssBc.DeleteSnapshotSet(mGuidSnapshotSet, true);
-
-                    mVssBc.Dispose();
                 }
                 catch (Exception)
                 {
                     // don't catch delete exception we want to catch the parent exception for the error handler
+                }
+
+                try
+                {
+                    mVssBc.Dispose();
+                }
+                catch (Exception)
+                {
+                    // don't catch dispose exception we want to catch the parent exception for the error handler
                 }
 
                 return false;
