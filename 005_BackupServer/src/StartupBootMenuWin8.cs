@@ -257,6 +257,8 @@ namespace BackupServer
                     BackupServer.mServerLog.LogText("CreateStartMenu: display command=" + pDisplay.StartInfo.Arguments);
 
                     string sMenuId = GetStartMenuId();
+                    if (sMenuId == string.Empty)
+                        throw new InvalidOperationException("Start menu entry not found");
 
                     Process pDevice = new Process();
                     pDevice.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
