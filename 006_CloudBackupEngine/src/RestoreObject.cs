@@ -317,11 +317,14 @@ namespace CloudBackupEngine
                     }
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-                // Keeps an error code already returned; otherwise uses the last Win32 error.
+                // Keeps an error code already returned; otherwise uses the last Win32 error, or
+                // the exception's HRESULT when no Win32 error is set.
                 if (errorCode == 0)
                     errorCode = Marshal.GetLastWin32Error();
+                if (errorCode == 0)
+                    errorCode = Marshal.GetHRForException(ex);
             }
             finally
             {
