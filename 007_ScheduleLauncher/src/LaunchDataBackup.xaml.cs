@@ -82,6 +82,7 @@ using ScheduleLauncher.Resources;
             catch ( Exception error )
             {
                mAppLog.LogError( "LaunchSystemBackup: Exception error retrieving incremental backup totals=" + error.Message );
+               mMainWin.Show();
             }
          }
          catch ( Exception error )
