@@ -494,8 +494,18 @@ namespace BackupSettings
             // The launcher is found relative to the process's current directory.
             startBackup.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
 
-            startBackup.Start();
-            startBackup.WaitForExit();
+            try {
+              startBackup.Start();
+              startBackup.WaitForExit();
+            } catch (Exception exception) {
+              MainWindow.mAppLog.LogError("btnLaunch_Click: Exception error=" + exception.Message);
+              Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new ThreadStart(delegate ()
+              {
+                AdornerLayer.GetAdornerLayer(mMainWin.MainDock).Remove(mMainWin.mAdroner);
+                InstallBackupGrid.IsEnabled=true;
+              }));
+              return;
+            }
 
             Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new ThreadStart(delegate ()
             {
