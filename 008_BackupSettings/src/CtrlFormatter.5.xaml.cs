@@ -705,7 +705,7 @@ namespace BackupSettings
                         {
                             writer.WriteStartElement("partition");
                             writer.WriteElementString("partionnumber", j.PartitionNumber.ToString());
-                            writer.WriteElementString("partiontablenumber", j.PartitionNumber.ToString());
+                            writer.WriteElementString("partiontablenumber", j.PartitionTableNumber.ToString());
                             writer.WriteElementString("format", j.Format);
                             writer.WriteElementString("start", "0x" + j.StartBlock.ToString("X16"));
                             writer.WriteElementString("length", "0x" + j.PartitionLength.ToString("X16"));
