@@ -64,9 +64,9 @@ namespace BackupSettings
                     		mMainWin.mBootTargetPage.listView1.SelectedIndex = selectedIndex;
                     	}
                     }
-                    // A null result means no layout exists for this signature. In that case both
-                    // the working and the original layout are loaded under the fixed "0x00000000"
-                    // signature.
+                    // A null result means no layout exists for this signature, or it could not be
+                    // read. In that case both the working and the original layout are loaded under
+                    // the fixed "0x00000000" signature.
                     this.mTargetPartitions = this.LoadPartitions(mMainWin.mDevice.DeviceSignature);
                     bool flag = this.mTargetPartitions == null;
                     if (flag)

@@ -24,7 +24,7 @@ namespace BackupSettings
             }
 
             // Load / Reload the Partition Structure
-            mSourcePartitions = LoadPartitions(mMainWin.devices.mSourceDevicePtr.DeviceSignature);
+            mSourcePartitions = LoadPartitions(mMainWin.devices.mSourceDevicePtr.DeviceSignature) ?? new System.Collections.ObjectModel.ObservableCollection<DevicePartitions>();
 
             lblTab5SrcCalculating.Visibility = Visibility.Hidden;
 

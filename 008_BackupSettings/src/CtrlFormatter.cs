@@ -406,8 +406,7 @@ namespace BackupSettings
                     string partitionListPath = Logging.GetPartitionListPath(devSig);
                     if (!File.Exists(partitionListPath))
                     {
-                        // Returns null when no saved list exists. A non-null result can still be
-                        // empty or partial if parsing fails after the collection is created.
+                        // Returns null when no saved list exists, and also when parsing fails.
                         return null;
                     }
 
@@ -444,7 +443,7 @@ namespace BackupSettings
 
                         // Partitions are read by walking siblings from the first partition
                         // element. If there are fewer siblings than itemcount, el becomes null,
-                        // the exception is caught below, and the partly filled list is returned.
+                        // the exception is caught below, and null is returned.
                         XmlNode el = root["partition"];
 
                         if (mPartCount > 0)
@@ -473,6 +472,7 @@ namespace BackupSettings
                 catch (Exception e) //Oops Log and bail
                 {
                     MainWindow.mAppLog.LogText("LoadPartitions: Exception error=" + e.Message);
+                    part = null;
                 }
             }
 
