@@ -157,7 +157,7 @@ namespace BackupSettings
                 Grid.SetColumn(btnClose, (int)(mPartCount));
             }
             //record the current column so the new partition gets created
-            mCurrentCloseColumn = mPartCount + 1;
+            mCurrentCloseColumn = mPartCount;
 
             DisplayTargetPartitionStructure(2);
         }
