@@ -382,19 +382,20 @@ namespace BackupSettings.DataAccess
                 while (jobNode != null)
                 {
                     UInt32 schedType = Convert.ToUInt32(jobNode["schedule"]["type"].InnerText, 16);
+                    bool isFaulty = schedType == 0 || (jobNode["initialbackup"].InnerText == "0" && ((schedType & (UInt32)BackupConfig.JobScheduleType.SystemClone) == (UInt32)BackupConfig.JobScheduleType.SystemClone));
                     // If several jobs match, the last one wins. VhdRetain is tested first, so a
                     // job carrying both flags counts as the VHD job.
-                    if ((schedType & (UInt32)BackupConfig.JobScheduleType.VhdRetain) == (UInt32)BackupConfig.JobScheduleType.VhdRetain)
+                    if (!isFaulty && (schedType & (UInt32)BackupConfig.JobScheduleType.VhdRetain) == (UInt32)BackupConfig.JobScheduleType.VhdRetain)
                     {
                         VhdVolumeSignature = jobNode["targetsignature"].InnerText;
                     }
-                    else if ((schedType & (UInt32)BackupConfig.JobScheduleType.SystemClone) == (UInt32)BackupConfig.JobScheduleType.SystemClone)
+                    else if (!isFaulty && (schedType & (UInt32)BackupConfig.JobScheduleType.SystemClone) == (UInt32)BackupConfig.JobScheduleType.SystemClone)
                     {
                         CloneVolumeSignature = jobNode["targetsignature"].InnerText;
                     }
 
                     // Remove Faulty backup job records
-                    if (schedType == 0 || (jobNode["initialbackup"].InnerText == "0" && ((schedType & (UInt32)BackupConfig.JobScheduleType.SystemClone) == (UInt32)BackupConfig.JobScheduleType.SystemClone)))
+                    if (isFaulty)
                     {
                         // Remove any problematic job
                         XmlNode temp = jobNode.NextSibling;
@@ -507,18 +508,20 @@ namespace BackupSettings.DataAccess
                     xDoc.Load(Logging.GetBackupJobsPath());
                     XmlElement root = xDoc.DocumentElement;
 
-                    int index = 0;
                     node = root["job"];
                     while (node != null)
                     {
-                        if (index >= mJobs.Count)
-                            break;
-
-                        if (node["name"].InnerText != mJobs[index].JobName)
+                        Guid nodeId;
+                        if (Guid.TryParse(node["id"].InnerText, out nodeId))
                         {
-                            node["name"].InnerText = mJobs[index].JobName;
+                            foreach (var listJob in mJobs)
+                            {
+                                if (listJob.JobId == nodeId && node["name"].InnerText != listJob.JobName)
+                                {
+                                    node["name"].InnerText = listJob.JobName;
+                                }
+                            }
                         }
-                        index++;
                         node = node.NextSibling;
                     }
 
