@@ -357,9 +357,9 @@ namespace BackupSettings.DataAccess
             }
             catch (Exception error) { mAppLog.LogError("LoadDevices: Exception error=" + error.Message); }
 
-            // Null when taking the lock or opening the file throws. Otherwise it holds whatever
+            // Empty when taking the lock or opening the file throws. Otherwise it holds whatever
             // was added before any parse failure.
-            return devices;
+            return devices ?? new ObservableCollection<Devices>();
         }
         public Devices mSourceDevicePtr
         {
@@ -412,7 +412,7 @@ namespace BackupSettings.DataAccess
                         if (pJob.mUniqueTargets[pass].Length > 12 && pJob.mUniqueTargets[pass][8] == '-' && pJob.mUniqueTargets[pass][0] != '\\')
                         {
                             // Even if device is not active, preserve the drive letter so we know what it was last
-                            key = pJob.mUniqueTargets[pass].Substring(0, 38);
+                            key = pJob.mUniqueTargets[pass].Substring(0, Math.Min(38, pJob.mUniqueTargets[pass].Length));
                             // Sig#-Partition format
                             if (DeviceRepository.mDriveLetterLookup.ContainsKey(key) && DeviceRepository.mDriveLetterLookup[key] != ' ')
                             {

@@ -130,8 +130,6 @@ namespace RestoreData.DataAccess
             if (device == null)
                 throw new ArgumentNullException("device");
 
-            // _devices is null when the constructor's load timed out, and this call then throws
-            // NullReferenceException.
             return _devices.Contains(device);
         }
 
@@ -435,7 +433,7 @@ namespace RestoreData.DataAccess
                 mAppLog.LogError("LoadDevices: Exception error=" + exp.Message);
             }
 
-            return _devices;
+            return _devices ?? new ObservableCollection<Devices>();
         }
 
 
@@ -466,7 +464,7 @@ namespace RestoreData.DataAccess
                     if ((job.mUniqueTargets[i].Length > 12) && (job.mUniqueTargets[i][8] == '-') &&
                         (job.mUniqueTargets[i][0] != '\\'))
                     {
-                        nextSignature = job.mUniqueTargets[i].Substring(0, 38);
+                        nextSignature = job.mUniqueTargets[i].Substring(0, Math.Min(38, job.mUniqueTargets[i].Length));
 
                         if ((mDriveLetterLookup.ContainsKey(nextSignature)) && (mDriveLetterLookup[nextSignature] != ' '))
                         {
