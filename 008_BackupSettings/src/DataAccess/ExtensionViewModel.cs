@@ -173,6 +173,7 @@ namespace BackupSettings.DataAccess
             // Parent links are set only here, so check changes made before this point do not
             // propagate upward.
             initialExtSelection.Initialize();
+            initialExtSelection.VerifyCheckState();
 
             List<ExtensionViewModel> EXLIST = new List<ExtensionViewModel>() { initialExtSelection };
 
