@@ -510,8 +510,9 @@ namespace BackupSettings
                         var deviceList = new DeviceList(false, true, MainWindow.mAppLog);
                         var company = ((AssemblyCompanyAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(),
                             typeof(AssemblyCompanyAttribute), false)).Company;
-                        deviceList.UpdateDevice(deviceList.mBackupDevice.deviceSignature, "schedulestring",
-                            AESThenHMAC.SimpleEncryptWithPassword(pbPassword.Password, company, null));
+                        if (toggleStorePassword.IsChecked.GetValueOrDefault() || deviceList.mBackupDevice.bitlockerString != string.Empty)
+                            deviceList.UpdateDevice(deviceList.mBackupDevice.deviceSignature, "schedulestring",
+                                AESThenHMAC.SimpleEncryptWithPassword(pbPassword.Password, company, null));
                     }
                     else
                     {

@@ -66,8 +66,8 @@ namespace RestoreData.TreeBrowser.Views
         }
 
         /// <summary>
-        /// The service's answer: a changed password is stored for the backup drive, encrypted with
-        /// the company name, as the settings program stores it.
+        /// The service's answer: a changed password replaces the one stored for the backup drive, if
+        /// any, encrypted with the company name, as the settings program stores it.
         /// </summary>
         public void ChangePasswordCompleted(bool changed)
         {
@@ -77,8 +77,9 @@ namespace RestoreData.TreeBrowser.Views
                 var deviceList = new DeviceList(false, true, MainWindow.Instance.mAppLog);
                 var company = ((AssemblyCompanyAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(),
                     typeof(AssemblyCompanyAttribute), false)).Company;
-                deviceList.UpdateDevice(deviceList.mBackupDevice.deviceSignature, "schedulestring",
-                    AESThenHMAC.SimpleEncryptWithPassword(mNewPassword, company, null));
+                if (deviceList.mBackupDevice.bitlockerString != string.Empty)
+                    deviceList.UpdateDevice(deviceList.mBackupDevice.deviceSignature, "schedulestring",
+                        AESThenHMAC.SimpleEncryptWithPassword(mNewPassword, company, null));
             }
             else
             {
