@@ -104,13 +104,13 @@ namespace BackupSettings
 							this.WindowState = WindowState.Minimized;
 							MessageBox.Show(AppStrings.Errors_FormatterFailed, SkinSettingsAccess.ProductName);
 							// The reply defaults to /CANCEL and becomes /OK only when
-							// SHFormatDrive returns something other than uint.MaxValue.
+							// SHFormatDrive returns none of its error, cancel or no-format codes.
 							ms.message = "/CANCEL";
 							// The character at index 3 of filename is taken as the drive letter
 							// and turned into a zero-based drive number, so 'A' gives 0 and 'E'
 							// gives 4. This assumes an uppercase letter.
 							var retValue = NativeMethods.SHFormatDrive(new WindowInteropHelper(this).Handle, ps.filename[3] - (uint)'A', NativeMethods.SHFormatFlags.SHFMT_ID_DEFAULT, 1);
-							if (retValue != uint.MaxValue)
+							if (retValue < uint.MaxValue - 2)
 							{
 								ms.message = "/OK";
 							}
