@@ -515,8 +515,8 @@ namespace BackupSettings.Model
             }
             finally
             {
-               // Saves on every exit, including after a logged failure.
-               xmlDocument.Save(Logging.GetBackupJobsPath()); ;
+               // Saves on every exit once the list exists, including after a logged failure.
+               xmlDocument?.Save(Logging.GetBackupJobsPath()); ;
             }
          }
       }
