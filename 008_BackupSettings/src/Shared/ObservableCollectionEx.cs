@@ -23,20 +23,28 @@ namespace BackupSettings.Shared
         void ObservableCollectionEx_CollectionChanged (object sender, NotifyCollectionChangedEventArgs e)
         {
             
-            // Only Add and Remove change which items are listened to.
-            if (e.Action == NotifyCollectionChangedAction.Remove)
+            // Add, Remove and Replace change which items are listened to; Clear is handled in ClearItems.
+            if (e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Replace)
             {
                 // stop listening to removed entities
                 foreach (T oldlocEntityViewModel in e.OldItems)
                     oldlocEntityViewModel.PropertyChanged -= this.EntityViewModelPropertyChanged;
             }
-            else if (e.Action == NotifyCollectionChangedAction.Add)
+            if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace)
             {
                 // listen to added entities
                 foreach (T newlocEntityViewModel in e.NewItems)
                     newlocEntityViewModel.PropertyChanged += this.EntityViewModelPropertyChanged;
             }
         }//
+
+        protected override void ClearItems ()
+        {
+            // stop listening to every entity before the collection is emptied
+            foreach (T oldlocEntityViewModel in this)
+                oldlocEntityViewModel.PropertyChanged -= this.EntityViewModelPropertyChanged;
+            base.ClearItems();
+        }
 
         // an item in the collection raised PropertyChanged, so pass it along to any listener as a reset
         public void EntityViewModelPropertyChanged (Object sender, PropertyChangedEventArgs e)
