@@ -741,18 +741,20 @@ namespace BackupSettings.Shared
         }
 
         /// <summary>
-        /// Builds the drives and library buckets. The whole drive walk runs inside the dispatcher
-        /// call, so it executes on the UI thread while the caller waits.
+        /// Builds the drives and library buckets. Only the main window lookup runs through the
+        /// dispatcher; the drive walk runs on the calling thread.
         /// </summary>
         private void IterateSourceDrives()
         {
             UInt64 driveSize = 0;
             UInt64 size = 0;
 
+            MainWindow mainWin = null;
             Application.Current.Dispatcher.Invoke(DispatcherPriority.Background,
                 new ThreadStart(delegate
                 {
-                    MainWindow mainWin = Application.Current.MainWindow as MainWindow;
+                    mainWin = Application.Current.MainWindow as MainWindow;
+                }));
                     driveSize = 0;
                     size = 0;
                     foreach (char c in mainWin.devices.mSourceDevicePtr.GetDriveLetters())
@@ -782,7 +784,6 @@ namespace BackupSettings.Shared
                         }
                         driveSize += size;
                     }
-                }));
 
             DictFolderBucket Bucket = new DictFolderBucket();
             Bucket.Size = driveSize;
