@@ -73,7 +73,7 @@ namespace BackupSettings.TreeBrowser
 
         /// <summary>
         /// Handlers run later on the UI thread at ApplicationIdle, so this returns before they run.
-        /// The lambda reads mCurrentList when it executes, not when it is queued. An unknown
+        /// The colleague list is taken from mCurrentList when the message is queued. An unknown
         /// message is ignored, and failures while queuing are swallowed.
         /// </summary>
         public static void NotifyColleagues(string message, object args)
@@ -82,9 +82,10 @@ namespace BackupSettings.TreeBrowser
             {
                 if (mCurrentList.ContainsKey(message))
                 {
+                    List<IColleague> colleagues = mCurrentList[message];
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, (System.Threading.ThreadStart)(() =>
                         {
-                            foreach (IColleague colleague in mCurrentList[message])
+                            foreach (IColleague colleague in colleagues)
                                 colleague.MessageNotification(message, args);
                         }));
                 }
