@@ -217,17 +217,24 @@ namespace BackupSettings.TreeBrowser.Controllers
 
             // The folder's own state changes only when no subfolder disagrees. Unchecking stops if
             // any child is still checked; checking stops if any real child is unchecked. The size
-            // bookkeeping above has already been applied when either return is taken.
+            // bookkeeping above has already been applied when either return is taken, and each
+            // return passes the size on to the ancestors' buckets.
             if (check.HasValue)
             {
                 for (int i = 0; i < this.ChildItems.Count; i++)
                 {
                     if (this.ChildItems[i].IsChecked == true && check == false)
+                    {
+                        AddSizeToAncestors(@add, filesize);
                         return;
+                    }
                     if (this.ChildItems[i].mIsDummy == false)
                     {
                         if (this.ChildItems[i].IsChecked == false && check == true)
+                        {
+                            AddSizeToAncestors(@add, filesize);
                             return;
+                        }
                     }
                 }
             }
@@ -258,11 +265,12 @@ namespace BackupSettings.TreeBrowser.Controllers
                 {
                     if (!mIsJobBrowser)
                     {
-                        // Unchecking zeroes the bucket and carries what was selected in it. For
-                        // example, a folder with 300 of 1,000 selected lowers mSelectedTotal by
-                        // 300. Checking sets the bucket to the folder's full Size. mSelectedTotal
-                        // is left alone while an expand is in process.
-                        if (value == false)
+                        // Unchecking, or setting null, zeroes the bucket and carries what was
+                        // selected in it. For example, a folder with 300 of 1,000 selected lowers
+                        // mSelectedTotal by 300. Checking sets the bucket to the folder's full
+                        // Size and adds only the part not yet selected, 700 in that example.
+                        // mSelectedTotal is left alone while an expand is in process.
+                        if (value != true)
                         {
                             ulong selected = (mDe.mFolderBuckets[Path.ToUpper() + "\\"] as DictFolderBucket).SizeSelected;
                             (mDe.mFolderBuckets[Path.ToUpper() + "\\"] as DictFolderBucket).SizeSelected = 0;
@@ -276,10 +284,11 @@ namespace BackupSettings.TreeBrowser.Controllers
                         else
                         {
                             ulong size = (mDe.mFolderBuckets[Path.ToUpper() + "\\"] as DictFolderBucket).Size;
+                            ulong added = size - (mDe.mFolderBuckets[Path.ToUpper() + "\\"] as DictFolderBucket).SizeSelected;
                             (mDe.mFolderBuckets[Path.ToUpper() + "\\"] as DictFolderBucket).SizeSelected = size;
-                            mSelChildSize = size;
+                            mSelChildSize = added;
                             if (DirectorySelectorController.mExpandInProcess == false)
-                                mDe.mSelectedTotal += size;
+                                mDe.mSelectedTotal += added;
 
                             if (Logging.IsDetailedLogging)
                                 MainWindow.mAppLog.LogText("IsChecked: mFolderBuckets=" + this.Path + "\\ mSelChildSize Added=" + mSelChildSize.ToString("n0") + " mSelectedTotal=" + mDe.mSelectedTotal.ToString("n0"));
@@ -452,6 +461,20 @@ namespace BackupSettings.TreeBrowser.Controllers
         private DirectoryDisplayItem CreateDummy()
         {
             return new DirectoryDisplayItem(DummyItem);
+        }
+
+        private void AddSizeToAncestors(bool add, ulong size)
+        {
+            if (mIsJobBrowser)
+                return;
+            for (DirectoryDisplayItem p = mParent; p != null; p = p.mParent)
+            {
+                DictFolderBucket bucket = mDe.mFolderBuckets[p.Path.ToUpper() + "\\"] as DictFolderBucket;
+                if (add)
+                    bucket.SizeSelected += size;
+                else
+                    bucket.SizeSelected -= size;
+            }
         }
 
         public bool IsDummyItem(DirectoryDisplayItem item)
