@@ -288,7 +288,18 @@ namespace BackupSettings.TreeBrowser.Controllers
 				{
 					Name = x.Name,
 					Path = x.FullName,
-				});
+				}).Where(x => !ScanningForDataExclusion.Inst.mExludedPaths.Contains(x.Path + "*.*")).ToList();
+
+			// Drive items are shaped as in the constructor so they match the existing nodes.
+			foreach (DirectoryDisplayItem ddi in drives)
+			{
+				ddi.mParent = mRootItem[1];
+				if (ddi.Path[ddi.Path.Length - 1] == '\\')
+				{
+					ddi.Path = ddi.Path.Remove(ddi.Path.Length - 1, 1);
+					ddi.Name = new Alphaleonis.Win32.Filesystem.DriveInfo(ddi.Path).VolumeLabel + " (" + ddi.Path.Substring(0, 2) + ")";
+				}
+			}
 
 			// Update tree with NEW drive list
 			foreach (DirectoryDisplayItem ddi in drives)
@@ -342,8 +353,8 @@ namespace BackupSettings.TreeBrowser.Controllers
 			try
 			{
 				treeItem = (e.OriginalSource as TreeView).SelectedItem as DirectoryDisplayItem;
-				// Reselecting a node with the same Name as the current one sends no notification.
-				if (mTreeViewItem == null || treeItem.Name != mTreeViewItem.Name)
+				// Reselecting the current node sends no notification.
+				if (mTreeViewItem == null || treeItem != mTreeViewItem)
 				{
 					mTreeViewItem = treeItem;
 
@@ -818,17 +829,14 @@ namespace BackupSettings.TreeBrowser.Controllers
 									continue;
 								}
 
-								if (child.Info.Name == Alphaleonis.Win32.Filesystem.Path.GetFileName(path))
+								if (child.Info.FullName == path)
 								{
 									ddi.mSelectedFiles.Add(child.Info.Name, child);
 								}
 								else
 								{
-									// Math.Min keeps Substring in range when a saved entry is
-									// shorter than the file path; such an entry simply fails to
-									// match.
-									string foundItem = items.FirstOrDefault(o => ((o.Substring(0,
-										Math.Min(child.Info.FullName.Length, o.Length))).Equals(child.Info.FullName)));
+									// Only a saved entry equal to the file path selects the file.
+									string foundItem = items.FirstOrDefault(o => o.Equals(child.Info.FullName));
 
 									if (foundItem != null)
 									{
@@ -865,7 +873,7 @@ namespace BackupSettings.TreeBrowser.Controllers
 			{
 				foreach (string item in items)
 				{
-					if (item.Contains(mRootItem[0].ChildItems[i].Path))
+					if (item.Contains(mRootItem[0].ChildItems[i].Path + "\\"))
 					{
 						// Passes the entry up to its last backslash: for "X\*.*" this is folder X,
 						// for a file it is the file's folder. Contains is a substring test, and
