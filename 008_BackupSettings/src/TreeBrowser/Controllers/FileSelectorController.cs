@@ -62,15 +62,16 @@ namespace BackupSettings.TreeBrowser.Controllers
                         tempddi.IsLibraryItem == ddiCurrentItem.IsLibraryItem)
                     {
                             // they are the same if this boolean flag is set instead of the name comparison
-                        if (tempddi.IsRootLevel || ddiCurrentItem.Path.Contains(tempddi.Path))
+                        if (tempddi.IsRootLevel || ddiCurrentItem.Path == tempddi.Path ||
+                            ddiCurrentItem.Path.StartsWith(tempddi.Path.TrimEnd('\\') + "\\", StringComparison.Ordinal))
                         {
                                 // clear the active selecteditem so there is no duplicates in the selectedfiles list
                                ddiCurrentItem.mSelectedFiles.Clear();
 
-                                // This branch is taken when the checked item is root level or its
-                                // path is a substring of the shown folder's path, as a parent
-                                // folder's path is. The shown folder is then reloaded so its files
-                                // are checked or unchecked to match the message.
+                                // This branch is taken when the checked item is root level, is the
+                                // shown folder, or is a parent folder of it. The shown folder is
+                                // then reloaded so its files are checked or unchecked to match the
+                                // message.
                                 DataSource = null;
                                    
                                 // call our loadfiles to display, but dont change the context so files dont show via binding cause 
@@ -109,7 +110,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                             ddiCurrentItem = args as DirectoryDisplayItem;
                             ddiCurrentItem.mIsDisplayed = false;  
                         }
-                        else if (ddiCurrentItem.Name != (args as DirectoryDisplayItem).Name)
+                        else if (ddiCurrentItem != (args as DirectoryDisplayItem))
                         {
                             // The folder being left is marked not displayed so that coming back to
                             // it loads its files again.
