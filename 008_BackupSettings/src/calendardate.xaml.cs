@@ -162,6 +162,7 @@ namespace BackupSettings
                 {
 					SetControlColor(AppStrings.Scheduler_chkOff);
 					mMainWin.mSchedulerPage.mBackupMask &= ~mTriggerIndex;
+					MainWindow.mJobs.mCurrentJob.Schedule.fullBackupMask = mMainWin.mSchedulerPage.mBackupMask;
                 }
                 else
                 {
