@@ -220,7 +220,7 @@ namespace BackupSettings
             // triggerCount up and down. The stored count is saved here and put back once all cells
             // are set.
             int tempTriggerCount = schedule.triggerCount;
-            this.AllListBoxCount = schedule.triggerCount;
+            this.AllListBoxCount = 0;
 
             // Daily
             this.SetCalendarDays(
@@ -1249,6 +1249,10 @@ namespace BackupSettings
                 catch (Exception e1)
                 {
                     MainWindow.mAppLog.LogError("FlushAndRebuildSchedule: Exception error removing schedule triggers=" + e1.Message);
+
+                    // Without the job's schedule element there is nowhere to write the triggers.
+                    if (scheduleNode == null && schedule.triggerCount > 0)
+                        return;
                 }
 
                 // Was "RunOnComplete" checked?
