@@ -5,6 +5,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
@@ -81,6 +82,7 @@ namespace BackupMonitor
         private bool _BackupJobsExist = false;
         private bool reset = false;
         private int retry = 0;
+        private volatile bool mReconnecting = false;
 
         public BackupStatus BackupStatus
         {
@@ -423,14 +425,16 @@ namespace BackupMonitor
                         MainWindow.Inst.mMonitorLog.LogError("CheckBackupStatus: BootingBackupDrive section exception=" + ex.Message);
                     }
 
-                    // The status timer is stopped so further ticks do not pile up behind this
-                    // block. It is turned back on afterwards, whether or not reconnection worked.
-                    // Every wait here runs on the dispatcher thread: up to 5 s first, then 500 ms
-                    // before each of two Connect attempts, plus 250 ms on success.
-                    if (BackupStatus == BackupStatus.NotConnected)
+                    // Reconnection runs on a worker thread so the dispatcher is not held: up to 5 s
+                    // first, then 500 ms before each of two Connect attempts, plus 250 ms on
+                    // success. mReconnecting makes later ticks skip this block until it is done;
+                    // the status timer is left running, so a pause set meanwhile is not undone.
+                    if (BackupStatus == BackupStatus.NotConnected && !mReconnecting)
                     {
-                        mStatusTimer.Enabled = false;
+                        mReconnecting = true;
 
+                        Task.Run(() =>
+                        {
                         try
                         {
                             if (mServicePipe != null && mServicePipe.Connected == false)
@@ -501,7 +505,8 @@ namespace BackupMonitor
                         {
                             MainWindow.Inst.mMonitorLog.LogError("CheckBackupStatus: NoServerResponse section exception=" + ex.Message);
                         }
-                        mStatusTimer.Enabled = true;
+                        mReconnecting = false;
+                        });
                     }
 
                     if (BootingBackupDrive)
