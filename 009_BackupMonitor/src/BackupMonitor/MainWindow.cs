@@ -567,7 +567,8 @@ namespace BackupMonitor {
 
 		/// <summary>
 		/// This runs for both Checked and Unchecked. The panel stays disabled until
-		/// OpenHandlesCompleted runs or an exception re-enables it after 4 s.
+		/// OpenHandlesCompleted runs or an exception re-enables it after 4 s; with no ransomware
+		/// job whose device is present it is re-enabled at once.
 		/// </summary>
 		public void ToggleRansomwareProt(object sender, RoutedEventArgs e) {
 			try {
@@ -632,12 +633,13 @@ namespace BackupMonitor {
 							BackupInProgressMonitor.mServicePipe.SendMessage(pMsg);
 							mMonitorLog.LogText("ToggleRansomwareProt: SendMessage=CheckForOpenHandles -> " + pMsg.message);
 							// Only the first ransomware job with a present device is acted on.
-							break;
+							return;
 						} catch (Exception ex) {
 							Inst.mMonitorLog.LogError("ToggleRansomwareProt: Exception error=" + ex.Message);
 						}
 					}
 				}
+				stackRansomware.IsEnabled = true;
 			}
 			catch (Exception ex) { 
 				mMonitorLog.LogError("ToggleRansomwareProt: Exception error=" + ex.Message);
