@@ -30,6 +30,7 @@ namespace BackupSettings
         private bool mAutoUnlockOnEntry;
         private bool mPopupDisplayed;
         private bool mIgnoreChange = false;
+        private string mLastValidPassword = string.Empty;
 
         static MainWindow mMainWin = Application.Current.MainWindow as MainWindow;
         FlashingCaption mFlashingTextBinding = new FlashingCaption();
@@ -774,11 +775,12 @@ namespace BackupSettings
             if (CheckInvalidCharacter())        // display a message when matching a non-alpha
             {
                 mIgnoreChange = true;
-                pbPassword.Password = pbPassword.Password.Substring(0, pbPassword.Password.Length - 1);
+                pbPassword.Password = mLastValidPassword;
                 SetSelection(pbPassword, pbPassword.Password.Length, 0);
                 System.Console.Beep(5000, 250);
                 return;
             }
+            mLastValidPassword = pbPassword.Password;
 
             if (pbPassword.Password.Length >= mGpPasswordMinimum)
             {

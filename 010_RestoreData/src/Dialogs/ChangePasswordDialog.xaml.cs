@@ -44,6 +44,7 @@ namespace  RestoreData.Dialogs
         }
 
         private bool mIgnoreChange = false;
+        private string mLastValidPassword = string.Empty;
         private static MainWindow mMainWin = Application.Current.MainWindow as MainWindow;
         /// <summary>
         /// The character restrictions in CheckInvalidCharacter apply only when policy sets
@@ -92,20 +93,22 @@ namespace  RestoreData.Dialogs
             }
             else if (CheckInvalidCharacter())
             {
-                // The flag must be set before trimming so the nested event is ignored. A true
-                // result means there is at least one character, so Length - 1 is never negative.
+                // The flag must be set before restoring so the nested event is ignored. The
+                // restored text differs from the current text, so that event always fires.
                 mIgnoreChange = true;
 
-                // Get rid of the character that was just added...remove the last character
-                pbPassword.Password = pbPassword.Password.Substring(0, pbPassword.Password.Length - 1);
+                // Get rid of the characters that were just added...restore the last accepted text
+                pbPassword.Password = mLastValidPassword;
 
-                // This places the caret after the trimmed text.
+                // This places the caret after the restored text.
                 SetSelection(pbPassword, pbPassword.Password.Length, 0);
                 // The beep is 5000 Hz for 250 ms.
                 Console.Beep(5000, 250);
                 return;
             }
 
+
+            mLastValidPassword = pbPassword.Password;
 
             // Below the minimum the strength is blanked and OK stays disabled, whatever the verify
             // box holds.
