@@ -807,7 +807,7 @@ namespace RestoreData.TreeBrowser.Controllers
                 case "folderUnchecked":
                     // Folder check changes under a node named as disconnected do not update the
                     // restore progress.
-                    if (!mTreeViewItem.Name.Contains("Drive Disconnected"))
+                    if (mTreeViewItem == null || !mTreeViewItem.Name.Contains("Drive Disconnected"))
                     {
                         mProgressControl.RestoreItemChecked();
                     }
