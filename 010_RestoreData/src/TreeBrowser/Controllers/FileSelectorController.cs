@@ -85,10 +85,11 @@ namespace RestoreData.TreeBrowser.Controllers
                 dit.mSelectedFiles.Clear();
                 if (ddiCurrentItem != null && dit.IsLibraryItem == ddiCurrentItem.IsLibraryItem && ddiCurrentItem.Path != null)
                 {
-                    // A root-level folder, or the displayed folder's path containing the toggled
-                    // path as a substring, means the visible list is affected and must be
+                    // A root-level folder, or the displayed folder being the toggled folder or
+                    // lying inside it, means the visible list is affected and must be
                     // reloaded.
-                    if (dit.IsRootLevel || ddiCurrentItem.Path.Contains(dit.Path))
+                    if (dit.IsRootLevel || ddiCurrentItem.Path == dit.Path
+                        || ddiCurrentItem.Path.StartsWith(dit.Path.TrimEnd('\\') + "\\", StringComparison.Ordinal))
                     {
                         ddiCurrentItem.mSelectedFiles.Clear();
                         // Cleared first so that the view stays empty if the reload finds no file
