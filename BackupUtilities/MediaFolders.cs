@@ -59,6 +59,7 @@ namespace BackupUtilities
                 {
                     info.mDisplayName = shFile.szDisplayName;
                     info.FolderIcon = Imaging.CreateBitmapSourceFromHIcon(shFile.hIcon, new Int32Rect(0, 0, 16, 16), BitmapSizeOptions.FromEmptyOptions());
+                    NativeMethods.DestroyIcon(shFile.hIcon);
                 }
             }
             catch (Exception ex)

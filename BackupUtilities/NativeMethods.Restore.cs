@@ -29,6 +29,12 @@ namespace BackupUtilities
         public static extern int SHGetFileInfo(string pszPath, uint dwFileAttributes, out SHFILEINFO psfi, uint cbFileInfo, uint uFlags);
 
         /// <summary>
+        /// Releases the icon that SHGetFileInfo returns with SHGFI_ICON.
+        /// </summary>
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern bool DestroyIcon(IntPtr hIcon);
+
+        /// <summary>
         /// The remote name of a mapped drive ("Z:"); the buffer stays empty for a local drive.
         /// </summary>
         [DllImport("mpr.dll", CharSet = CharSet.Auto)]

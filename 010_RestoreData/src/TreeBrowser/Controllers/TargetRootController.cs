@@ -276,6 +276,7 @@ namespace RestoreData.TreeBrowser.Controllers
                                 fld.NodeType = FolderViewModel.BrowserNodeType.DriveFolder;
                                 fld.FolderIcon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(shFile.hIcon,
                                     new Int32Rect(00, 0, 16, 16), BitmapSizeOptions.FromEmptyOptions());
+                                if (shFile.hIcon != IntPtr.Zero) NativeMethods.DestroyIcon(shFile.hIcon);
                                 fld.mParent = dir;
                                 // New children inherit only a full check, not a partial one.
                                 if (dir.IsChecked == true) fld.IsChecked = true;

@@ -25,7 +25,9 @@ namespace RestoreData.TreeBrowser.Converters
                 if (NativeMethods.SHGetFileInfo(fileName, NativeMethods.FILE_ATTRIBUTE_NORMAL, out shFile, (uint)Marshal.SizeOf(typeof(NativeMethods.SHFILEINFO)),
                     NativeMethods.SHGFI_ICON | SHGFI_LARGEICON | SHGFI_USEFILEATTRIBUTES) != 0 && shFile.hIcon != IntPtr.Zero)
                 {
-                    return (Icon)Icon.FromHandle(shFile.hIcon).Clone();
+                    Icon icon = (Icon)Icon.FromHandle(shFile.hIcon).Clone();
+                    NativeMethods.DestroyIcon(shFile.hIcon);
+                    return icon;
                 }
             }
             catch (Exception ex)
