@@ -479,6 +479,8 @@ namespace RestoreData.TreeBrowser.Views
 		#region UserControl Events
 		private void btnRestore_Click(object sender, RoutedEventArgs e)
 		{
+			if (lvVersions.SelectedIndex < 0)
+				return;
 			System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
 			string src = DataSource[lvVersions.SelectedIndex].path;
 			// For cloud sources the file name is appended to the target path; local restores get
