@@ -65,6 +65,8 @@ namespace RestoreData.TreeBrowser.Views
             // this waits for the full previous scan.
             SizingInProgress.WaitOne();
             SizingInProgress.Reset();
+            try
+            {
             // Cleared only after the wait. Clearing it earlier would cancel a pending abort, and
             // the wait could last through the whole previous scan.
             mAbortSizing = false;
@@ -173,6 +175,12 @@ namespace RestoreData.TreeBrowser.Views
                 }
             } );
             thread.Start();
+            }
+            catch
+            {
+                SizingInProgress.Set();
+                throw;
+            }
         }
 
         /// <summary>
