@@ -283,6 +283,11 @@ namespace RestoreData.TreeBrowser.Views
                 MainWindow.Instance.mServicePipe.SendMessage(msg);
                 MainWindow.Instance.mAppLog.LogText("SendMessage=ToggleSafeMode");
             }
+            // After a failure the boot menu keeps its old state, so the flag is flipped to match it.
+            if (error)
+            {
+                mCreateMenu = !mCreateMenu;
+            }
             // Set timer to remove message
             mStatusTimer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(5) };
             // The result text stays for five seconds before MenuTimer_Tick restores the menu row.

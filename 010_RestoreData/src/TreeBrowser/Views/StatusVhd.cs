@@ -166,6 +166,9 @@ namespace RestoreData.TreeBrowser.Views
             else
                 this.tbStatus.Text = error ? "Startup boot menu removal failed!" : "Startup boot menu successfully removed!";
             this.tbStatus.Visibility = Visibility.Visible;
+            // After a failure the boot menu keeps its old state, so the flag is flipped to match it.
+            if (error)
+                this.mCreateMenu = !this.mCreateMenu;
             this.mStatusTimer = new DispatcherTimer();
             this.mStatusTimer.Interval = TimeSpan.FromSeconds(5);
             this.mStatusTimer.Tick += new System.EventHandler(this.timer_Tick);
@@ -176,8 +179,8 @@ namespace RestoreData.TreeBrowser.Views
         {
             // force device update
             MainWindow.Instance.BrowserUpdateDriveList();
-            // After a create request the button offers removal, and after a remove request it
-            // offers creation.
+            // After a successful create the button offers removal, and after a successful remove it
+            // offers creation; a failure leaves it as it was.
             this.btnBoot.Content = this.mCreateMenu ? "Remove Boot Menu" : "Create Boot Menu";
             this.stackButtons.IsEnabled = true;
             this.stackButtons.Visibility = Visibility.Visible;
