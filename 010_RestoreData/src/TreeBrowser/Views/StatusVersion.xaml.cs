@@ -113,6 +113,8 @@ namespace RestoreData.TreeBrowser.Views
             }
             catch { }
 
+            try
+            {
             foreach ( DirectoryInfo di in root.EnumerateDirectories() )
             {
                 try
@@ -137,6 +139,8 @@ namespace RestoreData.TreeBrowser.Views
                 }
                 catch { }
             }
+            }
+            catch { }
 
             return interrupt;
         }
