@@ -294,7 +294,7 @@ public class CloseAutoPlay
                     }
                     else
                     {
-                        return;  // Don't close it...
+                        hWnd = IntPtr.Zero;  // Don't close it...
                     }
                 }
             }
