@@ -91,9 +91,9 @@ namespace EncryptionEngine
                     inparams = new object[1];
                     inparams[0] = false;
                     retval = (UInt32)instance.InvokeMethod("IsActivated", inparams);
-                    // Activation is judged by the call's return status: 0 gives true, and any
-                    // other value gives false.
-                    if (retval != 0)
+                    // Activation is judged by the call's return status and the returned flag:
+                    // both must report success to give true.
+                    if (retval != 0 || !Convert.ToBoolean(inparams[0]))
                     {
                         Console.WriteLine("The WMI method call {0} returned error status {1}", "IsActivated", retval);
                         mLog.LogError("ConnectTPMProv: TPM Active=false");
@@ -575,6 +575,8 @@ namespace EncryptionEngine
                                         if (Convert.ToUInt64(getKeyResult2["returnValue"].ToString()) != 0)
                                         {
                                             mLog.LogError("EncryptBackupDeviceVolumes: GetKeyProtectorNumericalPassword error=" + getKeyResult["returnValue"]?.ToString());
+                                            mBitLocker.InvokeMethod("DeleteKeyProtectors", null, null);
+                                            break;
                                         }
                                         else
                                         {
@@ -1194,12 +1196,14 @@ namespace EncryptionEngine
                                             if (Convert.ToUInt64(passwordParams["returnValue"].ToString()) != 0)
                                             {
                                                 mLog.LogError("ChangePassword: ChangePassword error=" + passwordParams["returnValue"]?.ToString());
+                                                ManagementBaseObject inParams5 = wmiObject.GetMethodParameters("EnableKeyProtectors");
+                                                mBitLocker.InvokeMethod("EnableKeyProtectors", inParams5, null);
                                             }
                                             else
                                             {
                                                 // * Reenable protector
                                                 ManagementBaseObject inParams4 = wmiObject.GetMethodParameters("EnableKeyProtectors");
-                                                // EnableKeyProtectors runs only after
+                                                // EnableKeyProtectors runs here after
                                                 // ChangePassphrase has returned 0.
                                                 ManagementBaseObject enableProtectorResult = (ManagementBaseObject)mBitLocker.InvokeMethod("EnableKeyProtectors", inParams4, null);
 
@@ -1291,11 +1295,11 @@ namespace EncryptionEngine
                                                                                             inParams, null);
 
 
-                                // On a zero return, the value written is the first numerical
-                                // protector's ID, not its password. A new numerical protector is
-                                // created, and its password written, only when the query returns
-                                // nonzero.
-                                if (Convert.ToUInt64(getKeyResult["returnValue"].ToString()) == 0)
+                                // When a numerical protector is found, the value written is the
+                                // first one's password. A new numerical protector is created, and
+                                // its password written, when the query returns nonzero or finds
+                                // none.
+                                if (Convert.ToUInt64(getKeyResult["returnValue"].ToString()) == 0 && ((object[])getKeyResult["VolumeKeyProtectorID"]).Length != 0)
                                 {
                                     mLog.LogText("CreateNumericPassword: GetKeyProtectors key found!");
                                     
@@ -1309,11 +1313,21 @@ namespace EncryptionEngine
                                         keyProtectorID = objKeyVol[0].ToString();
                                     }
 
-                                    using (StreamWriter recoveryKey = File.AppendText(encNumPath + "\\BitLocker Recovery Key.txt"))
+                                    ManagementBaseObject inParams4 = wmiObject.GetMethodParameters("GetKeyProtectorNumericalPassword");
+                                    inParams4["VolumeKeyProtectorID"] = keyProtectorID;
+                                    ManagementBaseObject getKeyResult4 = (ManagementBaseObject)mBitLocker.InvokeMethod("GetKeyProtectorNumericalPassword", inParams4, null);
+                                    if (Convert.ToUInt64(getKeyResult4["returnValue"].ToString()) != 0)
                                     {
-                                        recoveryKey.WriteLine(driveLetter.ToString() + ": -> " + keyProtectorID);
+                                        mLog.LogError("CreateNumericPassword: GetKeyProtectorNumericalPassword error=" + getKeyResult4["returnValue"]?.ToString());
                                     }
-                                    result = true;
+                                    else
+                                    {
+                                        using (StreamWriter recoveryKey = File.AppendText(encNumPath + "\\BitLocker Recovery Key.txt"))
+                                        {
+                                            recoveryKey.WriteLine(driveLetter.ToString() + ": -> " + (string)getKeyResult4["NumericalPassword"]);
+                                        }
+                                        result = true;
+                                    }
                                 }
                                 else
                                 {
@@ -1388,6 +1402,7 @@ namespace EncryptionEngine
             if (autoUnlock)
             {
                 bool askForPassword = false;
+                bool keyCreated = false;
                 string keyProtectorID = string.Empty;
                 ManagementBaseObject inParams1 = wmi.GetMethodParameters("GetKeyProtectors");
                 // Type 2 is queried as the external key protector named in the comment below. The
@@ -1434,6 +1449,7 @@ namespace EncryptionEngine
                         mLog.LogText("Int_ToggleAutoUnlock: EnableAutoUnlock succeeded");
  
                         keyProtectorID = getKeyResult2["VolumeKeyProtectorID"].ToString();
+                        keyCreated = true;
                         ManagementBaseObject inParams3 = wmi.GetMethodParameters("SaveExternalKeyToFile");
                         inParams3["VolumeKeyProtectorID"] = keyProtectorID;
                         // The key file is written into the app folder only so that
@@ -1490,12 +1506,15 @@ namespace EncryptionEngine
                     }
                 }
 
-                // The external protector deleted here is whichever one keyProtectorID holds,
-                // either the reused one or the newly created one.
+                // The external protector deleted here is only one newly created above; a reused
+                // one is kept.
                 if (askForPassword)
                 {
                     // external protector not available, so just leave Bitlocker as is
                     autoUnlock = false;
+                }
+                if (askForPassword && keyCreated)
+                {
                     ManagementBaseObject inParams5 = wmi.GetMethodParameters("DeleteKeyProtector");
                     inParams5["VolumeKeyProtectorID"] = keyProtectorID;
                     ManagementBaseObject getKeyResult5 = (ManagementBaseObject)classInstance.InvokeMethod("DeleteKeyProtector",
