@@ -30,6 +30,7 @@ namespace BackupSettings
         private bool mAutoUnlockOnEntry;
         private bool mPopupDisplayed;
         private bool mIgnoreChange = false;
+        private string mLastValidPassword = string.Empty;
 
         static MainWindow mMainWin = Application.Current.MainWindow as MainWindow;
         FlashingCaption mFlashingTextBinding = new FlashingCaption();
@@ -510,8 +511,9 @@ namespace BackupSettings
                         var deviceList = new DeviceList(false, true, MainWindow.mAppLog);
                         var company = ((AssemblyCompanyAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(),
                             typeof(AssemblyCompanyAttribute), false)).Company;
-                        deviceList.UpdateDevice(deviceList.mBackupDevice.deviceSignature, "schedulestring",
-                            AESThenHMAC.SimpleEncryptWithPassword(pbPassword.Password, company, null));
+                        if (toggleStorePassword.IsChecked.GetValueOrDefault() || deviceList.mBackupDevice.bitlockerString != string.Empty)
+                            deviceList.UpdateDevice(deviceList.mBackupDevice.deviceSignature, "schedulestring",
+                                AESThenHMAC.SimpleEncryptWithPassword(pbPassword.Password, company, null));
                     }
                     else
                     {
@@ -773,11 +775,12 @@ namespace BackupSettings
             if (CheckInvalidCharacter())        // display a message when matching a non-alpha
             {
                 mIgnoreChange = true;
-                pbPassword.Password = pbPassword.Password.Substring(0, pbPassword.Password.Length - 1);
+                pbPassword.Password = mLastValidPassword;
                 SetSelection(pbPassword, pbPassword.Password.Length, 0);
                 System.Console.Beep(5000, 250);
                 return;
             }
+            mLastValidPassword = pbPassword.Password;
 
             if (pbPassword.Password.Length >= mGpPasswordMinimum)
             {
