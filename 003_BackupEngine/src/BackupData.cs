@@ -223,7 +223,7 @@ namespace BackupEngine
                     {
                         if (mBackupCancelled == 1)
                         {
-                            retVal = 1223;
+                            retVal = Constants.ERROR_CANCELLED;
                             break;
                         }
                         Thread.Sleep(2000);
@@ -311,12 +311,12 @@ namespace BackupEngine
                             while (true)
                             {
                                 // Polls every 2 seconds while paused. After a cancel, retVal is
-                                // set to 1223 and the loop exits to the read below.
+                                // set to ERROR_CANCELLED and the loop exits to the read below.
                                 while (mBackupPaused == 1)
                                 {
                                     if (mBackupCancelled == 1)
                                     {
-                                        retVal = 1223;
+                                        retVal = Constants.ERROR_CANCELLED;
                                         break;
                                     }
                                     Thread.Sleep(2000);
@@ -559,7 +559,7 @@ namespace BackupEngine
                             {
                                 if (mBackupCancelled == 1)
                                 {
-                                    retVal = 1223;
+                                    retVal = Constants.ERROR_CANCELLED;
                                     // The queue's Error is set so the consumer side sees the
                                     // cancel as well as this return value.
                                     BackupObject.mBackupItemMgr.mBackupItemQueue.Error = retVal;
@@ -780,7 +780,7 @@ namespace BackupEngine
                 {
                     if (mBackupCancelled == 1)
                     {
-                        ret = 1223;
+                        ret = Constants.ERROR_CANCELLED;
                         break;
                     }
                     Thread.Sleep(2000);
@@ -866,7 +866,7 @@ namespace BackupEngine
                     {
                         if (mBackupCancelled == 1)
                         {
-                            ret = 1223;
+                            ret = Constants.ERROR_CANCELLED;
                             break;
                         }
                         Thread.Sleep(2000);

@@ -113,7 +113,7 @@ public class DataScanner
           mLog.LogError("TraverseJobs: Folder exclusion exception=" + ex.Message + "error = " + Marshal.GetHRForException(ex) + " for path: " + path + "\\");
           }
         scanReturn = RecurseJobFolders(path, jobGuid);
-        if (scanReturn == 1223) break;
+        if (scanReturn == Constants.ERROR_CANCELLED) break;
         }
       }
     catch (Exception ex)
@@ -123,9 +123,8 @@ public class DataScanner
     // don't report to interface if scanning has been cancelled
     try
       {
-      // 1223 is the value the folder walk returns when cancelled. A cancelled item ends the loop,
-      // so scanReturn keeps 1223.
-      if (scanReturn != 1223)
+      // A cancelled item ends the loop, so scanReturn keeps ERROR_CANCELLED.
+      if (scanReturn != Constants.ERROR_CANCELLED)
         {
         // Sent as "files folders bytes", e.g. "12 3 40960".
         string totals = mFileTotal.ToString() + " " + mFolderTotal.ToString() + " " + mByteTotal.ToString();
@@ -274,7 +273,7 @@ public class DataScanner
         // always finished first.
         if (BackupData.mBackupCancelled == 1)
           {
-          hr = 1223;
+          hr = Constants.ERROR_CANCELLED;
           break;
           }
         try
@@ -296,9 +295,9 @@ public class DataScanner
         || CheckSymbolicLink(subDir.FullName))
           {
           mFolderTotal++;
-          if (RecurseJobFolders(subDir.FullName, jobGuid) == 1223)
+          if (RecurseJobFolders(subDir.FullName, jobGuid) == Constants.ERROR_CANCELLED)
             {
-            hr = 1223;
+            hr = Constants.ERROR_CANCELLED;
             break;
             }
           }
@@ -474,16 +473,16 @@ public class DataScanner
         // A value of -1 means the restore was cancelled. It is checked only between subfolders.
         if (CloudBackupEngine.RestoreObject.Instance.mRestorePaused == -1) // restore cancelled
           {
-          hr = 1223;
+          hr = Constants.ERROR_CANCELLED;
           break;
           }
         // Unlike the backup walk, the restore walk skips every reparse-point subfolder.
         if ((subDir.Attributes & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint)
           {
           mFolderTotal++;
-          if (RecurseRestoreFolders(subDir.FullName) == 1223)
+          if (RecurseRestoreFolders(subDir.FullName) == Constants.ERROR_CANCELLED)
             {
-            hr = 1223;
+            hr = Constants.ERROR_CANCELLED;
             break;
             }
           }
@@ -655,7 +654,7 @@ public class DataScanner
               else
                 scanReturn = RecurseRestoreFolders(sourceItem);
               }
-            if (scanReturn == 1223) break;
+            if (scanReturn == Constants.ERROR_CANCELLED) break;
             }
           }
         catch (Exception ex)
@@ -673,7 +672,7 @@ public class DataScanner
     // don't report to interface if scanning has been cancelled
     try
       {
-      if (scanReturn != 1223)
+      if (scanReturn != Constants.ERROR_CANCELLED)
         {
         string totals = mFileTotal.ToString() + " " + mFolderTotal.ToString() + " " + mByteTotal.ToString();
         mLog.LogText("TraverseRestore: Backup data totals=" + totals);

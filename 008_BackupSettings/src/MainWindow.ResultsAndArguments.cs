@@ -275,7 +275,7 @@ namespace BackupSettings
 
                                                     showErrorForeground = false;
                                                 }
-                                                else if (mBackupResultsPage.mBackupStatus == 1223)
+                                                else if (mBackupResultsPage.mBackupStatus == PreBackup.ERROR_OPERATION_CANCELLED_BY_USER)
                                                 {
                                                     mBackupResultsPage.tbTab7Status.Text = AppStrings.BackupResult_Cancel;
                                                     showErrorForeground = false;
@@ -501,7 +501,7 @@ namespace BackupSettings
                         {
                             // A scheduled run closes the app when it finishes, unless status is
                             // 1223, which was shown with the cancel text.
-                            if (ArgsIsScheduledBackup && (mBackupResultsPage.mBackupStatus != 1223))
+                            if (ArgsIsScheduledBackup && (mBackupResultsPage.mBackupStatus != PreBackup.ERROR_OPERATION_CANCELLED_BY_USER))
                             {
                                 //exit application
                                 this.CloseApp();
