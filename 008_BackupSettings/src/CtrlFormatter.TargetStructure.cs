@@ -38,8 +38,8 @@ namespace BackupSettings
             this.RemoveSplitterBars();
             this.grdTab5TrgParts.ColumnDefinitions.Clear();
             this.grdTab5TrgParts.Visibility = Visibility.Visible;
-            ulong num;
-            ulong num3;
+            ulong partitionPosition;
+            ulong subGridWidthTotal;
             if (addRemoveStatus == 0)
             {
                 try
@@ -68,8 +68,7 @@ namespace BackupSettings
                     // read. In that case both the working and the original layout are loaded under
                     // the fixed "0x00000000" signature.
                     this.mTargetPartitions = this.LoadPartitions(mMainWin.mDevice.DeviceSignature);
-                    bool flag = this.mTargetPartitions == null;
-                    if (flag)
+                    if (this.mTargetPartitions == null)
                     {
                         this.mTargetPartitions = this.LoadPartitions("0x00000000");
                         this.mTargetPartitionsOrig = this.LoadPartitions("0x00000000");
@@ -78,8 +77,7 @@ namespace BackupSettings
                     {
                         this.mTargetPartitionsOrig = this.LoadPartitions(mMainWin.mDevice.DeviceSignature);
                     }
-                    bool flag2 = this.mTargetPartitions == null;
-                    if (flag2)
+                    if (this.mTargetPartitions == null)
                     {
                         // Still null means the target is treated as too small. The warning appears
                         // only from the second consecutive failure on, and any successful load
@@ -111,10 +109,10 @@ namespace BackupSettings
             }
             this.lblTab5Calculating.Visibility = Visibility.Hidden;
             MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Entry -> Partition Count=" + this.mPartCount.ToString());
-            num = 0;
-            num3 = mTotalGridSize;
-            ulong num4 = 0UL;
-            ulong num5 = 0UL;
+            partitionPosition = 0;
+            subGridWidthTotal = mTotalGridSize;
+            ulong sumLargestSizes = 0UL;
+            ulong columnWidth = 0UL;
             this.pb1.Visibility = Visibility.Hidden;
             this.pb2.Visibility = Visibility.Hidden;
             this.pb3.Visibility = Visibility.Hidden;
@@ -184,7 +182,7 @@ namespace BackupSettings
             this.mColumnLookup[13] = 0;
             this.mColumnLookup[14] = 0;
             this.mColumnLookup[15] = 0;
-            this.mColumnLookup[(int)mMaxPartitions] = 0;
+            this.mColumnLookup[mMaxPartitions] = 0;
             this.mFormatLookup[0] = "";
             this.mFormatLookup[1] = "";
             this.mFormatLookup[2] = "";
@@ -201,7 +199,7 @@ namespace BackupSettings
             this.mFormatLookup[13] = "";
             this.mFormatLookup[14] = "";
             this.mFormatLookup[15] = "";
-            this.mFormatLookup[(int)mMaxPartitions] = "";
+            this.mFormatLookup[mMaxPartitions] = "";
             this.mTextBlockLookup[0] = this.tbCap1;
             this.mTextBlockLookup[1] = this.tbCap2;
             this.mTextBlockLookup[2] = this.tbCap3;
@@ -218,7 +216,7 @@ namespace BackupSettings
             this.mTextBlockLookup[13] = this.tbCap14;
             this.mTextBlockLookup[14] = this.tbCap15;
             this.mTextBlockLookup[15] = this.tbCap16;
-            this.mTextBlockLookup[(int)mMaxPartitions] = this.tbCap17;
+            this.mTextBlockLookup[mMaxPartitions] = this.tbCap17;
             // Column 0 of mMinPartSizeLookup holds a partition's minimum size, and column 1 its
             // free space plus excluded data. Column 0 starts at mMinimumVolumeSize for every slot.
             mMinPartSizeLookup[0, 0] = this.mMinimumVolumeSize;
@@ -237,79 +235,71 @@ namespace BackupSettings
             mMinPartSizeLookup[13, 0] = this.mMinimumVolumeSize;
             mMinPartSizeLookup[14, 0] = this.mMinimumVolumeSize;
             mMinPartSizeLookup[15, 0] = this.mMinimumVolumeSize;
-            mMinPartSizeLookup[(int)mMaxPartitions, 0] = this.mMinimumVolumeSize;
-            num3 = mTotalGridSize;
+            mMinPartSizeLookup[mMaxPartitions, 0] = this.mMinimumVolumeSize;
+            subGridWidthTotal = mTotalGridSize;
             // This sums the capacity of partitions too small to earn a column pixel. It is rebuilt
             // on every call and subtracted from device capacity when widths are turned back into
             // lengths.
             this.mMinimumPartitionCapacity = 0UL;
             foreach (DevicePartitions devicePartitions in this.mTargetPartitions)
             {
-                string empty = string.Empty;
+                string drivePath = string.Empty;
                 DriveInfo driveInfo = null;
-                ulong num6 = 0UL;
+                ulong excludedSize = 0UL;
                 try
                 {
                     // Partition numbers are 1-based, and mSourcePartitions is indexed by number
                     // minus one. The count check stops extra target partitions from indexing past
                     // the source list. driveInfo stays null when there is no drive letter, and it
                     // is read again only under the same test.
-                    bool flag4 = (int)devicePartitions.PartitionNumber <= mSourcePartitions.Count && mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter != string.Empty;
-                    if (flag4)
+                    if ((int)devicePartitions.PartitionNumber <= mSourcePartitions.Count && mSourcePartitions[(int)devicePartitions.PartitionNumber - 1].DriveLetter != string.Empty)
                     {
-                        empty = mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter.ToUpper() + ":\\";
-                        driveInfo = new DriveInfo(empty);
+                        drivePath = mSourcePartitions[(int)devicePartitions.PartitionNumber - 1].DriveLetter.ToUpper() + ":\\";
+                        driveInfo = new DriveInfo(drivePath);
                         // Excluded data only shrinks the size when the target was found too small;
-                        // otherwise num6 stays 0.
-                        bool flag5 = (int)devicePartitions.PartitionNumber <= mSourcePartitions.Count && this.mIsTargetDevTooSmall && ScanningForDataExclusion.Inst.mFolderBuckets.Contains(empty);
-                        if (flag5)
+                        // otherwise excludedSize stays 0.
+                        if ((int)devicePartitions.PartitionNumber <= mSourcePartitions.Count && this.mIsTargetDevTooSmall && ScanningForDataExclusion.Inst.mFolderBuckets.Contains(drivePath))
                         {
                             this.mUserChangesMade = true;
-                            num6 = (ScanningForDataExclusion.Inst.mFolderBuckets[ empty ] as ScanningForDataExclusion.DictFolderBucket).SizeSelected;
+                            excludedSize = (ScanningForDataExclusion.Inst.mFolderBuckets[ drivePath ] as ScanningForDataExclusion.DictFolderBucket).SizeSelected;
                             // Only the drive holding the Windows folder, matched by its first
                             // letter, also subtracts the library bucket. It subtracts temp folders
                             // and the recycle bin too when their boxes are ticked.
-                            bool flag6 = empty[0] == GetSpecialFolderPath.GetWindowsFolder()[0];
-                            if (flag6)
+                            if (drivePath[0] == GetSpecialFolderPath.GetWindowsFolder()[0])
                             {
-                                num6 += (ulong)(ScanningForDataExclusion.Inst.mFolderBuckets[ ScanningForDataExclusion.Inst.LIBRARY_ICON + "\\" ] as ScanningForDataExclusion.DictFolderBucket).SizeSelected;
-                                bool flag7 = mMainWin.mReduceTransferPage.chkRemoveTemp != null;
-                                if (flag7)
+                                excludedSize += (ScanningForDataExclusion.Inst.mFolderBuckets[ ScanningForDataExclusion.Inst.LIBRARY_ICON + "\\" ] as ScanningForDataExclusion.DictFolderBucket).SizeSelected;
+                                if (mMainWin.mReduceTransferPage.chkRemoveTemp != null)
                                 {
                                     // An unset IsChecked counts as unchecked, and a null checkbox
                                     // is skipped.
-                                    bool valueOrDefault = mMainWin.mReduceTransferPage.chkRemoveTemp.IsChecked.GetValueOrDefault();
-                                    if (valueOrDefault)
+                                    if (mMainWin.mReduceTransferPage.chkRemoveTemp.IsChecked.GetValueOrDefault())
                                     {
-                                        num6 += ScanningForDataExclusion.Inst.mTempFolderTotal;
+                                        excludedSize += ScanningForDataExclusion.Inst.mTempFolderTotal;
                                     }
                                 }
-                                bool flag8 = mMainWin.mReduceTransferPage.chkEmptyRecycleBin != null;
-                                if (flag8)
+                                if (mMainWin.mReduceTransferPage.chkEmptyRecycleBin != null)
                                 {
-                                    bool valueOrDefault2 = mMainWin.mReduceTransferPage.chkEmptyRecycleBin.IsChecked.GetValueOrDefault();
-                                    if (valueOrDefault2)
+                                    if (mMainWin.mReduceTransferPage.chkEmptyRecycleBin.IsChecked.GetValueOrDefault())
                                     {
-                                        num6 += ScanningForDataExclusion.Inst.mRecycleBinTotal;
+                                        excludedSize += ScanningForDataExclusion.Inst.mRecycleBinTotal;
                                     }
                                 }
                             }
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Exception error in DriveInfo section=" + ex2.Message);
-                    bool flag9 = ex2.InnerException != null;
-                    if (flag9)
+                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Exception error in DriveInfo section=" + ex.Message);
+                    if (ex.InnerException != null)
                     {
-                        MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: InnerException error in DriveInfo section=" + ex2.InnerException.Message);
+                        MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: InnerException error in DriveInfo section=" + ex.InnerException.Message);
                     }
                     // A DriveInfo failure ends the whole redraw. Columns and splitters added for
                     // earlier partitions stay in the grid, and mIsSourceDiskReady is not set.
                     return;
                 }
-                MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> Excluded size=" + num6.ToString("n0"));
+                MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> Excluded size=" + excludedSize.ToString("n0"));
                 ProgressColumn progressColumn = null;
                 // This binds partition number N to control set N. A number outside 1 to 17 leaves
                 // progressColumn null, so CreateProgressColumn below throws and is only logged.
@@ -385,111 +375,102 @@ namespace BackupSettings
                     progressColumn = this.mPc17;
                     break;
                 }
-                ulong num7 = 0UL;
+                ulong usedSize = 0UL;
                 try
                 {
-                    uint num8 = this.mPartCount;
+                    uint lastPartitionNumber = this.mPartCount;
                     // For status 2, when the list ends in a non-empty free-space entry, the last
                     // partition is numbered one past mPartCount.
-                    bool flag10 = addRemoveStatus == 2 && this.mTargetPartitions[this.mTargetPartitions.Count - 1].VolumeLabel.Equals(AppStrings.CreateVol_FreeSpace) && this.mTargetPartitions[this.mTargetPartitions.Count - 1].PartitionLength > 0UL;
-                    if (flag10)
+                    if (addRemoveStatus == 2 && this.mTargetPartitions[this.mTargetPartitions.Count - 1].VolumeLabel.Equals(AppStrings.CreateVol_FreeSpace) && this.mTargetPartitions[this.mTargetPartitions.Count - 1].PartitionLength > 0UL)
                     {
-                        num8 += 1U;
+                        lastPartitionNumber += 1U;
                     }
                     // For partitions without a drive letter, this is called with an empty path.
-                    num7 = ScanningForDataExclusion.Inst.GetDriveSizeAdjustment(empty);
+                    usedSize = ScanningForDataExclusion.Inst.GetDriveSizeAdjustment(drivePath);
                     // Using <= keeps the unsigned subtraction below from wrapping. When exclusions
                     // reach or exceed the adjusted size, the fixed 209,715,200 is used instead.
-                    bool flag11 = num7 <= num6;
-                    if (flag11)
+                    if (usedSize <= excludedSize)
                     {
-                        num7 = 209715200UL;
+                        usedSize = 209715200UL;
                         MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Nagative partition size adjusted to 500MB");
                     }
                     else
                     {
-                        num7 -= num6;
+                        usedSize -= excludedSize;
                     }
                     // The last partition takes every pixel still left, so rounding losses from the
                     // earlier proportional columns land on it. A partition of length 4294967296
                     // with an empty GptName is sized proportionally even when it is last.
-                    bool flag12 = devicePartitions.PartitionNumber == num8 && (devicePartitions.GptName != string.Empty || devicePartitions.PartitionLength != 4294967296UL);
-                    if (flag12)
+                    if (devicePartitions.PartitionNumber == lastPartitionNumber && (devicePartitions.GptName != string.Empty || devicePartitions.PartitionLength != 4294967296UL))
                     {
-                        num5 = num3;
+                        columnWidth = subGridWidthTotal;
                     }
                     else
                     {
                         // Example: a length of 100,000,000 on a capacity of 500,000,000 with 700
                         // shareable pixels gives 140 pixels. PartitionLength counts 512-byte
                         // sectors, so mDeviceCapacity must be in the same unit.
-                        num5 = Convert.ToUInt64(Convert.ToDouble(devicePartitions.PartitionLength) / Convert.ToDouble(this.mDeviceCapacity) * Convert.ToDouble(this.mTotalDiskPixelSize));
+                        columnWidth = Convert.ToUInt64(Convert.ToDouble(devicePartitions.PartitionLength) / Convert.ToDouble(this.mDeviceCapacity) * Convert.ToDouble(this.mTotalDiskPixelSize));
                     }
                     // A partition too small to earn a pixel still counts toward
                     // mMinimumPartitionCapacity. It adds its full length when nothing is excluded,
                     // and otherwise its adjusted size less the exclusions.
-                    bool flag13 = num5 == 0UL;
-                    if (flag13)
+                    if (columnWidth == 0UL)
                     {
-                        bool flag14 = num6 == 0UL;
-                        if (flag14)
+                        if (excludedSize == 0UL)
                         {
                             this.mMinimumPartitionCapacity += devicePartitions.PartitionLength;
                         }
                         else
                         {
-                            bool flag15 = num7 > num6;
-                            if (flag15)
+                            if (usedSize > excludedSize)
                             {
-                                this.mMinimumPartitionCapacity += ScanningForDataExclusion.Inst.GetDriveSizeAdjustment(empty) - num6;
+                                this.mMinimumPartitionCapacity += ScanningForDataExclusion.Inst.GetDriveSizeAdjustment(drivePath) - excludedSize;
                             }
                         }
                     }
                     // Every column except the last gets its reserved minimum width back. The last
                     // already took all remaining pixels, and those include its reserve.
-                    bool flag16 = devicePartitions.PartitionNumber != num8 && num3 != 0UL;
-                    if (flag16)
+                    if (devicePartitions.PartitionNumber != lastPartitionNumber && subGridWidthTotal != 0UL)
                     {
-                        num5 += this.mMinimumGridSize;
+                        columnWidth += this.mMinimumGridSize;
                     }
-                    num3 -= num5;
+                    subGridWidthTotal -= columnWidth;
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Exception error in partition sizing section=" + ex3.Message);
-                    bool flag17 = ex3.InnerException != null;
-                    if (flag17)
+                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Exception error in partition sizing section=" + ex.Message);
+                    if (ex.InnerException != null)
                     {
-                        MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: InnerException error in partition sizing section=" + ex3.InnerException.Message);
+                        MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: InnerException error in partition sizing section=" + ex.InnerException.Message);
                     }
                     // As above, a sizing failure abandons the rest of the redraw.
                     return;
                 }
-                MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> Column pixel size=" + num5.ToString("n0"));
-                MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> Remaining grid pixels=" + num3.ToString("n0"));
-                ulong num9 = this.mMinimumGridSize;
-                ulong num10 = 0UL;
+                MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> Column pixel size=" + columnWidth.ToString("n0"));
+                MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> Remaining grid pixels=" + subGridWidthTotal.ToString("n0"));
+                ulong minColumnWidth = this.mMinimumGridSize;
+                ulong minPartitionSize = 0UL;
                 try
                 {
                     if ((int)devicePartitions.PartitionNumber <= mSourcePartitions.Count)
                     {
-                        if (mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].DriveLetter != string.Empty)
+                        if (mSourcePartitions[(int)devicePartitions.PartitionNumber - 1].DriveLetter != string.Empty)
                         {
-                            mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] = num7;
+                            mMinPartSizeLookup[(int)devicePartitions.PartitionNumber - 1, 0] = usedSize;
                             // When the drive is not ready, its free space is taken as 2000.
-                            mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 1] = (driveInfo.IsReady ? ((ulong)driveInfo.TotalFreeSpace) : (ulong)2000L) + num6;
+                            mMinPartSizeLookup[(int)devicePartitions.PartitionNumber - 1, 1] = (driveInfo.IsReady ? ((ulong)driveInfo.TotalFreeSpace) : (ulong)2000L) + excludedSize;
                             // The byte minimum is divided by 512 with integer division, putting it
                             // in the same units as PartitionLength. It is then scaled like the
                             // column width and gets the reserved minimum added. Example:
                             // 51,200,000,000 bytes is 100,000,000 sectors. With 500,000,000
                             // sectors, 700 pixels and a minimum of 20, that is 160 pixels.
-                            num9 = Convert.ToUInt64(Convert.ToDouble(mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] / 512UL) / Convert.ToDouble(this.mDeviceCapacity) * Convert.ToDouble(this.mTotalDiskPixelSize) + (double)this.mMinimumGridSize);
-                            num10 = mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0];
+                            minColumnWidth = Convert.ToUInt64(Convert.ToDouble(mMinPartSizeLookup[(int)devicePartitions.PartitionNumber - 1, 0] / 512UL) / Convert.ToDouble(this.mDeviceCapacity) * Convert.ToDouble(this.mTotalDiskPixelSize) + (double)this.mMinimumGridSize);
+                            minPartitionSize = mMinPartSizeLookup[(int)devicePartitions.PartitionNumber - 1, 0];
                             // The minimum width is capped at one pixel more than the column width.
-                            bool flag18 = num9 > num5;
-                            if (flag18)
+                            if (minColumnWidth > columnWidth)
                             {
-                                num9 = num5 + 1UL;
+                                minColumnWidth = columnWidth + 1UL;
                             }
                         }
                         else
@@ -497,119 +478,111 @@ namespace BackupSettings
                             // Without a drive letter, the minimum stays at mMinimumVolumeSize
                             // unless the source partition is smaller. The source length is in
                             // sectors, so it is multiplied by 512 for this byte comparison.
-                            bool flag19 = mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].PartitionLength * 512UL < mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0];
-                            if (flag19)
+                            if (mSourcePartitions[(int)devicePartitions.PartitionNumber - 1].PartitionLength * 512UL < mMinPartSizeLookup[(int)devicePartitions.PartitionNumber - 1, 0])
                             {
-                                mMinPartSizeLookup[(int)((long)devicePartitions.PartitionNumber - 1L), 0] = mSourcePartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].PartitionLength * 512UL;
+                                mMinPartSizeLookup[(int)devicePartitions.PartitionNumber - 1, 0] = mSourcePartitions[(int)devicePartitions.PartitionNumber - 1].PartitionLength * 512UL;
                             }
                         }
                     }
-                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> GridColumns=" + num5.ToString());
-                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> minSize    =" + num9.ToString("n0"));
+                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> GridColumns=" + columnWidth.ToString());
+                    MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> minSize    =" + minColumnWidth.ToString("n0"));
                     // A partition of length 4294967296 with no GPT name gets a pixel column. It
                     // may shrink to its minimum but never grow past its computed width.
-                    bool flag20 = devicePartitions.PartitionLength == 4294967296UL && devicePartitions.GptName == string.Empty;
-                    if (flag20)
+                    if (devicePartitions.PartitionLength == 4294967296UL && devicePartitions.GptName == string.Empty)
                     {
                         this.grdTab5TrgParts.ColumnDefinitions.Add(new ColumnDefinition
                         {
-                            Width = new GridLength(num5, GridUnitType.Pixel),
-                            MinWidth = (double)num9, MaxWidth = (double)num5
+                            Width = new GridLength(columnWidth, GridUnitType.Pixel),
+                            MinWidth = minColumnWidth, MaxWidth = columnWidth
                         });
                     }
                     else
                     {
-                        bool staticSize = devicePartitions.StaticSize;
-                        if (staticSize)
+                        if (devicePartitions.StaticSize)
                         {
                             // Static partitions get a locked pixel width.
                             this.grdTab5TrgParts.ColumnDefinitions.Add(new ColumnDefinition
                             {
-                                Width = new GridLength(num5, GridUnitType.Pixel),
-                                MinWidth = num5, MaxWidth = num5
+                                Width = new GridLength(columnWidth, GridUnitType.Pixel),
+                                MinWidth = columnWidth, MaxWidth = columnWidth
                             });
                         }
                         else
                         {
-                            bool flag21 = devicePartitions.VolumeLabel == AppStrings.CreateVol_FreeSpace;
-                            if (flag21)
+                            if (devicePartitions.VolumeLabel == AppStrings.CreateVol_FreeSpace)
                             {
                                 // Free space may be dragged down to nothing.
                                 this.grdTab5TrgParts.ColumnDefinitions.Add(new ColumnDefinition
                                 {
-                                    Width = new GridLength(num5, GridUnitType.Star),
+                                    Width = new GridLength(columnWidth, GridUnitType.Star),
                                     MinWidth = 0.0
                                 });
                             }
                             else
                             {
-                                // Star columns share space in proportion to num5, so the pixel
+                                // Star columns share space in proportion to columnWidth, so the pixel
                                 // counts act as weights.
                                 this.grdTab5TrgParts.ColumnDefinitions.Add(new ColumnDefinition
                                 {
-                                    Width = new GridLength(num5, GridUnitType.Star),
-                                    MinWidth = (double)num9
+                                    Width = new GridLength(columnWidth, GridUnitType.Star),
+                                    MinWidth = minColumnWidth
                                 });
                             }
                         }
                     }
-                    num4 += num5;
+                    sumLargestSizes += columnWidth;
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Free space section exception error=" + ex4.Message);
+                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Free space section exception error=" + ex.Message);
                 }
                 // For resizable partitions the column width is converted back into a length and
                 // stored on the partition. The caption drawn below then shows that value.
-                bool flag22 = !devicePartitions.StaticSize;
-                if (flag22)
+                if (!devicePartitions.StaticSize)
                 {
                     try
                     {
                         // Status 1 lowers mPartCount by one for this conversion only; it is raised
                         // back after the write.
-                        bool flag23 = addRemoveStatus == 1;
-                        if (flag23)
+                        if (addRemoveStatus == 1)
                         {
                             this.mPartCount -= 1U;
                         }
-                        ulong num11 = 0UL;
+                        ulong newPartitionLength = 0UL;
                         // The MinWidth of the column just added picks the formula. Nonzero scales
                         // only the pixels above the reserved minimum, and zero scales the full
                         // width.
-                        double minWidth = this.grdTab5TrgParts.ColumnDefinitions[ (int)num ].MinWidth;
-                        double num13;
+                        double minWidth = this.grdTab5TrgParts.ColumnDefinitions[ (int)partitionPosition ].MinWidth;
+                        double gridPixels;
                         if (minWidth != 0.0)
                         {
-                            double num12 = (double)mTotalGridSize;
-                            num13 = (double)this.mPartCount * (double)this.mMinimumGridSize;
-                            double num14 = num12 - num13;
+                            double totalPixels = mTotalGridSize;
+                            gridPixels = (double)this.mPartCount * (double)this.mMinimumGridSize;
+                            double shareablePixels = totalPixels - gridPixels;
                             // Pixels above the reserved minimum, as a share of all shareable
                             // pixels, are applied to the capacity not already claimed by
                             // zero-pixel partitions. Example: 160 pixels, minimum 20, 800 total
                             // and 5 partitions gives 140 / 700, which is 0.2 of that capacity.
-                            num11 = (ulong)((double)(num5 - this.mMinimumGridSize) / num14 * (double)(this.mDeviceCapacity - this.mMinimumPartitionCapacity));
+                            newPartitionLength = (ulong)((double)(columnWidth - this.mMinimumGridSize) / shareablePixels * (double)(this.mDeviceCapacity - this.mMinimumPartitionCapacity));
                         }
                         else
                         {
                             // A column filling exactly all shareable pixels is given the whole
                             // device capacity.
-                            bool flag24 = num5 == mTotalGridSize - this.mPartCount * this.mMinimumGridSize;
-                            if (flag24)
+                            if (columnWidth == mTotalGridSize - this.mPartCount * this.mMinimumGridSize)
                             {
-                                num11 = this.mDeviceCapacity;
+                                newPartitionLength = this.mDeviceCapacity;
                             }
                             else
                             {
-                                double num12 = (double)num5;
-                                num13 = (double)mTotalGridSize - (double)this.mPartCount * (double)this.mMinimumGridSize;
-                                double num14 = num12 / num13;
-                                num11 = (ulong)(num14 * (double)(this.mDeviceCapacity - this.mMinimumPartitionCapacity));
+                                double columnPixels = columnWidth;
+                                gridPixels = (double)mTotalGridSize - (double)this.mPartCount * (double)this.mMinimumGridSize;
+                                double widthRatio = columnPixels / gridPixels;
+                                newPartitionLength = (ulong)(widthRatio * (double)(this.mDeviceCapacity - this.mMinimumPartitionCapacity));
                             }
                             // Status 2 raises mPartCount only in this zero-MinWidth branch, and
                             // nothing in this method lowers it again.
-                            bool flag25 = addRemoveStatus == 2;
-                            if (flag25)
+                            if (addRemoveStatus == 2)
                             {
                                 this.mPartCount += 1U;
                             }
@@ -617,20 +590,18 @@ namespace BackupSettings
                         // This is the same equality as the full-width test above, so a column
                         // spanning every shareable pixel keeps its loaded length. A zero result
                         // also leaves the length untouched.
-                        bool flag26 = num11 != 0UL && mTotalGridSize - num5 != this.mPartCount * this.mMinimumGridSize;
-                        if (flag26)
+                        if (newPartitionLength != 0UL && mTotalGridSize - columnWidth != this.mPartCount * this.mMinimumGridSize)
                         {
-                            devicePartitions.PartitionLength = num11;
+                            devicePartitions.PartitionLength = newPartitionLength;
                         }
-                        bool flag27 = addRemoveStatus == 1;
-                        if (flag27)
+                        if (addRemoveStatus == 1)
                         {
                             this.mPartCount += 1U;
                         }
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
-                        MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Grid column sextion exception error=" + ex5.Message);
+                        MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Grid column sextion exception error=" + ex.Message);
                     }
                 }
                 try
@@ -638,138 +609,131 @@ namespace BackupSettings
                     // This finds the first resizable partition at or after this column, and falls
                     // back to mPartCount when all the remaining ones are static. A static column
                     // therefore reports through the caption of the next resizable partition.
-                    int num15 = (int)this.mPartCount;
-                    int num16 = (int)num;
-                    while ((long)num16 < (long)((ulong)(this.mPartCount + 1U)))
+                    int resizablePartitionIndex = (int)this.mPartCount;
+                    int partitionIndex = (int)partitionPosition;
+                    while (partitionIndex < this.mPartCount + 1U)
                     {
-                        bool flag28 = (long)num16 >= (long)((ulong)this.mPartCount);
-                        if (flag28)
+                        if (partitionIndex >= this.mPartCount)
                         {
                             break;
                         }
-                        bool staticSize2 = this.mTargetPartitions[ num16 ].StaticSize;
-                        if (!staticSize2)
+                        if (!this.mTargetPartitions[ partitionIndex ].StaticSize)
                         {
-                            num15 = num16;
+                            resizablePartitionIndex = partitionIndex;
                             break;
                         }
-                        num16++;
+                        partitionIndex++;
                     }
                     // mColumnLookup maps the grid column to that partition index, and
                     // mTextBlockLookup maps it to that partition's caption block.
-                    this.mColumnLookup[(int)num] = num15;
+                    this.mColumnLookup[(int)partitionPosition] = resizablePartitionIndex;
                     // Format comes from the partition's own entry, indexed by number minus one.
-                    this.mFormatLookup[(int)num] = this.mTargetPartitions[(int)((long)devicePartitions.PartitionNumber - 1L)].Format;
-                    switch (num15)
+                    this.mFormatLookup[(int)partitionPosition] = this.mTargetPartitions[(int)devicePartitions.PartitionNumber - 1].Format;
+                    switch (resizablePartitionIndex)
                     {
                     case 0:
-                        this.mTextBlockLookup[(int)num] = this.tbCap1;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap1;
                         break;
                     case 1:
-                        this.mTextBlockLookup[(int)num] = this.tbCap2;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap2;
                         break;
                     case 2:
-                        this.mTextBlockLookup[(int)num] = this.tbCap3;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap3;
                         break;
                     case 3:
-                        this.mTextBlockLookup[(int)num] = this.tbCap4;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap4;
                         break;
                     case 4:
-                        this.mTextBlockLookup[(int)num] = this.tbCap5;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap5;
                         break;
                     case 5:
-                        this.mTextBlockLookup[(int)num] = this.tbCap6;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap6;
                         break;
                     case 6:
-                        this.mTextBlockLookup[(int)num] = this.tbCap7;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap7;
                         break;
                     case 7:
-                        this.mTextBlockLookup[(int)num] = this.tbCap8;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap8;
                         break;
                     case 8:
-                        this.mTextBlockLookup[(int)num] = this.tbCap9;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap9;
                         break;
                     case 9:
-                        this.mTextBlockLookup[(int)num] = this.tbCap10;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap10;
                         break;
                     case 10:
-                        this.mTextBlockLookup[(int)num] = this.tbCap11;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap11;
                         break;
                     case 11:
-                        this.mTextBlockLookup[(int)num] = this.tbCap12;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap12;
                         break;
                     case 12:
-                        this.mTextBlockLookup[(int)num] = this.tbCap13;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap13;
                         break;
                     case 13:
-                        this.mTextBlockLookup[(int)num] = this.tbCap14;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap14;
                         break;
                     case 14:
-                        this.mTextBlockLookup[(int)num] = this.tbCap15;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap15;
                         break;
                     case 15:
-                        this.mTextBlockLookup[(int)num] = this.tbCap16;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap16;
                         break;
                     case 16:
-                        this.mTextBlockLookup[(int)num] = this.tbCap17;
+                        this.mTextBlockLookup[(int)partitionPosition] = this.tbCap17;
                         break;
                     }
-                    bool flag29 = devicePartitions.VolumeLabel.Equals(AppStrings.CreateVol_FreeSpace);
-                    if (flag29)
+                    if (devicePartitions.VolumeLabel.Equals(AppStrings.CreateVol_FreeSpace))
                     {
                         // The seventeenth partition and the one numbered mClosedPartitionNumber
                         // use the Max style.
-                        bool flag30 = devicePartitions.PartitionNumber == 17 || (int)devicePartitions.PartitionNumber == this.mClosedPartitionNumber;
-                        if (flag30)
+                        if (devicePartitions.PartitionNumber == 17 || (int)devicePartitions.PartitionNumber == this.mClosedPartitionNumber)
                         {
                             // PartitionLength counts 512-byte sectors, and multiplying by 512
                             // gives bytes for ToFileSize.
-                            progressColumn.CreateProgressColumn((Style)this.FindResource("MaxFreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL), (int)num);
+                            progressColumn.CreateProgressColumn((Style)this.FindResource("MaxFreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL), (int)partitionPosition);
                         }
                         else
                         {
-                            progressColumn.CreateProgressColumn((Style)this.FindResource("FreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL), (int)num);
+                            progressColumn.CreateProgressColumn((Style)this.FindResource("FreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL), (int)partitionPosition);
                         }
                     }
                     else
                     {
                         // Maintenance partitions are passed no minimum width or minimum size.
-                        bool maintenance = devicePartitions.Maintenance;
-                        if (maintenance)
+                        if (devicePartitions.Maintenance)
                         {
-                            progressColumn.CreateProgressColumn((Style)this.FindResource("NormalProgressStyle"), devicePartitions.VolumeLabel, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL) + " " + devicePartitions.Format, (int)num);
+                            progressColumn.CreateProgressColumn((Style)this.FindResource("NormalProgressStyle"), devicePartitions.VolumeLabel, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL) + " " + devicePartitions.Format, (int)partitionPosition);
                         }
                         else
                         {
-                            progressColumn.CreateProgressColumn((Style)this.FindResource("NormalProgressStyle"), devicePartitions.VolumeLabel, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL) + " " + devicePartitions.Format, (int)num, num9, num10);
+                            progressColumn.CreateProgressColumn((Style)this.FindResource("NormalProgressStyle"), devicePartitions.VolumeLabel, BackupUtilities.ExtensionMethods.ToFileSize(devicePartitions.PartitionLength * 512UL) + " " + devicePartitions.Format, (int)partitionPosition, minColumnWidth, minPartitionSize);
                         }
                     }
                     MainWindow.mAppLog.LogText("DisplayTargetPartitionStructure: Partition #" + devicePartitions.PartitionNumber.ToString() + " -> Set ProgressBar -> OK");
                 }
-                catch (Exception ex6)
+                catch (Exception ex)
                 {
-                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Column length section exception error=" + ex6.Message);
+                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Column length section exception error=" + ex.Message);
                 }
                 try
                 {
-                    bool flag31 = false;
+                    bool addSplitter = false;
                     // The first and last partitions get a splitter when they are resizable and not
                     // free space. A middle resizable partition gets one when the next partition is
                     // resizable or is the last, or when the partition after it is resizable.
-                    bool flag32 = (devicePartitions.PartitionNumber == 1 || devicePartitions.PartitionNumber == this.mPartCount) && !this.mTargetPartitions[ (int)(devicePartitions.PartitionNumber - 1) ].StaticSize;
-                    if (flag32)
+                    if ((devicePartitions.PartitionNumber == 1 || devicePartitions.PartitionNumber == this.mPartCount) && !this.mTargetPartitions[ devicePartitions.PartitionNumber - 1 ].StaticSize)
                     {
                         if (!devicePartitions.VolumeLabel.Equals(AppStrings.CreateVol_FreeSpace))
                         {
-                            flag31 = true;
+                            addSplitter = true;
                         }
                     }
-                    else if (!this.mTargetPartitions[(int)(devicePartitions.PartitionNumber - 1)].StaticSize && (!this.mTargetPartitions[ (int)devicePartitions.PartitionNumber ].StaticSize || (int)(devicePartitions.PartitionNumber + 1) == (int)this.mPartCount || !this.mTargetPartitions[(int)(devicePartitions.PartitionNumber + 1)].StaticSize))
+                    else if (!this.mTargetPartitions[devicePartitions.PartitionNumber - 1].StaticSize && (!this.mTargetPartitions[ (int)devicePartitions.PartitionNumber ].StaticSize || devicePartitions.PartitionNumber + 1 == (int)this.mPartCount || !this.mTargetPartitions[devicePartitions.PartitionNumber + 1].StaticSize))
                     {
-                        flag31 = true;
+                        addSplitter = true;
                     }
-                    bool flag33 = flag31;
-                    if (flag33)
+                    if (addSplitter)
                     {
                         GridSplitter gridSplitter = new GridSplitter();
                         gridSplitter.Background = Brushes.Transparent;
@@ -781,8 +745,7 @@ namespace BackupSettings
                         gridSplitter.MouseMove += this.ProgressSplitter_MouseMove;
                         gridSplitter.PreviewMouseLeftButtonDown += this.ProgressSplitter_LeftButtonDown;
                         gridSplitter.PreviewMouseLeftButtonUp += this.ProgressSplitter_LeftButtonUp;
-                        bool flag34 = devicePartitions.PartitionNumber == this.mPartCount;
-                        if (flag34)
+                        if (devicePartitions.PartitionNumber == this.mPartCount)
                         {
                             // The last partition's splitter works against the trailing free-space
                             // column.
@@ -790,8 +753,7 @@ namespace BackupSettings
                         }
                         else
                         {
-                            bool flag35 = devicePartitions.PartitionNumber < this.mPartCount && this.mTargetPartitions[ (int)devicePartitions.PartitionNumber ].StaticSize;
-                            if (flag35)
+                            if (devicePartitions.PartitionNumber < this.mPartCount && this.mTargetPartitions[ (int)devicePartitions.PartitionNumber ].StaticSize)
                             {
                                 gridSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
                             }
@@ -806,145 +768,140 @@ namespace BackupSettings
                         // PreviousAndCurrent resizes this column against that one. PreviousAndNext
                         // skips a static next column and resizes this column against the one after
                         // it.
-                        Grid.SetColumn(gridSplitter, (int)num + 1);
+                        Grid.SetColumn(gridSplitter, (int)partitionPosition + 1);
                         // mSplitterIndex keeps the child index of the newest splitter, and
                         // mSplitterCount keeps the running total.
                         this.mSplitterIndex = this.grdTab5TrgParts.Children.Add(gridSplitter);
                         this.mSplitterCount++;
                     }
-                    // num is the grid column for the next partition and advances only here, after
+                    // partitionPosition is the grid column for the next partition and advances only here, after
                     // the splitter step.
-                    num++;
+                    partitionPosition++;
                 }
-                catch (Exception ex7)
+                catch (Exception ex)
                 {
-                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Splitter section exception error=" + ex7.Message);
+                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Splitter section exception error=" + ex.Message);
                 }
             }
             // The close button and the trailing free-space column are skipped for status 1 and
             // when no column was drawn.
-            bool flag36 = addRemoveStatus != 1 && num != 0UL;
-            if (flag36)
+            if (addRemoveStatus != 1 && partitionPosition != 0UL)
             {
                 try
                 {
                     // The close button goes on the last drawn column, or one column earlier for
                     // status 2.
-                    bool flag37 = addRemoveStatus != 2;
-                    if (flag37)
+                    if (addRemoveStatus != 2)
                     {
-                        Grid.SetColumn(this.btnClose, (int)num - 1);
-                        this.mCurrentCloseColumn = num;
+                        Grid.SetColumn(this.btnClose, (int)partitionPosition - 1);
+                        this.mCurrentCloseColumn = partitionPosition;
                     }
                     else
                     {
-                        Grid.SetColumn(this.btnClose, (int)num - 2);
-                        this.mCurrentCloseColumn = num - 1UL;
+                        Grid.SetColumn(this.btnClose, (int)partitionPosition - 2);
+                        this.mCurrentCloseColumn = partitionPosition - 1UL;
                     }
                     // When the layout does not already end in free space, a zero-width star column
-                    // is appended at index num. That is the column the last partition's splitter
+                    // is appended at index partitionPosition. That is the column the last partition's splitter
                     // was placed in, so it has something to push into. MinWidth 0 lets it stay
                     // collapsed.
-                    bool flag38 = !this.mTargetPartitions[this.mTargetPartitions.Count - 1].VolumeLabel.Equals(AppStrings.CreateVol_FreeSpace);
-                    if (flag38)
+                    if (!this.mTargetPartitions[this.mTargetPartitions.Count - 1].VolumeLabel.Equals(AppStrings.CreateVol_FreeSpace))
                     {
                         this.grdTab5TrgParts.ColumnDefinitions.Add(new ColumnDefinition
                         {
                             Width = new GridLength(0.0, GridUnitType.Star),
                             MinWidth = 0.0
                         });
-                        this.mColumnLookup[ num ] = (int)num;
+                        this.mColumnLookup[ partitionPosition ] = (int)partitionPosition;
                         string key = "FreeSpaceProgressStyle";
                         // Column 16 is the seventeenth slot, so it gets the Max style, as does
                         // mClosedPartitionNumber.
-                        bool flag39 = num == 16 || (int)num == this.mClosedPartitionNumber;
-                        if (flag39)
+                        if (partitionPosition == 16 || (int)partitionPosition == this.mClosedPartitionNumber)
                         {
                             key = "MaxFreeSpaceProgressStyle";
                         }
-                        ulong num17 = num + 1UL;
-                        // num17 - 1 equals num, so column index k uses control set k + 1. Sets 16
+                        ulong controlSetNumber = partitionPosition + 1UL;
+                        // controlSetNumber - 1 equals partitionPosition, so column index k uses control set k + 1. Sets 16
                         // and 17 always use the Max style.
-                        switch (num17 - 1UL)
+                        switch (controlSetNumber - 1UL)
                         {
                         case 0UL:
                             this.mPc1 = new ProgressColumn(this.pb1, this.tbVol1, this.tbCap1, this.tbTab5FormatProgress1, null, null);
-                            this.mPc1.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc1.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 1UL:
                             this.mPc2 = new ProgressColumn(this.pb2, this.tbVol2, this.tbCap2, this.tbTab5FormatProgress2, null, null);
-                            this.mPc2.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc2.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 2UL:
                             this.mPc3 = new ProgressColumn(this.pb3, this.tbVol3, this.tbCap3, this.tbTab5FormatProgress3, null, null);
-                            this.mPc3.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc3.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 3UL:
                             this.mPc4 = new ProgressColumn(this.pb4, this.tbVol4, this.tbCap4, this.tbTab5FormatProgress4, null, null);
-                            this.mPc4.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc4.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 4UL:
                             this.mPc5 = new ProgressColumn(this.pb5, this.tbVol5, this.tbCap5, this.tbTab5FormatProgress5, null, null);
-                            this.mPc5.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc5.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 5UL:
                             this.mPc6 = new ProgressColumn(this.pb6, this.tbVol6, this.tbCap6, this.tbTab5FormatProgress6, null, null);
-                            this.mPc6.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc6.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 6UL:
                             this.mPc7 = new ProgressColumn(this.pb7, this.tbVol7, this.tbCap7, this.tbTab5FormatProgress7, null, null);
-                            this.mPc7.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc7.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 7UL:
                             this.mPc8 = new ProgressColumn(this.pb8, this.tbVol8, this.tbCap8, this.tbTab5FormatProgress8, null, null);
-                            this.mPc8.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc8.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 8UL:
                             this.mPc9 = new ProgressColumn(this.pb9, this.tbVol9, this.tbCap9, this.tbTab5FormatProgress9, null, null);
-                            this.mPc9.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc9.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 9UL:
                             this.mPc10 = new ProgressColumn(this.pb10, this.tbVol10, this.tbCap10, this.tbTab5FormatProgress10, null, null);
-                            this.mPc10.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc10.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 10UL:
                             this.mPc11 = new ProgressColumn(this.pb11, this.tbVol11, this.tbCap11, this.tbTab5FormatProgress11, null, null);
-                            this.mPc11.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc11.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 11UL:
                             this.mPc12 = new ProgressColumn(this.pb12, this.tbVol12, this.tbCap12, this.tbTab5FormatProgress12, null, null);
-                            this.mPc12.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc12.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 12UL:
                             this.mPc13 = new ProgressColumn(this.pb13, this.tbVol13, this.tbCap13, this.tbTab5FormatProgress13, null, null);
-                            this.mPc13.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc13.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 13UL:
                             this.mPc14 = new ProgressColumn(this.pb14, this.tbVol14, this.tbCap14, this.tbTab5FormatProgress14, null, null);
-                            this.mPc14.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc14.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 14UL:
                             this.mPc15 = new ProgressColumn(this.pb15, this.tbVol15, this.tbCap15, this.tbTab5FormatProgress15, null, null);
-                            this.mPc15.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc15.CreateProgressColumn((Style)this.FindResource(key), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 15UL:
                             this.mPc16 = new ProgressColumn(this.pb16, this.tbVol16, this.tbCap16, this.tbTab5FormatProgress16, null, null);
-                            this.mPc16.CreateProgressColumn((Style)this.FindResource("MaxFreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc16.CreateProgressColumn((Style)this.FindResource("MaxFreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         case 16UL:
                             this.mPc17 = new ProgressColumn(this.pb17, this.tbVol17, this.tbCap17, this.tbTab5FormatProgress17, null, null);
-                            this.mPc17.CreateProgressColumn((Style)this.FindResource("MaxFreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, null, (int)num);
+                            this.mPc17.CreateProgressColumn((Style)this.FindResource("MaxFreeSpaceProgressStyle"), AppStrings.CreateVol_FreeSpace, null, (int)partitionPosition);
                             break;
                         }
                     }
                 }
-                catch (Exception ex8)
+                catch (Exception ex)
                 {
-                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Free space column section exception error=" + ex8.Message);
+                    MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Free space column section exception error=" + ex.Message);
                 }
             }
-            bool flag40 = addRemoveStatus == 0;
-            if (flag40)
+            if (addRemoveStatus == 0)
             {
                 // The capacity and pixel budgets are captured only on a fresh load. Status 1 and 2
                 // keep the values from that load.
