@@ -498,13 +498,9 @@ namespace BackupSettings
               startBackup.Start();
               startBackup.WaitForExit();
             } catch (Exception exception) {
+              // A launcher that can't start leaves no exit code; the overlay is still removed below.
               MainWindow.mAppLog.LogError("btnLaunch_Click: Exception error=" + exception.Message);
-              Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new ThreadStart(delegate ()
-              {
-                AdornerLayer.GetAdornerLayer(mMainWin.MainDock).Remove(mMainWin.mAdroner);
-                InstallBackupGrid.IsEnabled=true;
-              }));
-              return;
+              startBackup = null;
             }
 
             Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new ThreadStart(delegate ()
@@ -514,7 +510,7 @@ namespace BackupSettings
               
               // Exit code 0 leaves the page unchanged; other codes are decoded by IsFullBackup and
               // IsPurgeVersions.
-              if (startBackup.ExitCode != 0)
+              if (startBackup != null && startBackup.ExitCode != 0)
               {
                 mLaunchBackup = true;
                 mEdit = false;
