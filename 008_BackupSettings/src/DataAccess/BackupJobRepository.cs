@@ -163,22 +163,6 @@ namespace BackupSettings.DataAccess
                                 item.Schedule.triggers = new int[39]; // 7 * (0xDDDDHHLL) + 31 * (0xDDDDHHLL) 
                                 item.Schedule.triggerCount = 0;
 
-                                // Indicate which Job is the system job so we can control its creation
-                                if (item.IsVhdSystemBackup)
-                                {
-                                    // The job's index in mJobs, where it is added below (not its
-                                    // position in the file, which differs once a job is skipped).
-                                    mSystemVhdJobIndex = mJobs.Count;
-                                    if (item.IsInitialBackupComplete)
-                                        mIsSystemVhdJobCreated = true;
-                                }
-                                else if (item.IsSystemBackup)
-                                {
-                                    mSystemJobIndex = mJobs.Count;
-                                    if (item.IsInitialBackupComplete)
-                                        mIsSystemJobCreated = true;
-                                }
-
                                 if (schedule.SelectSingleNode("daily") != null)
                                 {
                                     // Expects five characters with a separator at index 2. For
@@ -269,6 +253,22 @@ namespace BackupSettings.DataAccess
                             {
                                 mAppLog.LogError("LoadBackupJobs: Backup job exception error: " + e.Message);
                                 continue;
+                            }
+
+                            // Indicate which Job is the system job so we can control its creation
+                            if (item.IsVhdSystemBackup)
+                            {
+                                // The job's index in mJobs, where it is added below (not its
+                                // position in the file, which differs once a job is skipped).
+                                mSystemVhdJobIndex = mJobs.Count;
+                                if (item.IsInitialBackupComplete)
+                                    mIsSystemVhdJobCreated = true;
+                            }
+                            else if (item.IsSystemBackup)
+                            {
+                                mSystemJobIndex = mJobs.Count;
+                                if (item.IsInitialBackupComplete)
+                                    mIsSystemJobCreated = true;
                             }
 
                             // Setup UI elements in Main - must be done with the job append

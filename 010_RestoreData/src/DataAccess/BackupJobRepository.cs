@@ -187,23 +187,6 @@ namespace RestoreData.DataAccess
                                     xjob.Schedule.triggers = new int[39];
                                     xjob.Schedule.triggerCount = 0;
 
-                                    if (xjob.IsVhdSystemBackup)
-                                    {
-                                        // The index the job takes in mJobs when it is added
-                                        // below (skipped jobs are not added).
-                                        mSystemVhdJobIndex = mJobs.Count;
-
-                                        if (xjob.IsInitialBackupComplete)
-                                            mIsSystemVhdJobCreated = true;
-                                    }
-                                    else if (xjob.IsSystemBackup)
-                                    {
-                                        mSystemJobIndex = mJobs.Count;
-
-                                        if (xjob.IsInitialBackupComplete)
-                                            mIsSystemJobCreated = true;
-                                    }
-
                                     // load the job triggers
                                     if (schedule.SelectSingleNode("daily") != null)
                                     {
@@ -282,10 +265,26 @@ namespace RestoreData.DataAccess
                             catch (Exception ex)
                             {
                                 // A failed job is logged and left out of mJobs and
-                                // mVisibleJobCount. Any system index or flag it already set
-                                // remains.
+                                // mVisibleJobCount, and sets no system index or flag.
                                 mAppLog.LogError("LoadBackupJobs: Backup job exception error: " + ex.Message);
                                 continue;
+                            }
+
+                            if (xjob.IsVhdSystemBackup)
+                            {
+                                // The index the job takes in mJobs when it is added
+                                // below (skipped jobs are not added).
+                                mSystemVhdJobIndex = mJobs.Count;
+
+                                if (xjob.IsInitialBackupComplete)
+                                    mIsSystemVhdJobCreated = true;
+                            }
+                            else if (xjob.IsSystemBackup)
+                            {
+                                mSystemJobIndex = mJobs.Count;
+
+                                if (xjob.IsInitialBackupComplete)
+                                    mIsSystemJobCreated = true;
                             }
 
                             // Only the first job that loads successfully is marked as selected.
