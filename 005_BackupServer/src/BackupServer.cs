@@ -1100,8 +1100,10 @@ namespace BackupServer
                     {
                         sbVhd = new VhdAccess();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        mServerLog.LogError(@"MessageReceived=DetachVhd -> Exception error=" + ex.Message);
+                        return;
                     }
                     Thread thrd = new Thread(() =>
                     {
@@ -2220,6 +2222,10 @@ namespace BackupServer
                     messageResponse.id = (PipeServer.MessageFlag)PipeServer.MessageFlag.PartitionFormatDone;
                     mServicePipe.SendMessage(messageResponse);
                     mServerLog.LogText(@"PartitionThreadProc: SendMessage=WaitingForBackup");
+                }
+                else
+                {
+                    ExitWithError("partition error");
                 }
             }
             catch (Exception comException)

@@ -47,12 +47,20 @@ namespace Tests.BackupServerTests
         [Fact]
         public void AFailedPartitionReachesTheWizardAsBackupComplete()
         {
-            Process server = StartServer(LicenceStepHome(30));
+            string home = LicenceStepHome(30);
+            Process server = StartServer(home);
             var replies = new BlockingCollection<PipeServer.MessageStruct>();
             PipeClient client = Connect(replies);
             try
             {
                 client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PartitionAndFormatDevice, message = "/GUID " + Guid.NewGuid() + " " });
+                Assert.Equal("partition error", Reply(replies, PipeServer.MessageFlag.BackupComplete).message);
+
+                // the device library answers a job's drive with its failure code
+                Guid job = WriteDataJob(home);
+                string devices = Path.Combine(home, "app", Logging.mDeviceListName);
+                File.WriteAllText(devices, File.ReadAllText(devices).Replace("<source>0</source>", "<source>1</source>"));
+                client.SendMessage(new PipeServer.MessageStruct { id = PipeServer.MessageFlag.PartitionAndFormatDevice, message = "/GUID " + job + " " });
                 Assert.Equal("partition error", Reply(replies, PipeServer.MessageFlag.BackupComplete).message);
             }
             finally
