@@ -286,8 +286,9 @@ namespace BackupOptions
                 XmlDocument xmlReg = null;
                 try
                 {
-                    xmlReg = new XmlDocument();
-                    xmlReg.Load(Logging.GetSoftwareSettingsPath());
+                    XmlDocument settings = new XmlDocument();
+                    settings.Load(Logging.GetSoftwareSettingsPath());
+                    xmlReg = settings;
                     (xmlReg.DocumentElement["autorun"] ?? xmlReg.DocumentElement.AppendChild(xmlReg.CreateElement("autorun"))).InnerText = enable ? "1" : "0";
                     PipeServer.MessageStruct msg = new PipeServer.MessageStruct();
                     msg.id = PipeServer.MessageFlag.ToggleAutorun;
@@ -302,7 +303,8 @@ namespace BackupOptions
                 finally
                 {
                     // Save sits in finally, so the edited file is written even when sending the
-                    // pipe message throws.
+                    // pipe message throws. A file that fails to load leaves xmlReg null and is
+                    // not written over.
                     if (xmlReg != null)
                     {
                         xmlReg.Save(Logging.GetSoftwareSettingsPath());
@@ -336,7 +338,8 @@ namespace BackupOptions
 
         private void btnUninstallDriver_Click(object sender, RoutedEventArgs e)
         {
-            // The wait cursor is cleared only when the service answers with RollbackDriverDone.
+            // The wait cursor is cleared when the service answers with RollbackDriverDone, or
+            // before the error popup when no device has the driver.
             Mouse.OverrideCursor = Cursors.Wait;
             BackupUtilities.PipeServer.MessageStruct msg = new BackupUtilities.PipeServer.MessageStruct();
             msg.id = BackupUtilities.PipeServer.MessageFlag.RollbackDriver;
@@ -350,6 +353,7 @@ namespace BackupOptions
             }
             else
             {
+                Mouse.OverrideCursor = null;
                 popup = new PopupDialog(SkinSettingsAccess.ProductName, BackupOptionsStrings.Errors_Generic, false);
                 popup.ShowDialog();
             }
