@@ -526,11 +526,12 @@ namespace ScheduleLauncher
                 // Unattended runs cannot prompt, so a missing password is reported instead.
                 if( MainWindow.mLaunchedByScheduler )
                     {
-                    ExitWithError( ErrorCodes.SetupEncryptPasswordMissing );
+                    // Protection goes back on first: ExitWithError ends the process.
                     if( mDriveWasDisabled )
                         {
                         ProtectDrive();
                         }
+                    ExitWithError( ErrorCodes.SetupEncryptPasswordMissing );
                     Environment.Exit( 0 );
                     }
                 else
