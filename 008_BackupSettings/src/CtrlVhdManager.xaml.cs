@@ -749,9 +749,19 @@ namespace BackupSettings
 		private void btnBrowse_Click(object sender, RoutedEventArgs e)
 		{
 			// When auto-size is on and the data fits, the recommended size is requested. Otherwise
-			// it is the typed GB plus one: "100" requests 101 GiB, which is 108447924224 bytes.
-			ulong requestedTotal = (chkSize.IsChecked == true && mSourceDataTotal < mDeviceCapacity ? mSourceDataTotalInGb * 1024 * 1024 * 1024
+			// it is the typed GB plus one: "100" requests 101 GiB, which is 108447924224 bytes. An
+			// empty size is logged and nothing is browsed.
+			ulong requestedTotal;
+			try
+			{
+				requestedTotal = (chkSize.IsChecked == true && mSourceDataTotal < mDeviceCapacity ? mSourceDataTotalInGb * 1024 * 1024 * 1024
 																									: ((Convert.ToUInt64(tbSize.Text) + 1) * 1024 * 1024 * 1024));
+			}
+			catch (Exception ex)
+			{
+				MainWindow.mAppLog.LogError("btnBrowse_Click: Size exception=" + ex.Message);
+				return;
+			}
 
             // Show warning about formatting VHD Host drive (only once after install)
             if (mBackupConfig.HasVhdWarningDisplayed == false)

@@ -277,10 +277,10 @@ namespace BackupSettings.TreeBrowser.Controllers
             try
             {
                 // Registered as a class handler, so this runs for every ListBox selection in the
-                // application. The tab check and the item type check discard selections that do
-                // not belong here.
+                // application, and for the controllers of a browser opened earlier too. The tab
+                // check and the item type check discard selections that do not belong here.
                 int destinationTab = BackupJobBrowser.Inst.tcBackupItems.SelectedIndex;
-                if (destinationTab != mTabNumber)
+                if (destinationTab != mTabNumber || BackupJobBrowser.Inst.JobTabs[mTabNumber].Targets != this)
                     return;
 
                 ListBox mySender = e.OriginalSource as ListBox;
