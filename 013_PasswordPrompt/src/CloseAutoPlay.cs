@@ -217,7 +217,7 @@ public class CloseAutoPlay
                 if (hWnd == IntPtr.Zero)
                 {
                     // Only the first Explorer window found is examined. A title that doesn't match
-                    // returns at once, which also skips the BitLocker check below on this tick.
+                    // is left open and goes on to the BitLocker check below.
                     hWnd = NativeMethods.FindWindowByClass("CabinetWClass", null);
                     if (hWnd != IntPtr.Zero)
                     {
@@ -230,7 +230,7 @@ public class CloseAutoPlay
                         }
                         else
                         {
-                            return;  // Don't close it...
+                            hWnd = IntPtr.Zero;  // Don't close it...
                         }
                     }
                 }
