@@ -564,6 +564,7 @@ namespace CloudBackupEngine
             }
             catch (Exception ex)
             {
+                hResult = Marshal.GetHRForException(ex);
                 mLog.LogError("UploadCloudFolderPath: Exception error=" + ex.Message);
             }
             return hResult;
