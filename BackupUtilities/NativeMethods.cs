@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Win32.SafeHandles;
 using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 
@@ -123,9 +124,8 @@ namespace BackupUtilities
         [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool CreateSymbolicLink(string symlinkFileName, string targetFileName, int flags);
 
-        // The path is written into the string passed, which the marshaller pins for the call
         [DllImport("kernel32.dll", EntryPoint = "GetFinalPathNameByHandleW", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern int GetFinalPathNameByHandle(SafeFileHandle file, [MarshalAs(UnmanagedType.LPWStr)] string filePath, int filePathLength, int flags);
+        public static extern int GetFinalPathNameByHandle(SafeFileHandle file, StringBuilder filePath, int filePathLength, int flags);
 
         [DllImport("kernel32.dll", EntryPoint = "GetShortPathNameW", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern uint GetShortPathName(string longPath, [Out] char[] shortPath, int bufferLength);

@@ -3,6 +3,7 @@ using System.Buffers;
 using System.Collections;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Alphaleonis.Win32.Filesystem;
 using Microsoft.Win32.SafeHandles;
@@ -1147,7 +1148,7 @@ namespace BackupEngine
                                 log.LogError("BackupSymbolicLink: Default to RP_SYMBOLICLINK for reparse type: 0x" + reparseData.ReparseTag.ToString("x8") + " -> " + source);
 
                                 // Assume mapped drive symbolic link -- RP_SYMBOLICLINK to target cloud source and target path (assume 500 is enough)
-                                string targetSource = new string((char)0, FILE_META_ADJUST);
+                                StringBuilder targetSource = new StringBuilder(FILE_META_ADJUST);
                                 // The buffer holds FILE_META_ADJUST characters, and the 500 passed
                                 // as its length must match.
                                 if (NativeMethods.GetFinalPathNameByHandle(handle, targetSource, 500, 0) > 0)
@@ -1158,7 +1159,7 @@ namespace BackupEngine
                                     // Only attempt to create file or directory
                                     try
                                     {
-                                        if (!NativeMethods.CreateSymbolicLink(source, targetSource, isDir ? NativeMethods.SYMBOLIC_LINK_FLAG_DIRECTORY : 0))
+                                        if (!NativeMethods.CreateSymbolicLink(source, targetSource.ToString(), isDir ? NativeMethods.SYMBOLIC_LINK_FLAG_DIRECTORY : 0))
                                         {
                                             log.LogError("BackupSymbolicLink: CreateSymbolicLink error=" + Marshal.GetHRForLastWin32Error().ToString() + " for file: " + source);
                                             retVal = -1;

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using static BackupUtilities.PipeServer;
 using BackupUtilities;
@@ -348,10 +349,12 @@ namespace CloudBackupEngine
 
                     // UploadPathToCloud replaces mSqlCloudDrive and appends its database path to
                     // mDbPathList, so both differ after this call.
-                    UploadPathToCloud(msg.Path, mDbPathList[msg.ItemNum], msg.SetGuid, msg.ItemNum);
-                    // Size records mBytesBackedUp, a total kept by CopyCallback for the whole
-                    // instance.
-                    msg.Size = mBytesBackedUp;
+                    uint fileCount = 0;
+                    uint folderCount = 0;
+                    ulong totalBytes = 0;
+                    UploadPathToCloud(msg.Path, mDbPathList[msg.ItemNum], msg.SetGuid, msg.ItemNum, ref fileCount, ref folderCount, ref totalBytes);
+                    // Size records the bytes that the folder's upload counted.
+                    msg.Size = totalBytes;
                     // The date text follows the current culture's short date and long time
                     // formats.
                     msg.BackupDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString();
@@ -361,7 +364,8 @@ namespace CloudBackupEngine
                 {
                     string fullpathname = string.Empty;
                     // Files use the same '?' layout as folders: an existing second path is moved
-                    // to the part of BackupPath after its '?', and nothing is uploaded.
+                    // to the part of BackupPath after its '?', and nothing is uploaded; otherwise
+                    // Path and BackupPath drop their '?' parts.
                     if (msg.Path.IndexOf("?") != -1)
                     {
                         fullpathname = msg.Path.Substring(msg.Path.IndexOf("?") + 1);
@@ -372,6 +376,7 @@ namespace CloudBackupEngine
                             return 0;
                         }
                         msg.BackupPath = msg.BackupPath.Substring(0, msg.BackupPath.IndexOf("?"));
+                        msg.Path = msg.Path.Substring(0, msg.Path.IndexOf("?"));
                     }
 
                     // backup source file
@@ -524,8 +529,7 @@ namespace CloudBackupEngine
         }
 
         /// <summary>
-        /// These static counters are only ever increased, so the counts copied out by
-        /// UploadPathToCloud include every earlier call in the process, across instances.
+        /// These static counters are reset by each UploadPathToCloud call, which copies them out.
         /// </summary>
         static uint mFileCount = 0;
         static uint mFolderCount = 0;
@@ -541,6 +545,9 @@ namespace CloudBackupEngine
                 // The hard-link table lives for one UploadPathToCloud call; links to the same file
                 // found in separate calls are each uploaded.
                 mHardLinkHash = new Hashtable();
+                mFileCount = 0;
+                mFolderCount = 0;
+                mTotalBytes = 0;
 
                 // get timestamps from source directory
                 DirectoryInfo info = new DirectoryInfo(dir);
@@ -937,7 +944,7 @@ namespace CloudBackupEngine
                                 }
 
                                 // resolve the symbolic links final path in UNC format
-                                string buf = new String((char)0, mSqlListLimit);
+                                StringBuilder buf = new StringBuilder(mSqlListLimit);
                                 if (NativeMethods.GetFinalPathNameByHandle(sourceFileHandle, buf, 500, 0) > 0)
                                 {
                                     string fullPathbuf = Logging.GetCommonAppPath + "\\" + Path.GetFileName(source) + ".bin";
@@ -1139,7 +1146,7 @@ namespace CloudBackupEngine
                 if (File.Exists(filename))
                 {
                     XDocument doc = XDocument.Load(filename);
-                    doc.Element("cloudfiles").Descendants().Where(p => p.Attribute("id").Value == cloudid).FirstOrDefault().Remove();
+                    doc.Element("cloudfiles").Descendants().Where(p => (string)p.Attribute("id") == cloudid).FirstOrDefault()?.Remove();
                     doc.Save(filename);
                 }
             }
